@@ -1,6 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using Backend;
+using static JalbeRo.Backend;
 
 namespace JalbeRo;
 

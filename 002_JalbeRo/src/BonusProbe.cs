@@ -1,6 +1,6 @@
 using System.Drawing;
 using System.Text;
-using JalbeRo.Backend;
+using static JalbeRo.Backend;
 
 namespace JalbeRo;
 

@@ -12,7 +12,7 @@ namespace JalbeRo
 {
     public sealed partial class Bridge
     {
-        public readonly partial struct Kopfangaben : IEquatable<Kopfangaben>
+        public readonly partial record struct Kopfangaben
         {
             /// <summary>
             /// Positional deconstruction of the bus header. The out parameters must stay in this

@@ -22,15 +22,6 @@ public static class HalteDatei
     private static readonly Regex KachelName =
         new(@"^tile_(-?\d+)_(-?\d+)\.map$", RegexOptions.IgnoreCase);
 
-    static HalteDatei()
-    {
-        // Die Kodierungstabellen des .NET-Kerns enthalten nur Unicode und ein ASCII-Rest -
-        // ohne diesen Anbieter scheitern die .cfg in Windows-1252 (Schweiz) und Windows-1251
-        // (Russland).
-        try { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); }
-        catch { /* schon registriert */ }
-    }
-
     // ------------------------------------------------------------------ Datei lesen
 
     /// <summary>Datei als Text. Erkennung: BOM, dann UTF-8, dann Windows-1252, dann Latin-1.</summary>

@@ -169,8 +169,7 @@ public static class Hofsammlung
                     bool u = f[1].Trim() == "*";
                     string satzteile = u ? (f.Length > 2 ? f[2] : "") : f[1];
                     var zuordnung = new HashSet<string>(
-                        satzteile.Split(';', StringSplitOptions.TrimEntries
-                                             | StringSplitOptions.RemoveEmptyEntries),
+                        satzteile.Split(';').Select(t => t.Trim()).Where(t => t.Length > 0),
                         StringComparer.OrdinalIgnoreCase);
                     // If a name appears twice, the later line wins.
                     z[f[0].Trim()] = new Ziel(u, zuordnung);

@@ -143,7 +143,7 @@ public static class InterpProbe
             {
                 // Samples at t - PufferMs, the same playback delay the client uses; the first
                 // sample is taken once a full buffer has elapsed.
-                if (slot.SampleAt(t - PufferMs, out var s, useInterp: true))
+                if (slot.SampleAt(t - PufferMs, out var s, glaetten: true))
                 {
                     if (!double.IsNaN(px))
                     {

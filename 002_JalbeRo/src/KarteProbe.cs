@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using Engine;
+using static JalbeRo.Engine;
 
 namespace JalbeRo;
 

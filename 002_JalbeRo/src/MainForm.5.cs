@@ -27,16 +27,16 @@ public partial class MainForm : Form
         if (args.Length >= 1 && args[0] == "--ticketpack-probe") { Environment.ExitCode = TicketpackProbe.Laufen(); return; }
         // This switch and the others that take args[1..] need only the switch itself. An empty
         // slice is passed on when nothing follows it.
-        if (args.Length >= 1 && args[0] == "--roadmap-bauen") { Environment.ExitCode = RoadmapBauen.Laufen(args[1..]); return; }
-        if (args.Length >= 1 && args[0] == "--roadmap-probe") { Environment.ExitCode = RoadmapProbe.Laufen(args[1..]); return; }
-        if (args.Length >= 1 && args[0] == "--halte-probe") { Environment.ExitCode = HalteProbe.Laufen(args[1..]); return; }
-        if (args.Length >= 1 && args[0] == "--openomsi-probe") { Environment.ExitCode = OpenOmsiProbe.Laufen(args[1..]); return; }
-        if (args.Length >= 1 && args[0] == "--openomsi-mithoeren") { Environment.ExitCode = OpenOmsiProbe.Mithoeren(args[1..]); return; }
-        if (args.Length >= 1 && args[0] == "--matrix-bild") { Environment.ExitCode = OpenOmsiProbe.MatrixBild(args[1..]); return; }
-        if (args.Length >= 1 && args[0] == "--openomsi-neustart-probe") { Environment.ExitCode = OpenOmsiProbe.NeustartProbe(args[1..]); return; }
-        if (args.Length >= 1 && args[0] == "--relais-geist") { Environment.ExitCode = OpenOmsiProbe.RelaisGeist(args[1..]); return; }
-        if (args.Length >= 1 && args[0] == "--neoomsi-probe") { Environment.ExitCode = NeoOmsiProbe.Laufen(args[1..]); return; }
-        if (args.Length >= 1 && args[0] == "--openomsi-lan-probe") { Environment.ExitCode = OpenOmsiProbe.LanProbe(args[1..]); return; }
+        if (args.Length >= 1 && args[0] == "--roadmap-bauen") { Environment.ExitCode = RoadmapBauen.Laufen(args.Skip(1).ToArray()); return; }
+        if (args.Length >= 1 && args[0] == "--roadmap-probe") { Environment.ExitCode = RoadmapProbe.Laufen(args.Skip(1).ToArray()); return; }
+        if (args.Length >= 1 && args[0] == "--halte-probe") { Environment.ExitCode = HalteProbe.Laufen(args.Skip(1).ToArray()); return; }
+        if (args.Length >= 1 && args[0] == "--openomsi-probe") { Environment.ExitCode = OpenOmsiProbe.Laufen(args.Skip(1).ToArray()); return; }
+        if (args.Length >= 1 && args[0] == "--openomsi-mithoeren") { Environment.ExitCode = OpenOmsiProbe.Mithoeren(args.Skip(1).ToArray()); return; }
+        if (args.Length >= 1 && args[0] == "--matrix-bild") { Environment.ExitCode = OpenOmsiProbe.MatrixBild(args.Skip(1).ToArray()); return; }
+        if (args.Length >= 1 && args[0] == "--openomsi-neustart-probe") { Environment.ExitCode = OpenOmsiProbe.NeustartProbe(args.Skip(1).ToArray()); return; }
+        if (args.Length >= 1 && args[0] == "--relais-geist") { Environment.ExitCode = OpenOmsiProbe.RelaisGeist(args.Skip(1).ToArray()); return; }
+        if (args.Length >= 1 && args[0] == "--neoomsi-probe") { Environment.ExitCode = NeoOmsiProbe.Laufen(args.Skip(1).ToArray()); return; }
+        if (args.Length >= 1 && args[0] == "--openomsi-lan-probe") { Environment.ExitCode = OpenOmsiProbe.LanProbe(args.Skip(1).ToArray()); return; }
         if (args.Length >= 2 && args[0] == "--verkauf-bild")
         {
             using var f = new FahrscheinForm();
@@ -110,10 +110,10 @@ public partial class MainForm : Form
         if (args.Length >= 1 && args[0] == "--kamera-probe") { Environment.ExitCode = KameraProbe.Laufen(); return; }
         if (args.Length >= 1 && args[0] == "--lenkkamera-probe") { Environment.ExitCode = LenkKameraProbe.Laufen(); return; }
         // This probe gets args[1..], so it also runs with no further arguments.
-        if (args.Length >= 1 && args[0] == "--bild-probe") { Environment.ExitCode = BildProbe.Laufen(args[1..]); return; }
+        if (args.Length >= 1 && args[0] == "--bild-probe") { Environment.ExitCode = BildProbe.Laufen(args.Skip(1).ToArray()); return; }
         if (args.Length >= 1 && args[0] == "--leistung-probe") { Environment.ExitCode = Leistungsmessung.Probe(); return; }
         if (args.Length >= 1 && args[0] == "--pluginlog-probe") { Environment.ExitCode = Diagnostics.PluginProtokollProbe(); return; }
-        if (args.Length >= 1 && args[0] == "--spieltext-probe") { Environment.ExitCode = SpieltextProbe.Laufen(args[1..]); return; }
+        if (args.Length >= 1 && args[0] == "--spieltext-probe") { Environment.ExitCode = SpieltextProbe.Laufen(args.Skip(1).ToArray()); return; }
         if (args.Length >= 1 && args[0] == "--schild-probe") { Environment.ExitCode = Schild.Probe(); return; }
         if (args.Length >= 1 && args[0] == "--wetter-abstand-probe") { Environment.ExitCode = WetterZahl.Abstaende(); return; }
         // When no text follows the switch, an empty string is passed instead.

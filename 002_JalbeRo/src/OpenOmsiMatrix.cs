@@ -391,7 +391,7 @@ public static class OpenOmsiMatrix
         // Without one the bus is not supported.
         var text = TexturKopf("[script]").Where(File.Exists).Select(s => File.ReadAllText(s, Encoding.Latin1))
             .FirstOrDefault(t => t.Contains("{macro:Matrix_PixelRefresh}", StringComparison.OrdinalIgnoreCase)
-                                 && schriftWahl.Matches(t).Any(x => x.Groups["k"].Value == "16x9"));
+                                 && schriftWahl.Matches(t).Cast<Match>().Any(x => x.Groups["k"].Value == "16x9"));
         if (text is null) return null;
         var schriften = new Dictionary<string, string>();
         // If a size is named twice, the first name is kept.

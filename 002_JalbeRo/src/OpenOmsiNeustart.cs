@@ -8,7 +8,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using Bridge;
+using static JalbeRo.Bridge;
 
 using OmsiHook;
 

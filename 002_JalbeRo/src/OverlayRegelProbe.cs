@@ -1,5 +1,5 @@
 using System.Text;
-using Bridge;
+using static JalbeRo.Bridge;
 
 namespace JalbeRo;
 

@@ -1,6 +1,6 @@
 using System.Reflection;
 using System.Text;
-using Bridge;
+using static JalbeRo.Bridge;
 
 namespace JalbeRo;
 

@@ -67,8 +67,8 @@ public static class Updater
             {
                 resp.EnsureSuccessStatusCode();
                 var total = resp.Content.Headers.ContentLength;
-                await using var src = await resp.Content.ReadAsStreamAsync(ct);
-                await using var dst = File.Create(zipPath);
+                using var src = await resp.Content.ReadAsStreamAsync(ct);
+                using var dst = File.Create(zipPath);
                 var buf = new byte[81920];
                 long done = 0;
                 int read;

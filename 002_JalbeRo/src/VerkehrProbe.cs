@@ -69,7 +69,7 @@ public static class VerkehrProbe
         {
             // Only the first 20 bytes are passed, so the parser must reject a packet that ends
             // inside the header or group data instead of returning partial groups.
-            Pruefe(!VerkehrsPaket.TryParseAmpeln(rohAmpeln[..20], out _, out _),
+            Pruefe(!VerkehrsPaket.TryParseAmpeln(rohAmpeln.Take(20).ToArray(), out _, out _),
                 "abgeschnittenes Ampelpaket wird verworfen");
             var wenig = new List<AmpelStand>
             {
@@ -107,7 +107,7 @@ public static class VerkehrProbe
                 $"{kiZurueck[i].X}/{kiZurueck[i].Y}/{kiZurueck[i].Z} v={kiZurueck[i].Tempo} " +
                 $"L={kiZurueck[i].Licht} BL={kiZurueck[i].BlinkL} BR={kiZurueck[i].BlinkR} " +
                 $"Br={kiZurueck[i].Bremse}");
-        Pruefe(!VerkehrsPaket.TryParseAutos(kiPaket[..30], out _, out _),
+        Pruefe(!VerkehrsPaket.TryParseAutos(kiPaket.Take(30).ToArray(), out _, out _),
             "abgeschnittenes KI-Paket wird verworfen");
         {
             var viele = new List<KiAuto>();
@@ -170,7 +170,7 @@ public static class VerkehrProbe
                 && zurueckKarte.HaltIndex == 3,
                 "KarteSek reist im Buspaket");
             // Ein aelterer Client sendet ein kleineres Paket ohne KarteSek.
-            Pruefe(BusState.TryParse(rohBus[..768], out var alt) && alt.KarteSek == 0f && alt.HaltIndex == 3,
+            Pruefe(BusState.TryParse(rohBus.Take(768).ToArray(), out var alt) && alt.KarteSek == 0f && alt.HaltIndex == 3,
                 "aelteres Paket: KarteSek 0, Halt bleibt");
         }
 

@@ -186,7 +186,7 @@ public static class VerkehrsPaket
             var b = Encoding.UTF8.GetBytes(autos[i].Datei ?? "");
             // The name length is sent in one byte, so names are cut to 200 bytes; the cut can
             // split a multi-byte UTF-8 character.
-            if (b.Length > 200) b = b[..200];
+            if (b.Length > 200) b = b.Take(200).ToArray();
             namen[i] = b;
             groesse += 43 + b.Length;
         }
