@@ -11,7 +11,7 @@ namespace JalbeRo
     public sealed partial class Bridge
     {
         // Adresse und Speicherobjekt eines OmsiHook-Objekts per Reflection; merkt sich dabei ReadMemory<int>.
-        private static (int, object)? GetAddrMem(object inst)
+        private static (int off, object dst)? GetAddrMem(object inst)
         {
             try
             {
@@ -128,7 +128,7 @@ namespace JalbeRo
                     try { tex = textures[i].tex; }
                     catch { dump.Add($"{i}:err"); continue; }
                     if (tex == IntPtr.Zero) { dump.Add($"{i}:0"); continue; }
-                    int addr = (int)tex.ToInt64();
+                    int addr = (int)(long)tex;
                     var (valid, w, h) = await ProbeTex(addr);
                     dump.Add($"{i}:{(valid ? $"{w}x{h}" : "inv")}");
                     // Short-circuiting means invalid or too narrow textures are never written.

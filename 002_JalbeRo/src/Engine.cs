@@ -1034,7 +1034,7 @@ namespace JalbeRo
             {
                 OpenOmsiQuelle quelle = _oo;
                 if (quelle == null) return "";
-                string text = $"openOMSI[pakete={Interlocked.Read(in quelle.Pakete)} fremd={Interlocked.Read(in quelle.Fremde)}";
+                string text = $"openOMSI[pakete={Interlocked.Read(ref quelle.Pakete)} fremd={Interlocked.Read(ref quelle.Fremde)}";
                 OpenOmsiStand stand = _ooStand;
                 return text + (stand != null ? $" {stand.Spiel} api={stand.Api}" : "") + "]";
             }
@@ -1192,7 +1192,7 @@ namespace JalbeRo
                     }
                     OpenOmsiQuelle quelle = _oo;
                     OpenOmsiStand stand = quelle.Letzter(out double alter);
-                    long pakete = Interlocked.Read(in quelle.Pakete);
+                    long pakete = Interlocked.Read(ref quelle.Pakete);
                     bool neu = pakete != letztePakete;
                     letztePakete = pakete;
 
@@ -2140,7 +2140,7 @@ namespace JalbeRo
                     ? (weit / 1000).ToString("0.0") + " km"
                     : ((int)Math.Round(weit / 10) * 10).ToString() + " m";
                 Bridge.Kopfangaben mitWeite = kopf;
-                mitWeite.HaltWeit = "≈ " + text;
+                mitWeite = mitWeite with { HaltWeit = "≈ " + text };
                 return mitWeite;
             }
             catch

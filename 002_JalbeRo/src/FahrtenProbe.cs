@@ -56,7 +56,7 @@ namespace JalbeRo
                 sollWann: "Gutschrift", sollLinie: "Fahrkartenkontrolle begleitet", aus: aus, ref schlecht);
             FahrtStand ohneGrund = Fahrt(heute, "", "", "", 5);
             // Clears the reason afterwards because the fixture always sets one.
-            ohneGrund.Grund = "";
+            ohneGrund = ohneGrund with { Grund = "" };
             Pruefe("ohne Grund steht dort wenigstens Erfahrung",
                 ohneGrund,
                 sollWann: "Gutschrift", sollLinie: "Erfahrung", aus: aus, ref schlecht);

@@ -45,8 +45,8 @@ public static class LenkKameraProbe
             Nah(Grad(LenkKamera.Winkeldifferenz(3.1241393f, -3.1241393f)), -2f, 0.01f));
 
         // Zielwinkel: kleiner Radius -> großer Winkel, großer Radius -> kleiner Winkel (Bogenmaß).
-        var r20 = Grad(LenkKamera.ZielWinkel(kruemmung: 0.05f, geschwindigkeit: 10f, staerke: 1f));
-        var r200 = Grad(LenkKamera.ZielWinkel(kruemmung: 0.005f, geschwindigkeit: 10f, staerke: 1f));
+        var r20 = Grad(LenkKamera.ZielWinkel(invRGerichtet: 0.05f, vorausschau: 10f, staerke: 1f));
+        var r200 = Grad(LenkKamera.ZielWinkel(invRGerichtet: 0.005f, vorausschau: 10f, staerke: 1f));
         // The expected values equal atan(kruemmung × 10). For 0.05 this is atan(0.5) = 26.57°, and
         // for 0.005 it is atan(0.05) = 2.86°.
         Pruef("R 20 m -> 26,6°", Nah(r20, 26.57f, 0.05f), r20.ToString("F2"));
@@ -71,15 +71,15 @@ public static class LenkKameraProbe
         Pruef("Staerke 50 % -> halb", Nah(Grad(LenkKamera.ZielWinkel(0.005f, 10f, 0.5f)), 1.43f, 0.03f));
 
         // Glättung: eine Zeitkonstante - nach tau fehlen noch 37 %.
-        var schritt = LenkKamera.Glaetten(0f, 1f, dt: 0.35f, tau: 0.35f);
+        var schritt = LenkKamera.Glaetten(0f, 1f, dt: 0.35f, zeitkonstante: 0.35f);
         var zehn = 0f;
-        for (var k = 0; k < 10; k++) zehn = LenkKamera.Glaetten(zehn, 1f, dt: 0.035f, tau: 0.35f);
+        for (var k = 0; k < 10; k++) zehn = LenkKamera.Glaetten(zehn, 1f, dt: 0.035f, zeitkonstante: 0.35f);
         // One time constant leaves e⁻¹ of the gap, so 1 − 0.368 = 0.632 is reached.
         Pruef("nach einer Zeitkonstante ~63 %", Nah(schritt, 0.632f, 0.002f), schritt.ToString("F3"));
         // Ten steps of tau/10 must match one step of tau, so the smoothing must not depend on the
         // call rate.
         Pruef("zehn kleine Takte = ein grosser", Nah(schritt, zehn, 0.002f), zehn.ToString("F3"));
-        Pruef("ohne Zeit keine Bewegung", LenkKamera.Glaetten(0.3f, 1f, dt: 0f, tau: 0.35f) == 0.3f);
+        Pruef("ohne Zeit keine Bewegung", LenkKamera.Glaetten(0.3f, 1f, dt: 0f, zeitkonstante: 0.35f) == 0.3f);
 
         // Einheit des Fahrwerks: eine Einheit ist Grad, also 0,0174 rad - nicht 1 rad.
         var einheitInRad = 1f * (MathF.PI / 180f);

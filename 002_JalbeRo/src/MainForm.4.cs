@@ -135,14 +135,14 @@ public partial class MainForm : Form
             // Auf den Start warten. Der Fahrer wählt Karte und Bus im Spiel;
             // das Plugin legt dann seine Mehrspieler-Schnittstelle an, und ab da
             // verbindet JalbeRo sich wie sonst.
-            for (int i = 0; i < 120 && !OpenOmsiQuelle.Laeuft(mitBus: true); i++)
+            for (int i = 0; i < 120 && !OpenOmsiQuelle.Laeuft(mitFenster: true); i++)
                 await Task.Delay(500);
         }
 
         // The openOMSI path is taken when this call started the game, or when the plugin reports a
         // bus and either OMSI is not ready, openOMSI is chosen, or a check of up to 2000 ms
         // confirms the bus. Otherwise JalbeRo spawns its own bus in OMSI.
-        var läuft = OpenOmsiQuelle.Laeuft(mitBus: true);
+        var läuft = OpenOmsiQuelle.Laeuft(mitFenster: true);
         bool omsiFertig = OmsiIstBereit();
         bool offen;
         if (ooGestartet || (läuft &&
@@ -501,7 +501,7 @@ public partial class MainForm : Form
             _problem.Text = Loc.T("openOMSI startet neu – mit Mitspielern …");
         }
         else if (_engine.Running && !_engine.Local.HasValue && !_engine.OpenOmsi
-                 && OpenOmsiQuelle.Laeuft(mitBus: true))
+                 && OpenOmsiQuelle.Laeuft(mitFenster: true))
         {
             _problem.Text = Loc.T("JalbeRo hängt an OMSI 2 (Omsi.exe), du fährst aber openOMSI. Beende OMSI 2, dann „Trennen“ und neu „Verbinden“.");
         }

@@ -355,7 +355,7 @@ public partial class MainForm : Form
         {
             // This builds the same WM_HOTKEY message Windows would send and feeds it straight into
             // WndProc. A probe can test the F6/F7 dispatch without a real key press.
-            var m = Message.Create(Handle, WmHotkey, new nint(id), nint.Zero);
+            var m = Message.Create(Handle, WmHotkey, (nint)id, nint.Zero);
             WndProc(ref m);
         }
     }

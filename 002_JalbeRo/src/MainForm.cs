@@ -382,7 +382,7 @@ namespace JalbeRo
             while (DateTime.UtcNow < _xpBis && !IsDisposed)
             {
                 var profil = await Backend.ProfilAsync(key);
-                if (profil.HasValue && profil.Value.Item8 is { Length: > 0 } f)
+                if (profil.HasValue && profil.Value.Item8.Letzte is { Length: > 0 } f)
                 {
                     var jetzt = StandKennung(f[0]);
                     // The first successful read only records the baseline. A later change of that

@@ -115,7 +115,7 @@ public sealed class OpenOmsiLanBruecke : IDisposable
             var wx = s.Gx * _kachel + s.X + _ursprung.X;
             var wy = s.Gy * _kachel + s.Z + _ursprung.Y;
             return !echte.Any(l => (l.Name.Length > 0 && string.Equals(l.Name, s.Name ?? "", StringComparison.OrdinalIgnoreCase))
-                                   || (double.IsFinite(l.Wx) && Math.Sqrt((l.Wx - wx) * (l.Wx - wx) + (l.Wy - wy) * (l.Wy - wy)) < Doppelt));
+                                   || (double.IsFinite(l.X) && Math.Sqrt((l.X - wx) * (l.X - wx) + (l.Y - wy) * (l.Y - wy)) < Doppelt));
         }
         // Only buses on the same map core, not dispatch, with a bus path and not duplicating a
         // real player; sorted by distance and capped.

@@ -135,28 +135,28 @@ public static class OpenOmsiUmsetzer
         var gesamtHalte = s.Plan is { Length: > 0 } plan ? plan.Length : s.Halte;
 
         return new Bridge.Kopfangaben(
-            Linie:        s.Dienst ? s.Umlauf : "",
-            LinieSchild:  Linie(s, z),
-            ZielSchild:  s.Dienst ? s.Ziel : s.ZielSchild,
-            Verspaetung: s.Dienst && !double.IsNaN(s.Verspaetung) ? (int)Math.Round(s.Verspaetung) : int.MinValue,
-            StopName:    s.Dienst ? s.HaltName : "",
-            Fahrplanzeit: s.Dienst && !double.IsNaN(take) ? Bridge.HaltZeitAus((float)take) : "",
-            Entfernung:  s.Dienst ? WeitText(s.Weit) : "",
-            TimeText:    gesamt,
-            TempIn: OpenOmsiKopf.TempInnen(s),
-            TempOut: double.IsNaN(s.TempAussen) ? "" : $"{Math.Round(s.TempAussen).ToString("0", CultureInfo.InvariantCulture)} °C",
-            Fahrgaeste: s.Fahrgaeste,
-            Plaetze: s.Bus ? OpenOmsiKopf.Plaetze(omsi, Buspfad(s.Datei)) : -1,
-            HaltNr: s.Dienst && s.HaltNr > 0 ? s.HaltNr - 1 : -1,
-            HaltGesamt: s.Dienst ? gesamtHalte : -1,
-            Stillstand: kmh < 0.5, Wunsch: s.Wunsch,
-            Tuer: s.Tuer || (s.Tueren?.Any(t => t > 0.1f) ?? false),
+            Umlauf:       s.Dienst ? s.Umlauf : "",
+            Linie:        Linie(s, z),
+            Ziel:        s.Dienst ? s.Ziel : s.ZielSchild,
+            VerspaetungSek: s.Dienst && !double.IsNaN(s.Verspaetung) ? (int)Math.Round(s.Verspaetung) : int.MinValue,
+            NaechsterHalt: s.Dienst ? s.HaltName : "",
+            HaltZeit: s.Dienst && !double.IsNaN(take) ? Bridge.HaltZeitAus((float)take) : "",
+            HaltWeit:    s.Dienst ? WeitText(s.Weit) : "",
+            Uhrzeit:     gesamt,
+            TempInnen: OpenOmsiKopf.TempInnen(s),
+            TempAussen: double.IsNaN(s.TempAussen) ? "" : $"{Math.Round(s.TempAussen).ToString("0", CultureInfo.InvariantCulture)} °C",
+            PaxNun: s.Fahrgaeste,
+            PaxMax: s.Bus ? OpenOmsiKopf.Plaetze(omsi, Buspfad(s.Datei)) : -1,
+            HaltIndex: s.Dienst && s.HaltNr > 0 ? s.HaltNr - 1 : -1,
+            HalteGesamt: s.Dienst ? gesamtHalte : -1,
+            Steht: kmh < 0.5, Haltewunsch: s.Wunsch,
+            TuerOffen: s.Tuer || (s.Tueren?.Any(t => t > 0.1f) ?? false),
             HofName: OpenOmsiKopf.HofName(omsi, Buspfad(s.Datei), s),
-            BusPath: Buspfad(s.Datei),
-            SpeedKmh: (float)kmh,
+            BusPfad: Buspfad(s.Datei),
+            TempoKmh: (float)kmh,
             HaltWeitM: s.Dienst && !double.IsNaN(s.Weit) ? (float)s.Weit : -1,
-            SchildLinie: OpenOmsiKopf.LinieSchild(s),
-            SchildZiel: s.ZielSchild);
+            LinieSchild: OpenOmsiKopf.LinieSchild(s),
+            ZielSchild: s.ZielSchild);
     }
 
     // Im Dienst: Liniennummer aus dem Fahrplan, sonst OpenOmsis Linie; frei unterwegs leer.

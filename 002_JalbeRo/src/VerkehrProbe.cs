@@ -113,7 +113,7 @@ public static class VerkehrProbe
             var viele = new List<KiAuto>();
             // KiAuto is copied by value here; only Nr differs, so all 26 cars are otherwise
             // identical and only the count limit is tested.
-            for (int i = 0; i < 26; i++) { var k = autos[0]; k.Nr = (uint)i; viele.Add(k); }
+            for (int i = 0; i < 26; i++) { viele.Add(autos[0] with { Nr = (uint)i }); }
             VerkehrsPaket.TryParseAutos(VerkehrsPaket.PackAutos(1, viele), out _, out var gekappt);
             // PackAutos keeps at most 16 cars per packet; the remaining 10 of 26 are dropped, not
             // reported as an error.

@@ -97,7 +97,7 @@ public static class ZwillingProbe
         if (kajosoft.Length > 0 && Directory.Exists(kajosoft))
         {
             // Facelift-Datei fehlt im Grundordner: die naechstliegende Datei dort muss eine o530 sein.
-            string e3 = Bridge.NaechsteImOrdner(omsi, @"Vehicles\Citybus 530 by Kajosoft\01a_o530k_e3_2_d3.bus", gelenkzug: false);
+            string e3 = Bridge.NaechsteImOrdner(omsi, @"Vehicles\Citybus 530 by Kajosoft\01a_o530k_e3_2_d3.bus", gelenk: false);
             // Only the prefix up to "01a_o530" is required, because which file is nearest depends
             // on what is installed on this machine; the exact name is not stable.
             bool e3_gut = e3.StartsWith(@"Vehicles\Citybus 530 by Kajosoft\01a_o530", StringComparison.OrdinalIgnoreCase);
@@ -106,7 +106,7 @@ public static class ZwillingProbe
             if (!e3_gut) schlecht++;
 
             // Als Gelenkzug: gefunden wird nur ein Gelenkbus (o530g) - oder gar nichts.
-            string e3g = Bridge.NaechsteImOrdner(omsi, @"Vehicles\Citybus 530 by Kajosoft\30a_o530g_e3_3_d3.bus", gelenkzug: true);
+            string e3g = Bridge.NaechsteImOrdner(omsi, @"Vehicles\Citybus 530 by Kajosoft\30a_o530g_e3_3_d3.bus", gelenk: true);
             // An empty result is accepted: with no articulated bus in the folder the replacement
             // bus is used, which is still correct, but a solo bus is not.
             bool e3g_gut = e3g.Length == 0 || e3g.IndexOf("o530g", StringComparison.OrdinalIgnoreCase) >= 0;
