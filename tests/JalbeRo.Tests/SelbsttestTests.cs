@@ -59,5 +59,8 @@ public class SelbsttestTests
     public void PluginProtokollProbe_alle_Faelle_stimmen() => Assert.Equal(0, Diagnostics.PluginProtokollProbe());
 
     [Fact]
+    public void SchildProbe_alle_Faelle_stimmen() => Assert.Equal(0, Schild.Probe());
+
+    [Fact]
     public void EigenstartProbe_alle_Faelle_stimmen() => Assert.Equal(0, Eigenstart.Probe());
 }
