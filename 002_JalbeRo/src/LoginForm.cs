@@ -24,7 +24,7 @@ namespace JalbeRo
         private readonly GlyphButton _tabLogin, _tabReg;
         private readonly Panel _panelLogin, _panelReg;
         private readonly TextBox _lUser, _lPass, _rUser, _rPass, _rEmail;
-        private readonly CheckBadge _remember;
+        private readonly Haken _remember;
         private readonly GlyphButton _doLogin, _doReg;
         private readonly Label _status;
 
@@ -52,7 +52,7 @@ namespace JalbeRo
             _lPass = Field(_panelLogin, "Passwort", 60, true);
             // Passwort merken — der Haken unter dem Passwortfeld steuert das Vorbefüllen
             // beim nächsten Start.
-            _remember = new CheckBadge { Text = "Passwort merken", Location = new Point(24, 120), Size = new Size(200, 24), Checked = false };
+            _remember = new Haken { Text = "Passwort merken", Location = new Point(24, 120), Size = new Size(200, 24), Checked = false, BackColor = Th.Bg };
             _panelLogin.Controls.Add(_remember);
             _doLogin = new GlyphButton { Text = "Anmelden", Location = new Point(24, 158), Size = new Size(352, 42), Font = Th.UI(10.5f), Primary = true };
             // The handler awaits DoLogin on the UI thread, so Done may touch the controls
