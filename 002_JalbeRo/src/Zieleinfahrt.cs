@@ -72,7 +72,7 @@ public sealed class Zieleinfahrt
         var t0 = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
         DateTime T(double s) => t0.AddSeconds(s);
 
-        // Fahrt 4 (Linie 12 nach Hbf) faehrt ein, OMSI schaltet bei 20 m auf Fahrt 5.
+        // Fahrt 4 (Linie 12 nach Hbf) faehrt ein, OMSI schaltet 60 m vor dem Halt auf Fahrt 5.
         var z = new Zieleinfahrt();
         Pruefe(!z.Melden(4, "12", "Hbf", false, 400f, true, false, false, T(0)), "unterwegs: nichts");
         Pruefe(!z.Melden(4, "12", "Hbf", true, 60f, true, false, false, T(5)), "faehrt ein: noch nichts");
