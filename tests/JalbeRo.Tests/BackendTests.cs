@@ -1,0 +1,64 @@
+using System.Net;
+using System.Net.Sockets;
+using JalbeRo;
+
+namespace JalbeRo.Tests;
+
+/// <summary>Die Aufträge des Clients über Backend gegen den Stand-in-Spielserver (stubs/Spielserver) auf 127.0.0.1.</summary>
+public sealed class BackendTests : IDisposable
+{
+    readonly Spielserver.Server _server;
+    readonly int _udpPort;
+
+    public BackendTests()
+    {
+        var tcp = new TcpListener(IPAddress.Loopback, 0);
+        tcp.Start();
+        var httpPort = ((IPEndPoint)tcp.LocalEndpoint).Port;
+        tcp.Stop();
+        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) _udpPort = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+        _server = new Spielserver.Server(httpPort, _udpPort);
+        _server.Starten();
+        Backend.BaseUrl = $"http://127.0.0.1:{httpPort}";
+    }
+
+    public void Dispose() => _server.Dispose();
+
+    static string NeuerName() => "fahrer" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+    [Fact]
+    public async Task Registrieren_und_Anmelden_gibt_ein_freies_Konto()
+    {
+        var name = NeuerName();
+        var (regOk, regFehler, neu) = await Backend.RegisterAsync(name, "geheim123", name + "@example.org");
+        Assert.True(regOk, regFehler);
+
+        var (ok, fehler, konto) = await Backend.LoginAsync(name, "geheim123");
+        Assert.True(ok, fehler);
+        Assert.Equal(name, konto!.Username);
+        Assert.Equal(neu!.MpKey, konto.MpKey);
+        Assert.True(konto.Free);
+        Assert.True(await Backend.ValidateKeyAsync(konto.MpKey));
+    }
+
+    [Fact]
+    public async Task Falsches_Passwort_wird_abgewiesen()
+    {
+        var name = NeuerName();
+        await Backend.RegisterAsync(name, "geheim123", name + "@example.org");
+        Assert.Equal((false, "Anmeldung fehlgeschlagen.", (Account?)null), await Backend.LoginAsync(name, "falsch456"));
+    }
+
+    [Fact]
+    public async Task Unbekannter_Schluessel_ist_ungueltig()
+        => Assert.False(await Backend.ValidateKeyAsync("0123456789abcdef0123456789abcdef"));
+
+    [Fact]
+    public async Task Serverliste_kommt_als_ServerEntry()
+    {
+        var liste = await Backend.GetServersAsync();
+        var eintrag = Assert.Single(liste!);
+        Assert.Equal("127.0.0.1", eintrag.Host);
+        Assert.Equal(_udpPort, eintrag.Port);
+    }
+}
