@@ -62,5 +62,11 @@ public class SelbsttestTests
     public void SchildProbe_alle_Faelle_stimmen() => Assert.Equal(0, Schild.Probe());
 
     [Fact]
+    public void LenkKameraProbe_alle_Faelle_stimmen() => Assert.Equal(0, LenkKameraProbe.Laufen());
+
+    [Fact]
+    public void KameraProbe_findet_die_Kameratypen() => Assert.Equal(0, KameraProbe.Laufen());
+
+    [Fact]
     public void EigenstartProbe_alle_Faelle_stimmen() => Assert.Equal(0, Eigenstart.Probe());
 }
