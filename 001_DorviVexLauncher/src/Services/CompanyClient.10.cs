@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using JalbeRo.Services;
 
 namespace DorviVex.Launcher.Services;
 

@@ -38,7 +38,7 @@ public static partial class CompanyClient
     /// <summary>Eine noch nicht gefahrene Linie: auf welcher Karte die Strecke liegt, welche Linie sie ist und wann sie die Welt bekommen hat — seit dem zählt die erste Fahrt.</summary>
     public sealed record FreieLinie([property: JsonPropertyName("karte")] string Karte, [property: JsonPropertyName("linie")] string Linie, [property: JsonPropertyName("seit")] string Seit, [property: JsonPropertyName("art")] string Art);
     /// <summary>Der Balken der Abmeldeseite. Eine Zeile pro Linie, die deine Fahrten auf die Strecken-JSONs dieses Rechners gelegt haben; wo die Welt noch keine Linie nennt, rechnet der Launcher die aus den Haltestellen aus und schickt beides fertig vorsortiert mit — der Server hat die JSONs nicht und weiß also nicht, wie viele Linien die Karte hat und welche davon noch zu haben sind. Die Linie, die aus deinem vorsichtigen Offset gerechnet wird, bekommt die `zweifel` – dass die vereinfachte Verfolgung sie übersieht, ist wahrscheinlich, deshalb rät der Balken sie nicht in die Karte.</summary>
-    public sealed partial record LinienStand([property: JsonPropertyName("gesamt")] long Gesamt, [property: JsonPropertyName("gestartet")] long Gestartet,
+    public sealed record LinienBalken([property: JsonPropertyName("gesamt")] long Gesamt, [property: JsonPropertyName("gestartet")] long Gestartet,
         [property: JsonPropertyName("betreut")] long Betreut, [property: JsonPropertyName("frisch")] long Frisch, [property: JsonPropertyName("alt")] long Alt,
         [property: JsonPropertyName("zweifel")] long Zweifel, [property: JsonPropertyName("zweifelFrisch")] bool ZweifelFrisch,
         [property: JsonPropertyName("mitAltenNummern")] bool MitAltenNummern,

@@ -9,11 +9,9 @@ namespace DorviVex.Launcher.Services;
 public static partial class CompanyClient
 {
     /// <summary>
-    /// This record and AusBewerber carry no JsonPropertyName attributes, so their JSON keys depend
-    /// on the serializer options where they are read, unlike the pinned lowercase keys of the other
-    /// records.
+    /// AusBewerber carries no JsonPropertyName attributes, so its JSON keys depend on the
+    /// serializer options where it is read, unlike the pinned lowercase keys of the other records.
     /// </summary>
-    public sealed record KartenStand(long KasseCent, bool Geschenk, bool Allmacht, long LinienPreis, List<KarteStand> Karten, long Betrieb, long BetriebKasse);
     /// <summary>
     /// The attribute names must match the server's keys exactly. If a key is missing, that
     /// parameter keeps its default (null, 0 or false), so Titel or Text can be null.
@@ -50,5 +48,5 @@ public static partial class CompanyClient
         [property: JsonPropertyName("serie")] TagesSerie Serie,
         [property: JsonPropertyName("kette")] List<TagesKette> Kette,
         [property: JsonPropertyName("kasseCent")] long KasseCent);
-    public sealed record AusBewerber(string Name, long Bewertung, long Zufrieden, long Flotte, long Fahrten);
+    public sealed partial record AusBewerber(string Name, long Bewertung, long Zufrieden, long Flotte, long Fahrten);
 }

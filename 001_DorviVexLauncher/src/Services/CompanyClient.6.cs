@@ -58,9 +58,10 @@ public static partial class CompanyClient
         [property: JsonPropertyName("zins")] double Zins,
         [property: JsonPropertyName("aufgenommen")] string Aufgenommen);
 
+    /// <summary>Eine Bilanzzeile je Linie.</summary>
     public sealed partial record PunktLinie(
         [property: JsonPropertyName("linie")] string Linie,
         [property: JsonPropertyName("fahrten")] long Fahrten,
-        long Puenktlich,
-        long Prozent);
+        [property: JsonPropertyName("puenktlich")] long Puenktlich,
+        [property: JsonPropertyName("prozent")] long Prozent);
 }

@@ -5,13 +5,6 @@ namespace DorviVex.Launcher.Services;
 
 public static partial class CompanyClient
 {
-    /// <summary>Eine Bilanzzeile je Linie.</summary>
-    public sealed record PunktLinie(
-        string Linie,
-        long Fahrten,
-        [property: JsonPropertyName("puenktlich")] long Puenktlich,
-        [property: JsonPropertyName("prozent")] long Prozent);
-
     /// <summary>Ein fremder Betrieb.</summary>
     public sealed record Fremder(
         [property: JsonPropertyName("id")] long Id,
@@ -34,7 +27,7 @@ public static partial class CompanyClient
     /// Ein Betrieb in der Admin-Sicht, mit den offenen Anträgen zu Umbenennung,
     /// Beschreibung und Logo.
     /// </summary>
-    public sealed record AdminBetrieb(
+    public sealed partial record AdminBetrieb(
         [property: JsonPropertyName("id")] long Id,
         [property: JsonPropertyName("name")] string Name,
         [property: JsonPropertyName("kuerzel")] string Kuerzel,

@@ -7,9 +7,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Karten;
+using static DorviVex.Launcher.Services.Karten;
 using DorviVex.Launcher.Views;
-using Ziele;
+using static DorviVex.Launcher.Services.Ziele;
 
 namespace DorviVex.Launcher.Services;
 

@@ -11,7 +11,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using JalbeRo;
-using EventBanner;
+using static DorviVex.Launcher.Services.EventBanner;
 using DorviVex.Launcher.Models;
 using DorviVex.Launcher.Views;
 

@@ -178,7 +178,7 @@ public static class EditorStart
                 if (r.StatusCode != System.Net.HttpStatusCode.OK)
                     throw new HttpRequestException($"Block nicht erhalten: {(int)r.StatusCode}");
                 using var entpackt = new MemoryStream();
-                await using (var gesammelt = new GZipStream(await r.Content.ReadAsStreamAsync(ct), CompressionMode.Decompress))
+                using (var gesammelt = new GZipStream(await r.Content.ReadAsStreamAsync(ct), CompressionMode.Decompress))
                     await gesammelt.CopyToAsync(entpackt, ct);
                 // The length is checked after GZip decompression. The hash is checked only during
                 // assembly, so a block with the right size but the wrong content fails later with

@@ -109,8 +109,8 @@ public static class Erweiterung
                 antwort.EnsureSuccessStatusCode();
                 long? gesamt = antwort.Content.Headers.ContentLength;
 
-                await using var quelle = await antwort.Content.ReadAsStreamAsync(ct);
-                await using var ziel = File.Create(paket);
+                using var quelle = await antwort.Content.ReadAsStreamAsync(ct);
+                using var ziel = File.Create(paket);
                 var puffer = new byte[81920];
                 long gelesen = 0;
                 int n;

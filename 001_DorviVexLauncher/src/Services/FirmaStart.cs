@@ -447,8 +447,8 @@ public static class FirmaStart
                     da = 0;   // nimmt das Teilstück nicht an - von vorn
                 }
 
-                await using var quelle = await antwort.Content.ReadAsStreamAsync();
-                await using var ziel = new FileStream(
+                using var quelle = await antwort.Content.ReadAsStreamAsync();
+                using var ziel = new FileStream(
                     teil, da > 0 ? FileMode.Append : FileMode.Create,
                     FileAccess.Write, FileShare.None, 1024 * 1024);
 
@@ -480,7 +480,7 @@ public static class FirmaStart
             Melden(Sprache.T("Firmenhof: Download wird geprüft …"), 1);
 
             string pruef;
-            await using (var roh = File.OpenRead(teil))
+            using (var roh = File.OpenRead(teil))
             {
                 var hash = await System.Security.Cryptography.SHA256.HashDataAsync(roh);
                 pruef = Convert.ToHexString(hash).ToLowerInvariant();
@@ -741,10 +741,10 @@ public static class FirmaStart
             antwort.EnsureSuccessStatusCode();
 
             // Bloecke liegen gepackt auf dem Server.
-            await using var entpackt = new System.IO.Compression.GZipStream(
+            using var entpackt = new System.IO.Compression.GZipStream(
                 await antwort.Content.ReadAsStreamAsync(ct), System.IO.Compression.CompressionMode.Decompress);
 
-            await using var heim = new MemoryStream();
+            using var heim = new MemoryStream();
             await entpackt.CopyToAsync(heim, ct);
             var fertig = heim.ToArray();
             // The hash is taken over the unpacked bytes, since block names are the hash of the

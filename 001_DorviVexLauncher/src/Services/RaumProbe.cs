@@ -7,7 +7,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using JalbeRo.Backend;
+using static JalbeRo.Backend;
 using DorviVex.Launcher.Views;
 using Wpf = System.Windows.Controls;
 

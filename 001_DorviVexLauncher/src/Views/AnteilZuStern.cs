@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using DorviVex.Launcher.Services;
-using DorviVex.Launcher.ViewModels;
 
 namespace DorviVex.Launcher.Views;
 

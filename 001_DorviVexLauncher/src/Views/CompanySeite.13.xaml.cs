@@ -4,9 +4,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using DorviVex.Launcher.Models;
 using DorviVex.Launcher.Services;
-using DorviVex.Launcher.Services.Busse;
-using DorviVex.Launcher.Services.Company;
-using DorviVex.Launcher.Services.Gebrauchtwagen;
+using static DorviVex.Launcher.Services.Busse;
+using static DorviVex.Launcher.Services.Gebrauchtwagen;
 
 namespace DorviVex.Launcher.Views;
 

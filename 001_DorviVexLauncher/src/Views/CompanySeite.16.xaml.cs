@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using DorviVex.Launcher.Services;
-using DorviVex.Launcher.Services.Busse;
+using static DorviVex.Launcher.Services.Busse;
 
 namespace DorviVex.Launcher.Views;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using DorviVex.Launcher.Services.Busse;
+using static DorviVex.Launcher.Services.Busse;
 
 namespace DorviVex.Launcher.Views;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using DorviVex.Launcher.Services;
-using DorviVex.Launcher.Services.Busse;
+using static DorviVex.Launcher.Services.Busse;
 using PB = DorviVex.Launcher.Services.CompanyClient;
 
 namespace DorviVex.Launcher.Views;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DorviVex.Launcher.Services.CompanyClient;
+using static DorviVex.Launcher.Services.CompanyClient;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;

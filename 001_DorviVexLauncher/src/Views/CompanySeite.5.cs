@@ -8,7 +8,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 
 using DorviVex.Launcher.Services;
-using DorviVex.Launcher.Services.CompanyClient;
+using static DorviVex.Launcher.Services.CompanyClient;
 
 namespace DorviVex.Launcher.Views
 {

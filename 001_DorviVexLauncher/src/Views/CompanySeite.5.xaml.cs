@@ -11,7 +11,7 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using DorviVex.Launcher.Services;
-using DorviVex.Launcher.Services.Karten;
+using static DorviVex.Launcher.Services.Karten;
 
 namespace DorviVex.Launcher.Views;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using DorviVex.Launcher.Services;
-using DorviVex.Launcher.Services.CompanyClient;
+using static DorviVex.Launcher.Services.CompanyClient;
 using T = DorviVex.Launcher.Services.Sprache;
 
 namespace DorviVex.Launcher.Views

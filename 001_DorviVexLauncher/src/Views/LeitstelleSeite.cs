@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using DorviVex.Launcher.Services;
-using DorviVex.Launcher.ViewModels;
 
 using FontFamily = System.Windows.Media.FontFamily;
 
