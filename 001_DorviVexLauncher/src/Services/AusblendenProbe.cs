@@ -137,7 +137,7 @@ public static class AusblendenProbe
             (Finde(stand, @"MAN_NL_NG\MAN_GN92_main.bus")?.Gesperrt ?? "").Length > 0);
 
         // --- Ausblenden: sichtbar bleiben nur Stadt und ein Bus
-        var e1 = Services.Ausblenden.Anwenden(omsi, new[] { "Stadt", @"Citybus\o530_3t.bus" }, ein: false);
+        var e1 = Services.Ausblenden.Anwenden(omsi, new[] { "Stadt", @"Citybus\o530_3t.bus" }, omsiPruefen: false);
         Pruef("ausblenden ohne Fehler", e1.Fehler.Count == 0, string.Join(" | ", e1.Fehler));
 
         Pruef("Karte Dorf liegt in der Ablage",
@@ -169,7 +169,7 @@ public static class AusblendenProbe
             Finde(stand, @"Citybus\o530_4t.bus") is { Sichtbar: false });
 
         // --- Einblenden
-        var e2 = Services.Ausblenden.Anwenden(omsi, new[] { "Stadt", "Dorf", @"Citybus\o530_3t.bus" }, ein: false);
+        var e2 = Services.Ausblenden.Anwenden(omsi, new[] { "Stadt", "Dorf", @"Citybus\o530_3t.bus" }, omsiPruefen: false);
         Pruef("Karte Dorf ist zurück", Directory.Exists(Path.Combine(omsi, "maps", "Dorf", "Chrono", "Winter")));
         Pruef("ihr KI-Auto kam automatisch mit", File.Exists(Path.Combine(omsi, "Vehicles", "KI_PKW", "ai_pkw2.bus")));
         Pruef("und das wird gesagt", e2.Mitgenommen.Count == 1, string.Join(" | ", e2.Mitgenommen));
@@ -226,7 +226,7 @@ public static class AusblendenProbe
         {
             @"MAN_NL_NG\MAN_EN92_main.bus",
             @"MAN_NL_NG\MAN_GN92_main.bus",
-        }, ein: false);
+        }, omsiPruefen: false);
 
         stand = Services.Ausblenden.Lesen(omsi);
         Pruef("alle Karten und alle Busse ausser dem Ersatzbus in EINEM Gang aus",
@@ -235,7 +235,7 @@ public static class AusblendenProbe
 
         // Restores everything, then sets the state that the first image is meant to show.
         Services.Ausblenden.AllesEinblenden(omsi);
-        Services.Ausblenden.Anwenden(omsi, new[] { "Stadt", @"Citybus\o530_3t.bus" }, ein: false);
+        Services.Ausblenden.Anwenden(omsi, new[] { "Stadt", @"Citybus\o530_3t.bus" }, omsiPruefen: false);
         Bild(ordner, Services.Ausblenden.Lesen(omsi), "optionen.png");
 
         // --- Das Bild im Handbuch
