@@ -12,6 +12,7 @@ public sealed class Relay : IDisposable
 {
     private const uint MagicBus = 0x344D504F;   // BusState
     private const uint MagicAbsage = 0x58504D4F; // "OMPX"
+    private const uint MagicAnfrage = 0x51504D4F; // "OMPQ": Frage der Serverliste nach der Spielerzahl
     private const int BusGroesse = 704;          // kürzester gültiger BusState
     private readonly UdpClient _udp;
     private readonly Func<uint, bool> _keyBekannt;
@@ -42,6 +43,14 @@ public sealed class Relay : IDisposable
             catch (SocketException) { continue; }
             catch (ObjectDisposedException) { return; }
             var jetzt = DateTime.UtcNow;
+            if (p.Length == 4 && BitConverter.ToUInt32(p, 0) == MagicAnfrage)
+            {
+                var antwort = new byte[8];
+                p.CopyTo(antwort, 0);
+                BitConverter.GetBytes(_clients.Count).CopyTo(antwort, 4);
+                Senden(antwort, von);
+                continue;
+            }
             if (p.Length >= BusGroesse && BitConverter.ToUInt32(p, 0) == MagicBus)
             {
                 if (!_keyBekannt(BitConverter.ToUInt32(p, 264)))
