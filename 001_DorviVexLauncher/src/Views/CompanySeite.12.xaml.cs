@@ -10,15 +10,6 @@ namespace DorviVex.Launcher.Views
 {
     public partial class CompanySeite : UserControl
     {
-        /// <summary>
-        /// Data templates bind to these positional properties by name, so renaming a parameter
-        /// breaks the binding.
-        /// </summary>
-        public sealed record GebietZeile(string Ordner, string Titel, string Karte, string Unten, Plakette Plakette,
-                                         string HofKnopf, WpfVisibility HofKnopfSichtbar, WpfVisibility PlaetzeSichtbar,
-                                         string PlaetzeText, double PlaetzeBreite, Brush PlaetzeFarbe,
-                                         string AusbauNotiz, string AusbauKnopf, WpfVisibility AusbauSichtbar);
-
         public sealed record MarktGebietZeile(string Ordner, string Name, string Unten,
                                               string Preis, string Cta, bool CtaAn);
 
@@ -35,11 +26,5 @@ namespace DorviVex.Launcher.Views
                                         string TankKnopf = "", string InspektionKnopf = "", string WaschKnopf = "", string ReparaturKnopf = "",
                                         bool AmWerkstattPlatz = false);
 
-        /// <summary>
-        /// Holds the Bus object itself next to its display strings, so a chosen row still leads
-        /// back to its bus.
-        /// </summary>
-        public sealed record MarktZeile(Bus Bus, string Name, string Unten,
-                                        string Plaetze, string Cta);
     }
 }

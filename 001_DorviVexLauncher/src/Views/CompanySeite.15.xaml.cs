@@ -9,7 +9,6 @@ namespace DorviVex.Launcher.Views;
 public partial class CompanySeite : UserControl
 {
     /// <summary>Eine Verdienstzeile: Bezeichnung, Wert und eine Notiz.</summary>
-    public sealed record VerdienstZeile(string Label, string Wert, string Notiz);
 
     /// <summary>Eine Versicherungszeile: Art, Name, Unterzeile, Selbstbehalt,
     /// Plakette, Knopftext und -stil, und ob sie änderbar ist.</summary>

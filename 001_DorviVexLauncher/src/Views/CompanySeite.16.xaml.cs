@@ -12,12 +12,6 @@ namespace DorviVex.Launcher.Views;
 
 public partial class CompanySeite
 {
-    /// <summary>
-    /// Record equality compares Haken by list reference, so rows holding equal checkmarks in
-    /// different lists are unequal.
-    /// </summary>
-    public sealed record RechtZeile(string Rolle, string Titel, string Unten, bool Aenderbar,
-        List<RechtHaken> Haken);
     public sealed record TopLinieZeile(string Linie, string Meta, string Xp, double BalkenBreite);
     public sealed record FahrtZeile(string Datum, string Linie, string Dienst, string Xp,
         string Verdienst, Plakette Plakette, string Rechnung, Visibility RechnungSichtbar);

@@ -9,7 +9,6 @@ namespace DorviVex.Launcher.Views;
 public partial class CompanySeite : UserControl
 {
     // Gibt Busse und Ersatz-Hinweis gemeinsam zurück.
-    internal sealed record WagenBusse(List<Bus> Busse, bool Ersatz);
 
     // Eine Zeile der Auswahl.
     public sealed record AusZeile(

@@ -57,7 +57,7 @@ public partial class CompanySeite : UserControl
     /// parameter without a default must go before these two, because optional parameters have to
     /// come last.
     /// </summary>
-    private sealed record StapelFahrt(
+    private sealed partial record StapelFahrt(
         int Nr,
         string Tag,
         string Karte,

@@ -15,23 +15,6 @@ namespace DorviVex.Launcher.Views;
 /// hierhin wandern die Dienstpläne, die die Disposition verschickt.
 public partial class CompanySeite : UserControl
 {
-    // Der letzte Stand, wie ihn die Dienste gebracht haben.
-    private Stand? _stand;
-    private AdminStand? _admin;
-
-    // Die Extraschicht, die gerade angetreten ist.
-    private long _antrittDienst;
-
-    // Welcher Dienstplan gerade aufgeklappt ist — einer nur.
-    private string _planTag = "";
-    // Welches Extra welches Fahrzeug aus der Flotte mitbekommen soll —
-    // gemerkt pro Dienst, nicht pro Wagen.
-    private readonly Dictionary<long, long> _extraWagen = new();
-    // Welche Höfe der Fahrer bewusst zugeklappt hat — die merken wir uns, denn
-    // beim Neuladen alle wieder aufzuklappen wäre lästig, wenn man grade einen
-    // weggelegt hat.
-    private readonly HashSet<string> _zugeklappteHoefe = new();
-
     /// Die Extraschichten als Zeilen: Linie, Umlauf, Zeiten, Zuschlag und der
     /// Knopf zum Übernehmen oder Abgeben.
     private void ExtraZeigen(ExtraStand? e)
@@ -103,12 +86,6 @@ public partial class CompanySeite : UserControl
         if (sender is not ComboBox box || box.Tag is not long id) return;
         // 0 stands for automatic, the first entry of `WagenZurWahl`.
         _extraWagen[id] = (box.SelectedItem as WagenWahl)?.Nummer ?? 0;
-    }
-    private async void ExtraKarteGewechselt(object sender, SelectionChangedEventArgs e)
-    {
-        // Beim Umblättern zieht die Liste die Züge der neuen Karte nach —
-        // dieselben, die jede Karte auf der Linienkarte zeigt.
-        if (sender is ComboBox box) await Zugnetz.LinieAnwendenAsync(box);
     }
 
     private async void ExtraAnnehmen(object sender, RoutedEventArgs e)

@@ -171,8 +171,6 @@ public partial class CompanySeite : UserControl
         return (tag.Datum.ToString("yyyy-MM-dd"), a, b);
     }
 
-    private List<string> _wagenGrund = new();
-
     // Wagenliste beschriften: jeder Wagen zeigt, ob er in der gewählten Zeit schon belegt ist.
     private void WagenBeschriften()
     {
