@@ -233,16 +233,16 @@ namespace DorviVex.Launcher.Views
                 : b.Fahrten < b.MinFahrten
                     ? Sprache.T("Deine Bewertung heute: {0} – nur {1} von mindestens {2} Fahrten in 30 Tagen, die Zufriedenheit zählt deshalb noch nicht.", b.Bewertung, b.Fahrten, b.MinFahrten)
                     : Sprache.T("Deine Bewertung heute: {0} (Zufriedenheit {1} %, Flotte {2} %, {3} Fahrten in 30 Tagen).", b.Bewertung, b.Zufrieden, b.Flotte, b.Fahrten);
-            ListeAusschreibungen.ItemsSource = liste.Select(x => new AusZeile(x.Id, akf(x), akc(x), akd(x),
-                (x.Bewerber?.Count ?? 0) > 0 ? Visibility.Visible : Visibility.Collapsed, ake(x),
+            ListeAusschreibungen.ItemsSource = liste.Select(x => new AusZeile(x.Id, AusschreibungTitel(x), AusschreibungText(x), BewerberText(x),
+                (x.Bewerber?.Count ?? 0) > 0 ? Visibility.Visible : Visibility.Collapsed, AusschreibungPlakette(x),
                 x.Beworben ? Sprache.T("Bewerbung zurückziehen") : Sprache.T("Bewerben"),
                 x.Status == "offen" && a.DarfBewerben ? Visibility.Visible : Visibility.Collapsed)).ToList();
             // The admin list can still be null while the control is being built. Then only the
             // member view is filled.
             if (ListeAdminAusschreibungen is not null)
             {
-                ListeAdminAusschreibungen.ItemsSource = liste.Select(x => new AusZeile(x.Id, akf(x), akc(x), akd(x),
-                    (x.Bewerber?.Count ?? 0) > 0 ? Visibility.Visible : Visibility.Collapsed, ake(x), Sprache.T("Zurückziehen"),
+                ListeAdminAusschreibungen.ItemsSource = liste.Select(x => new AusZeile(x.Id, AusschreibungTitel(x), AusschreibungText(x), BewerberText(x),
+                    (x.Bewerber?.Count ?? 0) > 0 ? Visibility.Visible : Visibility.Collapsed, AusschreibungPlakette(x), Sprache.T("Zurückziehen"),
                     x.Status == "offen" ? Visibility.Visible : Visibility.Collapsed)).ToList();
                 var v = a.Vorgaben;
                 TxtAusVorgaben.Text = v is null ? ""

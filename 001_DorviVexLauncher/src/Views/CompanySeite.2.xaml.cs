@@ -40,7 +40,7 @@ public partial class CompanySeite : UserControl
     private long _ausgabenGesamt = -1;
     private Dictionary<string, string> _inhaltStand = new(StringComparer.OrdinalIgnoreCase);
     private string _inhaltFuer = "";
-    private Dictionary<string, (bool, HashSet<string>)> _chronosJeFahrer = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, (bool gemeldet, HashSet<string> chronos)> _chronosJeFahrer = new(StringComparer.OrdinalIgnoreCase);
     private string _chronosFuer = "";
     private readonly List<StapelFahrt> _stapel = new();
     private List<CompanyClient.Auftrag> _dispoAuftraege = new();
@@ -214,11 +214,11 @@ public partial class CompanySeite : UserControl
                 b.ZufriedenFahrten == 0 ? Sprache.T("noch offen")
                 : b.BonusReicht ? Sprache.T("läuft") : Sprache.T("fehlt noch"))
             + "\n\n"
-            + aka(Sprache.T("Pünktlichkeit"), b.ZufriedenPunkt < 0 ? "–" : b.ZufriedenPunkt + " %") + "\n"
-            + aka(Sprache.T("Fahrverhalten"), b.ZufriedenVerhalten < 0 ? "–" : b.ZufriedenVerhalten + " %") + "\n"
-            + (b.WerbungProzent > 0 ? aka(Sprache.T("Werbung"), "+" + b.WerbungProzent + " %") + "\n" : "")
-            + aka(Sprache.T("Grenze"), b.BonusGrenze + " %") + "\n"
-            + aka(Sprache.T("Diese Woche"), b.BonusWocheText.Length > 0 ? b.BonusWocheText : Geld(b.BonusWocheCent))
+            + Feld(Sprache.T("Pünktlichkeit"), b.ZufriedenPunkt < 0 ? "–" : b.ZufriedenPunkt + " %") + "\n"
+            + Feld(Sprache.T("Fahrverhalten"), b.ZufriedenVerhalten < 0 ? "–" : b.ZufriedenVerhalten + " %") + "\n"
+            + (b.WerbungProzent > 0 ? Feld(Sprache.T("Werbung"), "+" + b.WerbungProzent + " %") + "\n" : "")
+            + Feld(Sprache.T("Grenze"), b.BonusGrenze + " %") + "\n"
+            + Feld(Sprache.T("Diese Woche"), b.BonusWocheText.Length > 0 ? b.BonusWocheText : Geld(b.BonusWocheCent))
             + "\n\n"
             + Sprache.T("Ab einer Fahrgastzufriedenheit von {0} % überweist dir die Stadt am Sonntag um 23:59 Uhr eine Sonderzahlung von {1} % auf alle Fahreinnahmen der Woche.",
                 b.BonusGrenze, b.BonusProzent);

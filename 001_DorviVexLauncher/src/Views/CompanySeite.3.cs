@@ -412,7 +412,7 @@ namespace DorviVex.Launcher.Views
         }
 
         // start and end of a job in minutes; past midnight counts on into the next day
-        private static (int Von, int Bis) Spanne(Auftrag a)
+        private static (int von, int bis) Spanne(Auftrag a)
         {
             int von = Minuten(a.Von);
             int bis = Minuten(a.Bis);

@@ -23,7 +23,7 @@ namespace DorviVex.Launcher.Views
         /// trip j overlaps i when it starts before i ends, e.g. 08:00–10:00 and 09:30–11:00. Trips
         /// with no vehicle (zero or less) or already driven are ignored.
         /// </summary>
-        private static List<(Auftrag, Auftrag)> WagenKonflikte(IEnumerable<Auftrag> dienste)
+        private static List<(Auftrag a, Auftrag b)> WagenKonflikte(IEnumerable<Auftrag> dienste)
         {
             var konflikte = new List<(Auftrag, Auftrag)>();
             foreach (var gruppe in dienste.Where(a => a.Fahrzeug > 0 && a.Status != "gefahren")

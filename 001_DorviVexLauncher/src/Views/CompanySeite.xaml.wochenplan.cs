@@ -23,7 +23,7 @@ public partial class CompanySeite
         TxtDispoZeitraum.Text = $"{tage[0]:ddd dd.MM.} – {tage[6]:ddd dd.MM.}";
         // Rows with an empty name are the open-trips row and are not counted as employees; driven
         // orders are not counted as duties.
-        TxtWochenplanInfo.Text = Sprache.T("{0} Mitarbeiter · {1} Dienste in diesen 7 Tagen", zeilen.Count(z => z.name.Length > 0), auftraege.Count(a => a.Status != "gefahren"));
+        TxtWochenplanInfo.Text = Sprache.T("{0} Mitarbeiter · {1} Dienste in diesen 7 Tagen", zeilen.Count(z => z.Name.Length > 0), auftraege.Count(a => a.Status != "gefahren"));
 
         var raster = GridWochenplan;
         raster.Children.Clear();
@@ -206,7 +206,7 @@ public partial class CompanySeite
         return g;
     }
 
-    private static (int von, int bis) StrahlSpanne(Auftrag a)
+    private static (int links, int rechts) StrahlSpanne(Auftrag a)
     {
         var (von, bis) = Spanne(a);
         // Spans that start before StrahlAb are shifted by a full day (1440 minutes), so they land
