@@ -24,7 +24,7 @@ internal sealed class Ttr
 
     /// <summary>
     /// Liest die Dateien der Reihe nach; fehlende oder unlesbare werden übersprungen. Null, wenn
-    /// keine Datei einen Eintrag hatte.
+    /// keine Datei einen lesbaren Eintrag hatte.
     /// </summary>
     public static Ttr? Laden(IEnumerable<string> dateien)
     {
@@ -46,7 +46,8 @@ internal sealed class Ttr
                     stuecke.Add((0, -1));
                 i += 2;
             }
-            if (stuecke.Count == 0) continue;
+            // Eine Datei ohne einen lesbaren Eintrag ergibt keine Kette.
+            if (!stuecke.Any(s => s.pfad >= 0)) continue;
             ttr.Ketten.Add(new Kette { Name = Path.GetFileNameWithoutExtension(datei), Stuecke = stuecke });
             ttr.Eintraege += stuecke.Count;
         }
