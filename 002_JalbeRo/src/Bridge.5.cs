@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using OmsiHook;
 using JalbeRo.Native;
-using JalbeRo.MatrixUi;
 
 namespace JalbeRo;
 

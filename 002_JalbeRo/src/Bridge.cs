@@ -45,7 +45,7 @@ public sealed partial class Bridge
     private float _cLenk;
     private float _cSpeed;
     private volatile bool _cHaltewunsch;
-    private static readonly HashSet<string> _ourLeaves;
+    private static readonly HashSet<string> _ourLeaves = new(StringComparer.OrdinalIgnoreCase);
     private const float UnserZeichen = 260923f;
     private static readonly object _spawnTorLock = new object();
     private static DateTime _spawnTorBis;
@@ -61,7 +61,7 @@ public sealed partial class Bridge
     public volatile bool OmsiBeendet;
     public static string? KameraDiag;
     private bool _hofListDumped;
-    private static readonly List<(int, int, string)> _freeAvatars;
+    private static readonly List<(int, int, string)> _freeAvatars = new();
     private readonly string _busFolderToken;
     public Action<string>? Mitschreiben;
     public volatile bool Beendet;
@@ -175,8 +175,8 @@ public sealed partial class Bridge
     private static bool _d3dHooked;
     private static string? _d3dHookInfo;
     private bool _tourScanning;
-    private static readonly Dictionary<string, int> _fsMap;
-    private static readonly object _fsGate;
+    private static readonly Dictionary<string, int> _fsMap = new();
+    private static readonly object _fsGate = new();
     private static bool _fsMapBuilt;
     private static bool _fsCalibStarted;
     private static int _fsCap;

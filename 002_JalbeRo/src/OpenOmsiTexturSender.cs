@@ -107,6 +107,65 @@ public sealed class OpenOmsiTexturSender
     }
 
     /// <summary>
+    /// Ein Sendetakt: vergisst Abos, die seit <see cref="Abgelaufen"/> s nicht mehr gefragt haben,
+    /// beginnt je Abo das erste noch nicht bestaetigte Bild und gibt dessen faellige Stuecke aus:
+    /// nie quittiert und seit <see cref="Wiederholen"/> s nicht gesendet, hoechstens
+    /// <see cref="Fenster"/> zugleich unterwegs. Ein Datenpaket traegt nach dem Kopf die
+    /// Stuecknummer und die Stueckzahl (je 2 Bytes), dann das Stueck des Bildes
+    /// (Breite, Hoehe, Mipmaps, RGBA).
+    /// </summary>
+    public IEnumerable<byte[]> Takt(uint lanId, int proto, double uhr)
+    {
+        var pakete = new List<byte[]>();
+        var bilder = _bilder;
+        foreach (var von in new List<uint>(_abos.Keys))
+        {
+            var abo = _abos[von];
+            if (uhr - abo.Gefragt > Abgelaufen) { _abos.Remove(von); continue; }
+            // A transfer whose image was replaced or dropped is abandoned and begun afresh.
+            if (abo.Offen is { } alt && (alt.Index >= bilder.Count || !ReferenceEquals(bilder[alt.Index], alt.Bild)))
+                abo.Offen = null;
+            if (abo.Offen is null)
+                for (var i = 0; i < bilder.Count; i++)
+                {
+                    if (bilder[i] is null || abo.Bestaetigt.TryGetValue(i, out var schon) && ReferenceEquals(schon, bilder[i])) continue;
+                    abo.Offen = Beginnen(++abo.Seq, (ushort)i, bilder[i]);
+                    break;
+                }
+            if (abo.Offen is not { } b) continue;
+            var unterwegs = 0;
+            for (var s = 0; s < b.Quittiert.Length; s++)
+                if (!b.Quittiert[s] && uhr - b.Gesendet[s] < Wiederholen) unterwegs++;
+            for (var s = 0; s < b.Quittiert.Length && unterwegs < Fenster; s++)
+            {
+                if (b.Quittiert[s] || uhr - b.Gesendet[s] < Wiederholen) continue;
+                var ab = s * Stueck;
+                var nutz = new byte[4 + Math.Min(Stueck, b.Blob.Length - ab)];
+                BitConverter.TryWriteBytes(nutz.AsSpan(0), (ushort)s);
+                BitConverter.TryWriteBytes(nutz.AsSpan(2), (ushort)b.Quittiert.Length);
+                Buffer.BlockCopy(b.Blob, ab, nutz, 4, nutz.Length - 4);
+                pakete.Add(Paket(proto, Daten, lanId, von, abo, b.Index, b.Seq, nutz));
+                b.Gesendet[s] = uhr;
+                unterwegs++;
+            }
+        }
+        return pakete;
+    }
+
+    private static Uebertragung Beginnen(uint seq, ushort index, OpenOmsiBild bild)
+    {
+        var blob = new byte[9 + bild.Rgba.Length];
+        BitConverter.TryWriteBytes(blob.AsSpan(0), bild.Breite);
+        BitConverter.TryWriteBytes(blob.AsSpan(4), bild.Hoehe);
+        blob[8] = bild.Mipmaps ? (byte)1 : (byte)0;
+        Buffer.BlockCopy(bild.Rgba, 0, blob, 9, bild.Rgba.Length);
+        var stuecke = (blob.Length + Stueck - 1) / Stueck;
+        var gesendet = new double[stuecke];
+        Array.Fill(gesendet, double.NegativeInfinity);
+        return new Uebertragung { Seq = seq, Index = index, Bild = bild, Blob = blob, Quittiert = new bool[stuecke], Gesendet = gesendet };
+    }
+
+    /// <summary>
     /// Header layout from offset 0: magic, protocol byte, kind, sender (3), recipient (7), table
     /// (11), cookie (15), index (23), seq (25), epoch (29), payload at Kopf = 37. Kinds above
     /// Nochmal are rejected here.

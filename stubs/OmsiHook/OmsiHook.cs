@@ -28,7 +28,7 @@ public class OmsiHook : IDisposable
     public Task AttachToOMSI(bool initialiseRemoteMethods)
     {
         _spiel = Spiel.Laufend;
-        if (initialiseRemoteMethods) RemoteMethods.Verbinden();
+        if (initialiseRemoteMethods) RemoteMethods.Verbinden(_spiel);
         return Task.CompletedTask;
     }
 
@@ -51,6 +51,7 @@ public class OmsiHook : IDisposable
 public sealed class OmsiRemoteMethods : IDisposable
 {
     private bool _d3d;
+    private Spiel? _spiel;
 
     public bool IsInitialised { get; private set; }
 
@@ -62,13 +63,26 @@ public sealed class OmsiRemoteMethods : IDisposable
         return _d3d;
     }
 
+    /// <summary>Setzt ein Fahrzeug aus der Datei <paramref name="path"/> (relativ zum OMSI-Ordner) ins Spiel
+    /// und gibt seinen Platz in der Fahrzeugliste; geht nur bei verbundenen entfernten Methoden.</summary>
+    public Task<int> PlaceVehicle(string path)
+    {
+        if (!IsInitialised || _spiel == null) throw new InvalidOperationException("Die entfernten Methoden sind nicht verbunden.");
+        return Task.FromResult(_spiel.Einsetzen(new OmsiRoadVehicle(_spiel) { FileName = path }));
+    }
+
     public void Dispose()
     {
         IsInitialised = false;
         _d3d = false;
+        _spiel = null;
     }
 
-    internal void Verbinden() => IsInitialised = true;
+    internal void Verbinden(Spiel spiel)
+    {
+        _spiel = spiel;
+        IsInitialised = true;
+    }
 }
 
 /// <summary>Gemeinsame Wurzel der Spielobjekte: jedes liegt an einer Adresse im Speicher des Spiels.</summary>
