@@ -1,0 +1,67 @@
+using JalbeRo;
+
+namespace JalbeRo.Tests;
+
+/// <summary>Weitere Selbsttests, die Main per Schalter startet, so wie Main sie aufruft.</summary>
+public class SelbsttestTests2
+{
+    static string NeueDatei(string name)
+    {
+        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(ordner);
+        return Path.Combine(ordner, name);
+    }
+
+    static (int code, string text) Mitschreiben(Func<int> lauf)
+    {
+        var aus = new StringWriter();
+        var alt = Console.Out;
+        Console.SetOut(aus);
+        try { return (lauf(), aus.ToString()); }
+        finally { Console.SetOut(alt); }
+    }
+
+    [Fact]
+    public void FreundeProbe_alle_Faelle_stimmen()
+    {
+        var datei = NeueDatei("freunde.txt");
+        var vorher = Loc.Lang;
+        Loc.NurJetzt("de");
+        int code;
+        try { code = FreundeProbe.Laufen(datei); }
+        finally { Loc.NurJetzt(vorher); }
+        Assert.True(code == 0, File.ReadAllText(datei));
+    }
+
+    [Fact]
+    public void HalteProbe_auf_ausgedachten_Dateien()
+    {
+        var (code, text) = Mitschreiben(() => HalteProbe.Laufen(new[] { "--halte-probe" }.Skip(1).ToArray()));
+        Assert.True(code == 0, text);
+    }
+
+    [Fact]
+    public void HalteProbe_mit_einem_Ordner_ohne_Haltestellen_endet_mit_1()
+    {
+        var (code, text) = Mitschreiben(() => HalteProbe.Laufen(new[] { Path.GetDirectoryName(NeueDatei("x"))! }));
+        Assert.Equal(1, code);
+        Assert.Contains("keine Haltestellen", text);
+    }
+
+    [Fact]
+    public void SitzungProbe_alle_Faelle_stimmen()
+    {
+        var (code, text) = Mitschreiben(SitzungProbe.Laufen);
+        Assert.True(code == 0, text);
+    }
+
+    [Fact]
+    public void SettingsProbe_schreibt_ihren_Bericht_ohne_Fehler()
+    {
+        var datei = NeueDatei("settings.txt");
+        SettingsProbe.Laufen(datei);
+        var bericht = File.ReadAllText(datei);
+        Assert.Contains("Bestanden.", bericht);
+        Assert.DoesNotContain("FEHLER", bericht);
+    }
+}
