@@ -64,4 +64,22 @@ public class SelbsttestTests2
         Assert.Contains("Bestanden.", bericht);
         Assert.DoesNotContain("FEHLER", bericht);
     }
+
+    [Fact]
+    public void EnglischProbe_findet_kein_Deutsch_in_den_englischen_Fenstern()
+    {
+        var bericht = NeueDatei("englisch.txt");
+        var (code, text) = Mitschreiben(() => EnglischProbe.Laufen(bericht, "en"));
+        Assert.True(code == 0, text);
+        Assert.Contains("Keine Übersetzungslücke", File.ReadAllText(bericht));
+    }
+
+    [Fact]
+    public void SprachenProbe_alle_Sprachen()
+    {
+        var bericht = NeueDatei("sprachen.txt");
+        var (code, text) = Mitschreiben(() => EnglischProbe.Alle(bericht));
+        Assert.True(code == 0, text);
+        Assert.True(File.Exists(bericht + "-pt"));
+    }
 }
