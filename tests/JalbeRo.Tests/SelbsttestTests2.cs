@@ -2,7 +2,15 @@ using JalbeRo;
 
 namespace JalbeRo.Tests;
 
+/// <summary>
+/// Proben, die Loc.Lang oder das Hosting-Konto umstellen, laufen fuer sich allein: beides gilt
+/// prozessweit, und andere Tests erwarten Deutsch.
+/// </summary>
+[CollectionDefinition("Sprache und Konto", DisableParallelization = true)]
+public class SpracheUndKonto { }
+
 /// <summary>Weitere Selbsttests, die Main per Schalter startet, so wie Main sie aufruft.</summary>
+[Collection("Sprache und Konto")]
 public class SelbsttestTests2
 {
     static string NeueDatei(string name)
