@@ -68,5 +68,14 @@ public class SelbsttestTests
     public void KameraProbe_findet_die_Kameratypen() => Assert.Equal(0, KameraProbe.Laufen());
 
     [Fact]
+    public void KursProbe_alle_Faelle_stimmen() => Assert.Equal(0, KursProbe.Laufen());
+
+    [Fact]
+    public void UhrProbe_alle_Faelle_stimmen() => Assert.Equal(0, AtomuhrProbe.Laufen());
+
+    [Fact]
+    public void IbisFensterProbe_alle_Faelle_stimmen() => Assert.Equal(0, IbisFensterProbe.Laufen());
+
+    [Fact]
     public void EigenstartProbe_alle_Faelle_stimmen() => Assert.Equal(0, Eigenstart.Probe());
 }
