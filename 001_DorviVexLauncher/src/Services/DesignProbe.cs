@@ -123,6 +123,24 @@ public static partial class DesignProbe
         return "-";
     }
 
+    /// <summary>Der erste Nachfahre der Art T im sichtbaren Baum, Breite zuerst; sonst null.</summary>
+    private static T Nachfahre<T>(DependencyObject d) where T : DependencyObject
+    {
+        var warten = new Queue<DependencyObject>();
+        warten.Enqueue(d);
+        while (warten.Count > 0)
+        {
+            var n = warten.Dequeue();
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(n); i++)
+            {
+                var kind = VisualTreeHelper.GetChild(n, i);
+                if (kind is T treffer) return treffer;
+                warten.Enqueue(kind);
+            }
+        }
+        return null;
+    }
+
     /// <summary>Zeilenumbrüche und Trennzeichen würden die Inventar-Zeile teilen; die Fassung wird zum Platzhalter.</summary>
     private static string Sauber(string s) => s
         .Replace("\r", " ").Replace("\n", " ").Replace("|", "/")
