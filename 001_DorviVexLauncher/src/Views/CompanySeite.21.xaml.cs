@@ -19,9 +19,9 @@ public partial class CompanySeite : UserControl
             return;
         string tag2 = tag[0], fahrer = tag[1];
         List<PB.Auftrag> alle = _stand?.Betrieb?.Auftraege ?? new List<PB.Auftrag>();
-        // Substring(0, 10) takes the day from the start of Datum; a Datum shorter than ten
+        // Substring(0, 10) takes the day from the start of Tag; a Tag shorter than ten
         // characters throws here, so every order is expected to carry at least a full date.
-        List<PB.Auftrag> offen = alle.Where(a => a.Datum.Substring(0, 10) == tag2).ToList();
+        List<PB.Auftrag> offen = alle.Where(a => a.Tag.Substring(0, 10) == tag2).ToList();
         if (offen.Count == 0)
             return;
         // Erst die Mitglieder, dann die KI-Mitarbeiter, jeweils nach Namen sortiert.
@@ -122,7 +122,7 @@ public partial class CompanySeite : UserControl
                     (z.Angebot.Meter / 1000).ToString("N0"), z.Angebot.Zustand) + "\n" + z.Schaeden))
             return;
         var antwort = await PB.FahrzeugAsync(buchstabe, nummer, z.Bus.Ordner, "", z.Bus.Datei,
-            z.Bus.Anhaenger.Length > 0, gebraucht: true, pool: z.Tag);
+            z.Bus.Anhaenger.Length > 0, gebraucht: true, angebot: z.Tag);
         if (antwort.Ok)
             FeldWagenNr.Clear();
         await NachAsync(antwort, ReiterFuhrpark);

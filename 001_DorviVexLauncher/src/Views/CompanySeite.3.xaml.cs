@@ -110,12 +110,9 @@ public partial class CompanySeite : UserControl
                 {
                         bool dieMeine = string.Equals(m.Name, ich, StringComparison.OrdinalIgnoreCase);
                         // The owner's row can never be changed, and neither can the viewer's own
-                        // row while it carries the role "inhaber". Removal additionally requires
-                        // the member not to be Fester.
+                        // row while it carries the role "inhaber".
                         bool kannRolle = darfVerwalten && (!string.Equals(m.Name, b.Inhaber, StringComparison.OrdinalIgnoreCase) && (!dieMeine || m.Rolle != "inhaber"));
-                        return new MitgliedZeile(m.Name, RolleName(m.Rolle), TriggerVon(m.Definition),
-                                kannRolle, kannRolle && !m.Fester,
-                                dieMeine && !binInhaber ? Visibility.Visible : Visibility.Collapsed);
+                        return MitgliedZeileZu(m, kannRolle);
                 }).ToList();
 
                 // Einladen und Beitrittscode verwalten
@@ -147,7 +144,7 @@ public partial class CompanySeite : UserControl
                 WagenSortierungFuellen();
                 // With no depot (hoefe == 0) every vehicle gets a null map. The grouping below
                 // then yields a single group with key "" and the title "Alle Karten".
-                var zeilen = WagenSortiert(wagen, FeldWagenSortierung.SelectedIndex).Select(w => new WagenZeile(w, hoefe == 0 ? null : NameZu(gebiete, w.Karte), zugang)).ToList();
+                var zeilen = WagenSortiert(wagen, FeldWagenSortierung.SelectedIndex).Select(w => WagenZeileZu(w, hoefe == 0 ? null : NameZu(gebiete, w.Karte), zugang)).ToList();
                 // Betriebshof statt Kartenname, wo der Hof bekannt ist
                 var hoeAlsName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 // Only depots with a non-empty name replace the map title. Other maps keep their
@@ -175,7 +172,7 @@ public partial class CompanySeite : UserControl
                 // Fahrzeug am eigenen Markt einstellen — nur mit Fahrzeugbeschaffung
                 KarteMarkt.Visibility = darfFuhrpark ? Visibility.Visible : Visibility.Collapsed;
                 MarktZeigen(b);
-                ListeGebiete.ItemsSource = gebiete.Select(GebietZeile).ToList();
+                ListeGebiete.ItemsSource = gebiete.Select(GebietZeileZu).ToList();
                 HofZeigen(b, darfAusbau);
                 var schon = new HashSet<string>(gebiete.Select(g => g.Karte), StringComparer.OrdinalIgnoreCase);
                 long preisGebiet = b.Preise?.Gebiet ?? 0;
@@ -192,7 +189,7 @@ public partial class CompanySeite : UserControl
                 var (grenze, voll, abStufe) = GebietGrenze(b.Stufe, gebiete.Count, zusatzErstes, zusatzWeitere);
                 TxtGebietGrenze.Text = grenze;
                 TxtGebietGrenze.Visibility = grenze.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-                ListeMarktGebiete.ItemsSource = vorhanden.Select(k => MarktZeile(k, gebiete.Count, voll, abStufe)).ToList();
+                ListeMarktGebiete.ItemsSource = vorhanden.Select(k => MarktGebietZeileZu(k, gebiete.Count, voll, abStufe)).ToList();
 
                 // url marks a member with access but without duty planning. That member still sees
                 // the duty form, restricted by DienstFormularEinstellen, and may only enter
@@ -200,8 +197,7 @@ public partial class CompanySeite : UserControl
                 bool url = zugang && !darfDienste; // Kandidat: Mitglied mit Zugang, aber ohne Dienstverwaltung
                 KarteDienstAnlegen.Visibility = darfDienste || url ? Visibility.Visible : Visibility.Collapsed;
                 DienstFormularEinstellen(url, b);
-                // Only maps that are trip files can be picked for a new duty.
-                Fuellen(FeldDienstKarte, Karten.Liste().Where(k => k.IstFahrtdatei).ToList());
+                Fuellen(FeldDienstKarte, Karten.Liste());
                 // Wer als Dienstfahrer trägt: der angemeldete Spieler selbst nur bei Kandidatenrolle, sonst jedes
                 // Mitglied des Betriebs plus die Hausbesetzung (KI).
                 string? vorher = FeldDienstFahrer.SelectedItem as string;
@@ -254,11 +250,11 @@ public partial class CompanySeite : UserControl
                 // day.
                 var gefahren = auftraege.Where(a => a.Status == "gefahren").OrderByDescending(a => a.Tag).ThenByDescending(a => a.Von).ToList();
                 SituationAufraeumen(auftraege);
-                var pairs = offene.Select(a => (a, new DienstZeile(a, darfDienste))).ToList();
+                var pairs = offene.Select(a => (a, DienstZeileZu(a, darfDienste))).ToList();
                 ListeDienste.ItemsSource = pairs.Select(p => p.Item2).ToList();
                 PlaeneZeigen(offene, darfDienste);
 
-                ListeGefahren.ItemsSource = gefahren.Select(a => new DienstZeile(a, false)).ToList();
+                ListeGefahren.ItemsSource = gefahren.Select(a => DienstZeileZu(a, false)).ToList();
                 // Without cash data the wage per XP is 0, so own duties show no pay.
                 MeineDiensteZeigen(pairs, ich, _kasse?.LohnJeXp ?? 0);
                 WochenplanZeigen(b, auftraege, mitglieder, darfDienste);

@@ -158,7 +158,7 @@ public partial class CompanySeite : UserControl
         KnopfSchadenAbsenden.IsEnabled = false;
         TxtSchadenHinweis.Text = "";
         var res = await CompanyClient.SchadenMeldenAsync(
-            nr, art, dringlich, (FeldSchadenText.Text ?? "").Trim());
+            nr, art, dringlich, (FeldSchadenText.Text ?? "").Trim(), "");
         KnopfSchadenAbsenden.IsEnabled = true;
         if (!res.Ok) { TxtSchadenHinweis.Text = res.Fehler; return; }
         FeldSchadenText.Text = "";

@@ -9,6 +9,7 @@ using static DorviVex.Launcher.Services.CompanyClient;
 using static DorviVex.Launcher.Services.Einstiege;
 using static DorviVex.Launcher.Services.Busse;
 using static DorviVex.Launcher.Services.Hoefe;
+using Hof = DorviVex.Launcher.Services.Hoefe.Hof;
 
 namespace DorviVex.Launcher.Views
 {

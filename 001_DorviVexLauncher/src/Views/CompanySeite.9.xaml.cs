@@ -22,7 +22,7 @@ public partial class CompanySeite : UserControl
 
         if (ziel.Status == "gesperrt")
         {
-            var entsperrt = await CompanyClient.AdminEntscheidAsync(id, "entsperren");
+            var entsperrt = await CompanyClient.AdminEntscheidAsync(id, "entsperren", "");
             await NachAsync(entsperrt);
             return;
         }

@@ -212,7 +212,7 @@ public partial class CompanySeite
         // An empty manufacturer selection shows every installed bus.
         var schnitt = busse.Where(b => hersteller.Length == 0
             || string.Equals(b.Hersteller, hersteller, StringComparison.OrdinalIgnoreCase)).ToList();
-        ListeMarkt.ItemsSource = schnitt.Select(b => new MarktZeile(b)).ToList();
+        ListeMarkt.ItemsSource = schnitt.Select(b => MarktZeileZu(b)).ToList();
         // The used-vehicle offers appear only for the owner, when buses are installed and the
         // daily used-vehicle price is positive. The three buses with the lowest
         // Gebrauchtwagen.Nummer for today's UTC-based day become the offers, so the choice depends
@@ -220,8 +220,8 @@ public partial class CompanySeite
         if (string.Equals(b.Inhaber, _stand?.Nutzer ?? "", StringComparison.OrdinalIgnoreCase) && busse.Count > 0 && (b.Preise?.GebrauchteJeTag ?? 0) > 0)
         {
             var tag = Gebrauchtwagen.Tag(DateTime.UtcNow);
-            var heute = busse.OrderBy(g => Gebrauchtwagen.Nummer(tag, g.Ordner, g.Datei)).Take(3).ToList();
-            ListeTagesangebote.ItemsSource = heute.Select(g => new GebrauchtZeile(g)).ToList();
+            var heute = busse.OrderBy(g => Gebrauchtwagen.Reihung(b.Id, tag, g.Ordner, g.Datei)).Take(3).ToList();
+            ListeTagesangebote.ItemsSource = heute.Select(g => GebrauchtZeileZu(b, tag, g)).ToList();
             PanelGebraucht.Visibility = Visibility.Visible;
         }
         else PanelGebraucht.Visibility = Visibility.Collapsed;
