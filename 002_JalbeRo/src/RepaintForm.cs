@@ -17,6 +17,7 @@ public sealed class RepaintForm : Form
     private readonly Timer _uhr = new() { Interval = 2000 };
     private List<Bridge.RepaintOption> _optionen = new();
     private int _aktiv = -1;
+    private bool _geladen;
 
     public RepaintForm(Engine engine)
     {
@@ -59,7 +60,8 @@ public sealed class RepaintForm : Form
         var neu = _engine.RepaintOptions();
         int aktiv = _engine.CurrentRepaintFs;
         if (aktiv != _aktiv) { _aktiv = aktiv; _liste.Invalidate(); }
-        if (neu.SequenceEqual(_optionen)) return;
+        if (_geladen && neu.SequenceEqual(_optionen)) return;
+        _geladen = true;
         int? gewaehlt = _liste.SelectedIndex >= 0 ? _optionen[_liste.SelectedIndex].Fs : null;
         _optionen = neu;
         _liste.BeginUpdate();
