@@ -453,7 +453,7 @@ public sealed partial class Bridge
     }
 
     /// <returns>true, solange ein Bus-Erzeugen noch aussteht</returns>
-    bool RiegelSteht()
+    internal bool RiegelSteht()
     {
         if (!_spawnInFlight) return false;
         if (SpawnLaeuftNoch()) return true;

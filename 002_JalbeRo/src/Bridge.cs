@@ -603,6 +603,21 @@ public sealed partial class Bridge
         }
     }
 
+    /// <summary>Ein Bus-Erzeugen steht seit <paramref name="seit"/> aus, wie beim Start eines Spawns.</summary>
+    internal void SpawnImGangFuerTest(DateTime seit)
+    {
+        _spawnInFlight = true;
+        _spawnSeit = seit;
+    }
+
+    /// <summary>Eine geladene Kachel, deren Tabelle zuletzt zur Zeit <paramref name="bestaetigt"/> bestaetigt wurde.</summary>
+    internal void KachelFuerTest(short gx, short gy, DateTime bestaetigt)
+    {
+        _kachelAdressen[(gx, gy)] = (0, new object());
+        _kachelnGelesen = DateTime.UtcNow;
+        _kachelnBestaetigt = bestaetigt;
+    }
+
     public bool Attached { get; private set; }
 
     /// <summary>
