@@ -5,6 +5,13 @@ namespace JalbeRo.Tests;
 /// <summary>Die uebrigen Selbsttests, die Main per Schalter startet, so wie Main sie aufruft.</summary>
 public class SelbsttestTests4
 {
+    static string NeueDatei(string name)
+    {
+        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(ordner);
+        return Path.Combine(ordner, name);
+    }
+
     [Fact]
     public void TicketpackProbe_alle_Faelle_stimmen() => Assert.Equal(0, TicketpackProbe.Laufen());
 
@@ -14,4 +21,22 @@ public class SelbsttestTests4
     // Braucht eine Bridge; lief mit leeren Tabellen an Stelle der fehlenden gruen.
     [Fact(Skip = "Bridge hat ihre statischen Tabellen noch nicht (LightVars, HornHints, _dateiZwillinge ...)")]
     public void RiegelProbe_alle_Faelle_stimmen() => Assert.Equal(0, RiegelProbe.Laufen());
+
+    [Fact]
+    public void KopfBildschirm_legt_ein_Bild_der_Leiste_ab()
+    {
+        var bild = NeueDatei("kopf.png");
+        Assert.Equal(0, KopfProbe.Bildschirm(bild, 3));
+        using var png = new System.Drawing.Bitmap(bild);
+        Assert.Equal(66 * 3, png.Height);
+    }
+
+    [Fact]
+    public void KopfProbe_schreibt_einen_bestandenen_Bericht()
+    {
+        var datei = NeueDatei("kopf.txt");
+        KopfProbe.Laufen(datei, null);
+        var bericht = File.ReadAllText(datei);
+        Assert.True(bericht.Contains("Bestanden."), bericht);
+    }
 }
