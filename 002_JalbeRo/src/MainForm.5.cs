@@ -275,7 +275,7 @@ public partial class MainForm : Form
         {
             // A message-only native window with a handle is needed so RegisterHotKey has a target
             // for WM_HOTKEY. Without it the registration has nothing to deliver to.
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "" });
             // F6/F7 ohne Zusatztaste.
             try { F6Belegt = !RegisterHotKey(Handle, OverlayHotkeyId, 0, VkF6); }
             catch { F6Belegt = true; }

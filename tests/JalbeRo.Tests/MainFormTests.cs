@@ -1,0 +1,107 @@
+using System.Reflection;
+using System.Windows.Forms;
+using JalbeRo;
+
+namespace JalbeRo.Tests;
+
+/// <summary>Das Hauptfenster: die Selbsttests, die Main fuer seine Regeln startet, und das Fenster
+/// selbst, wie der Launcher es mit Hosting.ImLauncher anlegt.</summary>
+[Collection("Sprache und Konto")]
+public class MainFormTests
+{
+    static string NeueDatei(string name)
+    {
+        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(ordner);
+        return Path.Combine(ordner, name);
+    }
+
+    [Fact]
+    public void OverlayRegelProbe_alle_Faelle_stimmen()
+    {
+        var datei = NeueDatei("overlay-regel.txt");
+        OverlayRegelProbe.Laufen(datei);
+        var text = File.ReadAllText(datei);
+        Assert.Contains("Bestanden:", text);
+        Assert.DoesNotContain("FEHL", text);
+    }
+
+    [Fact]
+    public void FahrtenProbe_alle_Faelle_stimmen()
+    {
+        var datei = NeueDatei("fahrten.txt");
+        FahrtenProbe.Laufen(datei);
+        var text = File.ReadAllText(datei);
+        Assert.Contains("Bestanden:", text);
+        Assert.DoesNotContain("FEHLER", text);
+    }
+
+    // Unter Mono gibt es kein user32: beide Tasten gelten als belegt, F6/F7 kommen ueber die
+    // zugestellte WM_HOTKEY-Nachricht trotzdem an.
+    [Fact]
+    public void TastenProbe_alle_Faelle_stimmen()
+    {
+        var aus = new StringWriter();
+        var alt = Console.Out;
+        Console.SetOut(aus);
+        int code;
+        try { code = MainForm.TastenProbe(); }
+        finally { Console.SetOut(alt); }
+        Assert.True(code == 0, aus.ToString());
+    }
+
+    static IEnumerable<Control> Alle(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k)));
+
+    [Fact]
+    public void Fenster_zeigt_Karten_und_Serverwahl()
+    {
+        var vorher = Hosting.ImLauncher;
+        Hosting.ImLauncher = true;
+        try
+        {
+            using var f = new MainForm();
+            f.CreateControl();
+            var titel = Alle(f).OfType<Card>().Select(c => c.Caption).ToList();
+            Assert.Contains("Verbindung", titel);
+            Assert.Contains("Freunde", titel);
+            Assert.Contains("Mitspieler", titel);
+            var server = Alle(f).OfType<ComboBox>().Single();
+            Assert.Equal(ComboBoxStyle.DropDownList, server.DropDownStyle);
+            Assert.Equal(MainForm.EntwurfsGroesse, f.ClientSize);
+        }
+        finally { Hosting.ImLauncher = vorher; }
+    }
+
+    // Verbinden ohne gewaehlten Server: das Fenster warnt mit seinem eigenen Satz. Die Warnung
+    // ist modal; ein Takt in ihrer Schleife liest sie ab und schliesst sie.
+    [Fact]
+    public void Verbinden_ohne_Server_warnt()
+    {
+        var vorher = Hosting.ImLauncher;
+        Hosting.ImLauncher = true;
+        try
+        {
+            using var f = new MainForm();
+            f.CreateControl();
+            var server = Alle(f).OfType<ComboBox>().Single();
+            server.Items.Clear();
+            var gesehen = "";
+            using var takt = new System.Windows.Forms.Timer { Interval = 100 };
+            takt.Tick += (_, _) =>
+            {
+                foreach (Form w in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (w == f || w.GetType().Name != "MessageBoxForm") continue;
+                    var feld = w.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                    gesehen = feld?.GetValue(w) as string ?? w.Text;
+                    w.Close();
+                }
+            };
+            takt.Start();
+            f.VerbindungUmschalten();
+            takt.Stop();
+            Assert.Equal(Loc.T("Bitte einen Server aus der Liste auswählen."), gesehen);
+        }
+        finally { Hosting.ImLauncher = vorher; }
+    }
+}
