@@ -1,0 +1,106 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using JalbeRo;
+
+namespace JalbeRo.Tests;
+
+/// <summary>
+/// Die Selbsttests und Werkzeuge aus Teil 2 so, wie Main sie aufruft. Sie laufen nacheinander:
+/// der Telemetrie-Port und das Spawn-Tor gelten prozessweit.
+/// </summary>
+[Collection("Sprache und Konto")]
+public class SelbsttestTests3
+{
+    static string Daten(params string[] teile)
+        => Path.Combine(new[] { AppContext.BaseDirectory, "Daten", "omsi" }.Concat(teile).ToArray());
+
+    static string NeueDatei(string name)
+    {
+        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(ordner);
+        return Path.Combine(ordner, name);
+    }
+
+    static (int code, string text) Mitschreiben(Func<int> lauf)
+    {
+        var aus = new StringWriter();
+        var alt = Console.Out;
+        Console.SetOut(aus);
+        try { return (lauf(), aus.ToString()); }
+        finally { Console.SetOut(alt); }
+    }
+
+    static string Mitschreiben(Action lauf) => Mitschreiben(() => { lauf(); return 0; }).text;
+
+    [Fact]
+    public void OpenOmsiProbe_Laufen()
+    {
+        var (code, text) = Mitschreiben(() => OpenOmsiProbe.Laufen(new[] { "--openomsi-probe" }.Skip(1).ToArray()));
+        Assert.True(code == 0, text);
+    }
+
+    [Fact]
+    public void OpenOmsiProbe_Mithoeren_zeigt_was_ankommt()
+    {
+        var sender = Task.Run(async () =>
+        {
+            using var u = new UdpClient();
+            var d = Encoding.UTF8.GetBytes("{\"kennung\":\"jalbero\",\"karte\":\"Horchdorf\",\"bus\":false}");
+            for (int i = 0; i < 10; i++) { await Task.Delay(100); u.Send(d, d.Length, new IPEndPoint(IPAddress.Loopback, OpenOmsiQuelle.Port)); }
+        });
+        var (code, text) = Mitschreiben(() => OpenOmsiProbe.Mithoeren(new[] { "--openomsi-mithoeren", "2" }.Skip(1).ToArray()));
+        sender.Wait();
+        Assert.True(code == 0, text);
+        Assert.Contains("Karte=Horchdorf", text);
+        Assert.Contains("ohne Bus", text);
+    }
+
+    [Fact]
+    public void OpenOmsiProbe_Mithoeren_ohne_Meldung_endet_mit_1()
+    {
+        var (code, text) = Mitschreiben(() => OpenOmsiProbe.Mithoeren(new[] { "1" }));
+        Assert.Equal(1, code);
+        Assert.Contains("0 Meldungen", text);
+    }
+
+    [Fact]
+    public void OpenOmsiProbe_MatrixBild()
+    {
+        var png = NeueDatei("matrix.png");
+        var (code, text) = Mitschreiben(() => OpenOmsiProbe.MatrixBild(
+            new[] { "--matrix-bild", Daten(), "Vehicles\\Matrixbus\\matrix.bus", "42", "Bahnhof", png }.Skip(1).ToArray()));
+        Assert.True(code == 0, text);
+        using var bild = new System.Drawing.Bitmap(png);
+        Assert.Equal(512, bild.Width);
+    }
+
+    [Fact]
+    public void OpenOmsiProbe_MatrixBild_ohne_Bus_endet_mit_1()
+    {
+        var (code, text) = Mitschreiben(() => OpenOmsiProbe.MatrixBild(new[] { Daten(), "Vehicles\\Fehlt\\x.bus", "1", "A", NeueDatei("x.png") }));
+        Assert.Equal(1, code);
+        Assert.Contains("keine Matrix", text);
+    }
+
+    [Fact]
+    public void OpenOmsiProbe_NeustartProbe()
+    {
+        var (code, text) = Mitschreiben(() => OpenOmsiProbe.NeustartProbe(new[] { "--openomsi-neustart-probe" }.Skip(1).ToArray()));
+        Assert.True(code == 0, text);
+    }
+
+    [Fact]
+    public void OpenOmsiProbe_RelaisGeist()
+    {
+        var (code, text) = Mitschreiben(() => OpenOmsiProbe.RelaisGeist(new[] { "--relais-geist" }.Skip(1).ToArray()));
+        Assert.True(code == 0, text);
+    }
+
+    [Fact]
+    public void OpenOmsiProbe_LanProbe()
+    {
+        var (code, text) = Mitschreiben(() => OpenOmsiProbe.LanProbe(new[] { "--openomsi-lan-probe" }.Skip(1).ToArray()));
+        Assert.True(code == 0, text);
+    }
+}
