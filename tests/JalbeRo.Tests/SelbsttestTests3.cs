@@ -103,4 +103,68 @@ public class SelbsttestTests3
         var (code, text) = Mitschreiben(() => OpenOmsiProbe.LanProbe(new[] { "--openomsi-lan-probe" }.Skip(1).ToArray()));
         Assert.True(code == 0, text);
     }
+
+    static string Bericht(Action<string> lauf)
+    {
+        var datei = NeueDatei("bericht.txt");
+        lauf(datei);
+        return File.ReadAllText(datei);
+    }
+
+    [Fact]
+    public void SpawnTorProbe_alle_Faelle_stimmen()
+    {
+        var bericht = Bericht(SpawnTorProbe.Laufen);
+        Assert.True(bericht.Contains("Bestanden."), bericht);
+        Assert.True(Bridge.SpawnTorNehmenFuerTest(), "das Tor bleibt frei");
+        Bridge.SpawnTorFreigebenFuerTest();
+    }
+
+    [Fact]
+    public void SpawnHaltProbe_alle_Faelle_stimmen()
+    {
+        var bericht = Bericht(SpawnHaltProbe.Laufen);
+        Assert.True(bericht.Contains("Bestanden."), bericht);
+    }
+
+    [Fact]
+    public void Funkhoerprobe_schreibt_den_gehoerten_Ton()
+    {
+        var wav = NeueDatei("funk.wav");
+        var (code, text) = Mitschreiben(() => Funkhoerprobe.Laufen(new[] { "--funk-hoerprobe", wav }));
+        Assert.True(code == 0, text);
+        Assert.Equal(44 + 99 * 160 * 2, new FileInfo(wav).Length);
+    }
+
+    [Fact]
+    public void RepaintProbe_findet_die_Farbschemata_des_Busses()
+    {
+        var bericht = Bericht(d => RepaintProbe.Laufen(Daten("Vehicles", "Matrixbus", "matrix.bus"), d));
+        Assert.True(bericht.Contains("Bestanden."), bericht);
+        // Gleicher Name in der zweiten Datei: dieselbe Familie; ein Eintrag ohne Textur zaehlt nicht.
+        Assert.Contains("1  Stadtwerke: SW.DDS, SW_HINTEN.DDS", bericht);
+        Assert.Contains("3  Schule: SCHULE.BMP", bericht);
+    }
+
+    [Fact]
+    public void RepaintProbe_ohne_Farbschema_Ordner_meldet_FEHLER()
+    {
+        var bericht = Bericht(d => RepaintProbe.Laufen(Daten("Vehicles", "BusA", "fehlt.bus"), d));
+        Assert.Contains("FEHLER  Farbschema-Ordner: keiner", bericht);
+    }
+
+    [Fact]
+    public void FahrersichtProbe_Laufen()
+    {
+        var bericht = Bericht(FahrersichtProbe.Laufen);
+        Assert.True(bericht.Contains("Bestanden."), bericht);
+    }
+
+    [Fact]
+    public void FahrersichtProbe_Taste_schreibt_was_geschah()
+    {
+        var datei = NeueDatei("taste.txt");
+        FahrersichtProbe.Taste("0", "50", datei);
+        Assert.StartsWith("nach 0 ms, 50 ms gehalten: ", File.ReadAllText(datei));
+    }
 }
