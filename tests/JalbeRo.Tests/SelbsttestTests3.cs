@@ -167,4 +167,61 @@ public class SelbsttestTests3
         FahrersichtProbe.Taste("0", "50", datei);
         Assert.StartsWith("nach 0 ms, 50 ms gehalten: ", File.ReadAllText(datei));
     }
+
+    [Fact]
+    public void FahrwegProbe_Laufen_findet_den_Weg_jeder_Fahrt()
+    {
+        var text = Mitschreiben(() => FahrwegProbe.Laufen(Daten(), "Ringstadt"));
+        Assert.DoesNotContain("FEHLER", text);
+        Assert.Contains("Ringstadt: 4 Stuecke", text);
+        Assert.Contains("ok      L1_hin: 3 Halte", text);
+    }
+
+    [Fact]
+    public void FahrwegProbe_ohne_Karte_meldet_FEHLER()
+    {
+        var text = Mitschreiben(() => FahrwegProbe.Laufen(Daten(), "Nirgendwo"));
+        Assert.Contains("FEHLER  Nirgendwo: kein Fahrweg (Karte nicht gefunden)", text);
+    }
+
+    [Fact]
+    public void FahrwegProbe_EineFahrt()
+    {
+        var text = Mitschreiben(() => FahrwegProbe.EineFahrt(Daten(), "Ringstadt", "L1_hin"));
+        Assert.DoesNotContain("FEHLER", text);
+        Assert.Contains("Markt", text);
+    }
+
+    [Fact]
+    public void FahrwegProbe_Fahrtroute()
+    {
+        var text = Mitschreiben(() => FahrwegProbe.Fahrtroute(Daten(), "Ringstadt"));
+        Assert.Contains("ok      L1_hin: 2 von 2 Etappen auf der Fahrtroute", text);
+    }
+
+    [Fact]
+    public void FahrwegProbe_Nachsuche_findet_Halte_in_Chrono_Kacheln()
+    {
+        var text = Mitschreiben(() => FahrwegProbe.Nachsuche(Daten(), "Ringstadt"));
+        Assert.Contains("1005 Baustelle: nachgefunden bei 12.0/150.0", text);
+        // Eine Kachel ausserhalb der global.cfg taugt nur als Hinweis.
+        Assert.Contains("1004 Irgendwo: nicht zu finden", text);
+        Assert.Contains("(nicht in global.cfg)", text);
+    }
+
+    [Fact]
+    public void FahrwegProbe_KartenRunde()
+    {
+        var text = Mitschreiben(() => FahrwegProbe.KartenRunde(Daten()));
+        Assert.Contains("Ringstadt", text);
+        Assert.Contains("Testkarte                      kein Fahrweg", text);
+    }
+
+    [Fact]
+    public void FahrwegProbe_ChronoFahrten()
+    {
+        var text = Mitschreiben(() => FahrwegProbe.ChronoFahrten(Daten("maps", "Ringstadt")));
+        Assert.DoesNotContain("FEHLER", text);
+        Assert.Contains("Baustelle ab 20990101: 2 Fahrten, davon aus dem Stand: L1_Umleitung.ttp (neu)", text);
+    }
 }
