@@ -29,6 +29,15 @@ public class SelbsttestTests2
         finally { Console.SetOut(alt); }
     }
 
+    [Fact(Skip = "Unter Mono: Show startet die Ersteinrichtung, deren Frage nach .NET 6 (x86) modal wartet")]
+    public void MpBildProbe_zeichnet_das_Hauptfenster_hell_und_dunkel()
+    {
+        var ordner = Path.GetDirectoryName(NeueDatei("mp"))!;
+        Assert.Equal(0, MpBildProbe.Laufen(ordner));
+        Assert.True(File.Exists(Path.Combine(ordner, "mp-hell.png")));
+        Assert.True(File.Exists(Path.Combine(ordner, "mp-dunkel.png")));
+    }
+
     [Fact]
     public void FreundeProbe_alle_Faelle_stimmen()
     {
