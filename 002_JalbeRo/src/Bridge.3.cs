@@ -136,7 +136,7 @@ public sealed partial class Bridge
     void MatrixPlaetzeAufloesen(OmsiRoadVehicleInst me)
     {
         var names = ((OmsiComplMapObj?)me.RoadVehicle)?.VarStrings?.IndexDictionary;
-        _matIdx = new int[(int)AV.Anzahl];
+        _matIdx = new int[(int)MP.Anzahl];
         var quelle = new StringBuilder();
         for (int f = 0; f < _matIdx.Length; f++)
         {

@@ -14,8 +14,8 @@ public sealed partial class Bridge
     public const string DefaultBus = @"Vehicles\MAN_NL_NG\MAN_EN92_main.bus";
     public const string DefaultGelenkBus = @"Vehicles\MAN_NL_NG\MAN_GN92_main.bus";
 
-    private static readonly int _fassung;
-    private static readonly int _bau;
+    private static readonly int _fassung = BusState.FassungZahl(Updater.CurrentVersion);
+    private static readonly int _bau = BusState.BauZahl();
     private int _cDatum;
     private bool _kmGesetzt;
     private bool _lenkAn;
@@ -76,14 +76,22 @@ public sealed partial class Bridge
     private float _cHeadlight;
     private float _cInterior;
     private float _cInnenlicht;
-    internal static readonly string[] LightVars;
-    internal static readonly string[][] LightVarsAlt;
+    // Fach = Platz in BusState (0 Blinker 1 links/2 rechts, 3 Scheinwerfer, 4 Fernlicht, 5 Gangwahl,
+    // 6/7 Strom, 8 Drehzahl, 10 Lichthupe, 13 Innenlicht, 16/17 Zusatzlicht); leer: kein Name bekannt.
+    internal static readonly string[] LightVars =
+    {
+        "lights_sw_blinker", "", "", "light_mode", "lights_fern", "antrieb_getr_gangwahl", "elec_busbar_avail",
+        "elec_busbar_main_sw", "engine_n", "", "lichthupe", "", "", "lights_beleuchtung_unterdeck", "", "",
+        "lights_abbl", "lights_auto_req",
+    };
+    // Ersatznamen: Blinker mit Vorzeichen, Lichtschalter mit Stufe 3.
+    internal static readonly string[][] LightVarsAlt = { new[] { "blinker_mode" }, new string[0], new string[0], new[] { "lightswitch_mode" } };
     private int[]? _lightIdx;
-    internal static readonly string[] HornVars;
+    internal static readonly string[] HornVars = { "horn", "hupe", "sound_horn", "AI_Horn" };
     private float _cHorn;
     private List<(int, string)>? _hornReadVars;
-    internal static readonly string[] HornHints;
-    private static readonly string[] KeineHupe;
+    internal static readonly string[] HornHints = { "hupe", "horn", "fanfare" };
+    private static readonly string[] KeineHupe = { "visible", "light", "licht", "volume", "lautstaerke", "pitch", "luftdruck", "tank", "anim", "delay" };
     public float LastBlinkL;
     public float LastBlinkR;
     public float LastBrake;
@@ -96,7 +104,7 @@ public sealed partial class Bridge
     private float _cLichthupe;
     private float _cBrakePedal;
     private float _cReverseOut;
-    internal static readonly string[] DoorVars;
+    internal static readonly string[] DoorVars = { "door_0", "door_1", "door_2", "door_3", "door_4", "door_5", "door_6", "door_7" };
     private int _ruppigJetzt;
     private int _cRuppig;
     private int _cKrach;
@@ -117,21 +125,29 @@ public sealed partial class Bridge
     private float _cMatSuffix;
     private float _cMatRoute;
     private float _cMatPlusRoute;
-    private static readonly string[][] MatrixNamen;
+    // je MP-Feld die Namen in der Reihenfolge, in der sie gesucht werden
+    private static readonly string[][] MatrixNamen =
+    {
+        new[] { "Matrix_TerminusIndex", "IBIS_TerminusIndex", "ziel_aktuell" }, new[] { "Matrix_Linie_Complex", "IBIS_Linie_Complex" },
+        new[] { "Matrix_Linie_Suffix", "IBIS_Linie_Suffix" }, new[] { "Matrix_IBIS_Route", "IBIS_Route" },
+        new[] { "Matrix_IBISPlus_Route", "IBISPlus_Route" }, new[] { "rlbnd_ziel" }, new[] { "rlbnd_ln1" }, new[] { "rlbnd_ln2" }, new[] { "rlbnd_ln3" },
+    };
     private int[]? _matIdx;
-    private static readonly string[] MatLinieFaecher;
-    private static readonly string[] AvatarMatrixNamen;
+    private static readonly string[] MatLinieFaecher = { "Matrix_Linie", "Matrix_Nr" };
+    // je AV-Feld
+    private static readonly string[] AvatarMatrixNamen =
+        { "Matrix_TerminusIndex", "IBIS_TerminusIndex", "IBIS_Linie_Complex", "IBIS_Linie_Suffix", "IBIS_Route", "IBISPlus_Route", "AI_target_index", "ziel_aktuell" };
     private static readonly TimeSpan ZielHaltZeit;
     private bool _hasRollband;
     private bool _matrixGesehen;
     private bool _rollbandGesehen;
     private float _cFarbSchema;
     private bool _repaintScanning;
-    internal static readonly string[] VariantVars;
+    internal static readonly string[] VariantVars = { };
     private int _destCountdown;
     private int ZielNummer;
-    private static readonly string[] ProbeFloats;
-    private static readonly string[] ProbeStrings;
+    private static readonly string[] ProbeFloats = { "Matrix_TerminusIndex", "IBIS_TerminusIndex", "Matrix_Linie_Complex", "IBIS_Linie_Complex" };
+    private static readonly string[] ProbeStrings = { "Matrix_Linie", "Matrix_TerminusL1" };
     public float AbsX;
     public float AbsY;
     public float AbsZ;
@@ -166,8 +182,8 @@ public sealed partial class Bridge
     private static readonly int MatrixOftOffset;
     private static readonly int MatrixMinW;
     private static readonly bool MatrixPaintOn;
-    private static readonly bool TourScanOn;
-    internal static readonly bool TuerSelbstOn;
+    private static readonly bool TourScanOn = true;
+    internal static readonly bool TuerSelbstOn = true;
     private static readonly bool KiAvatarsOn;
     public static bool SparBetrieb;
     private static MethodInfo? _readInt;
@@ -198,7 +214,7 @@ public sealed partial class Bridge
     private float _pendSoll;
     private float _pendGegeben;
     private long _verkaufCent;
-    private static readonly string[] TicketVars;
+    private static readonly string[] TicketVars = { };
     private bool _ticketWacheGesucht;
     private int _ticketWuensche;
     private int _ticketVerkaeufe;
@@ -223,12 +239,22 @@ public sealed partial class Bridge
     private int _vorratWeg;
     private int _geisterHoechste;
     private int _geisterWeg;
-    private static readonly (string, string, string)[] _busSubstitutes;
-    private static readonly string[][] _ordnerZwillinge;
-    private static readonly string[][] _dateiZwillinge;
-    private static readonly string[] _fahrbarBevorzugt;
-    private static readonly string[] _nurAlsKi;
-    private static readonly string[] _nichtAlsKi;
+    private static readonly (string, string, string)[] _busSubstitutes = { };
+    private static readonly string[][] _ordnerZwillinge =
+    {
+        new[] { "Solaris Urbino", "Solaris BVG", "Solaris Ganze Frontscheibe" },
+        new[] { "Citybus 530 by Kajosoft", "Citybus 530 Facelift by Kajosoft" },
+        new[] { "MB_C2_BSAG", "MB_C2_EN_BVG" },
+        new[] { "HB76_MAN_LionsCity", "HB76_MAN_LionsCity_Selfmodded" },
+    };
+    private static readonly string[][] _dateiZwillinge =
+    {
+        new[] { @"vehicles\MB_C2_EN_BVG\MB_C2_E6_Gn_main.bus", @"vehicles\HB_MercedesBenz_C2\BSAG_MB_C2G_Hybrid_2019.bus" },
+        new[] { @"vehicles\N_Solaris_III_Gen_Pack_Sobol\ContinentalMOKI3__U18_3D_Main.bus", @"vehicles\Solaris Urbino\Urbino 18 Main.bus" },
+    };
+    private static readonly string[] _fahrbarBevorzugt = { };
+    private static readonly string[] _nurAlsKi = { };
+    private static readonly string[] _nichtAlsKi = { };
     private const float StehtUnter = 0.5f;
     private const int SpawnWarteMaxSek = 60;
     private bool _ersterSpawnDa;

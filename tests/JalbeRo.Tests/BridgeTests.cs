@@ -25,7 +25,7 @@ public class BridgeTests
         Assert.DoesNotContain("FEHLER", Lesen(datei));
     }
 
-    [Fact(Skip = "Bridge hat ihre statischen Tabellen noch nicht (LightVars, HornHints, _dateiZwillinge ...)")]
+    [Fact]
     public void HupeProbe_erkennt_die_Hupennamen()
     {
         var datei = Neu("hupe.txt");
@@ -33,7 +33,7 @@ public class BridgeTests
         Assert.DoesNotContain("FEHLER", Lesen(datei));
     }
 
-    [Fact(Skip = "Bridge hat ihre statischen Tabellen noch nicht (LightVars, HornHints, _dateiZwillinge ...)")]
+    [Fact]
     public void ZwillingProbe_alle_Faelle_stimmen() => Assert.Equal(0, ZwillingProbe.Laufen(Neu("zwilling.txt")));
 
     [Fact]
@@ -61,7 +61,7 @@ public class BridgeTests
         Assert.DoesNotContain("FEHLER", Lesen(datei));
     }
 
-    [Fact(Skip = "Bridge hat ihre statischen Tabellen noch nicht (LightVars, HornHints, _dateiZwillinge ...)")]
+    [Fact]
     public async Task VerkehrOmsiProbe_schreibt_ihren_Bericht()
     {
         var datei = Neu("verkehr-omsi.txt");
