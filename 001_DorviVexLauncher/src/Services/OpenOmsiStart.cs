@@ -208,7 +208,7 @@ public static class OpenOmsiStart
         // Erwartet wird vehicles\<Modell>\<Datei>.
         if (t.Length < 3 || !t[0].Equals("vehicles", StringComparison.OrdinalIgnoreCase))
             return new List<string>();
-        try { return Repaints.Liste(t[1], string.Join("\\", t[2..])); }
+        try { return Repaints.Liste(t[1], string.Join("\\", t.Skip(2).ToArray())); }
         catch { return new List<string>(); }
     }
 
