@@ -544,7 +544,7 @@ namespace DorviVex.Launcher.Services
             Pruefe(Chrono.DatumFuerUmlauf(spaet, kehrt) == spaet, "kommt der Umlauf zurueck, gilt der Wunschtag");
             var nie = new[] { new Chrono.Fassungsstand(alt, false), new Chrono.Fassungsstand(stichtag, false) };
             Pruefe(Chrono.DatumFuerUmlauf(spaet, nie) == spaet, "steht er nirgends, bleibt der Wunschtag");
-            Pruefe(Chrono.DatumFuerFahrplan(spaet, "Berlin-Spandau", "13N.ttl") == spaet, "ohne Umlauf bleibt das Datum unangetastet");
+            Pruefe(Chrono.DatumFuerFahrplan(spaet, "Berlin-Spandau", "13N.ttl", "") == spaet, "ohne Umlauf bleibt das Datum unangetastet");
 
             // Geprueft wird nur, was wirklich in der Installation liegt
             bool liegt = false;
@@ -957,9 +957,9 @@ namespace DorviVex.Launcher.Services
         {
             return new List<(string, Fahrplaene.Umlauf)>
             {
-                ("BSAG_Mo-Fr.ttl", new Fahrplaene.Umlauf("3509", "95", "05:13", "19:29", 34, 719, Fahrten(), von: "Gröpelingen", bis: "Blumenthal")),
-                ("BSAG_Mo-Fr.ttl", new Fahrplaene.Umlauf("3517", "94", "06:02", "14:41", 21, 544, Fahrten(), von: "Bf Vegesack", bis: "Grohn")),
-                ("BSAG_Sa.ttl", new Fahrplaene.Umlauf("3572", "N7", "22:00", "01:10", 6, 190, Fahrten(), von: "Blumenthal", bis: "Bf Farge"))
+                ("BSAG_Mo-Fr.ttl", new Fahrplaene.Umlauf("3509", "95", "05:13", "19:29", 34, 719, Fahrten(), Start: "Gröpelingen", Ziel: "Blumenthal")),
+                ("BSAG_Mo-Fr.ttl", new Fahrplaene.Umlauf("3517", "94", "06:02", "14:41", 21, 544, Fahrten(), Start: "Bf Vegesack", Ziel: "Grohn")),
+                ("BSAG_Sa.ttl", new Fahrplaene.Umlauf("3572", "N7", "22:00", "01:10", 6, 190, Fahrten(), Start: "Blumenthal", Ziel: "Bf Farge"))
             };
         }
 
@@ -967,10 +967,10 @@ namespace DorviVex.Launcher.Services
         {
             return new List<Fahrplaene.Einzelfahrt>
             {
-                new Fahrplaene.Einzelfahrt("05:13", "05:24", "", "Betriebshof", 6, true, startstelle: "Gröpelingen", linienId: "1"),
-                new Fahrplaene.Einzelfahrt("05:24", "06:09", "95", "Blumenthal", 45, false, startstelle: "Gröpelingen", linienId: "2"),
-                new Fahrplaene.Einzelfahrt("06:14", "06:58", "95", "Gröpelingen", 44, false, startstelle: "Blumenthal", linienId: "3"),
-                new Fahrplaene.Einzelfahrt("07:03", "07:47", "95", "Blumenthal", 44, false, startstelle: "Gröpelingen", linienId: "2")     // Linie 2 zweimal - die Startstelle entscheidet
+                new Fahrplaene.Einzelfahrt("05:13", "05:24", "", "Betriebshof", 6, true, Start: "Gröpelingen", StartNr: "1"),
+                new Fahrplaene.Einzelfahrt("05:24", "06:09", "95", "Blumenthal", 45, false, Start: "Gröpelingen", StartNr: "2"),
+                new Fahrplaene.Einzelfahrt("06:14", "06:58", "95", "Gröpelingen", 44, false, Start: "Blumenthal", StartNr: "3"),
+                new Fahrplaene.Einzelfahrt("07:03", "07:47", "95", "Blumenthal", 44, false, Start: "Gröpelingen", StartNr: "2")     // Linie 2 zweimal - die Startstelle entscheidet
             };
         }
     }
