@@ -149,10 +149,11 @@ public partial class SingleplayerSeite : UserControl
         _busse = busse;
         _kasse = kasse;
         _angemeldet = angemeldet;
-        CmbKarte.ItemsSource = karten.Select(k => k.Anzeige).ToList();
-        if (karten.Count > 0 && CmbKarte.SelectedIndex < 0) CmbKarte.SelectedIndex = 0;
         UmlaeufeSetzen(umlaeufe);
         BusseZeigen(null);
+        // Die Kartenwahl zuletzt: im geladenen Zustand liest sie die Umläufe der Karte.
+        CmbKarte.ItemsSource = karten.Select(k => k.Anzeige).ToList();
+        if (karten.Count > 0) CmbKarte.SelectedIndex = 0;
     }
 
     private string Karte => CmbKarte.SelectedIndex >= 0 && CmbKarte.SelectedIndex < _karten.Count ? _karten[CmbKarte.SelectedIndex].Ordner : "";
@@ -195,7 +196,9 @@ public partial class SingleplayerSeite : UserControl
     private void HoefeZeigen()
     {
         var bus = Bus;
-        var hoefe = bus == null ? new List<string> { } : JalbeRo.Hofdatei.ImBusordner(Path.Combine(JalbeRo.PluginInstaller.FindOmsiDir(), "Vehicles", bus.Ordner)).Select(h => h.Name).ToList();
+        string omsi;
+        try { omsi = JalbeRo.PluginInstaller.FindOmsiDir(); } catch { omsi = ""; }
+        var hoefe = bus == null || omsi.Length == 0 ? new List<string>() : JalbeRo.Hofdatei.ImBusordner(Path.Combine(omsi, "Vehicles", bus.Ordner)).Select(h => h.Name).ToList();
         CmbHof.ItemsSource = hoefe;
         string gemerkt = bus == null ? "" : HofGemerkt(Karte, bus.Ordner);
         var passend = hoefe.Where(h => PasstZurKarte(h, Karte)).ToList();
