@@ -464,4 +464,50 @@ public partial class MainForm : Form
             : f.Linie.Length > 0 ? f.Linie : f.Ziel.Length > 0 ? f.Ziel : f.Bus;
         return new(wann, linie);
     }
+
+    Kennzahl[]? _kennzahlen;
+    StufenBalken? _stufenBalken;
+
+    /// <summary>
+    /// Die Kennzahlen des eigenen Profils, die der Launcher hereinreicht (XP, Vermögen, Woche,
+    /// Strecke und der Weg zur nächsten Stufe): eine Karte unter den übrigen, erst beim ersten Aufruf.
+    /// </summary>
+    public void KennzahlenSetzen(long xp, long stufe, long fahrten, long? kasseCent, long xpWoche, long fahrtenWoche,
+        long meter, long meterWoche, long bisZurNaechsten, double stufeAnteil)
+    {
+        if (InvokeRequired)
+        {
+            BeginInvoke(new Action(() => KennzahlenSetzen(xp, stufe, fahrten, kasseCent, xpWoche, fahrtenWoche, meter, meterWoche, bisZurNaechsten, stufeAnteil)));
+            return;
+        }
+        if (_kennzahlen == null || _stufenBalken == null)
+        {
+            var karte = NewCard(20, 596 + HakenOben + 16, 720, 140, "", "", AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+            _kennzahlen = new Kennzahl[4];
+            for (int i = 0; i < 4; i++)
+            {
+                _kennzahlen[i] = new Kennzahl { Font = Th.UI(9f), Location = new Point(18 + i * 171, 14), Size = new Size(159, 68), Betont = i == 0 };
+                karte.Controls.Add(_kennzahlen[i]);
+            }
+            _stufenBalken = new StufenBalken { Font = Th.UI(9f), Location = new Point(18, 96), Width = 684 };
+            karte.Controls.Add(_stufenBalken);
+        }
+        static string N(long n) => n.ToString("N0", CultureInfo.CurrentCulture);
+        void Setze(int i, string titel, string wert, string notiz)
+        {
+            _kennzahlen![i].Titel = Loc.T(titel);
+            _kennzahlen[i].Wert = wert;
+            _kennzahlen[i].Notiz = notiz;
+            _kennzahlen[i].Invalidate();
+        }
+        Setze(0, "Eigene XP", N(xp), string.Format(Loc.T("Stufe {0} · {1} Fahrten"), stufe, fahrten));
+        Setze(1, "Vermögen", kasseCent is long cent ? (cent / 100m).ToString("N2", CultureInfo.CurrentCulture) + " €" : "",
+            Loc.T(kasseCent.HasValue ? "privates Konto" : "gerade nicht abrufbar"));
+        Setze(2, "XP diese Woche", "+" + N(xpWoche), string.Format(Loc.T("{0} Fahrten, 7 Tage"), fahrtenWoche));
+        Setze(3, "Gefahren", N(meter / 1000) + " km", string.Format(Loc.T("{0} km diese Woche"), N(meterWoche / 1000)));
+        _stufenBalken.Anteil = stufeAnteil;
+        _stufenBalken.Links = string.Format(Loc.T("Stufe {0}"), stufe);
+        _stufenBalken.Rechts = string.Format(Loc.T("{0} XP bis Stufe {1}"), N(bisZurNaechsten), stufe + 1);
+        _stufenBalken.Invalidate();
+    }
 }

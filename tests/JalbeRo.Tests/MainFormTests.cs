@@ -104,4 +104,17 @@ public class MainFormTests
         }
         finally { Hosting.ImLauncher = vorher; }
     }
+
+    // Was der Launcher aus dem Profil hereinreicht, steht danach als Kennzahlen im Fenster.
+    [Fact]
+    public void Kennzahlen_vom_Launcher_stehen_im_Fenster()
+    {
+        using var f = new MainForm();
+        f.KennzahlenSetzen(1234, 3, 8, 198962, 10, 3, 61000, 12000, 66, 0.5);
+        var zahlen = Alle(f).OfType<Kennzahl>().ToList();
+        Assert.Equal(4, zahlen.Count);
+        Assert.Equal((1234L).ToString("N0"), zahlen[0].Wert);
+        Assert.Equal((1989.62m).ToString("N2") + " €", zahlen[1].Wert);
+        Assert.Equal("61 km", zahlen[3].Wert);
+    }
 }

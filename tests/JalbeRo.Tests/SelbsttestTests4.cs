@@ -19,7 +19,7 @@ public class SelbsttestTests4
     public void WetterProbe_alle_Faelle_stimmen() => Assert.Equal(0, WetterProbe.Laufen());
 
     // Braucht eine Bridge; lief mit leeren Tabellen an Stelle der fehlenden gruen.
-    [Fact(Skip = "Bridge hat ihre statischen Tabellen noch nicht (LightVars, HornHints, _dateiZwillinge ...)")]
+    [Fact]
     public void RiegelProbe_alle_Faelle_stimmen() => Assert.Equal(0, RiegelProbe.Laufen());
 
     [Fact]
