@@ -36,10 +36,10 @@ public static class MpBildProbe
                 try
                 {
                     using var f = new MainForm();
-                    f.StartPosition = FormStartPosition.Manual;
-                    // Weit ausserhalb des Bildschirms, damit das Fenster wirklich steht und sich auslegt.
-                    f.Location = new Point(-30000, -30000);
-                    f.Show();
+                    // Nur das Fensterhandle, nicht Show: Shown startet die Ersteinrichtung mit ihren
+                    // Rückfragen, die hier niemand beantwortet.
+                    f.CreateControl();
+                    f.PerformLayout();
                     Application.DoEvents();
                     var gruen = Color.FromArgb(31, 138, 76);
                     f.ProbeKopf("OMSI verbunden", gruen, "Server verbunden", gruen, new Backend.FreundeStand(
@@ -54,6 +54,9 @@ public static class MpBildProbe
 
                     using var bild = new Bitmap(f.Width, f.Height);
                     f.DrawToBitmap(bild, new Rectangle(0, 0, f.Width, f.Height));
+                    // Nicht jede Laufzeit malt die Kinder eines ungezeigten Fensters mit: jedes an seiner Stelle.
+                    using (var g = Graphics.FromImage(bild))
+                        Kinder(g, f, f.PointToScreen(Point.Empty));
                     bild.Save(datei, ImageFormat.Png);
                     var farben = new HashSet<int>();
                     for (int y = 0; y < bild.Height; y += 4)
@@ -76,5 +79,18 @@ public static class MpBildProbe
 
         Console.WriteLine(fehler == 0 ? "Bestanden." : $"{fehler} FEHLER");
         return fehler == 0 ? 0 : 1;
+    }
+
+    private static void Kinder(Graphics g, Control eltern, Point ursprung)
+    {
+        foreach (Control k in eltern.Controls.Cast<Control>().Reverse())
+        {
+            if (k.Width <= 0 || k.Height <= 0) continue;
+            var lage = k.PointToScreen(Point.Empty);
+            using var teil = new Bitmap(k.Width, k.Height);
+            k.DrawToBitmap(teil, new Rectangle(0, 0, k.Width, k.Height));
+            g.DrawImage(teil, lage.X - ursprung.X, lage.Y - ursprung.Y);
+            Kinder(g, k, ursprung);
+        }
     }
 }

@@ -29,7 +29,7 @@ public class SelbsttestTests2
         finally { Console.SetOut(alt); }
     }
 
-    [Fact(Skip = "Unter Mono: Show startet die Ersteinrichtung, deren Frage nach .NET 6 (x86) modal wartet")]
+    [Fact]
     public void MpBildProbe_zeichnet_das_Hauptfenster_hell_und_dunkel()
     {
         var ordner = Path.GetDirectoryName(NeueDatei("mp"))!;
