@@ -18,6 +18,19 @@ public class SelbsttestTests
     public void TempoProbe_alle_Faelle_stimmen() => Assert.Equal(0, TempoProbe.Laufen());
 
     [Fact]
+    public void Main_startet_den_Selbsttest_seines_Schalters()
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("mono",
+            "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JalbeRo.exe") + "\" --ticketpack-probe")
+        { UseShellExecute = false, RedirectStandardOutput = true };
+        using var lauf = System.Diagnostics.Process.Start(start)!;
+        var ausgabe = lauf.StandardOutput.ReadToEnd();
+        lauf.WaitForExit();
+        Assert.Equal(0, lauf.ExitCode);
+        Assert.Contains("ALLES BESTANDEN", ausgabe);
+    }
+
+    [Fact]
     public void InterpProbe_schreibt_ihren_Bericht()
     {
         var datei = Path.Combine(NeuerOrdner(), "interp.txt");
