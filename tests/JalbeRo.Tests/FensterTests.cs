@@ -2,18 +2,13 @@ using System.Drawing;
 using System.Windows.Forms;
 using JalbeRo;
 
+using static JalbeRo.Tests.Testhilfe;
+
 namespace JalbeRo.Tests;
 
 /// <summary>Die Fenster ueber OMSI und die Dialoge des Clients (Overlay, Meldung, Fahrschein, Update, Serverliste).</summary>
 public class FensterTests
 {
-    static string NeueDatei(string name)
-    {
-        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(ordner);
-        return Path.Combine(ordner, name);
-    }
-
     [Fact]
     public void OverlayProbe_legt_die_drei_Lagen_als_Bild_ab()
     {

@@ -1,12 +1,11 @@
 using JalbeRo;
 
+using static JalbeRo.Tests.Testhilfe;
+
 namespace JalbeRo.Tests;
 
 public class KachelTtrTests
 {
-    private static string Daten(params string[] teile)
-        => Path.Combine(new[] { AppContext.BaseDirectory, "Daten", "omsi" }.Concat(teile).ToArray());
-
     [Fact]
     public void KachelProbe_alle_Faelle_stimmen() => Assert.Equal(0, KachelMass.Probe(null));
 

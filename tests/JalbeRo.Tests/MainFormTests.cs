@@ -2,6 +2,8 @@ using System.Reflection;
 using System.Windows.Forms;
 using JalbeRo;
 
+using static JalbeRo.Tests.Testhilfe;
+
 namespace JalbeRo.Tests;
 
 /// <summary>Das Hauptfenster: die Selbsttests, die Main fuer seine Regeln startet, und das Fenster
@@ -9,13 +11,6 @@ namespace JalbeRo.Tests;
 [Collection("Sprache und Konto")]
 public class MainFormTests
 {
-    static string NeueDatei(string name)
-    {
-        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(ordner);
-        return Path.Combine(ordner, name);
-    }
-
     [Fact]
     public void OverlayRegelProbe_alle_Faelle_stimmen()
     {

@@ -1,5 +1,7 @@
 using JalbeRo;
 
+using static JalbeRo.Tests.Testhilfe;
+
 namespace JalbeRo.Tests;
 
 /// <summary>
@@ -13,22 +15,6 @@ public class SpracheUndKonto { }
 [Collection("Sprache und Konto")]
 public class SelbsttestTests2
 {
-    static string NeueDatei(string name)
-    {
-        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(ordner);
-        return Path.Combine(ordner, name);
-    }
-
-    static (int code, string text) Mitschreiben(Func<int> lauf)
-    {
-        var aus = new StringWriter();
-        var alt = Console.Out;
-        Console.SetOut(aus);
-        try { return (lauf(), aus.ToString()); }
-        finally { Console.SetOut(alt); }
-    }
-
     [Fact]
     public void MpBildProbe_zeichnet_das_Hauptfenster_hell_und_dunkel()
     {

@@ -3,6 +3,8 @@ using System.Net.Sockets;
 using System.Text;
 using JalbeRo;
 
+using static JalbeRo.Tests.Testhilfe;
+
 namespace JalbeRo.Tests;
 
 /// <summary>
@@ -12,27 +14,6 @@ namespace JalbeRo.Tests;
 [Collection("Sprache und Konto")]
 public class SelbsttestTests3
 {
-    static string Daten(params string[] teile)
-        => Path.Combine(new[] { AppContext.BaseDirectory, "Daten", "omsi" }.Concat(teile).ToArray());
-
-    static string NeueDatei(string name)
-    {
-        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(ordner);
-        return Path.Combine(ordner, name);
-    }
-
-    static (int code, string text) Mitschreiben(Func<int> lauf)
-    {
-        var aus = new StringWriter();
-        var alt = Console.Out;
-        Console.SetOut(aus);
-        try { return (lauf(), aus.ToString()); }
-        finally { Console.SetOut(alt); }
-    }
-
-    static string Mitschreiben(Action lauf) => Mitschreiben(() => { lauf(); return 0; }).text;
-
     [Fact]
     public void OpenOmsiProbe_Laufen()
     {

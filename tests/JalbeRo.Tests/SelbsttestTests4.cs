@@ -1,17 +1,12 @@
 using JalbeRo;
 
+using static JalbeRo.Tests.Testhilfe;
+
 namespace JalbeRo.Tests;
 
 /// <summary>Die uebrigen Selbsttests, die Main per Schalter startet, so wie Main sie aufruft.</summary>
 public class SelbsttestTests4
 {
-    static string NeueDatei(string name)
-    {
-        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(ordner);
-        return Path.Combine(ordner, name);
-    }
-
     [Fact]
     public void TicketpackProbe_alle_Faelle_stimmen() => Assert.Equal(0, TicketpackProbe.Laufen());
 
