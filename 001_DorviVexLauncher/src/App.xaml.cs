@@ -2,6 +2,8 @@ using JalbeRo;
 using DorviVex.Launcher.Services;
 using System.Windows;
 using LauncherViews = DorviVex.Launcher.Views;
+using EnglischProbe = DorviVex.Launcher.Services.EnglischProbe;
+using RepaintProbe = DorviVex.Launcher.Services.RepaintProbe;
 
 namespace DorviVex.Launcher;
 
