@@ -1,3 +1,7 @@
+// Viele Tests teilen prozessweiten Zustand (Sprache, Konto, Einstellungsdatei, OMSI-Ordner aus der
+// Umgebung, ein laufendes "Omsi"): sie laufen nacheinander.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace JalbeRo.Tests;
 
 /// <summary>Was mehrere Testklassen brauchen: die ausgedachten OMSI-Dateien, frische Ordner und
