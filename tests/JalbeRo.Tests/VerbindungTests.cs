@@ -1,0 +1,155 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using JalbeRo;
+
+namespace JalbeRo.Tests;
+
+/// <summary>Verbinden wie das Programm: Engine haengt sich an das Ersatzspiel (stubs/OmsiHook) und spricht
+/// ueber ServerLink mit dem Relay, auf das die Serverliste des Stand-in-Spielservers zeigt.</summary>
+[Collection("OMSI laeuft")]
+public sealed class VerbindungTests : IDisposable
+{
+    readonly Spielserver.Server _server;
+    readonly string _ordner = Path.Combine(Path.GetTempPath(), "jalbero-omsi-" + Guid.NewGuid().ToString("N"));
+    readonly Process _spiel;
+    readonly int _udpPort;
+
+    public VerbindungTests()
+    {
+        var tcp = new TcpListener(IPAddress.Loopback, 0);
+        tcp.Start();
+        var httpPort = ((IPEndPoint)tcp.LocalEndpoint).Port;
+        tcp.Stop();
+        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) _udpPort = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+        _server = new Spielserver.Server(httpPort, _udpPort);
+        _server.Starten();
+        Backend.BaseUrl = $"http://127.0.0.1:{httpPort}";
+        // Der Client sucht OMSI ueber den Prozessnamen: ein schlafender Prozess namens Omsi steht fuer das Spiel.
+        Directory.CreateDirectory(_ordner);
+        var omsi = Path.Combine(_ordner, "Omsi");
+        File.Copy("/bin/sleep", omsi);
+        Process.Start("chmod", "+x \"" + omsi + "\"")!.WaitForExit();
+        _spiel = Process.Start(new ProcessStartInfo(omsi, "120") { UseShellExecute = false })!;
+    }
+
+    public void Dispose()
+    {
+        _spiel.Kill();
+        _spiel.WaitForExit();
+        _server.Dispose();
+        try { Directory.Delete(_ordner, true); } catch { }
+    }
+
+    static async Task<string> Schluessel()
+    {
+        var name = "fahrer" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var (ok, fehler, konto) = await Backend.RegisterAsync(name, "geheim123", name + "@example.org");
+        Assert.True(ok, fehler);
+        return konto!.MpKey;
+    }
+
+    static async Task<IPEndPoint> Relay()
+    {
+        var eintrag = Assert.Single((await Backend.GetServersAsync())!);
+        return new IPEndPoint(IPAddress.Parse(eintrag.Host), eintrag.Port);
+    }
+
+    static async Task<bool> Warten(Func<bool> bis, int ms = 15000)
+    {
+        for (var uhr = Stopwatch.StartNew(); uhr.ElapsedMilliseconds < ms; await Task.Delay(50))
+            if (bis()) return true;
+        return bis();
+    }
+
+    [Fact]
+    public async Task Verbinden_sendet_den_Bus_und_baut_den_Mitspieler_ins_Spiel()
+    {
+        var relay = await Relay();
+        using var engine = new Engine();
+        Assert.True(await engine.StartAsync(relay, Bridge.DefaultBus, "Ich", 0x1001, await Schluessel()), engine.Problem);
+
+        // Ein zweiter Client: meldet seinen Bus beim Relay an und hoert, was von uns kommt.
+        using var zweiter = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var er = new BusState
+        {
+            PlayerId = 0x2002, Name = "Er", KeyHash = BusState.KeyHashOf(await Schluessel()),
+            BusPath = Bridge.DefaultBus, MapName = "", X = 10f, Z = 20f, QW = 1f,
+        };
+        BusState? vonUns = null;
+        var empfang = Task.Run(() =>
+        {
+            zweiter.Client.ReceiveTimeout = 15000;
+            var von = new IPEndPoint(IPAddress.Any, 0);
+            while (true)
+                if (BusState.TryParse(zweiter.Receive(ref von), out var s) && s.PlayerId == 0x1001) { vonUns = s; return; }
+        });
+        var avatar = -1;
+        using var hook = new OmsiHook.OmsiHook();
+        await hook.AttachToOMSI(false);
+        Assert.True(await Warten(() =>
+        {
+            var paket = er.ToBytes();
+            zweiter.Send(paket, paket.Length, relay);
+            for (var i = 0; i < 64; i++)
+            {
+                var v = hook.GetRoadVehicleInst(i);
+                if (!v.IsNull && i != hook.Globals.PlayerVehicleIndex && v.Position.x == 10f && v.Position.z == 20f) avatar = i;
+            }
+            return avatar >= 0 && vonUns != null && engine.AvatarsReady >= 1;
+        }), $"Spawn: {engine.SpawnState}  Problem: {engine.Problem}  empfangen: {vonUns != null}");
+        Assert.Equal("Ich", vonUns!.Value.Name);
+        Assert.Equal(Bridge.DefaultBus, hook.GetRoadVehicleInst(avatar).RoadVehicle!.FileName);
+        engine.Stop();
+    }
+
+    // Die Schluesselpruefung waehrend der Verbindung: das Relay weist einen unbekannten Schluessel
+    // mit "OMPX" ab, Engine zeigt den Grund, den das Hauptfenster in seine Problemzeile setzt.
+    [Fact]
+    public async Task Unbekannter_Schluessel_wird_vom_Relay_abgewiesen()
+    {
+        using var engine = new Engine();
+        Assert.True(await engine.StartAsync(await Relay(), Bridge.DefaultBus, "Ich", 0x1003, "0123456789abcdef0123456789abcdef"));
+        Assert.True(await Warten(() => engine.Abgewiesen.Length > 0), engine.Problem);
+        Assert.Equal("Schlüssel unbekannt.", engine.Abgewiesen);
+        engine.Stop();
+    }
+
+    // Das Hauptfenster holt beim Anlegen die Serverliste und fragt danach jeden Server nach Spielern und Ping.
+    // Sein await kehrt wie unter Application.Run auf den Fensterthread zurueck. Monos WindowsFormsSynchronizationContext
+    // stellt ueber ein prozessweites Steuerelement zu, das dem Thread gehoert, der ihn zuerst nutzte; der Testlauf wechselt
+    // die Threads, darum bringt der Test einen eigenen Kontext auf seinem Thread mit (und Steuerelemente ersetzen ihn nicht).
+    sealed class Fensterkontext(Control bote) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? zustand) => bote.BeginInvoke(d, zustand);
+    }
+
+    [Fact]
+    public void Serverliste_fuellt_die_Serverwahl()
+    {
+        var kontext = SynchronizationContext.Current;
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        using var bote = new Control();
+        bote.CreateControl();
+        SynchronizationContext.SetSynchronizationContext(new Fensterkontext(bote));
+        try
+        {
+            using var f = new MainForm();
+            f.CreateControl();
+            var server = Alle(f).OfType<ComboBox>().Single();
+            for (var uhr = Stopwatch.StartNew(); uhr.ElapsedMilliseconds < 10000 && !((string?)server.SelectedItem ?? "").Contains(" ms"); Thread.Sleep(20))
+                Application.DoEvents();
+            var eintrag = (string)Assert.Single(server.Items.Cast<object>());
+            Assert.StartsWith($"Spielserver 127.0.0.1  (127.0.0.1:{_udpPort})  · " + string.Format(Loc.T("online · {0} Spieler"), 0), eintrag);
+            Assert.Equal(0, server.SelectedIndex);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(kontext);
+            WindowsFormsSynchronizationContext.AutoInstall = true;
+        }
+    }
+
+    static IEnumerable<Control> Alle(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k)));
+}
