@@ -1,6 +1,5 @@
-using System.Net;
-using System.Net.Sockets;
 using JalbeRo;
+using static JalbeRo.Tests.Testhilfe;
 
 namespace JalbeRo.Tests;
 
@@ -12,14 +11,7 @@ public sealed class BackendTests : IDisposable
 
     public BackendTests()
     {
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start();
-        var httpPort = ((IPEndPoint)tcp.LocalEndpoint).Port;
-        tcp.Stop();
-        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) _udpPort = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-        _server = new Spielserver.Server(httpPort, _udpPort);
-        _server.Starten();
-        Backend.BaseUrl = $"http://127.0.0.1:{httpPort}";
+        (_server, _udpPort) = SpielserverStarten();
     }
 
     public void Dispose() => _server.Dispose();

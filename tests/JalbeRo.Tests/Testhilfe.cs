@@ -11,6 +11,22 @@ static class Testhilfe
     public static string Daten(params string[] teile)
         => Path.Combine(new[] { AppContext.BaseDirectory, "Daten", "omsi" }.Concat(teile).ToArray());
 
+    /// <summary>Der Stand-in-Spielserver auf freien Ports von 127.0.0.1, Backend zeigt auf ihn.</summary>
+    public static (Spielserver.Server server, int udpPort) SpielserverStarten()
+    {
+        var tcp = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        tcp.Start();
+        var httpPort = ((System.Net.IPEndPoint)tcp.LocalEndpoint).Port;
+        tcp.Stop();
+        int udpPort;
+        using (var udp = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            udpPort = ((System.Net.IPEndPoint)udp.Client.LocalEndPoint).Port;
+        var server = new Spielserver.Server(httpPort, udpPort);
+        server.Starten();
+        Backend.BaseUrl = $"http://127.0.0.1:{httpPort}";
+        return (server, udpPort);
+    }
+
     public static string NeueDatei(string name)
     {
         var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using JalbeRo;
+using static JalbeRo.Tests.Testhilfe;
 
 namespace JalbeRo.Tests;
 
@@ -18,14 +19,7 @@ public sealed class VerbindungTests : IDisposable
 
     public VerbindungTests()
     {
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start();
-        var httpPort = ((IPEndPoint)tcp.LocalEndpoint).Port;
-        tcp.Stop();
-        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) _udpPort = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-        _server = new Spielserver.Server(httpPort, _udpPort);
-        _server.Starten();
-        Backend.BaseUrl = $"http://127.0.0.1:{httpPort}";
+        (_server, _udpPort) = SpielserverStarten();
         // Der Client sucht OMSI ueber den Prozessnamen: ein schlafender Prozess namens Omsi steht fuer das Spiel.
         Directory.CreateDirectory(_ordner);
         var omsi = Path.Combine(_ordner, "Omsi");
