@@ -59,7 +59,7 @@ public sealed partial class Bridge
     private int _spawnGen;
     private bool _riegelGemeldet;
     public volatile bool OmsiBeendet;
-    public static string? KameraDiag;
+    public static string KameraDiag = "";
     private bool _hofListDumped;
     private static readonly List<(int, int, string)> _freeAvatars = new();
     private readonly string _busFolderToken;

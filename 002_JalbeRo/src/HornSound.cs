@@ -194,8 +194,11 @@ public sealed class HornSound : IDisposable
             nAvgBytesPerSec = _sampleRate * block,
             cbSize = 0,
         };
-        // WAVE_MAPPER (0xFFFFFFFF): Windows waehlt das Ausgabegeraet.
-        if (waveOutOpen(out _hWaveOut, 0xFFFFFFFF, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0)
+        // WAVE_MAPPER (0xFFFFFFFF): Windows waehlt das Ausgabegeraet; ohne winmm (Mono) wie ohne Geraet.
+        int offen;
+        try { offen = waveOutOpen(out _hWaveOut, 0xFFFFFFFF, ref fmt, IntPtr.Zero, IntPtr.Zero, 0); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { offen = -1; }
+        if (offen != 0)
         {
             _hWaveOut = IntPtr.Zero;
             return;

@@ -36,8 +36,8 @@ internal sealed class KachelMass
     public bool? HatWeltkoordinaten { get; private set; }
     /// <summary>Geht die Weltlage stetig über Kachelgrenzen? null, solange es offen ist.</summary>
     public bool? AbsWeltfest { get; private set; }
-    /// <summary>Die zuletzt verworfene Messung mit Grund.</summary>
-    public string? Verworfen { get; private set; }
+    /// <summary>Die zuletzt verworfene Messung mit Grund, leer, solange keine verworfen wurde.</summary>
+    public string Verworfen { get; private set; } = "";
 
     private string? _karte;
     private (int gx, int gy, float x, float z, double absX, double absZ)? _letzte;
@@ -128,7 +128,7 @@ internal sealed class KachelMass
         X = Z = Regel;
         Messungen = MessungenX = MessungenZ = 0;
         GespiegeltX = GespiegeltZ = VomMitspielerX = VomMitspielerZ = false;
-        Verworfen = null;
+        Verworfen = "";
         HatWeltkoordinaten = null;
         AbsWeltfest = null;
         if (karte.Length == 0) return;
@@ -204,7 +204,7 @@ internal sealed class KachelMass
             $"ein Kachelwechsel in X misst 367,1 m (ist {k.X:0.00})");
         Pruefe(k.AbsWeltfest == true && !k.GespiegeltX, "die Weltlage geht stetig weiter: weltfest, nicht gespiegelt");
         Pruefe(gemerkt.Count == 1 && gemerkt[0].karte == "Stadt" && gemerkt[0].x == k.X && gemerkt[0].z == null, "gemerkt wird nur die gemessene Achse");
-        Pruefe(!Ueber(k, "Stadt", 420) && Math.Abs(k.X - 367.1) < 0.01 && k.Verworfen != null,
+        Pruefe(!Ueber(k, "Stadt", 420) && Math.Abs(k.X - 367.1) < 0.01 && k.Verworfen.Length > 0,
             "eine abweichende Messung wird verworfen");
         Pruefe(Ueber(k, "Stadt", 367.3, alsZ: true) && Math.Abs(k.Z - 367.3) < 0.01 && k.MessungenZ == 1,
             "Z wird fuer sich gemessen");

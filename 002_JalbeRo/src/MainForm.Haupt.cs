@@ -83,7 +83,8 @@ public partial class MainForm : Form
         _ooLauncherHinweis = "", _xpText = "", _vorfallZustandZuletzt = "", _fahrgeldSitzung = "", _taktFehlerZuletzt = "";
     bool _autoLaeuft, _einzelLaeuft, _accessChecking, _besteEinpassenLaeuft, _dienstBeginnZu, _dienstFertigOffen,
         _dienstWeggeklickt, _fahrtLief, _funkEnabled, _karteGewuenscht, _neoSelbstNeustart, _tastenGemeldet,
-        _terminusGemeldet, _updateDeclined, _updatePrompting, _verbindetGerade, _anmeldungLaeuft;
+        _terminusGemeldet, _updateDeclined, _updatePrompting, _verbindetGerade, _anmeldungLaeuft, _sitzGesetzt;
+    double _deckung = KopfLeisteForm.GeltendeDeckung();
     int _bestenAb, _bestenGesamt, _halteGesamtVorher, _fahrgeldNummer, _sendHz, _recvHz, _beendeteFahrt, _laufendeFahrt;
     long _letzteMeldung = -1, _xpVorher, _lastSent, _lastReceived;
     DateTime _autoBis, _einzelBis, _bestenZuletzt = DateTime.MinValue, _naechsteFreunde, _naechstesFahrgeld,
@@ -115,6 +116,7 @@ public partial class MainForm : Form
         _kopfLeiste = new KopfLeisteForm();
         _kopfLeiste.OnSitzhoehe += m => _engine.SitzSetzen(m, "Kopfleiste");
         _kopfLeiste.Meldung += z => _engine.LogZeile(z);
+        KopfLeisteForm.DeckungFuerAlle = d => _deckung = d;
 
         BuildKopf();
         BuildConnectionCard();
@@ -149,7 +151,8 @@ public partial class MainForm : Form
         kopf.Start();
 
         HandleCreated += TitelleisteSetzen;
-        Shown += async (_, _) => { RunFirstTimeSetup(); await AnmeldenAsync(false); };
+        // Ohne gemerktes Konto kommt gleich das Anmeldefenster; wer es wegklickt, bekommt im Launcher den Knopf.
+        Shown += async (_, _) => { RunFirstTimeSetup(); await AnmeldenAsync(true); };
         FormClosing += BeimSchliessen;
         FormClosing += SpracheAbmelden;
         FormClosed += (_, _) => { anzeige.Dispose(); kopf.Dispose(); Microsoft.Win32.SystemEvents.UserPreferenceChanged -= ThemaGewechselt; };
@@ -318,7 +321,11 @@ public partial class MainForm : Form
                 }
                 else if (_kopfLeiste.Visible) _kopfLeiste.Hide();
             }
-            if (!_engine.Running) return;
+            if (!_engine.Running) { _sitzGesetzt = false; return; }
+            // Einmal je Verbindung die gemerkte Sitzhoehe, wie sie der Regler der Kopfleiste setzt.
+            if (!_sitzGesetzt) { _sitzGesetzt = true; _engine.SitzSetzen(KopfLeisteForm.GemerkteSitzhoehe() / 100f, "gemerkt"); }
+            // Haltestellen und Kartenhintergrund fuer die Leitstelle, einmal je Karte.
+            RoadmapSenden.Anstossen(_engine.AktuelleKarte, _account?.MpKey ?? "");
             DienstBeginnFuehren(k);
             IbisFuehren(k);
             VorfallFuehren(k);
@@ -330,6 +337,9 @@ public partial class MainForm : Form
             MeldungFuehren();
             UpdateWasserzeichen();
             FreundeHolenAsync();
+            // Die Fenster unter der Kopfleiste decken wie sie.
+            foreach (var f in new Form?[] { _dienstBeginn, _dienstFertig, _meldung, _vorfall, _fahrschein })
+                if (f is { IsDisposed: false } && f.Opacity != _deckung) f.Opacity = _deckung;
         }
         catch (Exception ex) { TaktFehler(ex); }
     }
@@ -358,6 +368,11 @@ public partial class MainForm : Form
     private void FunkGeaendert(FunkClient fc)
     {
         if (IsDisposed || fc != _funkClient) return;
+        // Am eigenen Leitstellenplatz ohne OMSI: nur Funk ueber den gewaehlten Server.
+        if (fc.MeineLeitstellenKarte.Length > 0 && !_engine.Running && !_engine.Startet && !OmsiLaeuftUeberhaupt()
+            && _server.SelectedIndex >= 0 && _server.SelectedIndex < _servers.Count
+            && ParsePeer($"{_servers[_server.SelectedIndex].Host}:{_servers[_server.SelectedIndex].Port}") is { } peer)
+            _ = _engine.LeitstelleStartAsync(peer, fc.MeineLeitstellenKarte, FahrerName(), PlayerId(), FahrerSchluessel());
         FunkWegFuehren(fc, fc.LsCallFrom.Length > 0);
         _overlay?.SetNahfunkState(fc.NahfunkOn);
         UpdateOverlayVisibility();

@@ -210,13 +210,15 @@ namespace JalbeRo
             }
 
             var postfach = _funkClient?.Postfach;
-            if (postfach == null || postfach.Count == 0 || _kopfLeiste == null) return;
+            if (postfach == null || _kopfLeiste == null) return;
+            // Ein leer gesehenes Postfach ist der Stand zum Verbindungsstart: jede Nachricht danach ist neu.
+            if (postfach.Count == 0) { if (_letzteMeldung < 0) _letzteMeldung = 0; return; }
             // Only the last entry in the mailbox is looked at. Several messages arriving between
             // two calls show only the newest one.
             var neu = postfach[postfach.Count - 1];
             if (neu.Id == _letzteMeldung) return;
-            // A negative id marks that nothing has been seen yet. The first message only sets the
-            // baseline.
+            // A negative id marks that nothing has been seen yet. A message already in the mailbox
+            // when it is first seen only sets the baseline.
             var erstmals = _letzteMeldung < 0;
             _letzteMeldung = neu.Id;
             if (erstmals) return; // die zum Verbindungsstart schon im Postfach liegt, ist nicht neu
@@ -339,9 +341,9 @@ namespace JalbeRo
                 ? Loc.T("ab") + " " + naechste.Abfahrt + " · " + Loc.T("Linie") + " " + (linieNaechste.Length > 0 ? linieNaechste : "–")
                 : "";
             _dienstFertig.Setze(k.Umlauf, linieText, _xpText, naechsteText);
-            // The sums, the XP reset and the deadline run only when the notice first appears.
-            // Refreshes do not restart the XP wait.
-            if (!_dienstFertig.Visible)
+            // The sums, the XP reset and the deadline run only when the notice first opens.
+            // Refreshes, also while it is hidden with OMSI in the background, do not restart the XP wait.
+            if (!_dienstFertigOffen)
             {
                 // die Verkaufssumme seit dem Beginn der Fahrt
                 var ende = _engine.KasseGesamt;
@@ -461,6 +463,8 @@ namespace JalbeRo
                 _repaintForm.Activate();
                 return;
             }
+            // Ohne Verbindung nur an OMSI haengen, damit die Liste die Repaints des Busses kennt.
+            if (!_engine.Running) _ = _engine.AttachOnlyAsync(Bridge.DefaultBus);
             _repaintForm = new RepaintForm(_engine);
             // The field is cleared on close, so the next call creates a new window instead of
             // reusing a disposed one.

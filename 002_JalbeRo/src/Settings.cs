@@ -18,7 +18,7 @@ public static class Settings
     public static string Get(string key, string def)
     {
         lock (_sperre)
-            return Laden().TryGetValue(key, out var wert) ? wert : def;
+            return Laden() is { } alle && alle.TryGetValue(key, out var wert) ? wert : def;
     }
 
     /// <summary>Mischt die gegebenen Schlüssel in das Gespeicherte; die übrigen bleiben.</summary>
@@ -26,7 +26,8 @@ public static class Settings
     {
         lock (_sperre)
         {
-            var alle = Laden();
+            // Eine Datei, die sich nicht lesen laesst, bleibt, wie sie ist.
+            if (Laden() is not { } alle) return;
             foreach (var paar in werte) alle[paar.Key] = paar.Value;
             Schreiben(alle);
         }
@@ -37,7 +38,7 @@ public static class Settings
     {
         lock (_sperre)
         {
-            var alle = Laden();
+            if (Laden() is not { } alle) return false;
             var weg = alle.Keys.Where(k => k.EndsWith(suffix, StringComparison.Ordinal)).ToList();
             foreach (var k in weg) alle.Remove(k);
             if (weg.Count > 0) Schreiben(alle);
@@ -45,16 +46,22 @@ public static class Settings
         }
     }
 
-    private static Dictionary<string, string> Laden()
+    /// <summary>Alle Werte als Text, gleich welcher JSON-Art (von Hand steht auch mal eine Zahl da);
+    /// eine fehlende oder leere Datei gilt als leer, eine, die sich nicht lesen laesst, gibt null.</summary>
+    private static Dictionary<string, string>? Laden()
     {
-        // Eine fehlende oder kaputte Datei gilt als leer.
         try
         {
-            if (File.Exists(Datei))
-                return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Datei)) ?? new();
+            var alle = new Dictionary<string, string>();
+            var text = File.Exists(Datei) ? File.ReadAllText(Datei) : "";
+            if (text.Trim().Length == 0) return alle;
+            using var doc = JsonDocument.Parse(text,
+                new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+            foreach (var p in doc.RootElement.EnumerateObject())
+                alle[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText();
+            return alle;
         }
-        catch { }
-        return new();
+        catch { return null; }
     }
 
     private static void Schreiben(Dictionary<string, string> alle)

@@ -96,8 +96,11 @@ public sealed class StaticSound : IDisposable
             nAvgBytesPerSec = SampleRate * 2,
             cbSize = 0
         };
-        // uint.MaxValue: das Standard-Ausgabegeraet
-        if (waveOutOpen(out _hWaveOut, uint.MaxValue, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0)
+        // uint.MaxValue: das Standard-Ausgabegeraet; ohne winmm (Mono) wie ohne Geraet
+        int offen;
+        try { offen = waveOutOpen(out _hWaveOut, uint.MaxValue, ref fmt, IntPtr.Zero, IntPtr.Zero, 0); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { offen = -1; }
+        if (offen != 0)
         {
             _hWaveOut = IntPtr.Zero;
             return;
