@@ -7,7 +7,7 @@ namespace JalbeRo;
 
 public partial class MainForm : Form
 {
-     public static readonly Size EntwurfsGroesse = new(760, 700);
+     public static readonly Size EntwurfsGroesse = new(1100, 976);
 
     [STAThread]
     public static void Main(string[] args)

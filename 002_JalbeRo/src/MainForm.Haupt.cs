@@ -8,7 +8,9 @@ namespace JalbeRo;
 // Helfer, die die anderen Teile rufen.
 public partial class MainForm : Form
 {
-    // ---- Lage der Karten (Entwurf 760 x 700) ----
+    // ---- Lage der Karten (gezeichnet in 760 x 700) ----
+    /// <summary>Der Rahmen, in dem die Lagen der Steuerelemente gezeichnet sind.</summary>
+    static readonly Size Lagerahmen = new(760, 700);
     /// <summary>Oberkante der Karten unter Kopf, Knopfzeile und Bonus-Band.</summary>
     const int KartenOben = 200;
     /// <summary>Hoehe der Zeile mit dem Verbinden-Knopf in der Verbindungskarte, zugleich die
@@ -107,7 +109,6 @@ public partial class MainForm : Form
         BackColor = Th.Bg;
         ForeColor = Th.Text;
         Font = Th.UI(9f);
-        ClientSize = EntwurfsGroesse;
         AutoScroll = true;
         StartPosition = FormStartPosition.CenterScreen;
 
@@ -118,12 +119,27 @@ public partial class MainForm : Form
         _kopfLeiste.Meldung += z => _engine.LogZeile(z);
         KopfLeisteForm.DeckungFuerAlle = d => _deckung = d;
 
+        // Die Fusszeile steht am unteren Rand des Rahmens. Die Karten kommen in der Hoehe des Fensters
+        // dazu, damit unter der mitwachsenden Mitspieler-Karte Kennzahlen und Fusszeile Platz haben;
+        // die volle Breite zuletzt schiebt die Freunde nach rechts, fuer Bestenliste und Raumknoepfe.
+        ClientSize = Lagerahmen;
+        BuildFooter();
+        ClientSize = new Size(Lagerahmen.Width, EntwurfsGroesse.Height);
         BuildKopf();
         BuildConnectionCard();
         BuildBestenlisteCard();
         BuildStatusCard();
         BuildVehicleCard();
-        BuildFooter();
+        ClientSize = EntwurfsGroesse;
+        // Ein langer Hinweis waechst nach oben in die Freundesliste hinein, statt abgeschnitten zu werden.
+        _problem.TextChanged += (_, _) =>
+        {
+            int mehr = Math.Min(220, Math.Max(40, TextRenderer.MeasureText(_problem.Text, _problem.Font,
+                new Size(_problem.Width, 0), TextFormatFlags.WordBreak).Height + 4)) - _problem.Height;
+            if (mehr == 0) return;
+            _problem.SetBounds(_problem.Left, _problem.Top - mehr, _problem.Width, _problem.Height + mehr);
+            _freundeListe.Height -= mehr;
+        };
         // Ein Klick auf eine Freundeszeile oeffnet ihr Menue.
         _freundeListe.ControlAdded += (_, e) =>
         {
@@ -497,7 +513,9 @@ public partial class MainForm : Form
         }
         if (_kennzahlen == null || _stufenBalken == null)
         {
-            var karte = NewCard(20, 596 + HakenOben + 16, 720, 140, "", "", AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+            // unter der Mitspieler-Karte, deren Unterkante mit dem Fenster wandert
+            var mit = _vehicles.Parent!;
+            var karte = NewCard(mit.Left, mit.Bottom + 16, mit.Width, 140, "", "", AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
             _kennzahlen = new Kennzahl[4];
             for (int i = 0; i < 4; i++)
             {
