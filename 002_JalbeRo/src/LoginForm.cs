@@ -72,6 +72,9 @@ namespace JalbeRo
 
             _status = new Label { Text = "", ForeColor = Th.Muted, AutoSize = false, Size = new Size(352, 20), Location = new Point(24, 400) };
             Controls.Add(_status);
+            // Ein langer Satz waechst nach oben ueber den Rand der Felder, statt abgeschnitten zu werden.
+            _status.TextChanged += (_, _) => MainForm.NachObenEinpassen(_status, 20, 56);
+            _status.BringToFront();
 
             var pp = new LinkLabel { Text = "Datenschutzerklärung", AutoSize = true, Location = new Point(24, 428), LinkColor = Th.Muted, ActiveLinkColor = Th.Accent, VisitedLinkColor = Th.Muted, BackColor = Th.Bg, Font = Th.UI(8.5f), LinkBehavior = LinkBehavior.HoverUnderline };
             pp.LinkClicked += (_, _) => OpenUrl(PrivacyUrl);

@@ -132,14 +132,7 @@ public partial class MainForm : Form
         BuildVehicleCard();
         ClientSize = EntwurfsGroesse;
         // Ein langer Hinweis waechst nach oben in die Freundesliste hinein, statt abgeschnitten zu werden.
-        _problem.TextChanged += (_, _) =>
-        {
-            int mehr = Math.Min(220, Math.Max(40, TextRenderer.MeasureText(_problem.Text, _problem.Font,
-                new Size(_problem.Width, 0), TextFormatFlags.WordBreak).Height + 4)) - _problem.Height;
-            if (mehr == 0) return;
-            _problem.SetBounds(_problem.Left, _problem.Top - mehr, _problem.Width, _problem.Height + mehr);
-            _freundeListe.Height -= mehr;
-        };
+        _problem.TextChanged += (_, _) => _freundeListe.Height -= NachObenEinpassen(_problem, 40, 220);
         // Ein Klick auf eine Freundeszeile oeffnet ihr Menue.
         _freundeListe.ControlAdded += (_, e) =>
         {
@@ -218,6 +211,16 @@ public partial class MainForm : Form
 
         _bonusBand = new BonusBand { Location = new Point(20, 140), Width = 720, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
         Controls.Add(_bonusBand);
+    }
+
+    /// <summary>Eine unten stehende Zeile waechst nach oben, bis ihr Text hineinpasst (zwischen
+    /// mindestens und hoechstens); zurueck kommt der Zuwachs.</summary>
+    internal static int NachObenEinpassen(Label zeile, int mindestens, int hoechstens)
+    {
+        int mehr = Math.Min(hoechstens, Math.Max(mindestens, TextRenderer.MeasureText(zeile.Text, zeile.Font,
+            new Size(zeile.Width, 0), TextFormatFlags.WordBreak).Height + 4)) - zeile.Height;
+        if (mehr != 0) zeile.SetBounds(zeile.Left, zeile.Top - mehr, zeile.Width, zeile.Height + mehr);
+        return mehr;
     }
 
     private GlyphButton Button(string text, string glyph, int x, int y, int w, bool primary = false) =>

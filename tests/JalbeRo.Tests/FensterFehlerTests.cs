@@ -189,7 +189,7 @@ public sealed class FensterFehlerTests : IDisposable
 
     // 5. In der Groesse, die das Fenster sich gibt, liegt alles Gezeigte ganz in seinem Eltern,
     // keine Karte verdeckt eine andere oder die Fusszeile, die Bestenliste steht, und ein langer
-    // Hinweis bekommt die Hoehe seines Texts.
+    // Hinweis (auch der im Anmeldefenster) bekommt die Hoehe seines Texts.
     [Fact]
     public void Alles_Gezeigte_liegt_frei_und_ganz_im_Fenster()
     {
@@ -214,10 +214,13 @@ public sealed class FensterFehlerTests : IDisposable
             foreach (var b in oben.Where(b => b != a))
                 Assert.False(a.Bounds.IntersectsWith(b.Bounds), $"{a.Text} {a.Bounds} liegt auf {b.Text} {b.Bounds}");
 
-        var problem = Feld<Label>(f, "_problem");
-        problem.Text = string.Join(" ", Enumerable.Repeat("Ein langer Hinweis, der nicht in zwei Zeilen passt.", 6));
-        var noetig = TextRenderer.MeasureText(problem.Text, problem.Font, new Size(problem.Width, 0), TextFormatFlags.WordBreak).Height;
-        Assert.True(problem.Height >= noetig && problem.Parent!.ClientRectangle.Contains(problem.Bounds), $"{problem.Bounds}, noetig {noetig}");
+        using var anmeldung = new LoginForm();
+        foreach (var (zeile, saetze) in new[] { (Feld<Label>(f, "_problem"), 6), (Feld<Label>(anmeldung, "_status"), 2) })
+        {
+            zeile.Text = string.Join(" ", Enumerable.Repeat("Ein langer Hinweis, der nicht in eine Zeile passt.", saetze));
+            var noetig = TextRenderer.MeasureText(zeile.Text, zeile.Font, new Size(zeile.Width, 0), TextFormatFlags.WordBreak).Height;
+            Assert.True(zeile.Height >= noetig && zeile.Parent!.ClientRectangle.Contains(zeile.Bounds), $"{zeile.Bounds}, noetig {noetig}");
+        }
     }
 
     // 8. Von Hand bearbeitet: eine Zahl und ein Komma am Ende werden gelesen; eine Datei, die sich
