@@ -174,7 +174,9 @@ public static partial class CompanyClient
         [property: JsonPropertyName("meter")]    long Meter,
         [property: JsonPropertyName("xp")]       long Xp,
         [property: JsonPropertyName("karriere")] string Karriere = "",
-        [property: JsonPropertyName("kp")]       long Kp = 0);
+        [property: JsonPropertyName("kp")]       long Kp = 0,
+        [property: JsonPropertyName("definition")] string Definition = "",
+        [property: JsonPropertyName("fester")]   bool Fester = false);
 
     public sealed record Einladung(
         [property: JsonPropertyName("betrieb")]  long Betrieb,

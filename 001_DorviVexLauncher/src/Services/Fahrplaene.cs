@@ -220,7 +220,7 @@ public static class Fahrplaene
         catch { return new Fahrt("", "", Array.Empty<double>()); }
     }
 
-    static string TtOrdner(string karteOrdner)
+    internal static string TtOrdner(string karteOrdner)
     {
         try
         {

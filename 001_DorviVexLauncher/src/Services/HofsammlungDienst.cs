@@ -27,13 +27,15 @@ namespace DorviVex.Launcher.Services
 
         /// <summary>
         /// Verteilt die Hofsammlung. Nicht, solange der Simulator laeuft; null, wenn nichts verteilt wurde.
+        /// <paramref name="einschliesslichZu"/>: der Lauf beim Spielstart, sofort statt mit dem App-Takt;
+        /// er gilt wie der automatische nur, wenn das Verteilen eingeschaltet ist.
         /// </summary>
-        public static JalbeRo.Hofsammlung.Ergebnis Verteilen(bool automatisch)
+        public static JalbeRo.Hofsammlung.Ergebnis Verteilen(bool automatisch = false, bool einschliesslichZu = false)
         {
             try
             {
                 // Beim automatischen Lauf nur, wenn das Verteilen eingeschaltet ist.
-                if (automatisch && !JalbeRo.Hofsammlung.AutomatischAn) return null;
+                if ((automatisch || einschliesslichZu) && !JalbeRo.Hofsammlung.AutomatischAn) return null;
 
                 var omsi = Omsi();
                 // Without a simulator folder or a collection folder there is nothing to

@@ -108,6 +108,10 @@ public static class Karten
 
     public sealed record Karte(string Ordner, string Anzeige)
     {
+        /// <summary>Ob die Karte Fahrpläne (.ttl in TTData) hat, aus denen ein Dienst seine Fahrten nimmt.</summary>
+        public bool IstFahrtdatei => Fahrplaene.TtOrdner(Ordner) is { Length: > 0 } ordner
+            && Directory.EnumerateFiles(ordner, "*.ttl").Any();
+
         public override string ToString() =>
             Anzeige.Length > 0 && !Anzeige.Equals(Ordner, StringComparison.OrdinalIgnoreCase)
                 ? Anzeige + "  (" + Ordner + ")" : Ordner;

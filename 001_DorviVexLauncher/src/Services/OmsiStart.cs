@@ -55,7 +55,7 @@ public static class OmsiStart
         if (!File.Exists(exe))
             return new Ergebnis(false, Sprache.T("Omsi.exe steht nicht in {0}.", omsi), "", wann);
         // Hofsammlung sofort, nicht mit dem App-Takt.
-        HofsammlungDienst.Verteilen(automatisch: true);
+        HofsammlungDienst.Verteilen(einschliesslichZu: true);
         // An empty map folder skips this check; the situation then goes to the game folder's own
         // laststn.osn.
         if (karteOrdner.Length > 0 && !Directory.Exists(Path.Combine(omsi, "maps", karteOrdner)))

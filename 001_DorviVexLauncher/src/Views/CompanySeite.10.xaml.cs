@@ -17,7 +17,7 @@ public partial class CompanySeite : UserControl
     /// Record equality compares Rollen by reference, so two rows holding separate lists with the
     /// same roles are not equal.
     /// </summary>
-    public sealed record MitgliedZeile(string Initialen, string Name, string Unten, Plakette Plakette, List<string> Rollen, int RolleIndex, Visibility KnoepfeSichtbar);
+    public sealed partial record MitgliedZeile(string Initialen, string Name, string Unten, Plakette Plakette, List<string> Rollen, int RolleIndex, Visibility KnoepfeSichtbar);
     public sealed record BewerbungZeile(string Name, string Unten, string Text, Visibility TextSichtbar);
     public sealed record EinladungZeile(long Betrieb, string Name, string Unten);
     public sealed record OffeneEinladungZeile(string Name, string Unten, Plakette Plakette);

@@ -110,9 +110,12 @@ public partial class CompanySeite : UserControl
                 {
                         bool dieMeine = string.Equals(m.Name, ich, StringComparison.OrdinalIgnoreCase);
                         // The owner's row can never be changed, and neither can the viewer's own
-                        // row while it carries the role "inhaber".
+                        // row while it carries the role "inhaber". Removal additionally requires
+                        // the member not to be Fester.
                         bool kannRolle = darfVerwalten && (!string.Equals(m.Name, b.Inhaber, StringComparison.OrdinalIgnoreCase) && (!dieMeine || m.Rolle != "inhaber"));
-                        return MitgliedZeileZu(m, kannRolle);
+                        return new MitgliedZeile(m.Name, RolleName(m.Rolle), TriggerVon(m.Definition),
+                                kannRolle, kannRolle && !m.Fester,
+                                dieMeine && !binInhaber ? Visibility.Visible : Visibility.Collapsed);
                 }).ToList();
 
                 // Einladen und Beitrittscode verwalten
@@ -197,7 +200,8 @@ public partial class CompanySeite : UserControl
                 bool url = zugang && !darfDienste; // Kandidat: Mitglied mit Zugang, aber ohne Dienstverwaltung
                 KarteDienstAnlegen.Visibility = darfDienste || url ? Visibility.Visible : Visibility.Collapsed;
                 DienstFormularEinstellen(url, b);
-                Fuellen(FeldDienstKarte, Karten.Liste());
+                // Only maps that are trip files can be picked for a new duty.
+                Fuellen(FeldDienstKarte, Karten.Liste().Where(k => k.IstFahrtdatei).ToList());
                 // Wer als Dienstfahrer trägt: der angemeldete Spieler selbst nur bei Kandidatenrolle, sonst jedes
                 // Mitglied des Betriebs plus die Hausbesetzung (KI).
                 string? vorher = FeldDienstFahrer.SelectedItem as string;

@@ -244,10 +244,9 @@ public partial class CompanySeite : UserControl
       var v = an ? Visibility.Collapsed : Visibility.Visible;
       KopfBereich.Visibility = v;
       LeisteGruppen.Visibility = v;
-      // The flag is set before ReiterGewechselt, which reads it to hide the group bars.
       _alsProgramm = an;
-      // The flag is read by ReiterGewechselt, which re-runs the layout. In program mode no group
-      // bar is shown.
+      // ReiterGewechselt re-runs the layout. In program mode no group bar is shown; the tab bar of
+      // the tile's group stays.
       ReiterGewechselt(this, new RoutedEventArgs());
    }
 
@@ -358,11 +357,12 @@ public partial class CompanySeite : UserControl
       var verwaltung = GruppeVerwaltung.IsChecked == true;
 
       // die Werkzeugleiste: je Gruppe eine. ALS PROGRAMM gibt es keine Gruppenleiste -
-      // jede Kachel kennt hier genau EINEN Bereich (3.4.4), die Reiter reichen.
-      LeisteDienst.Visibility = dienst && !_alsProgramm ? Visibility.Visible : Visibility.Collapsed;
-      LeisteBetrieb.Visibility = betrieb && !_alsProgramm ? Visibility.Visible : Visibility.Collapsed;
-      LeisteAuswertung.Visibility = auswertung && !_alsProgramm ? Visibility.Visible : Visibility.Collapsed;
-      LeisteVerwaltung.Visibility = verwaltung && !_alsProgramm ? Visibility.Visible : Visibility.Collapsed;
+      // jede Kachel kennt hier genau EINEN Bereich (3.4.4), die Reiter reichen: die Leiste
+      // der Gruppe bleibt, so erreicht die Kachel auch die übrigen Reiter ihrer Gruppe.
+      LeisteDienst.Visibility = dienst ? Visibility.Visible : Visibility.Collapsed;
+      LeisteBetrieb.Visibility = betrieb ? Visibility.Visible : Visibility.Collapsed;
+      LeisteAuswertung.Visibility = auswertung ? Visibility.Visible : Visibility.Collapsed;
+      LeisteVerwaltung.Visibility = verwaltung ? Visibility.Visible : Visibility.Collapsed;
 
       // Übersicht - der Stand + die Kacheln + die Ziele/Bewerbung (3.7)
       PanelUebersicht!.Visibility = dienst && ReiterUebersicht!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;

@@ -38,16 +38,13 @@ public partial class CompanySeite
 
     private static Visibility Zeigen(bool an) => an ? Visibility.Visible : Visibility.Collapsed;
 
-    private MitgliedZeile MitgliedZeileZu(Mitglied m, bool kannRolle) =>
-        new(Initialen(m.Name), m.Name, Sprache.T("{0} · seit {1} · {2} Fahrten", RolleName(m.Rolle), Datum(m.Seit), m.Fahrten),
-            m.Rolle == "inhaber" ? Ok(RolleName(m.Rolle)) : Aus(RolleName(m.Rolle)),
-            Rollen.Select(RolleName).ToList(), Math.Max(0, Array.IndexOf(Rollen, m.Rolle)), Zeigen(kannRolle));
-
     private static WagenZeile WagenZeileZu(Wagen w, string karte, bool zugang) =>
         new(w.Nummer, w.Kennzeichen, Zeigen(w.Kennzeichen.Length > 0), BusName(w.Busordner, w.Busdatei),
             Sprache.T("{0} km · {1}", (w.Meter / 1000).ToString("N0"), KarteKlar(w.Karte)), WagenPlakette(w),
             new List<Balken> { Messer(Sprache.T("Zustand"), w.Zustand), Messer(Sprache.T("Tank"), w.Tank), Messer(Sprache.T("Sauber"), w.Sauber) },
-            Zeigen(zugang), Karte: karte, Stammfahrer: w.Stammfahrer, StammSichtbar: Zeigen(w.Stammfahrer.Length > 0));
+            Zeigen(zugang), Karte: karte, Stammfahrer: w.Stammfahrer, StammSichtbar: Zeigen(w.Stammfahrer.Length > 0),
+            TankKnopf: Sprache.T("Tanken"), InspektionKnopf: Sprache.T("Inspektion"), WaschKnopf: Sprache.T("Waschen"),
+            ReparaturKnopf: Sprache.T("Reparieren"));
 
     private static DienstZeile DienstZeileZu(Auftrag a, bool darf) =>
         new(a.Id, a.Linie.Length > 0 ? a.Linie : "–", Sprache.T("Umlauf {0} · {1} – {2}", a.Umlauf, a.Von, a.Bis),
