@@ -28,7 +28,8 @@ public partial class CompanySeite
 
     private static string Text(object sender) => (sender as FrameworkElement)?.Tag as string ?? "";
 
-    // Ein Recht des Angemeldeten im eigenen Betrieb, mit den Standards wie in BetriebZeigen.
+    // Ein Recht des Angemeldeten im eigenen Betrieb, mit den Standards wie in BetriebZeigen; fehlt es,
+    // sagt die Meldezeile das. Für Knöpfe in Zeilen, die für jeden gleich aussehen.
     private bool Darf(string recht, bool auchWerkstatt = false)
     {
         var b = _stand?.Betrieb;
@@ -258,6 +259,7 @@ public partial class CompanySeite
         var b = _stand?.Betrieb;
         if (b is null) return;
         string karte = Text(sender) is { Length: > 0 } k ? k : b.Karte;
+        if (!Darf("ausbau")) return;
         string? name = Eingabe(Sprache.T("Name des Betriebshofs auf {0}", KarteKlar(karte)), b.Name);
         if (name is null) return;
         await NachAsync(await CompanyClient.HofAsync(karte, name.Trim()), ReiterHoefe);
