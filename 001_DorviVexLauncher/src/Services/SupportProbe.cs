@@ -5,7 +5,7 @@ namespace DorviVex.Launcher.Services;
 // ============================================================================
 //  --support-probe [ordner]: die Regeln hinter "Fehler melden" und der Supportseite.
 // ============================================================================
-//  Legt im Ordner erfundene Protokolle, Absturzberichte und ein OMSI-Logfile an
+//  Legt in einem neuen Unterordner erfundene Protokolle, Absturzberichte und ein OMSI-Logfile an
 //  und prüft, was BugClient davon vorschlägt, wie er ein großes Logfile kürzt,
 //  wie eine Meldung sich zeigt und dass ohne Konto nichts zum Server geht.
 // ============================================================================
@@ -29,8 +29,9 @@ public static class SupportProbe
         var omsiVorher = Environment.GetEnvironmentVariable("JALBERO_OMSI_DIR");
         try
         {
-            var ordner = Path.GetFullPath(pfad.Length > 0 ? pfad : "support-probe");
-            if (Directory.Exists(ordner)) Directory.Delete(ordner, true);
+            // Ein eigener, neuer Ordner im angegebenen: was dort schon liegt, bleibt unberührt.
+            var ordner = Path.Combine(Path.GetFullPath(pfad.Length > 0 ? pfad : "support-probe"),
+                "probe-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
             var logs = Path.Combine(ordner, "logs");
             var omsi = Path.Combine(ordner, "OMSI 2");
             Directory.CreateDirectory(logs);
