@@ -138,6 +138,8 @@ public partial class SingleplayerSeite : UserControl
             var (rang, _) = await Rang.StandMitLageAsync();
             if (rang != null) RangZeigen(rang);
             if (await CompanyClient.TagesZielAsync() is { } ziel) ZielZeigen(ziel);
+            if (await CompanyClient.KasseAsync() is { Betrieb: > 0 } kasse)
+                EinzahlenZeigen((int)kasse.Betrieb, kasse.BetriebName, kasse.KasseCent, kasse.BetriebKasse);
             if (await CompanyClient.ProfilAsync() is { } profil) PersoenlichZeigen(profil, _kasse);
         }
         catch (Exception ex) { Protokoll.Fehler("Singleplayer laden", ex); }
@@ -212,13 +214,30 @@ public partial class SingleplayerSeite : UserControl
         ListeBaum.ItemsSource = _baumKarten.Select(k =>
         {
             var linien = _linien.TryGetValue(k.Ordner, out var l) ? l : new List<Fahrplaene.Fahrplan>();
-            string zeile = (s.KarteOffen(k.Ordner) ? "✔ " : Freischaltungen.KarteFrei(s, k.Ordner) ? "＋ " : "🔒 ") + k.Anzeige;
+            var block = new StackPanel { Margin = new Thickness(0, 0, 0, 6) };
+            block.Children.Add(BaumEintrag(k.Anzeige, s.KarteOffen(k.Ordner), Freischaltungen.KarteFrei(s, k.Ordner), k.Ordner, ""));
             foreach (var p in linien)
-                zeile += "\n     " + (s.LinieOffen(k.Ordner, p.Name)
-                    ? "✔ " + p.Name + "  " + Sprache.T("{0} Fahrten · +{1} %", s.FahrtenAuf(k.Ordner, p.Name), Freischaltungen.Bonus(s.FahrtenAuf(k.Ordner, p.Name), s.FahrtenJeLinie))
-                    : (Freischaltungen.LinieFrei(s, k.Ordner, p.Name) ? "＋ " : "🔒 ") + p.Name);
-            return zeile;
+                block.Children.Add(BaumEintrag(s.LinieOffen(k.Ordner, p.Name)
+                    ? p.Name + "  " + Sprache.T("{0} Fahrten · +{1} %", s.FahrtenAuf(k.Ordner, p.Name), Freischaltungen.Bonus(s.FahrtenAuf(k.Ordner, p.Name), s.FahrtenJeLinie))
+                    : p.Name, s.LinieOffen(k.Ordner, p.Name), Freischaltungen.LinieFrei(s, k.Ordner, p.Name), k.Ordner, p.Name));
+            return block;
         }).ToList();
+    }
+
+    /// <summary>Ein Eintrag des Skilltrees (Karte, oder Linie mit Einzug): offen ✔, gesperrt 🔒;
+    /// was sich freischalten lässt, ist ein Knopf ＋, der es beim Dienst freischaltet.</summary>
+    private UIElement BaumEintrag(string text, bool offen, bool frei, string karte, string linie)
+    {
+        var rand = new Thickness(linie.Length > 0 ? 20 : 0, 1, 0, 1);
+        if (!frei) return new TextBlock { Text = (offen ? "✔ " : "🔒 ") + text, Margin = rand };
+        var knopf = new Button { Content = "＋ " + text, Margin = rand, Padding = new Thickness(6, 0, 6, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        knopf.Click += async (_, _) =>
+        {
+            var (stand, fehler) = await Freischaltungen.SchaltenAsync(karte, linie);
+            if (stand != null && BaumNachzug(stand, _baumKarten, _linien)) UmlaeufeLesen();
+            if (fehler.Length > 0) TxtBaumKopf.Text += "\n" + fehler;
+        };
+        return knopf;
     }
 
     private void RangZeigen(Rang.Stand r)
@@ -247,10 +266,19 @@ public partial class SingleplayerSeite : UserControl
 
     private void ZielZeigen(CompanyClient.TagesZielStand z)
     {
+        // Kein Tagesziel ist ein gewöhnlicher Tag (wie im ZielFenster und im Client)
+        if (z.Ziel is null)
+        {
+            TxtZielTitel.Text = Sprache.T("Heute gibt es kein Tagesziel.");
+            TxtZielText.Text = TxtSerie.Text = "";
+            BalkenZiel.Value = 0;
+            ListeKette.ItemsSource = null;
+            return;
+        }
         TxtZielTitel.Text = Servertexte.T(z.Ziel.Titel) + (z.Ziel.Geschafft ? "  ✔" : "");
         TxtZielText.Text = Servertexte.T(z.Ziel.Text) + "  " + z.Ziel.Ist + " / " + z.Ziel.Soll + " " + Servertexte.T(z.Ziel.Einheit);
         BalkenZiel.Value = z.Ziel.Fortschritt;
-        TxtSerie.Text = Sprache.T("Serie: {0} Tage · nächstes Ziel: {1}", z.Serie.Tage, Servertexte.T(z.Serie.NaechsterTitel));
+        TxtSerie.Text = z.Serie is { } serie ? Sprache.T("Serie: {0} Tage · nächstes Ziel: {1}", serie.Tage, Servertexte.T(serie.NaechsterTitel)) : "";
         ListeKette.ItemsSource = CompanyClient.KetteAnzeige(z.Kette).Select(k => new TextBlock
         {
             Text = (k.Da ? "● " : "○ ") + k.Kurz, Margin = new Thickness(0, 0, 10, 0), FontWeight = k.Heute ? FontWeights.Bold : FontWeights.Normal
