@@ -273,6 +273,7 @@ public partial class App : Application
         };
         // ProcessPath can be null; an empty string is passed then.
         Eigenstart.Merken(System.Environment.ProcessPath ?? "");
+        Verknuepfung.EinmalAnlegen();
         DorviVex.Launcher.Services.Farben.Anwenden();
         DorviVex.Launcher.Services.Absturzwache.LetztenAbsturzNachtragen();
         base.OnStartup(e);

@@ -23,10 +23,23 @@ public partial class MainWindow : Window
         TxtFassung.Text = LauncherUpdater.AktuelleFassung;
         ReiterRedaktion.Visibility = Zustand.Aktuell.DarfRedigieren ? Visibility.Visible : Visibility.Collapsed;
         Zustand.Aktuell.PropertyChanged += ZustandGeaendert;
+        JalbeRo.Hosting.Angemeldet += KontoAngemeldet;
+        Terminwache.Geaendert += ErinnerungPruefen;
+        PatreonZeigen();
         Fensterplatz.Anwenden(this);
+        // Der einzeln gestartete Client holt den laufenden Launcher nach vorn und hinterlässt die Seite
+        Activated += (_, _) =>
+        {
+            var wunsch = Zustand.SeitenwunschNehmen();
+            if (wunsch.Length > 0) Wechseln(wunsch);
+        };
         Loaded += async (_, _) =>
         {
             Wechseln(Zustand.Aktuell.Startreiter.Length > 0 ? Zustand.Aktuell.Startreiter : "start");
+            // Still mit der gemerkten Anmeldung; steht sie, meldet Hosting.Angemeldet den Rest
+            try { await JalbeRo.Hosting.StilleAnmeldungAsync(); }
+            catch (Exception ex) { Protokoll.Fehler("Stille Anmeldung", ex); }
+            await PatreonAuffrischenAsync();
             try { await Zustand.Aktuell.AktualisierenAsync(); }
             catch (Exception ex) { Protokoll.Fehler("Beiträge holen", ex); }
             // null heisst: nicht erreicht, das Banner bleibt wie es ist
@@ -34,11 +47,14 @@ public partial class MainWindow : Window
             if (events != null) ProbeEvents(events);
             await BetreiberPruefenAsync();
             await NordPruefenAsync();
+            await UpdatePruefenAsync();
         };
         Closing += (_, _) => Fensterplatz.Merken(this);
         Closed += (_, _) =>
         {
             Zustand.Aktuell.PropertyChanged -= ZustandGeaendert;
+            JalbeRo.Hosting.Angemeldet -= KontoAngemeldet;
+            Terminwache.Geaendert -= ErinnerungPruefen;
             _company?.Close();
             MultiplayerSeite.Beenden();
         };
@@ -49,7 +65,11 @@ public partial class MainWindow : Window
     public void Wechseln(string seite)
     {
         var name = (seite ?? "").Trim().ToLowerInvariant();
+        // Der Client nennt seine Seite "mp" (--seite mp, launcher_seite_wunsch)
+        if (name == "mp") name = "multiplayer";
         if (name == "company") { CompanyOeffnen(); return; }
+        // Die Leitstelle gibt ihren Browser beim Verlassen frei: jeder Besuch bekommt eine neue Seite
+        if (name == "leitstelle") _seiten.Remove(name);
         if (!_seiten.TryGetValue(name, out var inhalt))
         {
             inhalt = Bauen(name);
@@ -129,6 +149,83 @@ public partial class MainWindow : Window
 
     private void ZustandGeaendert(object? sender, PropertyChangedEventArgs e) =>
         Dispatcher.Invoke(() => ReiterRedaktion.Visibility = Zustand.Aktuell.DarfRedigieren ? Visibility.Visible : Visibility.Collapsed);
+
+    /// <summary>Eine Anmeldung steht (still beim Start oder im Client): was am Konto hängt, neu prüfen,
+    /// dann das Tagesziel zeigen, wenn es fällig ist.</summary>
+    private void KontoAngemeldet() => Dispatcher.InvokeAsync(async () =>
+    {
+        try
+        {
+            _company?.Laden();
+            Terminwache.Starten();
+            await BetreiberPruefenAsync();
+            await NordPruefenAsync();
+            if (await ZielFenster.ZeigenWennFaelligAsync(this)) Wechseln("singleplayer");
+        }
+        catch (Exception ex) { Protokoll.Fehler("Nach der Anmeldung", ex); }
+    });
+
+    /// <summary>Steht eine Verabredung an, die noch nicht weggelegt ist: einmal erinnern.</summary>
+    private void ErinnerungPruefen() => Dispatcher.InvokeAsync(() =>
+    {
+        if (Terminwache.Erinnerung() is not { } t) return;
+        Terminwache.Weglegen(t.Id);
+        if (MeldungsFenster.Frage(this, Sprache.T("Verabredung"), Sprache.T("„{0}“ beginnt um {1}.", t.Titel, t.Ortszeit.ToString("HH:mm")),
+                Sprache.T("Zu den Verabredungen"), Sprache.T("Später")))
+            VerabredungenFenster.Zeigen(this);
+    });
+
+    /// <summary>Oben rechts: das Patreon-Konto, sonst die Anmeldung (Unterstützer prüft allein der Server).</summary>
+    private void PatreonZeigen()
+    {
+        var konto = Zustand.Aktuell.Konto;
+        TxtPatreon.Text = konto?.Name ?? "";
+        KnopfPatreon.Content = konto == null ? Sprache.T("Mit Patreon anmelden") : Sprache.T("Abmelden");
+    }
+
+    private async void PatreonGeklickt(object sender, RoutedEventArgs e)
+    {
+        var einstellungen = Zustand.Aktuell.Einstellungen;
+        if (einstellungen.PatreonKonto == null)
+        {
+            KnopfPatreon.IsEnabled = false;
+            var (konto, fehler) = await PatreonAnmeldung.AnmeldenAsync(einstellungen);
+            KnopfPatreon.IsEnabled = true;
+            if (konto == null) { MeldungsFenster.Hinweis(this, Sprache.T("Mit Patreon anmelden"), fehler ?? ""); return; }
+            einstellungen.PatreonKonto = konto;
+        }
+        else einstellungen.PatreonKonto = null;
+        Zustand.Aktuell.EinstellungenUebernehmen(einstellungen);
+        PatreonZeigen();
+        await NordPruefenAsync();
+    }
+
+    /// <summary>Die Angaben zum gemerkten Patreon-Konto neu holen; ohne Antwort bleibt es, wie es ist.</summary>
+    private async Task PatreonAuffrischenAsync()
+    {
+        if (Zustand.Aktuell.Konto is not { } alt || await PatreonAnmeldung.AngabenLesenAsync(alt) is not { } neu) return;
+        if (neu.Sitzung.Length == 0) neu.Sitzung = alt.Sitzung;
+        var einstellungen = Zustand.Aktuell.Einstellungen;
+        einstellungen.PatreonKonto = neu;
+        Zustand.Aktuell.EinstellungenUebernehmen(einstellungen);
+        PatreonZeigen();
+    }
+
+    /// <summary>Beim Start, wenn eingestellt: bietet der gewählte Kanal eine andere Fassung, sie wie
+    /// LauncherUpdater einspielen; dessen Skript wartet auf das Ende des Launchers und startet ihn neu.</summary>
+    private async Task UpdatePruefenAsync()
+    {
+        var info = await LauncherUpdater.BeimStartAsync(Zustand.Aktuell.Einstellungen);
+        if (info == null) return;
+        var text = LauncherUpdater.IstNeuer(info.version, LauncherUpdater.AktuelleFassung)
+            ? Sprache.T("Fassung {0} des Launchers ist da.", info.version)
+            : Sprache.T("Der gewählte Kanal hat die Fassung {0}; sie ersetzt die laufende {1}.", info.version, LauncherUpdater.AktuelleFassung);
+        if (!MeldungsFenster.Frage(this, Sprache.T("Launcher-Update"), text + (info.notes is { Length: > 0 } n ? "\n\n" + n : ""),
+                Sprache.T("Jetzt einspielen"), Sprache.T("Später"))) return;
+        var fortschritt = new Progress<(string phase, int prozent)>(p => TxtFassung.Text = Sprache.T("Update {0} %", Math.Max(0, p.prozent)));
+        if (await LauncherUpdater.LadenUndInstallierenAsync(LauncherUpdater.Schluessel, fortschritt)) Application.Current.Shutdown();
+        else MeldungsFenster.Hinweis(this, Sprache.T("Launcher-Update"), Sprache.T("Das Update ließ sich nicht einspielen.") + "\n\n" + LauncherUpdater.LetzterFehler);
+    }
 
     /// <summary>Die Leitstelle steht nur Mitgliedern eines Betriebs offen.</summary>
     private async Task BetreiberPruefenAsync()

@@ -21,6 +21,15 @@ public sealed class Zustand : INotifyPropertyChanged
     /// <summary>Der Reiter, mit dem das Hauptfenster öffnet (--seite).</summary>
     public string Startreiter { get; set; } = "";
 
+    /// <summary>Die Seite, die ein einzeln gestarteter Client dem laufenden Launcher hinterlassen hat
+    /// (launcher_seite_wunsch, etwa "mp"); einmal genommen, ist der Wunsch gelöscht. Leer: kein Wunsch.</summary>
+    public static string SeitenwunschNehmen()
+    {
+        var wunsch = JalbeRo.Settings.Get("launcher_seite_wunsch", "");
+        if (wunsch.Length > 0) JalbeRo.Settings.Vergessen("launcher_seite_wunsch");
+        return wunsch;
+    }
+
     /// <summary>Alle Beiträge vom Server, Entwürfe eingeschlossen.</summary>
     public List<Post> Alle { get; } = new();
 

@@ -86,6 +86,16 @@ public static class LauncherUpdater
         catch { return null; }
     }
 
+    /// <summary>Die Prüfung beim Start: vom eingestellten Update-Server, nur wenn "Beim Start nach
+    /// Updates suchen" an ist, im gewählten Kanal. Zurück kommt die zu holende Fassung, sonst null.</summary>
+    public static async Task<Info?> BeimStartAsync(DorviVex.Launcher.Models.Einstellungen e)
+    {
+        if (e.UpdateBasis.Length > 0) Basis = e.UpdateBasis;
+        if (!e.UpdatePruefen) return null;
+        var info = await NeuesteAsync(Kanal);
+        return info != null && SollHolen(info.version, AktuelleFassung) ? info : null;
+    }
+
     /// <summary>Ist die angebotene Fassung verschieden von der laufenden (vorwaerts wie rueckwaerts,
     /// im Testkanal nur vorwaerts)?</summary>
     public static bool SollHolen(string kanalFassung, string laufend)

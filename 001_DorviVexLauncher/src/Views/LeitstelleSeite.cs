@@ -29,8 +29,8 @@ public partial class LeitstelleSeite
         Loaded += async (_, _) => await StartenAsync();
         Unloaded += (_, _) =>
         {
-            // The control is disposed on every unload, so the page cannot be reloaded after being
-            // shown once again.
+            // The control is disposed on every unload, so MainWindow builds a new page for each
+            // visit.
             try { _web.Dispose(); } catch { }
         };
     }
