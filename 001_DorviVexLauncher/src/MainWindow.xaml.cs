@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using DorviVex.Launcher.Services;
 using DorviVex.Launcher.Views;
 
@@ -67,7 +68,13 @@ public partial class MainWindow : Window
         var name = (seite ?? "").Trim().ToLowerInvariant();
         // Der Client nennt seine Seite "mp" (--seite mp, launcher_seite_wunsch)
         if (name == "mp") name = "multiplayer";
-        if (name == "company") { CompanyOeffnen(); return; }
+        if (name == "company")
+        {
+            // Wer einem Betrieb angehört, bekommt den Firmenhof; mit Umschalttaste gleich das Company-Fenster
+            if (FirmaStart.Moeglich() && (Keyboard.Modifiers & ModifierKeys.Shift) == 0) Inhalt.Content = FirmaStart.Ansicht(CompanyOeffnen);
+            else CompanyOeffnen();
+            return;
+        }
         // Die Leitstelle gibt ihren Browser beim Verlassen frei: jeder Besuch bekommt eine neue Seite
         if (name == "leitstelle") _seiten.Remove(name);
         if (!_seiten.TryGetValue(name, out var inhalt))
@@ -244,6 +251,26 @@ public partial class MainWindow : Window
         var a = await Erweiterung.AuskunftAsync(Zustand.Aktuell.Konto?.Sitzung ?? "");
         var gemerkt = JalbeRo.Settings.Get("nord_stand", "");
         MarkeNord.Visibility = a is { vorhanden: true, erlaubt: true } && a.stand != gemerkt ? Visibility.Visible : Visibility.Collapsed;
+        if (MarkeNord.Visibility == Visibility.Visible && !_nordGemeldet) NordMelden(a!);
+    }
+
+    private bool _nordGemeldet;
+
+    /// <summary>Die neue Fassung von Bremen-Nord einmal je Start melden, außer die Meldung ist für eine Weile ausgeschaltet.</summary>
+    private void NordMelden(Erweiterung.Auskunft a)
+    {
+        _nordGemeldet = true;
+        if (DateTime.TryParse(JalbeRo.Settings.Get("nord_meldung_aus_bis", ""), out var bis) && bis > DateTime.Today) return;
+        var wahl = new List<string> { Sprache.T("nicht ausschalten"), Sprache.T("für {0} Tage", 30) };
+        var (ja, gewaehlt) = MeldungsFenster.FrageMitWahl(this, Sprache.T("Bremen-Nord 2027: neue Fassung verfügbar"),
+            Sprache.T("Auf dem Server liegt eine neuere Fassung der Erweiterung, als du zuletzt geholt hast.")
+            + (a.aenderungen is { Length: > 0 } neu ? "\n\n" + Sprache.T("Das ist neu:") + "\n" + neu : "")
+            + "\n\n" + Sprache.T("Umfang des Pakets: {0} MB.", $"{a.groesse / 1024.0 / 1024.0:N0}")
+            + "\n\n" + Sprache.T("Unter Download holst du sie dir – sie wird direkt in OMSI 2 eingebaut."),
+            Sprache.T("Diese Meldung ausschalten"), wahl, wahl[0], Sprache.T("Zum Download"), Sprache.T("Später"));
+        if (Equals(gewaehlt, wahl[1]))
+            JalbeRo.Settings.Save(new Dictionary<string, string> { ["nord_meldung_aus_bis"] = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd") });
+        if (ja) Wechseln("download");
     }
 
     /// <summary>Merkt den eingebauten Stand von Bremen-Nord; die Marke am Download-Reiter verschwindet.</summary>

@@ -61,6 +61,7 @@ namespace DorviVex.Launcher.Views
         {
             InitializeComponent();
             TxtVersion.Text = Sprache.T("Version {0}", JalbeRo.Updater.CurrentVersion);
+            KnopfRaum.Content = Sprache.T("Privater Raum");
             Loaded += (_, _) =>
             {
                 Einbetten();
@@ -332,6 +333,9 @@ namespace DorviVex.Launcher.Views
             }
             catch (Exception ex) { H.Fehler("Privaten Raum oeffnen", ex); }
         }
+
+        /// <summary>Der eigene Raum im Fenster des Launchers: aufmachen, beitreten, Freunde einladen.</summary>
+        private void RaumGeklickt(object? s, RoutedEventArgs e) => RaumFenster.Zeigen(Window.GetWindow(this));
 
         private void Website(object? s, RoutedEventArgs e)
             => DorviVex.Launcher.Services.SpielStarter.ImBrowserOeffnen("https://multiplayer.example");
