@@ -10,7 +10,7 @@ namespace DorviVex.Launcher;
 /// <summary>
 /// Das Hauptfenster: links die Seitenleiste, oben der Kopf mit Event-Banner, rechts die Seite.
 /// Jede Seite wird beim ersten Aufruf gebaut und danach behalten, damit der eingebettete
-/// Client und halb ausgefüllte Formulare beim Wechseln bleiben.
+/// Client und halb ausgefüllte Formulare beim Wechseln bleiben; nur die Leitstelle kommt je Besuch neu.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -40,7 +40,6 @@ public partial class MainWindow : Window
             // Still mit der gemerkten Anmeldung; steht sie, meldet Hosting.Angemeldet den Rest
             try { await JalbeRo.Hosting.StilleAnmeldungAsync(); }
             catch (Exception ex) { Protokoll.Fehler("Stille Anmeldung", ex); }
-            await PatreonAuffrischenAsync();
             try { await Zustand.Aktuell.AktualisierenAsync(); }
             catch (Exception ex) { Protokoll.Fehler("Beiträge holen", ex); }
             // null heisst: nicht erreicht, das Banner bleibt wie es ist
@@ -48,6 +47,7 @@ public partial class MainWindow : Window
             if (events != null) ProbeEvents(events);
             await BetreiberPruefenAsync();
             await NordPruefenAsync();
+            await PatreonAuffrischenAsync();
             await UpdatePruefenAsync();
         };
         Closing += (_, _) => Fensterplatz.Merken(this);

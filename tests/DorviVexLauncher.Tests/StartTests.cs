@@ -5,6 +5,9 @@ using System.Text.Json;
 using DorviVex.Launcher;
 using DorviVex.Launcher.Services;
 
+// Konto, Server-Adressen und Einstellungsordner sind prozessweit: die Testklassen laufen nacheinander.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DorviVexLauncher.Tests;
 
 /// <summary>Was MainWindow und App beim Start anstoßen, soweit es ohne WPF läuft: Update-Prüfung,
