@@ -273,6 +273,7 @@ namespace DorviVex.Launcher.Views
             try
             {
                 TxtVersion.Text = Sprache.T("Version {0}", JalbeRo.Updater.CurrentVersion);
+                KnopfRaum.Content = Sprache.T("Privater Raum");
                 // The values are shown again right away in the new language instead of waiting up
                 // to a minute for the next tick.
                 if (_letztesProfil != null) EigenesZeigen(_letztesProfil, _letzteKasse);
