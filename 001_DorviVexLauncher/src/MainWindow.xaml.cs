@@ -127,6 +127,8 @@ public partial class MainWindow : Window
 
     private void FarbenUmschalten(object sender, RoutedEventArgs e) => Farben.Umschalten();
 
+    private void SpracheUmschalten(object sender, RoutedEventArgs e) => Sprache.Umschalten();
+
     private void ZustandGeaendert(object? sender, PropertyChangedEventArgs e) =>
         Dispatcher.Invoke(() => ReiterRedaktion.Visibility = Zustand.Aktuell.DarfRedigieren ? Visibility.Visible : Visibility.Collapsed);
 
