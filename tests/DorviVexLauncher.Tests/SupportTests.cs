@@ -1,54 +1,18 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using DorviVex.Launcher.Services;
 
 namespace DorviVexLauncher.Tests;
 
 /// <summary>--support-probe und BugClient gegen einen Server auf 127.0.0.1.</summary>
-public class SupportTests : IDisposable
+[Collection("Backend")]
+public class SupportTests : LokalerServer
 {
-    private readonly HttpListener _server = new();
     private readonly string _ordner = Path.Combine(Path.GetTempPath(), "support-test-" + Guid.NewGuid().ToString("N"));
-    private readonly string _basisVorher = JalbeRo.Backend.BaseUrl;
-    private (int Status, string Body) _antwort = (200, "{}");
-    private string _anfrage = "";
-    private string _pfad = "";
 
-    public SupportTests()
-    {
-        var frei = new TcpListener(IPAddress.Loopback, 0);
-        frei.Start();
-        var port = ((IPEndPoint)frei.LocalEndpoint).Port;
-        frei.Stop();
-        _server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _server.Start();
-        _ = Task.Run(Bedienen);
-        JalbeRo.Backend.BaseUrl = $"http://127.0.0.1:{port}";
-        JalbeRo.Hosting.KontoGesetzt("Anton", true, "k+1");
-        Directory.CreateDirectory(_ordner);
-    }
+    public SupportTests() => Directory.CreateDirectory(_ordner);
 
-    private async Task Bedienen()
+    public override void Dispose()
     {
-        while (_server.IsListening)
-        {
-            HttpListenerContext k;
-            try { k = await _server.GetContextAsync(); } catch { return; }
-            using (var r = new StreamReader(k.Request.InputStream, Encoding.UTF8)) _anfrage = r.ReadToEnd();
-            _pfad = k.Request.Url!.PathAndQuery;
-            var daten = Encoding.UTF8.GetBytes(_antwort.Body);
-            k.Response.StatusCode = _antwort.Status;
-            k.Response.OutputStream.Write(daten, 0, daten.Length);
-            k.Response.Close();
-        }
-    }
-
-    public void Dispose()
-    {
-        _server.Close();
-        JalbeRo.Backend.BaseUrl = _basisVorher;
-        JalbeRo.Hosting.KontoGesetzt("");
+        base.Dispose();
         Directory.Delete(_ordner, true);
     }
 

@@ -440,5 +440,6 @@ public partial class CompanySeite : UserControl
       // The stand is kept so other views can reuse it without reloading.
       _ziele = stand;
       ZieleZeigen(stand, lage);
+      await TageszielLadenAsync();
    }
 }

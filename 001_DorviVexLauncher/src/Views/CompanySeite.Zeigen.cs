@@ -346,6 +346,8 @@ public partial class CompanySeite
         double anteil = p?.StufeAnteil ?? 0;
         SpalteKarriereVoll.Width = new GridLength(anteil, GridUnitType.Star);
         SpalteKarriereLeer.Width = new GridLength(1 - anteil, GridUnitType.Star);
+        ListeKarriere.ItemsSource = (p?.Letzte ?? new()).Select(f => new LevelPunktZeile("+" + f.Xp + " XP",
+            Sprache.T("Linie {0}", f.Linie) + (string.IsNullOrEmpty(f.Grund) ? "" : " · " + f.Grund), Datum(f.Datum), B("Accent"), B("FgMuted"))).ToList();
     }
 
     private void ZieleZeigen(Ziele.Stand stand, Ziele.Lage lage)
@@ -387,23 +389,5 @@ public partial class CompanySeite
             Sprache.T("Kaufen · {0}", Geld(a.Cent)), Zeigen(!a.Eigener && _darfVerwalten), Zeigen(a.Eigener && _darfVerwalten))).ToList();
         TxtGebrauchtLeer.Text = m is null ? Sprache.T("Der Gebrauchtmarkt ist gerade nicht abrufbar.") : Sprache.T("Gerade bietet niemand ein Fahrzeug an.");
         TxtGebrauchtLeer.Visibility = Zeigen(angebote.Count == 0);
-    }
-
-    // Für Abrechnung und Chronik hat CompanyClient keine Abfrage; die Reiter sagen das.
-    private Task AbrechnungLadenAsync()
-    {
-        TxtAbrechnungKopf.Text = Sprache.T("ABRECHNUNG");
-        TxtAbrechnungZeit.Text = Sprache.T("Die Abrechnung ist gerade nicht abrufbar.");
-        TxtBilanzKopf.Text = Sprache.T("BILANZ");
-        TxtKeineHoehepunkte.Text = Sprache.T("Keine Höhepunkte.");
-        TxtKeineHoehepunkte.Visibility = Visibility.Visible;
-        return Task.CompletedTask;
-    }
-
-    private Task ChronikLadenAsync()
-    {
-        TxtKeineChronik.Text = Sprache.T("Die Chronik ist gerade nicht abrufbar.");
-        TxtKeineChronik.Visibility = Visibility.Visible;
-        return Task.CompletedTask;
     }
 }
