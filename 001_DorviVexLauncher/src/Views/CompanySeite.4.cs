@@ -63,6 +63,7 @@ namespace DorviVex.Launcher.Views
             var frei = fahrer.Where(n => !imDienst.Contains(n, StringComparer.OrdinalIgnoreCase)).ToList();
             TxtKachelDienst.Text = Sprache.T("{0} von {1}", imDienst.Count, fahrer.Count);
             TxtKachelDienstUnten.Text = frei.Count == 0 ? Sprache.T("alle eingeplant") : Sprache.T("frei: {0}", string.Join(", ", frei.Take(3)) + (frei.Count > 3 ? " …" : ""));
+            Kachel(KachelDienst, TxtKachelDienst, false);
             // --- Offen: Fahrten ohne Fahrer in den nächsten sieben Tagen ---
             var bereich = Enumerable.Range(0, 7).Select(i => DateTime.Today.AddDays(i).ToString("yyyy-MM-dd")).ToHashSet();
             var offen = _dispoAuftraege.Where(a => a.Fahrer.Length == 0 && a.Status != "gefahren" && bereich.Contains(a.Tag))

@@ -28,7 +28,8 @@ public partial class CompanySeite
     private void TageszielZeigen(TagesZielStand z)
     {
         var ziel = z?.Ziel;
-        TxtTagesZahl.Text = ziel is null ? Sprache.T("Das Tagesziel ist gerade nicht abrufbar.")
+        TxtTagesZahl.Text = z is null ? Sprache.T("Das Tagesziel ist gerade nicht abrufbar.")
+            : ziel is null ? Sprache.T("Heute gibt es kein Tagesziel.")
             : Sprache.T("TAGESZIELE · {0} von {1} geschafft", ziel.Geschafft ? 1 : 0, 1);
         ListeTagesziele.ItemsSource = ziel is null ? null : new List<ZielZeile>
         {
@@ -145,11 +146,12 @@ public partial class CompanySeite
     {
         var eintraege = c?.Eintraege ?? new();
         string monat = DateTime.Today.ToString(".MM.yyyy");
-        var diesen = eintraege.Where(e => Datum(e.Zeit ?? "").EndsWith(monat)).ToList();
+        bool ImMonat(ChronikEintrag e) => Datum(e.Zeit ?? "").EndsWith(monat);
+        var diesen = eintraege.Where(ImMonat).ToList();
         TxtMonatKopf.Text = DateTime.Today.ToString("MMMM yyyy").ToUpper();
         TxtMonatStand.Text = Sprache.T("{0} Ereignisse in diesem Monat", diesen.Count);
         ListeMonat.ItemsSource = diesen.Select(ChronikZeileZu).ToList();
-        ListeChronik.ItemsSource = eintraege.Except(diesen).Select(ChronikZeileZu).ToList();
+        ListeChronik.ItemsSource = eintraege.Where(e => !ImMonat(e)).Select(ChronikZeileZu).ToList();
         var steine = c?.Meilensteine ?? new();
         TxtMeilenZahl.Text = Sprache.T("MEILENSTEINE · {0} von {1}", steine.Count(m => !string.IsNullOrEmpty(m.Erreicht)), steine.Count);
         ListeMeilensteine.ItemsSource = steine.Select(m => string.IsNullOrEmpty(m.Erreicht)
