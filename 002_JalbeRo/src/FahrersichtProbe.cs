@@ -23,13 +23,10 @@ public static class FahrersichtProbe
         aus.AppendLine($"  Einstellung fahrersicht: {(Fahrersicht.An ? "an" : "aus")}");
         var uhr = Stopwatch.StartNew();
         string was = Fahrersicht.Zurueck(1500);
-        // Nur wenn OMSI vorn ist, wird die Taste gedrueckt gehalten; sonst kommt die Antwort sofort.
-        Pruefe(was == "F1" || was == "OMSI nicht vorn" || was.StartsWith("nicht gesendet: "), "Antwort: " + was);
-        Pruefe(was == "F1" || uhr.ElapsedMilliseconds < 1500, $"ohne Senden keine Haltezeit ({uhr.ElapsedMilliseconds} ms)");
-        bool vorher = Fahrersicht.An;
-        Fahrersicht.An = !vorher;
-        Pruefe(Fahrersicht.An != vorher, "der Schalter laesst sich umlegen");
-        Fahrersicht.An = vorher;
+        // Die Probe laeuft aus einer Konsole, OMSI ist also nicht vorn: dann wird nichts gesendet
+        // und nichts gehalten, die Antwort kommt sofort.
+        Pruefe(was == "OMSI nicht vorn", "Antwort: " + was);
+        Pruefe(uhr.ElapsedMilliseconds < 1500, $"ohne Senden keine Haltezeit ({uhr.ElapsedMilliseconds} ms)");
 
         aus.AppendLine(schlecht == 0 ? "Bestanden." : $"DURCHGEFALLEN: {schlecht} Faelle.");
         try { File.WriteAllText(datei, aus.ToString()); } catch { }

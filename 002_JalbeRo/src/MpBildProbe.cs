@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace JalbeRo;
@@ -81,11 +82,22 @@ public static class MpBildProbe
         return fehler == 0 ? 0 : 1;
     }
 
+    /// <summary>Ob das Fenster das Steuerelement zeigt. Visible sagt es nicht: bei einem ungezeigten
+    /// Fenster ist es fuer jedes Kind false. Es zaehlt der eigene Schalter (Mono: is_visible,
+    /// .NET Framework: GetState mit STATE_VISIBLE).</summary>
+    private static bool Gezeigt(Control k)
+    {
+        const BindingFlags intern = BindingFlags.Instance | BindingFlags.NonPublic;
+        if (typeof(Control).GetField("is_visible", intern) is { } feld) return (bool)feld.GetValue(k);
+        var zustand = typeof(Control).GetMethod("GetState", intern, null, new[] { typeof(int) }, null);
+        return zustand != null ? (bool)zustand.Invoke(k, new object[] { 2 }) : k.Visible;
+    }
+
     private static void Kinder(Graphics g, Control eltern, Point ursprung)
     {
         foreach (Control k in eltern.Controls.Cast<Control>().Reverse())
         {
-            if (k.Width <= 0 || k.Height <= 0) continue;
+            if (!Gezeigt(k) || k.Width <= 0 || k.Height <= 0) continue;
             var lage = k.PointToScreen(Point.Empty);
             using var teil = new Bitmap(k.Width, k.Height);
             k.DrawToBitmap(teil, new Rectangle(0, 0, k.Width, k.Height));

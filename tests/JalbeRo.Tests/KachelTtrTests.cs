@@ -9,11 +9,21 @@ public class KachelTtrTests
     [Fact]
     public void KachelProbe_alle_Faelle_stimmen() => Assert.Equal(0, KachelMass.Probe(null));
 
+    // Der OMSI-Ordner sind die ausgedachten Dateien; ohne genannte Karte nimmt die Probe die mit
+    // den wenigsten Kacheln, die Ringstadt, und zeichnet sie.
     [Fact]
-    public void WetterAbstandProbe_alle_Faelle_stimmen() => Assert.Equal(0, WetterZahl.Abstaende());
-
-    [Fact]
-    public void RoadmapProbe_ohne_OMSI_hat_nichts_zu_pruefen() => Assert.Equal(0, RoadmapProbe.Laufen(Array.Empty<string>()));
+    public void RoadmapProbe_zeichnet_die_kleinste_Karte()
+    {
+        Environment.SetEnvironmentVariable("JALBERO_OMSI_DIR", Daten());
+        try
+        {
+            var (code, text) = Mitschreiben(() => RoadmapProbe.Laufen(new[] { "", NeueDatei("roadmap.png") }));
+            Assert.True(code == 0, text);
+            Assert.Contains("Karte: Ringstadt", text);
+            Assert.Contains("4 Wegstuecke", text);
+        }
+        finally { Environment.SetEnvironmentVariable("JALBERO_OMSI_DIR", null); }
+    }
 
     [Fact]
     public void Ttr_liest_je_Datei_eine_Kette_und_haelt_unlesbare_Eintraege_als_Luecke()

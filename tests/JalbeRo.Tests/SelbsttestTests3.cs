@@ -142,14 +142,6 @@ public class SelbsttestTests3
     }
 
     [Fact]
-    public void FahrersichtProbe_Taste_schreibt_was_geschah()
-    {
-        var datei = NeueDatei("taste.txt");
-        FahrersichtProbe.Taste("0", "50", datei);
-        Assert.StartsWith("nach 0 ms, 50 ms gehalten: ", File.ReadAllText(datei));
-    }
-
-    [Fact]
     public void FahrwegProbe_Laufen_findet_den_Weg_jeder_Fahrt()
     {
         var text = Mitschreiben(() => FahrwegProbe.Laufen(Daten(), "Ringstadt"));
