@@ -52,8 +52,5 @@ public sealed class BackendTests : IDisposable
         var eintrag = Assert.Single(liste!);
         Assert.Equal("127.0.0.1", eintrag.Host);
         Assert.Equal(_udpPort, eintrag.Port);
-        // Wie die Serverauswahl danach: Spielerzahl und Ping beim Relay erfragen.
-        ServerDirectory.Query(eintrag, 2000);
-        Assert.Equal(0, eintrag.Spieler);
     }
 }

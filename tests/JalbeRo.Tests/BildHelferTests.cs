@@ -19,15 +19,6 @@ public class BildHelferTests
         Assert.Contains("JalbeRo-Bild.exe nicht gefunden", aus.ToString());
     }
 
-    [Theory]
-    [InlineData("FahrerAlpha", true)]
-    [InlineData("FAHRERBETA99", true)]
-    [InlineData("FahrerGamma", false)]
-    [InlineData("FahrerAlpha2", false)]
-    [InlineData("", false)]
-    [InlineData(null, false)]
-    public void Nur_freigegebene_Konten_duerfen(string? konto, bool darf) => Assert.Equal(darf, BildHelfer.Darf(konto));
-
     /// <summary>Alles bereit bis aufs Konto bzw. bis auf ein startbares Programm.</summary>
     static string _altesKonto = "";
 

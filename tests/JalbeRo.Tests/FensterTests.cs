@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using JalbeRo;
@@ -25,22 +26,22 @@ public class FensterTests
     [Fact]
     public void MeldungProbe_alle_Faelle_stimmen() => Assert.Equal(0, MeldungForm.Probe());
 
+    // --verkauf-bild, wie Main es ausfuehrt: der verkaufte Schein auf der dunklen Seite, links sein
+    // Name in heller Schrift, rechts der Preis in Akzentrot.
     [Fact]
-    public void Verkaufsbild_wird_in_Fenstergroesse_geschrieben()
+    public void Verkaufsbild_zeigt_den_Schein_auf_der_dunklen_Seite()
     {
-        // Die Schritte von Main fuer --verkauf-bild out.png Monatskarte 5490 dunkel
         var datei = NeueDatei("verkauf.png");
-        using (var f = new FahrscheinForm())
-        {
-            f.Palette(true);
-            f.Setze("Monatskarte", 5490);
-            f.CreateControl();
-            using var bmp = new Bitmap(f.Width, f.Height);
-            f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
-            bmp.Save(datei, System.Drawing.Imaging.ImageFormat.Png);
-            using var gelesen = new Bitmap(datei);
-            Assert.Equal(f.Size, gelesen.Size);
-        }
+        var exe = Path.Combine(AppContext.BaseDirectory, "JalbeRo.exe");
+        using (var lauf = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --verkauf-bild \"{datei}\" Monatskarte 5490 dunkel") { UseShellExecute = false })!)
+            Assert.True(lauf.WaitForExit(60000) && lauf.ExitCode == 0);
+        using var bild = new Bitmap(datei);
+        int Zaehlen(int von, int bis, Func<Color, bool> passt) =>
+            Enumerable.Range(von, bis - von).Sum(x => Enumerable.Range(30, bild.Height - 30).Count(y => passt(bild.GetPixel(x, y))));
+
+        Assert.Equal(ColorTranslator.FromHtml("#1c1d20").ToArgb(), bild.GetPixel(bild.Width / 2, bild.Height - 6).ToArgb());
+        Assert.True(Zaehlen(0, bild.Width / 2, c => c.R > 200 && c.G > 200 && c.B > 200) > 100, "kein Name");
+        Assert.True(Zaehlen(bild.Width / 2, bild.Width, c => c.R > 180 && c.G < 120 && c.B < 100) > 100, "kein Preis");
     }
 
     static List<ServerEntry> Server() => new()

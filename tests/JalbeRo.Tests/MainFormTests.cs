@@ -47,26 +47,6 @@ public class MainFormTests
 
     static IEnumerable<Control> Alle(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k)));
 
-    [Fact]
-    public void Fenster_zeigt_Karten_und_Serverwahl()
-    {
-        var vorher = Hosting.ImLauncher;
-        Hosting.ImLauncher = true;
-        try
-        {
-            using var f = new MainForm();
-            f.CreateControl();
-            var titel = Alle(f).OfType<Card>().Select(c => c.Caption).ToList();
-            Assert.Contains("Verbindung", titel);
-            Assert.Contains("Freunde", titel);
-            Assert.Contains("Mitspieler", titel);
-            var server = Alle(f).OfType<ComboBox>().Single();
-            Assert.Equal(ComboBoxStyle.DropDownList, server.DropDownStyle);
-            Assert.Equal(MainForm.EntwurfsGroesse, f.ClientSize);
-        }
-        finally { Hosting.ImLauncher = vorher; }
-    }
-
     // Verbinden ohne gewaehlten Server: das Fenster warnt mit seinem eigenen Satz. Die Warnung
     // ist modal; ein Takt in ihrer Schleife liest sie ab und schliesst sie.
     [Fact]

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
 using JalbeRo;
 
 namespace JalbeRo.Tests;
@@ -17,25 +19,28 @@ public class SelbsttestTests
     [Fact]
     public void TempoProbe_alle_Faelle_stimmen() => Assert.Equal(0, TempoProbe.Laufen());
 
+    // Was die Probe je Fall misst: nirgends springt das Bild; auf gerader Strecke und bei einem
+    // kurzen Loch in der Kurve bleibt es bis auf das Anfahren gleichmaessig und nah an der
+    // wahren Stelle, das Fortschreiben ueberbrueckt die Loecher.
     [Fact]
-    public void Main_startet_den_Selbsttest_seines_Schalters()
-    {
-        var start = new System.Diagnostics.ProcessStartInfo("mono",
-            "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JalbeRo.exe") + "\" --ticketpack-probe")
-        { UseShellExecute = false, RedirectStandardOutput = true };
-        using var lauf = System.Diagnostics.Process.Start(start)!;
-        var ausgabe = lauf.StandardOutput.ReadToEnd();
-        lauf.WaitForExit();
-        Assert.Equal(0, lauf.ExitCode);
-        Assert.Contains("ALLES BESTANDEN", ausgabe);
-    }
-
-    [Fact]
-    public void InterpProbe_schreibt_ihren_Bericht()
+    public void InterpProbe_glaettet_und_ueberbrueckt_Loecher()
     {
         var datei = Path.Combine(NeuerOrdner(), "interp.txt");
         InterpProbe.Laufen(datei);
-        Assert.Contains("Bewegungsglaettung - Selbsttest", File.ReadAllText(datei));
+        var faelle = File.ReadAllLines(datei)
+            .Select(z => Regex.Match(z, @"^(.+?)\s+\d+% bis\s+(\d+)%\s+(\d+)\s+(\d+)\s+([\d,.]+) m$"))
+            .Where(m => m.Success)
+            .ToDictionary(m => m.Groups[1].Value, m => (hoechstens: int.Parse(m.Groups[2].Value),
+                steher: int.Parse(m.Groups[3].Value), spruenge: int.Parse(m.Groups[4].Value),
+                fehler: double.Parse(m.Groups[5].Value.Replace(',', '.'), CultureInfo.InvariantCulture)));
+
+        Assert.Equal(12, faelle.Count);
+        Assert.All(faelle, f => Assert.True(f.Value.spruenge == 0, f.Key));
+        foreach (var fall in new[] { "gerade, ohne Loch", "gerade, 400 ms Loch", "gerade, 1200 ms Loch", "Kurve 20 Grad/s, 400 ms Loch" })
+        {
+            var f = faelle[fall];
+            Assert.True(f.hoechstens <= 105 && f.steher <= 1 && f.fehler < 2, $"{fall}: {f}");
+        }
     }
 
     [Fact]

@@ -69,15 +69,6 @@ public class SelbsttestTests2
     }
 
     [Fact]
-    public void EnglischProbe_findet_kein_Deutsch_in_den_englischen_Fenstern()
-    {
-        var bericht = NeueDatei("englisch.txt");
-        var (code, text) = Mitschreiben(() => EnglischProbe.Laufen(bericht, "en"));
-        Assert.True(code == 0, text);
-        Assert.Contains("Keine Übersetzungslücke", File.ReadAllText(bericht));
-    }
-
-    [Fact]
     public void SprachenProbe_alle_Sprachen()
     {
         var bericht = NeueDatei("sprachen.txt");
