@@ -47,6 +47,14 @@ public sealed class D3DTexture : IDisposable
 
     internal D3DTexture(Spiel spiel) => _spiel = spiel;
 
+    /// <summary>Eine vom Spiel geladene Textur an <paramref name="adresse"/>.</summary>
+    internal D3DTexture(Spiel spiel, uint adresse, uint breite, uint hoehe) : this(spiel)
+    {
+        TextureAddress = adresse;
+        Width = breite;
+        Height = hoehe;
+    }
+
     public uint Width { get; private set; }
     public uint Height { get; private set; }
     public bool IsValid => TextureAddress != 0;

@@ -1,10 +1,14 @@
 // Stand-in for the OmsiHook library together with the running OMSI 2 game it reads (a host
 // program that is not rebuilt here). The "game" lives in memory inside this process: attaching
-// succeeds at once, the player's bus sits at index 0, and whatever the client writes reads back.
+// succeeds at once and takes the process named Omsi (the one the client's check found) as the
+// game's process, the player's bus (Vehicles\MAN_NL_NG\MAN_EN92_main.bus) sits at index 0, every
+// vehicle carries its loaded textures (a repaint texture under Texture\Werbung, a script texture
+// for the matrix), the map's traffic runs (Verkehr.cs), and whatever the client writes reads back.
 // Only the types and members the client uses exist.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
@@ -15,12 +19,13 @@ namespace OmsiHook;
 public class OmsiHook : IDisposable
 {
     private Spiel? _spiel;
+    private Process? _prozess;
 
     /// <summary>Die Spielwerte; erst nach dem Anhängen lesbar.</summary>
     public OmsiGlobals Globals => Angehaengt().Globals;
 
-    /// <summary>Der Prozess, in dem das Spiel läuft; hier ist es dieser. Null vor dem Anhängen.</summary>
-    public Process? OmsiProcess => _spiel?.Prozess;
+    /// <summary>Der Prozess des Spiels: der Prozess namens Omsi (ohne ihn dieser). Null vor dem Anhängen.</summary>
+    public Process? OmsiProcess => _prozess;
 
     public OmsiRemoteMethods RemoteMethods { get; } = new();
 
@@ -28,6 +33,7 @@ public class OmsiHook : IDisposable
     public Task AttachToOMSI(bool initialiseRemoteMethods)
     {
         _spiel = Spiel.Laufend;
+        _prozess = Process.GetProcessesByName("Omsi").FirstOrDefault() ?? Process.GetCurrentProcess();
         if (initialiseRemoteMethods) RemoteMethods.Verbinden(_spiel);
         return Task.CompletedTask;
     }
@@ -42,6 +48,7 @@ public class OmsiHook : IDisposable
     {
         RemoteMethods.Dispose();
         _spiel = null;
+        _prozess = null;
     }
 
     private Spiel Angehaengt() => _spiel ?? throw new InvalidOperationException("Nicht an OMSI angehängt.");
@@ -245,14 +252,20 @@ internal sealed class Spiel
     private static Spiel? _laufend;
 
     private readonly List<OmsiRoadVehicleInst> _fahrzeuge = new();
+    private readonly Dictionary<uint, D3DTexture> _texturen = new();
     private uint _naechsteAdresse = 0x08000000;
 
     private Spiel()
     {
         Globals = new OmsiGlobals(this);
         // Der Spieler sitzt in seinem Bus.
-        Globals.PlayerVehicleIndex = Einsetzen(new OmsiRoadVehicle(this));
+        Globals.PlayerVehicleIndex = Einsetzen(new OmsiRoadVehicle(this) { FileName = @"Vehicles\MAN_NL_NG\MAN_EN92_main.bus" });
+        // Die Karte ist geladen, ihr Verkehr läuft.
+        Globals.Map.Loaded = true;
+        Strassenverkehr = new Verkehr(this, Globals.Map);
     }
+
+    internal Verkehr Strassenverkehr { get; }
 
     internal static Spiel Laufend
     {
@@ -260,7 +273,6 @@ internal sealed class Spiel
     }
 
     internal OmsiMemory Speicher { get; } = new();
-    internal Process Prozess { get; } = Process.GetCurrentProcess();
     internal OmsiGlobals Globals { get; }
 
     /// <summary>Belegt Speicher für ein Objekt und gibt seine Adresse (auf 4 KiB ausgerichtet).</summary>
@@ -278,6 +290,7 @@ internal sealed class Spiel
     internal int Einsetzen(OmsiRoadVehicle bauart)
     {
         var fahrzeug = new OmsiRoadVehicleInst(this, bauart);
+        TexturenLaden(fahrzeug, bauart.FileName);
         lock (_fahrzeuge)
         {
             _fahrzeuge.Add(fahrzeug);
@@ -294,15 +307,35 @@ internal sealed class Spiel
         return new OmsiRoadVehicleInst(this, null);
     }
 
+    /// <summary>Lädt die Texturen eines Fahrzeugs aus dem Ordner seiner Datei: den Lack (ein Repaint
+    /// unter Texture\Werbung, in der Texturliste) und die Matrix (eine Skripttextur).</summary>
+    private void TexturenLaden(OmsiRoadVehicleInst fahrzeug, string datei)
+    {
+        var schnitt = datei.LastIndexOfAny(new[] { '\\', '/' });
+        if (schnitt < 0) return;
+        var name = datei.Substring(schnitt + 1);
+        var punkt = name.LastIndexOf('.');
+        var lack = (punkt > 0 ? name.Substring(0, punkt) : name) + ".dds";
+        var textur = Laden(512, 512);
+        Globals.TextureMan.TextureItems.Anhaengen(new OmsiTextureItem
+        {
+            Texture = textur, size_x = 512, size_y = 512, justfilename = lack,
+            path = datei.Substring(0, schnitt) + @"\Texture\Werbung\" + lack,
+        });
+        fahrzeug.ComplObjInst.ScriptTextures.Anhaengen(new OmsiScriptTexture { tex = (IntPtr)Laden(256, 32).TextureAddress });
+    }
+
+    /// <summary>Eine geladene Textur dieser Größe an einer eigenen Adresse.</summary>
+    private D3DTexture Laden(uint breite, uint hoehe)
+    {
+        var textur = new D3DTexture(this, (uint)Reservieren((int)(breite * hoehe * 4)), breite, hoehe);
+        lock (_texturen) _texturen[textur.TextureAddress] = textur;
+        return textur;
+    }
+
     /// <summary>Die geladene Textur an einer Adresse, falls das Spiel eine solche hat.</summary>
     internal D3DTexture? Textur(uint adresse)
     {
-        var liste = Globals.TextureMan.TextureItems;
-        for (var i = 0; i < liste.Count; i++)
-        {
-            var textur = liste[i].Texture;
-            if (textur != null && textur.IsValid && textur.TextureAddress == adresse) return textur;
-        }
-        return null;
+        lock (_texturen) return _texturen.TryGetValue(adresse, out var textur) ? textur : null;
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the OmsiHook library together with the running OMSI 2 game it reads: the game's
 // objects (globals, map, cameras, timetable, vehicles). Their values are kept in memory, so what
-// the client writes reads back. A fresh game has no map loaded and no timetable; the player sits
-// in a bus with no variables yet.
+// the client writes reads back. A fresh game has its map loaded (no file name, see Verkehr.cs for
+// its traffic), no timetable, and a clock that runs; the player sits in a bus with no variables yet.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -35,12 +35,7 @@ public sealed class OmsiGlobals : OmsiObject
         TimeTableManager = new OmsiTimeTableMan(spiel);
         Map = new OmsiMap(spiel);
         MainCamera = new OmsiCamera(spiel);
-        var jetzt = DateTime.Now;
-        Time = new OmsiTime
-        {
-            Year = jetzt.Year, Month = (byte)jetzt.Month, Day = (byte)jetzt.Day,
-            Hour = (byte)jetzt.Hour, Minute = (byte)jetzt.Minute, Second = jetzt.Second,
-        };
+        Time = new OmsiTime();
     }
 
     public OmsiTextureMan TextureMan { get; }
@@ -55,14 +50,30 @@ public sealed class OmsiGlobals : OmsiObject
     public OmsiHuman[] Humans { get; set; } = Array.Empty<OmsiHuman>();
 }
 
+/// <summary>Die Spieluhr: läuft von der Rechnerzeit beim Start an mit; Stellen setzt sie neu.</summary>
 public sealed class OmsiTime
 {
-    public int Year { get; set; }
-    public byte Month { get; set; }
-    public byte Day { get; set; }
-    public byte Hour { get; set; }
-    public byte Minute { get; set; }
-    public float Second { get; set; }
+    private DateTime _gestellt = DateTime.Now;
+    private readonly System.Diagnostics.Stopwatch _seither = System.Diagnostics.Stopwatch.StartNew();
+
+    private DateTime Jetzt => _gestellt + _seither.Elapsed;
+
+    private void Stellen(DateTime neu)
+    {
+        _gestellt = neu;
+        _seither.Restart();
+    }
+
+    public int Year { get => Jetzt.Year; set => Stellen(Jetzt.AddYears(value - Jetzt.Year)); }
+    public byte Month { get => (byte)Jetzt.Month; set => Stellen(Jetzt.AddMonths(value - Jetzt.Month)); }
+    public byte Day { get => (byte)Jetzt.Day; set => Stellen(Jetzt.AddDays(value - Jetzt.Day)); }
+    public byte Hour { get => (byte)Jetzt.Hour; set => Stellen(Jetzt.AddHours(value - Jetzt.Hour)); }
+    public byte Minute { get => (byte)Jetzt.Minute; set => Stellen(Jetzt.AddMinutes(value - Jetzt.Minute)); }
+    public float Second
+    {
+        get => Jetzt.Second + Jetzt.Millisecond / 1000f;
+        set { var j = Jetzt; Stellen(j.AddTicks(-(j.Ticks % TimeSpan.TicksPerMinute)).AddSeconds(value)); }
+    }
 }
 
 public sealed class OmsiTextureMan : OmsiObject

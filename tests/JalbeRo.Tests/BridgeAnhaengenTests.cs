@@ -37,6 +37,8 @@ public class BridgeAnhaengenTests
             await bruecke.AttachAsync();
             Assert.True(bruecke.Attached);
 
+            // Der erste Blick nimmt die Busdatei des Spielers als Buswechsel auf, der zweite liest den Bus.
+            Assert.Null(bruecke.ReadLocal());
             var stand = bruecke.ReadLocal();
             Assert.NotNull(stand);
             Assert.Equal(120f, stand.Value.X);

@@ -61,14 +61,23 @@ public class BridgeTests
         Assert.DoesNotContain("FEHLER", Lesen(datei));
     }
 
+    // Die Probe haengt sich an das Ersatzspiel: vier Ampelgruppen (2+3 Ampeln je Kachel) und vier KI-Autos.
     [Fact]
-    public async Task VerkehrOmsiProbe_schreibt_ihren_Bericht()
+    public async Task VerkehrOmsiProbe_liest_und_schreibt_die_Ampeln_des_Spiels()
     {
         var datei = Neu("verkehr-omsi.txt");
-        await VerkehrOmsiProbe.Laufen(datei);
+        using var spiel = Testhilfe.OmsiStarten();
+        try { await VerkehrOmsiProbe.Laufen(datei); }
+        finally { spiel.Kill(); }
         var text = Lesen(datei);
-        Assert.StartsWith("Verkehrsabgleich am laufenden OMSI", text);
-        Assert.DoesNotContain("FEHLER", text);
+        Assert.Contains("Gelesen: 4 Ampelgruppen", text);
+        Assert.Contains("Ampeln=2", text);
+        Assert.Contains("Ampeln=3", text);
+        Assert.Contains("Geschrieben: 4 Gruppen, uebergangen 0", text);
+        Assert.Contains("4 von 4 Gruppen stehen danach wie geschrieben", text);
+        Assert.Contains("Strassenfahrzeuge in der Welt: 4", text);
+        Assert.Contains("ausgepackt kommen 4 von 4 Fahrzeugen wieder", text);
+        Assert.EndsWith("ALLES BESTANDEN", text.TrimEnd());
     }
 
     [Fact]

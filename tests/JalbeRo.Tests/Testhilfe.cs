@@ -27,6 +27,15 @@ static class Testhilfe
         return (server, udpPort);
     }
 
+    /// <summary>Ein schlafender Prozess namens Omsi: das laufende Spiel, das der Client am Prozessnamen erkennt.</summary>
+    public static System.Diagnostics.Process OmsiStarten()
+    {
+        var omsi = NeueDatei("Omsi");
+        File.Copy("/bin/sleep", omsi);
+        System.Diagnostics.Process.Start("chmod", "+x \"" + omsi + "\"")!.WaitForExit();
+        return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(omsi, "300") { UseShellExecute = false })!;
+    }
+
     public static string NeueDatei(string name)
     {
         var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));
