@@ -3,6 +3,11 @@
 // Tagesziel, Fahrgeld, Funk, Vorfälle, Update-Abfrage — und (Relay.cs) das UDP-Relay, auf das die
 // Serverliste zeigt. Es hält alles nur im Speicher, lauscht nur auf 127.0.0.1, und jedes Konto ist
 // ein freies (unbezahltes) Konto. Aufruf: mono Spielserver.exe <http-port> [udp-port]
+// Befehle auf der Standardeingabe, eine Zeile je Befehl (<konto> ist der Benutzername):
+//   vorfall <konto> [1-4]  startet im Bus des Kontos einen Vorfall (Nummer aus der Liste Vorfaelle,
+//                          ohne sie der nächste der Reihe nach)
+//   kontrolle <konto>      schickt eine Fahrkartenkontrolle in den Bus des Kontos
+//   leitstelle <konto>     setzt das Konto an den Leitstellenplatz; noch einmal: es steht wieder auf
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -24,6 +29,9 @@ public sealed class Server : IDisposable
         var server = new Server(http, udp);
         server.Starten();
         Console.WriteLine($"Spielserver: http://127.0.0.1:{http}/ · Relay udp 127.0.0.1:{udp}");
+        string? zeile;
+        while ((zeile = Console.ReadLine()) != null)
+            if (zeile.Trim().Length > 0) Console.WriteLine(server.Befehl(zeile));
         Thread.Sleep(Timeout.Infinite);
     }
 
@@ -33,10 +41,20 @@ public sealed class Server : IDisposable
         public readonly HashSet<string> Freunde = new(StringComparer.OrdinalIgnoreCase);
         public readonly List<(string Code, string Von)> Einladungen = new();
         public readonly List<(DateTime Zeit, long Cent)> Fahrgeld = new();
+        public DateTime RaumSeit;
+        public Vorfall? Vorfall;
+        public Kontrolle? Kontrolle;
     }
+    sealed class Vorfall
+    {
+        public long Id; public string Art = "", Kraft = "", Regel = "", Zustand = "vorfall";
+        public DateTime? VorOrt, Ende, Fertig;
+    }
+    sealed class Kontrolle { public long Id; public DateTime Bis; public long Pax = -1; }
+    sealed class Praesenz { public DateTime Zeit; public string Modus = "", Karte = ""; }
     sealed class Raum { public string Code = "", Name = "", Inhaber = ""; public readonly List<string> Leute = new(); }
     sealed class Funker { public bool Voice, Nahfunk, Mute; }
-    sealed class Anruf { public long Id; public string Von = "", An = "", Zustand = "ringing"; }
+    sealed class Anruf { public long Id; public string Von = "", An = "", Zustand = "ringing"; public bool Leitstelle, Unfall; }
     sealed class Nachricht { public long Id; public string Von = "", Text = "", An = ""; public DateTime Zeit; public string? Quittung; }
 
     private readonly object _sperre = new();
@@ -47,6 +65,9 @@ public sealed class Server : IDisposable
     private readonly List<Anruf> _anrufe = new();
     private readonly List<Nachricht> _nachrichten = new();
     private (string Von, string Text)? _durchsage;
+    private readonly HashSet<string> _leitstelle = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Praesenz> _dabei = new(StringComparer.OrdinalIgnoreCase);
+    private int _vorfaelle;
     private long _naechsteId;
     private readonly HttpListener _http = new();
     private readonly int _udpPort;
@@ -111,12 +132,51 @@ public sealed class Server : IDisposable
 
     static (int, object?) Fehler(int status, string text) => (status, new { error = text });
 
+    // Art, Einsatzkraft und Regel der Vorfälle, die "vorfall" startet.
+    static readonly (string Art, string Kraft, string Regel)[] Vorfaelle =
+    {
+        ("Fahrgast gestürzt", "Verkehrsmeister und Rettungswagen", "warten"),
+        ("Rauchentwicklung im Fahrgastraum", "Feuerwehr, Verkehrsmeister", "warten"),
+        ("Kein Wechselgeld mehr", "Verkehrsmeister", "nur-terminus"),
+        ("Hublift/Klapprampe klemmt", "Keine", "tuer-offen"),
+    };
+
+    /// <summary>Ein Befehl von der Standardeingabe (siehe Kopf der Datei); gibt die Antwort für die Konsole.</summary>
+    public string Befehl(string zeile)
+    {
+        var teile = zeile.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        lock (_sperre)
+        {
+            if (teile.Length < 2 || !_konten.TryGetValue(teile[1], out var k))
+                return "Befehle: vorfall <konto> [1-4] · kontrolle <konto> · leitstelle <konto> (Konto bekannt?)";
+            switch (teile[0].ToLowerInvariant())
+            {
+                case "vorfall":
+                {
+                    var nr = teile.Length > 2 && int.TryParse(teile[2], out var n) && n >= 1 && n <= Vorfaelle.Length ? n - 1 : _vorfaelle++ % Vorfaelle.Length;
+                    var (art, kraft, regel) = Vorfaelle[nr];
+                    k.Vorfall = new Vorfall { Id = ++_naechsteId, Art = art, Kraft = kraft, Regel = regel };
+                    return $"Vorfall {k.Vorfall.Id} bei {k.Name}: {art}";
+                }
+                case "kontrolle":
+                    k.Kontrolle = new Kontrolle { Id = ++_naechsteId, Bis = DateTime.UtcNow.AddSeconds(45) };
+                    return $"Kontrolle {k.Kontrolle.Id} steigt bei {k.Name} ein.";
+                case "leitstelle":
+                    if (_leitstelle.Remove(k.Name)) return $"{k.Name} steht von der Leitstelle auf.";
+                    _leitstelle.Add(k.Name);
+                    return $"{k.Name} sitzt an der Leitstelle.";
+            }
+            return "Unbekannter Befehl " + teile[0];
+        }
+    }
+
     private (int, object?) Antworten(string pfad, System.Collections.Specialized.NameValueCollection q, JsonElement b, string auth)
     {
         JsonElement? Feld(string n) => b.ValueKind == JsonValueKind.Object && b.TryGetProperty(n, out var v) ? v : null;
         string S(string n) => Feld(n) is { ValueKind: JsonValueKind.String } v ? v.GetString() ?? "" : "";
         bool B(string n) => Feld(n) is { ValueKind: JsonValueKind.True };
         long L(string n) => Feld(n) is { ValueKind: JsonValueKind.Number } v ? v.GetInt64() : 0;
+        double D(string n) => Feld(n) is { ValueKind: JsonValueKind.Number } v ? v.GetDouble() : 0;
         int Q(string n, int vorgabe) => int.TryParse(q[n], out var z) ? z : vorgabe;
         pfad = Uri.UnescapeDataString(pfad).TrimEnd('/');
 
@@ -194,19 +254,22 @@ public sealed class Server : IDisposable
                 Verlassen(ich);
                 string code;
                 var zufall = new Random();
-                do code = new string(Enumerable.Range(0, 6).Select(_ => "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"[zufall.Next(32)]).ToArray());
+                // Das Alphabet des Clients (Raumcode): ohne 0, 1, I, L und O.
+                const string alphabet = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
+                do code = new string(Enumerable.Range(0, 6).Select(_ => alphabet[zufall.Next(alphabet.Length)]).ToArray());
                 while (_raeume.ContainsKey(code));
                 var name = S("name").Trim();
                 var raum = _raeume[code] = new Raum { Code = code, Name = name.Length > 0 ? name : "Raum von " + ich.Name, Inhaber = ich.Name };
                 raum.Leute.Add(ich.Name);
                 ich.Raum = code;
+                ich.RaumSeit = DateTime.UtcNow;
                 return (200, RaumStand(ich));
             }
             case "/raum/beitreten":
             {
                 var code = S("code").Trim().ToUpperInvariant();
                 if (!_raeume.TryGetValue(code, out var raum)) return Fehler(404, "Raum nicht gefunden.");
-                if (ich.Raum != code) { Verlassen(ich); raum.Leute.Add(ich.Name); ich.Raum = code; }
+                if (ich.Raum != code) { Verlassen(ich); raum.Leute.Add(ich.Name); ich.Raum = code; ich.RaumSeit = DateTime.UtcNow; }
                 ich.Einladungen.RemoveAll(e => e.Code == code);
                 return (200, RaumStand(ich));
             }
@@ -225,8 +288,25 @@ public sealed class Server : IDisposable
                 });
             }
             case "/ziele/tag":
-                // Tagesziele vergibt der Stand-in keine.
-                return (200, new { ok = true, tag = DateTime.UtcNow.AddMinutes(Q("tz", 0)).ToString("yyyy-MM-dd"), ziel = (object?)null, serie = (object?)null });
+                return (200, TagesZiel(ich, Q("tz", 0)));
+            case "/xp/bonus":
+            {
+                // Am ersten Sonntag im Monat gibt es ganztägig mehr, im Raum mit anderen zwei Stunden lang.
+                var heute = DateTime.UtcNow.Date;
+                var teile = new List<object>();
+                if (heute.DayOfWeek == DayOfWeek.Sunday && heute.Day <= 7)
+                    teile.Add(new { art = "sonntag", name = "Erster Sonntag", prozent = 10.0, einheit = "xp", von = heute.ToString("o"), bis = heute.AddDays(1).ToString("o"), karten = new string[0], gilt = true, stufe = 1L });
+                if (_raeume.TryGetValue(ich.Raum, out var raum) && raum.Leute.Count > 1 && DateTime.UtcNow < ich.RaumSeit.AddHours(2))
+                    teile.Add(new { art = "event", name = "Gemeinsam unterwegs", prozent = 5.0 * (raum.Leute.Count - 1), einheit = "xp", von = ich.RaumSeit.ToString("o"), bis = ich.RaumSeit.AddHours(2).ToString("o"), karten = new string[0], gilt = true, stufe = 1L });
+                return (200, new { ok = true, teile });
+            }
+            case "/werbung":
+            {
+                // Die Aktion läuft den Kalendermonat; Lose gibt es nur für Käufe, und alle Konten hier sind frei.
+                var von = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+                var code = Uri.EscapeDataString(ich.Name);
+                return (200, new { aktiv = true, von = von.ToString("o"), bis = von.AddMonths(1).ToString("o"), code, link = $"{_http.Prefixes.First()}werben/{code}", lose = 0, gueltig = 0, offen = 0, ungueltig = 0, max = 0, karenzTage = 0, nachtragTage = 0, werber = "", nachtragbar = false });
+            }
             case "/profil":
                 return (200, new { username = ich.Name, gebucht = false, xp = 0L, stufe = 1L, fahrten = (long)ich.Fahrgeld.Count, letzte = new object[0] });
             case "/company/fahrgeld":
@@ -238,10 +318,11 @@ public sealed class Server : IDisposable
                 return (200, new { ok = true, gebucht = false, cent, gemeldet = (long)ich.Fahrgeld.Count, heuteCent = ich.Fahrgeld.Where(f => f.Zeit.Date == DateTime.UtcNow.Date).Sum(f => f.Cent) });
             }
             case "/company/vorfall/stand":
-                // Vorfälle setzt die Leitstelle; die ist hier nicht besetzt, also läuft keiner.
-                return (200, new { vorfall = (object?)null, leitstelleBesetzt = false, kontrolle = (object?)null });
+                return (200, VorfallStand(ich, D("tempo_min"), L("pax")));
             case "/company/vorfall/melden":
-                return Fehler(404, "Vorfall unbekannt.");
+                if (ich.Vorfall == null || ich.Vorfall.Id != L("id")) return Fehler(404, "Vorfall unbekannt.");
+                if (ich.Vorfall.Zustand == "vorfall") ich.Vorfall.Zustand = "gemeldet";
+                return (200, VorfallStand(ich, -1, -1));
         }
         return Fehler(404, "Unbekannter Pfad " + pfad);
     }
@@ -257,6 +338,7 @@ public sealed class Server : IDisposable
             case "/mute": F(S("user")).Mute = B("on"); return (200, ok);
             case "/broadcast":
             {
+                if (!_leitstelle.Contains(S("from"))) return Fehler(403, "Durchsagen nur vom Leitstellenplatz.");
                 var n = new Nachricht { Id = ++_naechsteId, Von = S("from"), Text = S("text"), Zeit = DateTime.UtcNow };
                 _nachrichten.Add(n);
                 _durchsage = (n.Von, n.Text);
@@ -287,26 +369,45 @@ public sealed class Server : IDisposable
             }
             case "/decline":
             case "/end":
-                _anrufe.RemoveAll(a => a.Id == L("id") && Dabei(a, S("user")));
+                _anrufe.RemoveAll(a => a.Id == L("id") && (Dabei(a, S("user")) || a.Leitstelle && a.An.Length == 0 && _leitstelle.Contains(S("user"))));
                 return (200, ok);
             case "/leitstelle":
-                // Keine Leitstelle besetzt: der Anruf ist besetzt.
-                return (200, new { id = 0L, busy = true });
+            {
+                // Ohne jemanden am Leitstellenplatz, oder wer schon spricht: besetzt.
+                string von = S("from");
+                if (_leitstelle.Count == 0 || _anrufe.Any(a => Dabei(a, von))) return (200, new { id = 0L, busy = true });
+                var anruf = new Anruf { Id = ++_naechsteId, Von = von, Leitstelle = true, Unfall = B("unfall") };
+                _anrufe.Add(anruf);
+                return (200, new { id = anruf.Id, busy = false });
+            }
+            case "/ls-accept":
+            {
+                var anruf = _anrufe.FirstOrDefault(a => a.Id == L("id") && a.Leitstelle && a.An.Length == 0);
+                if (anruf == null || !_leitstelle.Contains(S("user"))) return Fehler(404, "Anruf unbekannt.");
+                anruf.An = S("user");
+                anruf.Zustand = "active";
+                return (200, ok);
+            }
             case "/poll":
             {
                 var ich = q["user"] ?? "";
                 var f = F(ich);
                 long.TryParse(q["ab"], out var ab);
+                // Wer fragt, ist da: so sehen ihn seine Freunde (Modus und Karte).
+                _dabei[ich] = new Praesenz { Zeit = DateTime.UtcNow, Modus = q["modus"] ?? "", Karte = q["karte"] ?? "" };
                 var anruf = _anrufe.FirstOrDefault(a => Dabei(a, ich));
                 bool anrufer = anruf != null && anruf.Von.Equals(ich, StringComparison.OrdinalIgnoreCase);
+                bool amPlatz = _leitstelle.Contains(ich);
+                var ruf = amPlatz && anruf == null ? _anrufe.FirstOrDefault(a => a.Leitstelle && a.An.Length == 0) : null;
                 return (200, new
                 {
                     id = anruf?.Id ?? 0, state = anruf?.Zustand ?? "idle", role = anruf == null ? "" : anrufer ? "caller" : "callee",
-                    other = anruf == null ? "" : anrufer ? anruf.An : anruf.Von, leitstelle = false,
-                    broadcast = _durchsage is { } d ? new { from = d.Von, text = d.Text } : null, lscall = (object?)null,
-                    voice = f.Voice, durchsage = false, unfall = false,
+                    other = anruf == null ? "" : anrufer ? (anruf.An.Length > 0 ? anruf.An : "Leitstelle") : anruf.Von, leitstelle = amPlatz,
+                    broadcast = _durchsage is { } d ? new { from = d.Von, text = d.Text } : null,
+                    lscall = ruf == null ? null : new { id = ruf.Id, from = ruf.Von, unfall = ruf.Unfall },
+                    voice = f.Voice, durchsage = false, unfall = anruf?.Unfall ?? false,
                     nachrichten = _nachrichten.Where(n => n.Id > ab).Select(n => new { id = n.Id, from = n.Von, text = n.Text, an = n.An, zeit = n.Zeit, quittung = n.Quittung }).ToArray(),
-                    lsBesetzt = false, imDienst = false, meineKarte = "", lsLeute = new string[0],
+                    lsBesetzt = _leitstelle.Count > 0, imDienst = amPlatz, meineKarte = "", lsLeute = _leitstelle.OrderBy(n => n).ToArray(),
                 });
             }
         }
@@ -344,11 +445,81 @@ public sealed class Server : IDisposable
         return new { code = r.Code, name = r.Name, inhaber = r.Inhaber, ichInhaber = r.Inhaber == ich.Name, leute = r.Leute.Select(n => new { name = n }).ToArray() };
     }
 
+    /// <summary>Wer in den letzten 10 s den Funk abgefragt hat, ist verbunden.</summary>
+    private Praesenz? Da(string name) => _dabei.TryGetValue(name, out var d) && (DateTime.UtcNow - d.Zeit).TotalSeconds < 10 ? d : null;
+
+    /// <summary>Das Ziel eines Tages: 2 bis 4 gemeldete Fahrten, je nach Tag im Jahr.</summary>
+    static long Soll(DateTime tag) => 2 + tag.DayOfYear % 3;
+
+    private object TagesZiel(Konto ich, int tz)
+    {
+        var heute = DateTime.UtcNow.AddMinutes(tz).Date;
+        long Fahrten(DateTime tag) => ich.Fahrgeld.Count(f => f.Zeit.AddMinutes(tz).Date == tag);
+        bool Geschafft(DateTime tag) => Fahrten(tag) >= Soll(tag);
+        // Die Serie: Tage am Stück mit geschafftem Ziel, bis gestern oder heute.
+        long tage = 0;
+        for (var tag = Geschafft(heute) ? heute : heute.AddDays(-1); Geschafft(tag); tag = tag.AddDays(-1)) tage++;
+        long ist = Fahrten(heute), soll = Soll(heute);
+        var morgen = heute.AddDays(1);
+        return new
+        {
+            ok = true, tag = heute.ToString("yyyy-MM-dd"),
+            ziel = new
+            {
+                schluessel = "fahrten" + soll, titel = soll + " Fahrten am Tag", text = "Melde heute " + soll + " Fahrten mit Fahrgeld.",
+                ist, soll, einheit = "Fahrten", fortschritt = (int)Math.Min(100, ist * 100 / soll), geschafft = ist >= soll, cent = soll * 100,
+            },
+            serie = new { tage, naechsteTage = tage + 1, naechsterTitel = Soll(morgen) + " Fahrten am Tag", naechsteCent = Soll(morgen) * 100, naechsteXp = 0L, offen = Math.Max(0, soll - ist) },
+            kette = Enumerable.Range(0, 7).Select(i => heute.AddDays(i - 6)).Select(t => new
+            {
+                tag = t.ToString("yyyy-MM-dd"), kurz = t.ToString("ddd", System.Globalization.CultureInfo.GetCultureInfo("de-DE")), da = Geschafft(t), heute = t == heute,
+            }).ToArray(),
+        };
+    }
+
+    /// <summary>Vorfall und Kontrolle im Bus des Kontos, fortgeschrieben mit dem gemeldeten Stand.</summary>
+    private object VorfallStand(Konto ich, double tempoMin, long pax)
+    {
+        var jetzt = DateTime.UtcNow;
+        var v = ich.Vorfall;
+        if (v != null)
+        {
+            // Gemeldet rückt aus, sobald jemand an der Leitstelle sitzt; ohne Einsatzkraft ist keiner unterwegs.
+            if (v.Zustand == "gemeldet" && _leitstelle.Count > 0)
+            {
+                v.Zustand = "unterwegs";
+                v.VorOrt = jetzt.AddSeconds(v.Kraft == "Keine" ? 0 : 30);
+                v.Ende = v.VorOrt.Value.AddSeconds(30);
+            }
+            if (v.Zustand is "unterwegs" or "vorort" && v.Regel == "warten" && tempoMin > 5) { v.Zustand = "gescheitert"; v.Fertig = jetzt; }
+            if (v.Zustand == "unterwegs" && jetzt >= v.VorOrt) v.Zustand = "vorort";
+            if (v.Zustand == "vorort" && jetzt >= v.Ende) { v.Zustand = "fertig"; v.Fertig = jetzt; }
+            if (v.Fertig < jetzt.AddSeconds(-20)) ich.Vorfall = v = null;
+        }
+        var k = ich.Kontrolle;
+        if (k != null && k.Pax < 0 && pax >= 0) k.Pax = pax;
+        if (k != null && k.Bis < jetzt.AddSeconds(-20)) ich.Kontrolle = k = null;
+        // Jeder zehnte Fahrgast fährt ohne Fahrschein und zahlt 60 € erhöhtes Beförderungsentgelt.
+        var ohne = Math.Max(0, k?.Pax ?? 0) / 10;
+        return new
+        {
+            vorfall = v == null ? null : new { id = v.Id, art = v.Art, kraft = v.Kraft, regel = v.Regel, zustand = v.Zustand, vorort = v.VorOrt?.ToString("o"), ende = v.Ende?.ToString("o"), xp = 0L },
+            leitstelleBesetzt = _leitstelle.Count > 0,
+            kontrolle = k == null ? null : new
+            {
+                id = k.Id, zustand = jetzt < k.Bis ? "anbord" : "fertig", rest = (long)Math.Max(0, (k.Bis - jetzt).TotalSeconds), schwarzfahrer = (long)ohne,
+                cent = ohne * 6000L, euro = (ohne * 60).ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("de-DE")), xp = 0L,
+                text = jetzt < k.Bis ? $"Kontrolleure an Bord: {Math.Max(0, k.Pax)} Fahrgäste werden geprüft."
+                    : $"Kontrolle beendet: {ohne} von {Math.Max(0, k.Pax)} ohne Fahrschein, {ohne * 60} € erhöhtes Beförderungsentgelt.",
+            },
+        };
+    }
+
     private object FreundeStand(Konto ich) => new
     {
         freunde = ich.Freunde.OrderBy(n => n).Select(n => _konten[n]).Select(f => new
         {
-            name = f.Name, imRaum = ich.Raum.Length > 0 && f.Raum == ich.Raum, status = "", karte = "",
+            name = f.Name, imRaum = ich.Raum.Length > 0 && f.Raum == ich.Raum, status = Da(f.Name)?.Modus ?? "", karte = Da(f.Name)?.Karte ?? "",
             eingeladen = ich.Raum.Length > 0 && f.Einladungen.Any(e => e.Code == ich.Raum),
         }).ToArray(),
         anfragenRein = _anfragen.Where(a => a.An == ich.Name).Select(a => a.Von).ToArray(),
