@@ -3,7 +3,6 @@ using DorviVex.Launcher.Services;
 namespace DorviVexLauncher.Tests;
 
 /// <summary>Abrechnung und Chronik der Company-Seite gegen einen Server auf 127.0.0.1.</summary>
-[Collection("Backend")]
 public class CompanyAbrechnungTests : LokalerServer
 {
     [Fact]

@@ -6,8 +6,8 @@ namespace DorviVexLauncher.Tests;
 
 /// <summary>
 /// Ein Server auf 127.0.0.1 und freiem Port als Backend des angemeldeten Kontos "Anton" (Schlüssel
-/// "k+1"): er antwortet jeder Anfrage mit _antwort und merkt sich ihren Pfad und Inhalt. Backend und
-/// Konto gelten prozessweit, darum stehen die Klassen, die ihn nutzen, in der Sammlung "Backend".
+/// "k+1"): er antwortet jeder Anfrage mit _antwort und merkt sich ihre Pfade und den letzten Inhalt.
+/// Backend und Konto gelten prozessweit; die Testklassen laufen nacheinander.
 /// </summary>
 public abstract class LokalerServer : IDisposable
 {
@@ -16,6 +16,8 @@ public abstract class LokalerServer : IDisposable
     protected (int Status, string Body) _antwort = (200, "{}");
     protected string _anfrage = "";
     protected string _pfad = "";
+    protected readonly List<string> _anfragen = new();
+    protected readonly string _adresse;
 
     protected LokalerServer()
     {
@@ -23,10 +25,11 @@ public abstract class LokalerServer : IDisposable
         frei.Start();
         var port = ((IPEndPoint)frei.LocalEndpoint).Port;
         frei.Stop();
-        _server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _adresse = $"http://127.0.0.1:{port}";
+        _server.Prefixes.Add(_adresse + "/");
         _server.Start();
         _ = Task.Run(Bedienen);
-        JalbeRo.Backend.BaseUrl = $"http://127.0.0.1:{port}";
+        JalbeRo.Backend.BaseUrl = _adresse;
         JalbeRo.Hosting.KontoGesetzt("Anton", true, "k+1");
     }
 
@@ -38,6 +41,7 @@ public abstract class LokalerServer : IDisposable
             try { k = await _server.GetContextAsync(); } catch { return; }
             using (var r = new StreamReader(k.Request.InputStream, Encoding.UTF8)) _anfrage = r.ReadToEnd();
             _pfad = k.Request.Url!.PathAndQuery;
+            lock (_anfragen) _anfragen.Add(_pfad);
             var daten = Encoding.UTF8.GetBytes(_antwort.Body);
             k.Response.StatusCode = _antwort.Status;
             k.Response.OutputStream.Write(daten, 0, daten.Length);

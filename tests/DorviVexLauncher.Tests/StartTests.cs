@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using DorviVex.Launcher;
 using DorviVex.Launcher.Services;
@@ -13,48 +10,23 @@ namespace DorviVexLauncher.Tests;
 /// <summary>Was MainWindow und App beim Start anstoßen, soweit es ohne WPF läuft: Update-Prüfung,
 /// Seitenwunsch des Clients, Verknüpfung, stille Anmeldung und Patreon-Angaben. Einstellungen und
 /// Schreibtisch liegen in einem eigenen Ordner, die Server antworten von 127.0.0.1.</summary>
-public class StartTests : IDisposable
+public class StartTests : LokalerServer
 {
-    private readonly HttpListener _server = new();
-    private readonly string _adresse;
     private readonly string _ordner = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N"));
     private readonly string? _konfigVorher = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly string? _schreibtischVorher = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR");
-    private readonly string _backendVorher = JalbeRo.Backend.BaseUrl;
     private readonly string _updateVorher = LauncherUpdater.Basis;
     private readonly string _patreonVorher = PatreonAnmeldung.Basis;
-    private string _antwort = "{}";
-    private readonly List<string> _anfragen = new();
 
     public StartTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_ordner, "config"));
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(_ordner, "Schreibtisch"));
-        var frei = new TcpListener(IPAddress.Loopback, 0);
-        frei.Start();
-        _adresse = $"http://127.0.0.1:{((IPEndPoint)frei.LocalEndpoint).Port}";
-        frei.Stop();
-        _server.Prefixes.Add(_adresse + "/");
-        _server.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_server.IsListening)
-            {
-                HttpListenerContext k;
-                try { k = await _server.GetContextAsync(); } catch { return; }
-                lock (_anfragen) _anfragen.Add(k.Request.Url!.PathAndQuery);
-                var daten = Encoding.UTF8.GetBytes(_antwort);
-                k.Response.OutputStream.Write(daten, 0, daten.Length);
-                k.Response.Close();
-            }
-        });
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        _server.Close();
-        JalbeRo.Hosting.KontoGesetzt("");
-        JalbeRo.Backend.BaseUrl = _backendVorher;
+        base.Dispose();
         LauncherUpdater.Basis = _updateVorher;
         PatreonAnmeldung.Basis = _patreonVorher;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _konfigVorher);
@@ -66,7 +38,7 @@ public class StartTests : IDisposable
     public async Task UpdatePruefungFragtDenGewaehltenKanalNurWennEingestellt()
     {
         LauncherUpdater.Kanal = "test";
-        _antwort = """{"version":"99.0.0","notes":"neu"}""";
+        _antwort = (200, """{"version":"99.0.0","notes":"neu"}""");
 
         var aus = await LauncherUpdater.BeimStartAsync(new DorviVex.Launcher.Models.Einstellungen { UpdateBasis = _adresse, UpdatePruefen = false });
         Assert.Null(aus);
@@ -76,7 +48,7 @@ public class StartTests : IDisposable
         Assert.Equal("99.0.0", info!.version);
         Assert.Equal("/launcher/version?key=&kanal=test", Assert.Single(_anfragen));
 
-        _antwort = $$"""{"version":"{{LauncherUpdater.AktuelleFassung}}"}""";
+        _antwort = (200, $$"""{"version":"{{LauncherUpdater.AktuelleFassung}}"}""");
         Assert.Null(await LauncherUpdater.BeimStartAsync(new DorviVex.Launcher.Models.Einstellungen { UpdateBasis = _adresse }));
     }
 
@@ -107,10 +79,10 @@ public class StartTests : IDisposable
     [Fact]
     public async Task StilleAnmeldungMeldetDasKontoDemLauncher()
     {
-        JalbeRo.Backend.BaseUrl = _adresse;
+        JalbeRo.Hosting.KontoGesetzt("");
         JalbeRo.Settings.Save(new Dictionary<string, string>
             { ["remember"] = "1", ["accountuser"] = "Anton", ["passenc"] = JalbeRo.Secret.Protect("geheim1") });
-        _antwort = """{"username":"Anton","mpkey":"k-anton","email":"","zugang":"free"}""";
+        _antwort = (200, """{"username":"Anton","mpkey":"k-anton","email":"","zugang":"free"}""");
         var gemeldet = 0;
         void Melden() => gemeldet++;
         JalbeRo.Hosting.Angemeldet += Melden;
@@ -130,7 +102,7 @@ public class StartTests : IDisposable
     public async Task PatreonAngabenKommenZurGemerktenSitzung()
     {
         PatreonAnmeldung.Basis = _adresse;
-        _antwort = """{"name":"Anton","unterstuetzer":true,"stufe":2}""";
+        _antwort = (200, """{"name":"Anton","unterstuetzer":true,"stufe":2}""");
 
         var konto = await PatreonAnmeldung.AngabenLesenAsync(new DorviVex.Launcher.Models.PatreonKonto { Sitzung = "s 1" });
 

@@ -3,7 +3,6 @@ using DorviVex.Launcher.Services;
 namespace DorviVexLauncher.Tests;
 
 /// <summary>--support-probe und BugClient gegen einen Server auf 127.0.0.1.</summary>
-[Collection("Backend")]
 public class SupportTests : LokalerServer
 {
     private readonly string _ordner = Path.Combine(Path.GetTempPath(), "support-test-" + Guid.NewGuid().ToString("N"));
