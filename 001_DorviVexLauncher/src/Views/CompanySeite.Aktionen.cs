@@ -332,9 +332,14 @@ public partial class CompanySeite
 
     private async void WagenInspektion(object sender, RoutedEventArgs e) => await PflegenAsync(sender, "inspektion", "reparieren");
 
-    // --- Blättern in den Meldungen ---
+    // --- Blättern: Meldungen und Bilanz ---
 
     private void MeldungZurueck(object sender, RoutedEventArgs e) => MeldungenZeigen(_meldungSeite - 1);
 
     private void MeldungWeiter(object sender, RoutedEventArgs e) => MeldungenZeigen(_meldungSeite + 1);
+
+    // Die Bilanz blättert vor in ältere abgeschlossene Wochen und zurück zur jüngsten.
+    private void BilanzVor(object sender, RoutedEventArgs e) => BilanzZeigen(_bilanzSeite + 1);
+
+    private void BilanzZurueck(object sender, RoutedEventArgs e) => BilanzZeigen(_bilanzSeite - 1);
 }
