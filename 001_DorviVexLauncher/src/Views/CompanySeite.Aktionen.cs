@@ -32,12 +32,11 @@ public partial class CompanySeite
     // sagt die Meldezeile das. Für Knöpfe in Zeilen, die für jeden gleich aussehen.
     private bool Darf(string recht, bool auchWerkstatt = false)
     {
-        var b = _stand?.Betrieb;
-        if (b is null || _stand?.DarfAendern != true) return false;
+        if (_stand?.Betrieb is not { } b) return false;
         string ich = _stand.Nutzer ?? "";
         string rolle = b.Mitglieder?.FirstOrDefault(m => m.Name == ich)?.Rolle ?? "fahrer";
         bool inhaber = string.Equals(b.Inhaber, ich, StringComparison.OrdinalIgnoreCase);
-        if (Recht(b, rolle, inhaber, recht, inhaber || rolle == "dispo" || (auchWerkstatt && rolle == "werkstatt"))) return true;
+        if (_stand.DarfAendern && Recht(b, rolle, inhaber, recht, inhaber || rolle == "dispo" || (auchWerkstatt && rolle == "werkstatt"))) return true;
         Melden(Sprache.T("Dafür fehlt dir das Recht."), false);
         return false;
     }
