@@ -359,7 +359,7 @@ public partial class MainForm : Form
     {
         if (IsDisposed || fc != _funkClient) return;
         FunkWegFuehren(fc, fc.LsCallFrom.Length > 0);
-        _overlay?.SetNahfunkState(fc.NahfunkOn);
+        _overlay?.SetNahfunkState(Funkstrecke.OffenAn);
         UpdateOverlayVisibility();
     }
 
@@ -381,17 +381,59 @@ public partial class MainForm : Form
         return vorn || DateTime.UtcNow - _omsiVornZuletzt < TimeSpan.FromSeconds(1.5);
     }
 
+    /// <summary>Das Overlay anlegen und fuer einen Augenblick zeigen, damit zu sehen ist, was ihm
+    /// gerade gemeldet wird - auch ohne Verbindung.</summary>
     private void EnsureOverlay()
+    {
+        OverlayAnlegen();
+        _overlayHaltenBis = DateTime.UtcNow.AddSeconds(3);
+        if (!_overlay!.Visible) _overlay.Show();
+    }
+
+    DateTime _overlayHaltenBis;
+
+    private void OverlayAnlegen()
     {
         if (_overlay != null && !_overlay.IsDisposed) return;
         _overlay = new OverlayForm();
         _overlay.OnNahfunk += ToggleNahfunk;
         _overlay.OnLivekarte += ToggleLivekarte;
+        FunkAnschliessen(_overlay, () => _funkClient);
         var flaeche = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 720);
         _overlay.Location = new Point(flaeche.Right - _overlay.Width - 16, flaeche.Top + 120);
         _overlay.SetEinzelspieler(_engine.Einzel);
         _overlay.SetNahfunkState(Funkstrecke.OffenAn);
         _overlay.SetLivekarteState(_karteGewuenscht && _livekarte is { IsDisposed: false });
+    }
+
+    /// <summary>Die Knoepfe des Overlays an den Funk: jeder Klick ruft den FunkClient. Dass ein Ziel
+    /// besetzt ist, meldet der FunkClient nur waehrend seines Changed-Ereignisses - das merkt sich der Ruf.</summary>
+    internal static void FunkAnschliessen(OverlayForm o, Func<FunkClient?> funk)
+    {
+        async void Rufen(Func<FunkClient, Task> ruf, Func<FunkClient, string> besetzt)
+        {
+            if (funk() is not { } f) return;
+            bool warBesetzt = false;
+            void Merken() => warBesetzt |= f.Note == "besetzt";
+            f.Changed += Merken;
+            try { await ruf(f); }
+            finally { f.Changed -= Merken; }
+            if (warBesetzt) o.SetStatus(besetzt(f));
+        }
+        o.OnAnrufen += name => Rufen(f => f.Call(name), _ => Loc.T("Ziel ist besetzt"));
+        o.OnLeitstelle += unfall => Rufen(f => f.CallLeitstelle(unfall),
+            f => Loc.T(f.LeitstelleBesetzt ? "Ziel ist besetzt" : "Leitstelle nicht besetzt – keine Meldung möglich"));
+        // ein Ruf der Leitstelle kommt, solange der eigene Anruf ruht
+        o.OnAnnehmen += () => { if (funk() is { } f) _ = f.State == "idle" ? f.AcceptLeitstelle() : f.Accept(); };
+        o.OnAblehnen += () => { if (funk() is { } f) _ = f.State == "idle" ? f.DeclineLeitstelle() : f.Decline(); };
+        o.OnAuflegen += () => _ = funk()?.Hangup();
+        o.OnStumm += () => { if (funk() is { } f) _ = f.SetMute(!f.SelfMuted); };
+        o.OnQuittung += async ok =>
+        {
+            if (funk() is not { } f) return;
+            await f.Quittieren(ok);
+            o.SetStatus(Loc.T(ok ? "Quittung gesendet: Verstanden" : "Quittung gesendet: Rückfrage"));
+        };
     }
 
     private void UpdateOverlayVisibility()
@@ -400,16 +442,26 @@ public partial class MainForm : Form
         // was der Funk selbst aufmacht, macht er auch wieder zu
         _funkEnabled = _wecker.Schritt(_funkEnabled, FunkAnlass());
         UpdateFunkButton();
+        if (f != null)
+        {
+            // Karte und Linie aus dem Spiel: Nachrichten "Linie: NN" finden so ihren Fahrer; leer = Launcher
+            f.Karte = _engine.Running ? _engine.AktuelleKarte : "";
+            f.MeineLinie = _engine.Running ? _engine.Kopf.Linie ?? "" : "";
+        }
         bool gespraech = f != null && f.State != "idle";
         bool zeigen = OverlayZeigen(_engine.Running, gespraech, _funkEnabled, OmsiVorn());
         if (zeigen)
         {
-            EnsureOverlay();
+            OverlayAnlegen();
             _overlay!.SetEinzelspieler(_engine.Einzel);
             if (f != null) _overlay.SetAmLeitstellenplatz(f.AmLeitstellenplatz);
             if (!_overlay.Visible) _overlay.Show();
         }
-        else if (_overlay is { IsDisposed: false, Visible: true }) _overlay.Hide();
+        else if (_overlay is { IsDisposed: false, Visible: true } && DateTime.UtcNow >= _overlayHaltenBis) _overlay.Hide();
+        if (_overlay is not { IsDisposed: false } o) return;
+        if (f != null) o.SetFunk(f);
+        var sprecher = _engine.FunkSprecher();
+        o.SetSpieler(_engine.FunkPlayers().Select(p => p.Item1), sprecher);
     }
 
     /// <summary>Rauschen im Gespraech nach Entfernung, Knistern beim offenen Funk, Klingeln beim Ruf.</summary>

@@ -5,9 +5,10 @@ using System.Windows.Forms;
 
 namespace JalbeRo;
 
-// Das Funk-Overlay ueber OMSI: eine Statuszeile und die beiden Schalter "Offener Funk" und
-// "Livekarte". Ein Klick auf einen Schalter geht als Ereignis an das Hauptfenster, das
-// umschaltet und den neuen Zustand zurueckmeldet - das Overlay selbst schaltet nichts.
+// Das Funk-Overlay ueber OMSI: eine Statuszeile, die Schalter "Offener Funk", "Livekarte" und
+// "Stumm", darunter Anruf, Spieler online, Leitstelle, Quittung und Postfach. Ein Klick geht als
+// Ereignis an das Hauptfenster, das den Funk schaltet und den neuen Zustand zurueckmeldet - das
+// Overlay selbst schaltet nichts.
 public sealed class OverlayForm : Form
 {
     /// <summary>Eine Zeile der Fahrtenliste: wann gefahren, und welche Linie oder welcher Grund.</summary>
@@ -17,15 +18,40 @@ public sealed class OverlayForm : Form
     public event Action? OnNahfunk;
     /// <summary>Klick auf den Schalter "Livekarte".</summary>
     public event Action? OnLivekarte;
+    /// <summary>Klick auf "Stumm", "Annehmen", "Ablehnen" und "Auflegen".</summary>
+    public event Action? OnStumm, OnAnnehmen, OnAblehnen, OnAuflegen;
+    /// <summary>Den ausgewaehlten Spieler anfunken.</summary>
+    public event Action<string>? OnAnrufen;
+    /// <summary>Die Leitstelle rufen: Sprechwunsch (false) oder Unfall (true).</summary>
+    public event Action<bool>? OnLeitstelle;
+    /// <summary>Die laufende Meldung quittieren: verstanden (true) oder Rueckfrage (false).</summary>
+    public event Action<bool>? OnQuittung;
 
-    const int Breite = 300, KopfH = 30, StatusH = 26, SchalterH = 30, Rand = 10;
-    private readonly Font _kopf = Th.Semi(10f), _text = Th.UI(9f), _pille = Th.Semi(8f);
+    const int Breite = 300, KopfH = 30, StatusH = 26, SchalterH = 30, Rand = 10, KnopfH = 28, ZeileH = 20;
+    const int SpielerZeilen = 4, PostZeilen = 6, PostZeileH = 16;
+    const int RufY = KopfH + StatusH + 3 * SchalterH + 4, SpielerY = RufY + 22 + KnopfH + 6,
+        LsY = SpielerY + ZeileH * (SpielerZeilen + 1) + 4, QuY = LsY + 22 + KnopfH + 6, PostY = QuY + 2 * ZeileH + KnopfH + 6;
+    private readonly Font _kopf = Th.Semi(10f), _text = Th.UI(9f), _pille = Th.Semi(8f), _klein = Th.UI(8f);
     private string _status = "";
     private bool _einzel, _nahfunk, _amLs, _karte;
+    // der Funk, wie ihn das Hauptfenster zuletzt gemeldet hat
+    private string _ruf = "idle", _rolle = "", _anderer = "", _lsVon = "", _quittung = "", _auswahl = "";
+    private bool _stumm, _unfall, _lsBesetzt = true;
+    private FunkClient.Nachricht[] _post = Array.Empty<FunkClient.Nachricht>();
+    private string[] _spieler = Array.Empty<string>();
+    private ICollection<string> _sprecher = Array.Empty<string>();
 
     // Die Schalterflaechen stehen fest, damit Klicks auch vor dem ersten Zeichnen treffen
     private static readonly Rectangle RNahfunk = new(Rand, KopfH + StatusH, Breite - 2 * Rand, SchalterH);
     private static readonly Rectangle RKarte = new(Rand, KopfH + StatusH + SchalterH, Breite - 2 * Rand, SchalterH);
+    private static readonly Rectangle RStumm = new(Rand, KopfH + StatusH + 2 * SchalterH, Breite - 2 * Rand, SchalterH);
+    internal static readonly Rectangle RRuf = Zeile(RufY, 22), RRufKnopf = Zeile(RufY + 22, KnopfH),
+        RSpieler = Zeile(SpielerY + ZeileH, ZeileH * SpielerZeilen), RLs = Zeile(LsY, 22), RLsKnopf = Zeile(LsY + 22, KnopfH),
+        RQuittung = Zeile(QuY + ZeileH, ZeileH), RQuKnopf = Zeile(QuY + 2 * ZeileH, KnopfH);
+
+    static Rectangle Zeile(int y, int h) => new(Rand, y, Breite - 2 * Rand, h);
+    /// <summary>Die linke oder rechte Haelfte einer Knopfzeile.</summary>
+    internal static Rectangle Halb(Rectangle r, bool rechts) => new(rechts ? r.X + r.Width / 2 + 3 : r.X, r.Y, r.Width / 2 - 3, r.Height);
 
     public OverlayForm()
     {
@@ -36,7 +62,7 @@ public sealed class OverlayForm : Form
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.Manual;
         BackColor = Th.Card;
-        Size = new Size(Breite, KopfH + StatusH + 2 * SchalterH + Rand);
+        Size = new Size(Breite, PostY + ZeileH + PostZeilen * PostZeileH + Rand);
     }
 
     protected override bool ShowWithoutActivation => true;
@@ -47,10 +73,62 @@ public sealed class OverlayForm : Form
     }
 
     public void SetStatus(string text) { _status = text ?? ""; Invalidate(); }
+    internal string Status => _status;
     public void SetEinzelspieler(bool an) { _einzel = an; Invalidate(); }
     public void SetNahfunkState(bool an) { _nahfunk = an; Invalidate(); }
     public void SetAmLeitstellenplatz(bool an) { _amLs = an; Invalidate(); }
     public void SetLivekarteState(bool an) { _karte = an; Invalidate(); }
+
+    /// <summary>Den Stand des Funks uebernehmen; endet ein Gespraech, steht "Funkspruch beendet" in der Statuszeile.</summary>
+    public void SetFunk(FunkClient f)
+    {
+        if (_ruf != "idle" && f.State == "idle") _status = Loc.T("Funkspruch beendet");
+        (_ruf, _rolle, _anderer, _lsVon, _unfall) = (f.State, f.Role, f.Other, f.LsCallFrom, f.CallUnfall);
+        (_stumm, _lsBesetzt, _quittung) = (f.SelfMuted, f.LeitstelleBesetzt, f.QuittungAnzeige);
+        _post = f.Postfach.ToArray();
+        Invalidate();
+    }
+
+    /// <summary>Die Spieler online zum Anfunken; wer gerade spricht, steht hervorgehoben.</summary>
+    public void SetSpieler(IEnumerable<string> namen, ICollection<string> sprecher)
+    {
+        var neu = namen.ToArray();
+        if (neu.SequenceEqual(_spieler) && sprecher.SequenceEqual(_sprecher)) return;
+        (_spieler, _sprecher) = (neu, sprecher);
+        Invalidate();
+    }
+
+    /// <summary>Ein Ruf an mich - von einem Spieler oder von der Leitstelle.</summary>
+    bool Klingelt => (_ruf == "ringing" && _rolle == "callee") || (_ruf == "idle" && _lsVon.Length > 0);
+
+    /// <summary>Was im Funk gerade laeuft, in einer Zeile.</summary>
+    internal string RufText() =>
+        _ruf == "idle" ? (_lsVon.Length > 0 ? string.Format(Loc.T("{0} funkt dich an"), _lsVon) : Loc.T("Bereit"))
+        : _ruf == "ringing" && _rolle == "callee" ? string.Format(Loc.T("{0} funkt dich an"), _anderer)
+        : _ruf == "ringing" && string.Equals(_anderer, "Leitstelle", StringComparison.OrdinalIgnoreCase)
+            ? Loc.T(_unfall ? "Unfall gemeldet — Leitstelle informiert" : "Sprechwunsch gesendet — warte auf Leitstelle")
+        : _ruf == "ringing" ? string.Format(Loc.T("Rufe {0} …"), _anderer)
+        : string.Format(Loc.T("Funk mit {0}"), _anderer);
+
+    /// <summary>Die Knoepfe unter der Rufzeile: links und rechts ("" = keiner).</summary>
+    internal (string links, string rechts) RufKnoepfe() =>
+        Klingelt ? ("Annehmen", "Ablehnen") : _ruf != "idle" ? ("Auflegen", "") : ("Spieler anfunken", "");
+
+    /// <summary>Die letzten Leitstellennachrichten, neueste zuerst, mit ihrer Quittung.</summary>
+    internal List<string> PostfachZeilen()
+    {
+        var zeilen = new List<string>();
+        int nr = 0;
+        foreach (var n in _post.Reverse().Take(3))
+        {
+            zeilen.Add(string.Format(Loc.T("Nachricht {0}"), ++nr) + " · " + n.Zeit.ToString("HH:mm") + " · " + Loc.T(n.Von));
+            zeilen.Add(Loc.Satz(n.Text));
+            if (n.Quittung.Length > 0)
+                zeilen.Add(Loc.T(n.Quittung == "ok" ? "Verstanden - Nachricht bestätigt." : "Nicht verstanden - Rückfrage gestellt."));
+        }
+        if (zeilen.Count == 0) zeilen.Add(Loc.T("(keine Nachrichten)"));
+        return zeilen;
+    }
 
     /// <summary>Warum der offene Funk gerade nicht zu schalten ist - leer, wenn er es ist.
     /// Im Singleplayer gibt es niemanden zum Funken, am Leitstellenplatz geht der Funk an die Leitstelle.</summary>
@@ -77,6 +155,52 @@ public sealed class OverlayForm : Form
         bool gesperrt = NahfunkGesperrt(_einzel, _amLs).Length > 0;
         Schalter(g, RNahfunk, Loc.T("Offener Funk"), NahfunkAnzeige(_einzel, _amLs, _nahfunk), gesperrt);
         Schalter(g, RKarte, Loc.T("Livekarte"), _karte, false);
+        Schalter(g, RStumm, Loc.T("Stumm"), _stumm, false);
+
+        Zeichne(g, RufText(), _kopf, RRuf, Klingelt ? Th.Accent : Th.Text);
+        var (links, rechts) = RufKnoepfe();
+        Knopf(g, Halb(RRufKnopf, false), links, links == "Spieler anfunken" && _auswahl.Length == 0, Klingelt);
+        if (rechts.Length > 0) Knopf(g, Halb(RRufKnopf, true), rechts, false, false);
+
+        Zeichne(g, Loc.T("Spieler online"), _text, Zeile(SpielerY, ZeileH), Th.Muted);
+        if (_spieler.Length == 0) Zeichne(g, Loc.T("(keine Mitspieler)"), _text, Zeile(RSpieler.Y, ZeileH), Th.GesperrtText);
+        for (int i = 0; i < Math.Min(_spieler.Length, SpielerZeilen); i++)
+        {
+            var r = Zeile(RSpieler.Y + i * ZeileH, ZeileH);
+            if (_spieler[i] == _auswahl) Th.Fill(g, r, 4, Th.Hover, Th.Hover);
+            Zeichne(g, _spieler[i], _text, new Rectangle(r.X + 6, r.Y, r.Width - 6, r.Height),
+                _sprecher.Contains(_spieler[i]) ? Th.Accent : Th.Text);
+        }
+
+        bool frei = _ruf == "idle";
+        Zeichne(g, Loc.T("Leitstelle rufen"), _text, RLs, Th.Muted);
+        var pille = new Rectangle(RLs.Right - 70, RLs.Y + 1, 70, 18);
+        Th.Fill(g, pille, 9, _lsBesetzt ? Th.Accent : Th.Input, Th.Line);
+        TextRenderer.DrawText(g, Loc.T(_lsBesetzt ? "Besetzt" : "Offline"), _pille, pille, _lsBesetzt ? Color.White : Th.Muted,
+            TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        Knopf(g, Halb(RLsKnopf, false), "Sprechwunsch", !frei, false);
+        Knopf(g, Halb(RLsKnopf, true), "Unfall", !frei, false);
+
+        Zeichne(g, Loc.T("Quittung an Leitstelle"), _text, Zeile(QuY, ZeileH), Th.Muted);
+        Zeichne(g, _quittung, _text, RQuittung, Th.Text);
+        Knopf(g, Halb(RQuKnopf, false), "Verstanden", _quittung.Length == 0, _quittung.Length > 0);
+        Knopf(g, Halb(RQuKnopf, true), "Nicht verstanden", _quittung.Length == 0, false);
+
+        Zeichne(g, Loc.T("Postfach — letzte Leitstellennachrichten"), _text, Zeile(PostY, ZeileH), Th.Muted);
+        var post = PostfachZeilen();
+        for (int i = 0; i < Math.Min(post.Count, PostZeilen); i++)
+            Zeichne(g, post[i], _klein, Zeile(PostY + ZeileH + i * PostZeileH, PostZeileH), Th.Text);
+    }
+
+    void Zeichne(Graphics g, string text, Font schrift, Rectangle r, Color farbe) =>
+        TextRenderer.DrawText(g, text, schrift, r, farbe, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+
+    /// <summary>Ein Knopf mit seinem deutschen Namen; betont steht er in der Akzentfarbe.</summary>
+    void Knopf(Graphics g, Rectangle r, string name, bool gesperrt, bool betont)
+    {
+        Th.Fill(g, r, 6, betont ? Th.Accent : Th.Input, betont ? Th.AccentHot : Th.Line);
+        TextRenderer.DrawText(g, Loc.T(name), _text, r, gesperrt ? Th.GesperrtText : betont ? Color.White : Th.Text,
+            TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
     }
 
     void Schalter(Graphics g, Rectangle r, string name, bool an, bool gesperrt)
@@ -98,8 +222,9 @@ public sealed class OverlayForm : Form
     }
 
     // Ein gesperrter Schalter nennt nur seinen Grund in der Statuszeile
-    void Klick(Point p)
+    internal void Klick(Point p)
     {
+        bool frei = _ruf == "idle", links = p.X < Breite / 2;
         if (RNahfunk.Contains(p))
         {
             string grund = NahfunkGesperrt(_einzel, _amLs);
@@ -107,11 +232,27 @@ public sealed class OverlayForm : Form
             else OnNahfunk?.Invoke();
         }
         else if (RKarte.Contains(p)) OnLivekarte?.Invoke();
+        else if (RStumm.Contains(p)) OnStumm?.Invoke();
+        else if (RRufKnopf.Contains(p))
+        {
+            if (Klingelt) (links ? OnAnnehmen : OnAblehnen)?.Invoke();
+            else if (!frei) { if (links) OnAuflegen?.Invoke(); }
+            else if (links && _auswahl.Length > 0) OnAnrufen?.Invoke(_auswahl);
+        }
+        else if (RSpieler.Contains(p))
+        {
+            int i = (p.Y - RSpieler.Y) / ZeileH;
+            if (i >= _spieler.Length) return;
+            _auswahl = _spieler[i];
+            SetStatus(string.Format(Loc.T("{0} ausgewählt"), _auswahl));
+        }
+        else if (RLsKnopf.Contains(p)) { if (frei) OnLeitstelle?.Invoke(!links); }
+        else if (RQuKnopf.Contains(p)) { if (_quittung.Length > 0) OnQuittung?.Invoke(links); }
     }
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) { _kopf.Dispose(); _text.Dispose(); _pille.Dispose(); }
+        if (disposing) { _kopf.Dispose(); _text.Dispose(); _pille.Dispose(); _klein.Dispose(); }
         base.Dispose(disposing);
     }
 

@@ -257,7 +257,7 @@ public sealed class Server : IDisposable
             case "/mute": F(S("user")).Mute = B("on"); return (200, ok);
             case "/broadcast":
             {
-                var n = new Nachricht { Id = ++_naechsteId, Von = S("from"), Text = S("text"), Zeit = DateTime.UtcNow };
+                var n = new Nachricht { Id = ++_naechsteId, Von = S("from"), Text = S("text"), An = S("an"), Zeit = DateTime.UtcNow };
                 _nachrichten.Add(n);
                 _durchsage = (n.Von, n.Text);
                 return (200, new { ok = true, id = n.Id });

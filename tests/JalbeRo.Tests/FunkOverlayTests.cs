@@ -1,0 +1,132 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Net.Http;
+using System.Net.Http.Json;
+using JalbeRo;
+using static JalbeRo.Tests.Testhilfe;
+
+namespace JalbeRo.Tests;
+
+/// <summary>Das Funk-Overlay, wie das Hauptfenster es an den FunkClient anschliesst, mit zwei
+/// Fahrern am Stand-in-Spielserver: Anruf, Nachricht an eine Linie, Quittung und Unfallmeldung.</summary>
+[Collection("Sprache und Konto")]
+public sealed class FunkOverlayTests : IDisposable
+{
+    readonly Spielserver.Server _server = SpielserverStarten().server;
+    readonly List<FunkClient> _funk = new();
+    readonly bool _autoInstall = System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall;
+
+    // Ohne Nachrichtenschleife darf das Overlay den Test nicht auf den WinForms-Kontext setzen,
+    // sonst kaeme kein await mehr zurueck.
+    public FunkOverlayTests() => System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+
+    public void Dispose()
+    {
+        foreach (var f in _funk) f.Stop();
+        _server.Dispose();
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = _autoInstall;
+    }
+
+    static Point Mitte(Rectangle r) => new(r.X + r.Width / 2, r.Y + r.Height / 2);
+    static readonly Point Links = Mitte(OverlayForm.Halb(OverlayForm.RRufKnopf, false));
+
+    static async Task Warten(Func<bool> bis)
+    {
+        for (var uhr = Stopwatch.StartNew(); !bis(); await Task.Delay(50))
+            Assert.True(uhr.ElapsedMilliseconds < 15000, "Zeit abgelaufen");
+    }
+
+    /// <summary>Ein angemeldeter Fahrer: sein FunkClient laeuft, das Overlay haengt daran wie im
+    /// Hauptfenster. Fertig, wenn die erste Abfrage beim Server war (Leitstelle dort nicht besetzt).</summary>
+    async Task<(FunkClient f, OverlayForm o)> Fahrer(string name, bool anmelden = true)
+    {
+        var key = anmelden ? (await Backend.RegisterAsync(name, "geheim123", name + "@example.org")).acc!.MpKey : "";
+        var f = new FunkClient(Backend.BaseUrl, name, key);
+        var o = new OverlayForm();
+        MainForm.FunkAnschliessen(o, () => f);
+        _funk.Add(f);
+        f.Start();
+        await Warten(() => !f.LeitstelleBesetzt);
+        o.SetFunk(f);
+        return (f, o);
+    }
+
+    /// <summary>So schreibt die Leitstelle (Weboberflaeche) eine Nachricht an einen Fahrer oder eine Linie.</summary>
+    static async Task Leitstelle(string an, string text)
+    {
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync(Backend.BaseUrl + "/funk/broadcast", new { from = "Leitstelle", text, an })).EnsureSuccessStatusCode();
+    }
+
+    [Fact]
+    public async Task Anruf_angenommen_beide_sehen_Gespraech_und_Ende()
+    {
+        var (anna, annaO) = await Fahrer("anna");
+        var (bernd, berndO) = await Fahrer("bernd");
+        annaO.SetSpieler(new[] { "bernd" }, new string[0]);
+        annaO.Klick(new Point(40, OverlayForm.RSpieler.Y + 5));
+        Assert.Equal(string.Format(Loc.T("{0} ausgewählt"), "bernd"), annaO.Status);
+        annaO.Klick(Links);
+        await Warten(() => bernd.State == "ringing");
+        berndO.SetFunk(bernd);
+        Assert.Equal(string.Format(Loc.T("{0} funkt dich an"), "anna"), berndO.RufText());
+
+        berndO.Klick(Links);
+        await Warten(() => anna.State == "active" && bernd.State == "active");
+        annaO.SetFunk(anna);
+        berndO.SetFunk(bernd);
+        Assert.Equal(string.Format(Loc.T("Funk mit {0}"), "bernd"), annaO.RufText());
+        Assert.Equal(string.Format(Loc.T("Funk mit {0}"), "anna"), berndO.RufText());
+        Assert.Equal(("Auflegen", ""), berndO.RufKnoepfe());
+
+        annaO.Klick(Links);
+        await Warten(() => anna.State == "idle" && bernd.State == "idle");
+        annaO.SetFunk(anna);
+        berndO.SetFunk(bernd);
+        Assert.Equal(Loc.T("Funkspruch beendet"), annaO.Status);
+        Assert.Equal(Loc.T("Funkspruch beendet"), berndO.Status);
+    }
+
+    [Fact]
+    public async Task Nachricht_an_eine_Linie_erreicht_nur_deren_Fahrer()
+    {
+        var (anna, annaO) = await Fahrer("anna");
+        var (bernd, _) = await Fahrer("bernd");
+        // wie das Hauptfenster sie aus dem Spiel setzt
+        anna.MeineLinie = "12";
+        bernd.MeineLinie = "7";
+        await Leitstelle("Linie: 12", "Umleitung: bitte der ausgeschilderten Strecke folgen, Haltestellen entfallen.");
+        await Leitstelle("", "An alle");
+        await Warten(() => anna.Postfach.Count == 2 && bernd.Postfach.Count == 1);
+        Assert.Equal("An alle", bernd.Postfach[0].Text);
+        annaO.SetFunk(anna);
+        Assert.Contains(Loc.Satz("Umleitung: bitte der ausgeschilderten Strecke folgen, Haltestellen entfallen."), annaO.PostfachZeilen());
+    }
+
+    [Fact]
+    public async Task Quittung_geht_an_den_Server()
+    {
+        var (anna, annaO) = await Fahrer("anna");
+        await Leitstelle("anna", "Bitte Fahrzeugzustand prüfen und Kurs im Launcher bestätigen.");
+        await Warten(() => anna.QuittungLaeuft);
+        annaO.SetFunk(anna);
+        annaO.Klick(Mitte(OverlayForm.Halb(OverlayForm.RQuKnopf, false)));
+        await Warten(() => annaO.Status == Loc.T("Quittung gesendet: Verstanden"));
+
+        // nach einem Neustart kommt das Postfach neu vom Server, mit seiner Quittung
+        var (neu, neuO) = await Fahrer("anna", anmelden: false);
+        await Warten(() => neu.Postfach.Count == 1);
+        neuO.SetFunk(neu);
+        Assert.Contains(Loc.T("Verstanden - Nachricht bestätigt."), neuO.PostfachZeilen());
+        Assert.False(neu.QuittungLaeuft);
+    }
+
+    [Fact]
+    public async Task Unfallmeldung_geht_an_den_Server_und_nennt_seine_Antwort()
+    {
+        var (_, annaO) = await Fahrer("anna");
+        annaO.Klick(Mitte(OverlayForm.Halb(OverlayForm.RLsKnopf, true)));
+        // der Stand-in hat keine Leitstelle besetzt und weist den Ruf ab
+        await Warten(() => annaO.Status == Loc.T("Leitstelle nicht besetzt – keine Meldung möglich"));
+    }
+}
