@@ -391,6 +391,7 @@ public partial class MainForm : Form
     }
 
     DateTime _overlayHaltenBis;
+    bool _gespraechZuletzt;
 
     private void OverlayAnlegen()
     {
@@ -449,6 +450,9 @@ public partial class MainForm : Form
             f.MeineLinie = _engine.Running ? _engine.Kopf.Linie ?? "" : "";
         }
         bool gespraech = f != null && f.State != "idle";
+        // nach dem Gespraech bleibt das Overlay einen Augenblick stehen: "Funkspruch beendet"
+        if (_gespraechZuletzt && !gespraech) _overlayHaltenBis = DateTime.UtcNow.AddSeconds(3);
+        _gespraechZuletzt = gespraech;
         bool zeigen = OverlayZeigen(_engine.Running, gespraech, _funkEnabled, OmsiVorn());
         if (zeigen)
         {

@@ -30,7 +30,7 @@ public sealed class OverlayForm : Form
     const int Breite = 300, KopfH = 30, StatusH = 26, SchalterH = 30, Rand = 10, KnopfH = 28, ZeileH = 20;
     const int SpielerZeilen = 4, PostZeilen = 6, PostZeileH = 16;
     const int RufY = KopfH + StatusH + 3 * SchalterH + 4, SpielerY = RufY + 22 + KnopfH + 6,
-        LsY = SpielerY + ZeileH * (SpielerZeilen + 1) + 4, QuY = LsY + 22 + KnopfH + 6, PostY = QuY + 2 * ZeileH + KnopfH + 6;
+        LsY = SpielerY + ZeileH * (SpielerZeilen + 1) + 4, QuY = LsY + 22 + KnopfH + 6, PostY = QuY + ZeileH + 2 * PostZeileH + KnopfH + 8;
     private readonly Font _kopf = Th.Semi(10f), _text = Th.UI(9f), _pille = Th.Semi(8f), _klein = Th.UI(8f);
     private string _status = "";
     private bool _einzel, _nahfunk, _amLs, _karte;
@@ -47,7 +47,7 @@ public sealed class OverlayForm : Form
     private static readonly Rectangle RStumm = new(Rand, KopfH + StatusH + 2 * SchalterH, Breite - 2 * Rand, SchalterH);
     internal static readonly Rectangle RRuf = Zeile(RufY, 22), RRufKnopf = Zeile(RufY + 22, KnopfH),
         RSpieler = Zeile(SpielerY + ZeileH, ZeileH * SpielerZeilen), RLs = Zeile(LsY, 22), RLsKnopf = Zeile(LsY + 22, KnopfH),
-        RQuittung = Zeile(QuY + ZeileH, ZeileH), RQuKnopf = Zeile(QuY + 2 * ZeileH, KnopfH);
+        RQuittung = Zeile(QuY + ZeileH, 2 * PostZeileH), RQuKnopf = Zeile(QuY + ZeileH + 2 * PostZeileH + 2, KnopfH);
 
     static Rectangle Zeile(int y, int h) => new(Rand, y, Breite - 2 * Rand, h);
     /// <summary>Die linke oder rechte Haelfte einer Knopfzeile.</summary>
@@ -82,7 +82,9 @@ public sealed class OverlayForm : Form
     /// <summary>Den Stand des Funks uebernehmen; endet ein Gespraech, steht "Funkspruch beendet" in der Statuszeile.</summary>
     public void SetFunk(FunkClient f)
     {
-        if (_ruf != "idle" && f.State == "idle") _status = Loc.T("Funkspruch beendet");
+        // ein neuer Stand des Anrufs loest die letzte Meldung ab
+        if ((f.State, f.Role, f.Other, f.LsCallFrom) != (_ruf, _rolle, _anderer, _lsVon))
+            _status = _ruf != "idle" && f.State == "idle" ? Loc.T("Funkspruch beendet") : "";
         (_ruf, _rolle, _anderer, _lsVon, _unfall) = (f.State, f.Role, f.Other, f.LsCallFrom, f.CallUnfall);
         (_stumm, _lsBesetzt, _quittung) = (f.SelfMuted, f.LeitstelleBesetzt, f.QuittungAnzeige);
         _post = f.Postfach.ToArray();
@@ -182,7 +184,7 @@ public sealed class OverlayForm : Form
         Knopf(g, Halb(RLsKnopf, true), "Unfall", !frei, false);
 
         Zeichne(g, Loc.T("Quittung an Leitstelle"), _text, Zeile(QuY, ZeileH), Th.Muted);
-        Zeichne(g, _quittung, _text, RQuittung, Th.Text);
+        TextRenderer.DrawText(g, _quittung, _klein, RQuittung, Th.Text, TextFormatFlags.NoPadding | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
         Knopf(g, Halb(RQuKnopf, false), "Verstanden", _quittung.Length == 0, _quittung.Length > 0);
         Knopf(g, Halb(RQuKnopf, true), "Nicht verstanden", _quittung.Length == 0, false);
 
