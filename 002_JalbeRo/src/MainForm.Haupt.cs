@@ -464,8 +464,7 @@ public partial class MainForm : Form
         else if (_overlay is { IsDisposed: false, Visible: true } && DateTime.UtcNow >= _overlayHaltenBis) _overlay.Hide();
         if (_overlay is not { IsDisposed: false } o) return;
         if (f != null) o.SetFunk(f);
-        var sprecher = _engine.FunkSprecher();
-        o.SetSpieler(_engine.FunkPlayers().Select(p => p.Item1), sprecher);
+        o.SetSpieler(_engine.FunkPlayers().Select(p => p.Item1), _engine.FunkSprecher());
     }
 
     /// <summary>Rauschen im Gespraech nach Entfernung, Knistern beim offenen Funk, Klingeln beim Ruf.</summary>
