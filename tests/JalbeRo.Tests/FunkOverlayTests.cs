@@ -37,7 +37,7 @@ public sealed class FunkOverlayTests : IDisposable
     }
 
     /// <summary>Ein angemeldeter Fahrer: sein FunkClient laeuft, das Overlay haengt daran wie im
-    /// Hauptfenster. Fertig, wenn die erste Abfrage beim Server war (Leitstelle dort nicht besetzt).</summary>
+    /// Hauptfenster. Fertig, wenn die erste Abfrage beim Server war (sie meldet immer etwas Neues).</summary>
     async Task<(FunkClient f, OverlayForm o)> Fahrer(string name, bool anmelden = true)
     {
         var key = anmelden ? (await Backend.RegisterAsync(name, "geheim123", name + "@example.org")).acc!.MpKey : "";
@@ -45,17 +45,27 @@ public sealed class FunkOverlayTests : IDisposable
         var o = new OverlayForm();
         MainForm.FunkAnschliessen(o, () => f);
         _funk.Add(f);
+        bool gemeldet = false;
+        f.Changed += () => gemeldet = true;
         f.Start();
-        await Warten(() => !f.LeitstelleBesetzt);
+        await Warten(() => gemeldet);
         o.SetFunk(f);
         return (f, o);
+    }
+
+    /// <summary>Setzt "disponent" an den Leitstellenplatz des Stand-ins.</summary>
+    async Task<FunkClient> Disponent()
+    {
+        var (f, _) = await Fahrer("disponent");
+        _server.Befehl("leitstelle disponent");
+        return f;
     }
 
     /// <summary>So schreibt die Leitstelle (Weboberflaeche) eine Nachricht an einen Fahrer oder eine Linie.</summary>
     static async Task Leitstelle(string an, string text)
     {
         using var http = new HttpClient();
-        (await http.PostAsJsonAsync(Backend.BaseUrl + "/funk/broadcast", new { from = "Leitstelle", text, an })).EnsureSuccessStatusCode();
+        (await http.PostAsJsonAsync(Backend.BaseUrl + "/funk/broadcast", new { from = "disponent", text, an })).EnsureSuccessStatusCode();
     }
 
     [Fact]
@@ -92,6 +102,7 @@ public sealed class FunkOverlayTests : IDisposable
     {
         var (anna, annaO) = await Fahrer("anna");
         var (bernd, _) = await Fahrer("bernd");
+        await Disponent();
         // wie das Hauptfenster sie aus dem Spiel setzt
         anna.MeineLinie = "12";
         bernd.MeineLinie = "7";
@@ -107,6 +118,7 @@ public sealed class FunkOverlayTests : IDisposable
     public async Task Quittung_geht_an_den_Server()
     {
         var (anna, annaO) = await Fahrer("anna");
+        await Disponent();
         await Leitstelle("anna", "Bitte Fahrzeugzustand prüfen und Kurs im Launcher bestätigen.");
         await Warten(() => anna.QuittungLaeuft);
         annaO.SetFunk(anna);
@@ -122,11 +134,17 @@ public sealed class FunkOverlayTests : IDisposable
     }
 
     [Fact]
-    public async Task Unfallmeldung_geht_an_den_Server_und_nennt_seine_Antwort()
+    public async Task Unfallmeldung_geht_an_die_Leitstelle()
     {
-        var (_, annaO) = await Fahrer("anna");
-        annaO.Klick(Mitte(OverlayForm.Halb(OverlayForm.RLsKnopf, true)));
-        // der Stand-in hat keine Leitstelle besetzt und weist den Ruf ab
+        var (anna, annaO) = await Fahrer("anna");
+        var unfall = Mitte(OverlayForm.Halb(OverlayForm.RLsKnopf, true));
+        annaO.Klick(unfall);
         await Warten(() => annaO.Status == Loc.T("Leitstelle nicht besetzt – keine Meldung möglich"));
+
+        var leitstelle = await Disponent();
+        annaO.Klick(unfall);
+        await Warten(() => leitstelle.LsCallFrom == "anna" && leitstelle.LsCallUnfall);
+        annaO.SetFunk(anna);
+        Assert.Equal(Loc.T("Unfall gemeldet — Leitstelle informiert"), annaO.RufText());
     }
 }
