@@ -159,7 +159,7 @@ public sealed class OverlayForm : Form
         Schalter(g, RKarte, Loc.T("Livekarte"), _karte, false);
         Schalter(g, RStumm, Loc.T("Stumm"), _stumm, false);
 
-        Zeichne(g, RufText(), _kopf, RRuf, Klingelt ? Th.Accent : Th.Text);
+        Zeichne(g, RufText(), _text, RRuf, Klingelt ? Th.Accent : Th.Text);
         var (links, rechts) = RufKnoepfe();
         Knopf(g, Halb(RRufKnopf, false), links, links == "Spieler anfunken" && _auswahl.Length == 0, Klingelt);
         if (rechts.Length > 0) Knopf(g, Halb(RRufKnopf, true), rechts, false, false);
