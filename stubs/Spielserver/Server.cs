@@ -339,7 +339,7 @@ public sealed class Server : IDisposable
             case "/broadcast":
             {
                 if (!_leitstelle.Contains(S("from"))) return Fehler(403, "Durchsagen nur vom Leitstellenplatz.");
-                var n = new Nachricht { Id = ++_naechsteId, Von = S("from"), Text = S("text"), Zeit = DateTime.UtcNow };
+                var n = new Nachricht { Id = ++_naechsteId, Von = S("from"), Text = S("text"), An = S("an"), Zeit = DateTime.UtcNow };
                 _nachrichten.Add(n);
                 _durchsage = (n.Von, n.Text);
                 return (200, new { ok = true, id = n.Id });
