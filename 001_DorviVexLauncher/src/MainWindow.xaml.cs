@@ -243,6 +243,8 @@ public partial class MainWindow : Window
         {
             var s = await CompanyClient.StandAsync();
             ReiterLeitstelle.Visibility = s?.Betrieb != null ? Visibility.Visible : Visibility.Collapsed;
+            // Der Betrieb geht mit dem Bus an die Mitspieler und öffnet den Firmenhof (FirmaStart.Moeglich)
+            if (s != null) JalbeRo.Settings.Save(new Dictionary<string, string> { ["betrieb"] = s.Betrieb?.Name ?? "" });
         }
         catch (Exception ex) { Protokoll.Fehler("Betrieb pruefen", ex); }
     }
