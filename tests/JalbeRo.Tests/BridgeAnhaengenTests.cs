@@ -17,12 +17,7 @@ public class BridgeAnhaengenTests
     {
         // Der Client sucht OMSI ueber den Prozessnamen; das Ersatzspiel lebt in diesem Prozess.
         // Ein schlafender Prozess namens Omsi steht fuer das laufende Spiel.
-        var ordner = Path.Combine(Path.GetTempPath(), "jalbero-omsi-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(ordner);
-        var omsi = Path.Combine(ordner, "Omsi");
-        File.Copy("/bin/sleep", omsi);
-        Process.Start("chmod", "+x \"" + omsi + "\"")!.WaitForExit();
-        using var spiel = Process.Start(new ProcessStartInfo(omsi, "60") { UseShellExecute = false })!;
+        using var spiel = Testhilfe.OmsiStarten();
         try
         {
             // Der Spieler sitzt in seinem Bus: Lage, Blinker rechts, Motor an.
@@ -51,7 +46,6 @@ public class BridgeAnhaengenTests
         {
             spiel.Kill();
             spiel.WaitForExit();
-            try { Directory.Delete(ordner, true); } catch { }
         }
     }
 }

@@ -30,11 +30,7 @@ public sealed class FunkOverlayTests : IDisposable
     static Point Mitte(Rectangle r) => new(r.X + r.Width / 2, r.Y + r.Height / 2);
     static readonly Point Links = Mitte(OverlayForm.Halb(OverlayForm.RRufKnopf, false));
 
-    static async Task Warten(Func<bool> bis)
-    {
-        for (var uhr = Stopwatch.StartNew(); !bis(); await Task.Delay(50))
-            Assert.True(uhr.ElapsedMilliseconds < 15000, "Zeit abgelaufen");
-    }
+    static async Task Warten(Func<bool> bis) => Assert.True(await Testhilfe.Warten(bis), "Zeit abgelaufen");
 
     /// <summary>Ein angemeldeter Fahrer: sein FunkClient laeuft, das Overlay haengt daran wie im
     /// Hauptfenster. Fertig, wenn die erste Abfrage beim Server war (sie meldet immer etwas Neues).</summary>

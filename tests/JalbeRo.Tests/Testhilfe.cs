@@ -36,6 +36,23 @@ static class Testhilfe
         return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(omsi, "300") { UseShellExecute = false })!;
     }
 
+    /// <summary>Ein neues Konto beim Stand-in-Spielserver.</summary>
+    public static async Task<Account> Konto()
+    {
+        var name = "fahrer" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var (ok, fehler, konto) = await Backend.RegisterAsync(name, "geheim123", name + "@example.org");
+        Assert.True(ok, fehler);
+        return konto!;
+    }
+
+    /// <summary>Wartet, bis die Bedingung gilt, hoechstens ms Millisekunden.</summary>
+    public static async Task<bool> Warten(Func<bool> bis, int ms = 15000)
+    {
+        for (var uhr = System.Diagnostics.Stopwatch.StartNew(); uhr.ElapsedMilliseconds < ms; await Task.Delay(50))
+            if (bis()) return true;
+        return bis();
+    }
+
     public static string NeueDatei(string name)
     {
         var ordner = Path.Combine(Path.GetTempPath(), "jalbero-test-" + Guid.NewGuid().ToString("N"));

@@ -13,19 +13,13 @@ namespace JalbeRo.Tests;
 public sealed class VerbindungTests : IDisposable
 {
     readonly Spielserver.Server _server;
-    readonly string _ordner = Path.Combine(Path.GetTempPath(), "jalbero-omsi-" + Guid.NewGuid().ToString("N"));
-    readonly Process _spiel;
+    // Der Client sucht OMSI ueber den Prozessnamen: ein schlafender Prozess namens Omsi steht fuer das Spiel.
+    readonly Process _spiel = OmsiStarten();
     readonly int _udpPort;
 
     public VerbindungTests()
     {
         (_server, _udpPort) = SpielserverStarten();
-        // Der Client sucht OMSI ueber den Prozessnamen: ein schlafender Prozess namens Omsi steht fuer das Spiel.
-        Directory.CreateDirectory(_ordner);
-        var omsi = Path.Combine(_ordner, "Omsi");
-        File.Copy("/bin/sleep", omsi);
-        Process.Start("chmod", "+x \"" + omsi + "\"")!.WaitForExit();
-        _spiel = Process.Start(new ProcessStartInfo(omsi, "120") { UseShellExecute = false })!;
     }
 
     public void Dispose()
@@ -33,28 +27,14 @@ public sealed class VerbindungTests : IDisposable
         _spiel.Kill();
         _spiel.WaitForExit();
         _server.Dispose();
-        try { Directory.Delete(_ordner, true); } catch { }
     }
 
-    static async Task<string> Schluessel()
-    {
-        var name = "fahrer" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        var (ok, fehler, konto) = await Backend.RegisterAsync(name, "geheim123", name + "@example.org");
-        Assert.True(ok, fehler);
-        return konto!.MpKey;
-    }
+    static async Task<string> Schluessel() => (await Konto()).MpKey;
 
     static async Task<IPEndPoint> Relay()
     {
         var eintrag = Assert.Single((await Backend.GetServersAsync())!);
         return new IPEndPoint(IPAddress.Parse(eintrag.Host), eintrag.Port);
-    }
-
-    static async Task<bool> Warten(Func<bool> bis, int ms = 15000)
-    {
-        for (var uhr = Stopwatch.StartNew(); uhr.ElapsedMilliseconds < ms; await Task.Delay(50))
-            if (bis()) return true;
-        return bis();
     }
 
     [Fact]

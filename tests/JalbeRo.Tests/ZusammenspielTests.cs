@@ -22,21 +22,6 @@ public sealed class ZusammenspielTests : IDisposable
         _server.Dispose();
     }
 
-    static async Task<Account> Konto()
-    {
-        var name = "fahrer" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        var (ok, fehler, konto) = await Backend.RegisterAsync(name, "geheim123", name + "@example.org");
-        Assert.True(ok, fehler);
-        return konto!;
-    }
-
-    static async Task<bool> Warten(Func<bool> bis, int ms = 15000)
-    {
-        for (var uhr = Stopwatch.StartNew(); uhr.ElapsedMilliseconds < ms; await Task.Delay(50))
-            if (bis()) return true;
-        return bis();
-    }
-
     [Fact]
     public async Task Tagesziel_zaehlt_die_heute_gemeldeten_Fahrten()
     {
