@@ -61,6 +61,7 @@ namespace DorviVex.Launcher.Views
         {
             InitializeComponent();
             TxtVersion.Text = Sprache.T("Version {0}", JalbeRo.Updater.CurrentVersion);
+            KnopfRaum.Content = Sprache.T("Privater Raum");
             Loaded += (_, _) =>
             {
                 Einbetten();
@@ -272,6 +273,7 @@ namespace DorviVex.Launcher.Views
             try
             {
                 TxtVersion.Text = Sprache.T("Version {0}", JalbeRo.Updater.CurrentVersion);
+                KnopfRaum.Content = Sprache.T("Privater Raum");
                 // The values are shown again right away in the new language instead of waiting up
                 // to a minute for the next tick.
                 if (_letztesProfil != null) EigenesZeigen(_letztesProfil, _letzteKasse);
@@ -332,6 +334,9 @@ namespace DorviVex.Launcher.Views
             }
             catch (Exception ex) { H.Fehler("Privaten Raum oeffnen", ex); }
         }
+
+        /// <summary>Der eigene Raum im Fenster des Launchers: aufmachen, beitreten, Freunde einladen.</summary>
+        private void RaumGeklickt(object? s, RoutedEventArgs e) => RaumFenster.Zeigen(Window.GetWindow(this));
 
         private void Website(object? s, RoutedEventArgs e)
             => DorviVex.Launcher.Services.SpielStarter.ImBrowserOeffnen("https://multiplayer.example");
