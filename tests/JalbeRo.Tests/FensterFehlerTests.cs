@@ -44,7 +44,8 @@ public sealed class FensterFehlerTests : IDisposable
     static object? Rufe(object o, string name, params object?[] args) =>
         o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(o, args);
 
-    static bool Warten(Func<bool> bis, int ms = 15000)
+    // Wartet wie Testhilfe.Warten, stellt dabei aber die Nachrichten des Fensters zu.
+    static bool Pumpen(Func<bool> bis, int ms = 15000)
     {
         for (var uhr = Stopwatch.StartNew(); uhr.ElapsedMilliseconds < ms; Thread.Sleep(20))
         {
@@ -67,18 +68,14 @@ public sealed class FensterFehlerTests : IDisposable
     MainForm Verbunden()
     {
         (_server, _udpPort) = SpielserverStarten();
-        var omsi = Path.Combine(_ordner, "Omsi");
-        File.Copy("/bin/sleep", omsi);
-        Process.Start("chmod", "+x \"" + omsi + "\"")!.WaitForExit();
-        _spiel = Process.Start(new ProcessStartInfo(omsi, "120") { UseShellExecute = false })!;
-        var (ok, fehler, konto) = Task.Run(() => Backend.RegisterAsync("f" + Guid.NewGuid().ToString("N").Substring(0, 8), "geheim123", "f@example.org")).GetAwaiter().GetResult();
-        Assert.True(ok, fehler);
+        _spiel = OmsiStarten();
+        var konto = Task.Run(Konto).GetAwaiter().GetResult();
         var f = new MainForm();
         f.CreateControl();
         SynchronizationContext.SetSynchronizationContext(new Fensterkontext(f));
         var engine = Feld<Engine>(f, "_engine");
         Assert.True(Task.Run(() => engine.StartAsync(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, _udpPort),
-            Bridge.DefaultBus, "Ich", 0x1005, konto!.MpKey)).GetAwaiter().GetResult(), engine.Problem);
+            Bridge.DefaultBus, "Ich", 0x1005, konto.MpKey)).GetAwaiter().GetResult(), engine.Problem);
         return f;
     }
 
@@ -102,7 +99,7 @@ public sealed class FensterFehlerTests : IDisposable
         };
         takt.Start();
         f.Show();
-        Assert.True(Warten(() => abgebrochen), "kein LoginAbgebrochen");
+        Assert.True(Pumpen(() => abgebrochen), "kein LoginAbgebrochen");
         Assert.True(anmeldung);
         Assert.False(f.IstAngemeldet);
     }
@@ -115,7 +112,7 @@ public sealed class FensterFehlerTests : IDisposable
         Funkstrecke.OffenSetzen(true);
         using var f = Verbunden();
         var engine = Feld<Engine>(f, "_engine");
-        Assert.True(Warten(() => File.Exists(engine.LogPath) && File.ReadAllText(engine.LogPath).Contains("Kachel[")),
+        Assert.True(Pumpen(() => File.Exists(engine.LogPath) && File.ReadAllText(engine.LogPath).Contains("Kachel[")),
             "keine Statuszeile: " + engine.Problem);
         Rufe(f, "AnzeigeTakt", null, EventArgs.Empty);
         Assert.Equal("", Feld<string>(f, "_taktFehlerZuletzt"));
@@ -134,7 +131,7 @@ public sealed class FensterFehlerTests : IDisposable
         Settings.Save(new() { ["sitzhoehe_cm"] = "7" });
         using var f = Verbunden();
         Rufe(f, "KopfTakt", null, EventArgs.Empty);
-        Assert.True(Warten(() => Math.Abs(kamera.Pos.y - (basis + 0.07f)) < 0.001f), $"Kamera {kamera.Pos.y}, Basis {basis}");
+        Assert.True(Pumpen(() => Math.Abs(kamera.Pos.y - (basis + 0.07f)) < 0.001f), $"Kamera {kamera.Pos.y}, Basis {basis}");
         Feld<Engine>(f, "_engine").Stop();
     }
 
@@ -147,7 +144,7 @@ public sealed class FensterFehlerTests : IDisposable
         engine.Stop();
         Assert.False(engine.OmsiAttached);
         f.RepaintOeffnen();
-        Assert.True(Warten(() => engine.OmsiAttached), engine.Problem);
+        Assert.True(Pumpen(() => engine.OmsiAttached), engine.Problem);
         Assert.False(engine.Running);
         engine.Stop();
     }
