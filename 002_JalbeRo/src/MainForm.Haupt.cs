@@ -131,6 +131,8 @@ public partial class MainForm : Form
         BuildStatusCard();
         BuildVehicleCard();
         ClientSize = EntwurfsGroesse;
+        // Das noch versteckte Bonus-Band zieht Mono nicht mit in die Breite.
+        _bonusBand.Width = ClientSize.Width - 2 * _bonusBand.Left;
         // Ein langer Hinweis waechst nach oben in die Freundesliste hinein, statt abgeschnitten zu werden.
         _problem.TextChanged += (_, _) => _freundeListe.Height -= NachObenEinpassen(_problem, 40, 220);
         // Ein Klick auf eine Freundeszeile oeffnet ihr Menue.
@@ -384,14 +386,25 @@ public partial class MainForm : Form
 
     // ---- Funk und Overlay ----
 
+    bool _amPlatzZuletzt;
+
+    private async void LeitstelleVerbinden(System.Net.IPEndPoint peer, string karte)
+    {
+        if (!await _engine.LeitstelleStartAsync(peer, karte, FahrerName(), PlayerId(), FahrerSchluessel())) return;
+        _connect.Text = Loc.T("Trennen");
+        _connect.Primary = false;
+        _connect.Invalidate();
+    }
+
     private void FunkGeaendert(FunkClient fc)
     {
         if (IsDisposed || fc != _funkClient) return;
-        // Am eigenen Leitstellenplatz ohne OMSI: nur Funk ueber den gewaehlten Server.
-        if (fc.MeineLeitstellenKarte.Length > 0 && !_engine.Running && !_engine.Startet && !OmsiLaeuftUeberhaupt()
+        // Eben an den eigenen Leitstellenplatz gesetzt, ohne OMSI: nur Funk ueber den gewaehlten Server.
+        if (fc.AmLeitstellenplatz && !_amPlatzZuletzt && !_engine.Running && !_engine.Startet && !OmsiLaeuftUeberhaupt()
             && _server.SelectedIndex >= 0 && _server.SelectedIndex < _servers.Count
             && ParsePeer($"{_servers[_server.SelectedIndex].Host}:{_servers[_server.SelectedIndex].Port}") is { } peer)
-            _ = _engine.LeitstelleStartAsync(peer, fc.MeineLeitstellenKarte, FahrerName(), PlayerId(), FahrerSchluessel());
+            LeitstelleVerbinden(peer, fc.MeineLeitstellenKarte);
+        _amPlatzZuletzt = fc.AmLeitstellenplatz;
         FunkWegFuehren(fc, fc.LsCallFrom.Length > 0);
         _overlay?.SetNahfunkState(Funkstrecke.OffenAn);
         UpdateOverlayVisibility();
