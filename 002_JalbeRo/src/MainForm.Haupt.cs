@@ -8,7 +8,9 @@ namespace JalbeRo;
 // Helfer, die die anderen Teile rufen.
 public partial class MainForm : Form
 {
-    // ---- Lage der Karten (Entwurf 760 x 700) ----
+    // ---- Lage der Karten (gezeichnet in 760 x 700) ----
+    /// <summary>Der Rahmen, in dem die Lagen der Steuerelemente gezeichnet sind.</summary>
+    static readonly Size Lagerahmen = new(760, 700);
     /// <summary>Oberkante der Karten unter Kopf, Knopfzeile und Bonus-Band.</summary>
     const int KartenOben = 200;
     /// <summary>Hoehe der Zeile mit dem Verbinden-Knopf in der Verbindungskarte, zugleich die
@@ -83,7 +85,8 @@ public partial class MainForm : Form
         _ooLauncherHinweis = "", _xpText = "", _vorfallZustandZuletzt = "", _fahrgeldSitzung = "", _taktFehlerZuletzt = "";
     bool _autoLaeuft, _einzelLaeuft, _accessChecking, _besteEinpassenLaeuft, _dienstBeginnZu, _dienstFertigOffen,
         _dienstWeggeklickt, _fahrtLief, _funkEnabled, _karteGewuenscht, _neoSelbstNeustart, _tastenGemeldet,
-        _terminusGemeldet, _updateDeclined, _updatePrompting, _verbindetGerade, _anmeldungLaeuft;
+        _terminusGemeldet, _updateDeclined, _updatePrompting, _verbindetGerade, _anmeldungLaeuft, _sitzGesetzt;
+    double _deckung = KopfLeisteForm.GeltendeDeckung();
     int _bestenAb, _bestenGesamt, _halteGesamtVorher, _fahrgeldNummer, _sendHz, _recvHz, _beendeteFahrt, _laufendeFahrt;
     long _letzteMeldung = -1, _xpVorher, _lastSent, _lastReceived;
     DateTime _autoBis, _einzelBis, _bestenZuletzt = DateTime.MinValue, _naechsteFreunde, _naechstesFahrgeld,
@@ -106,7 +109,6 @@ public partial class MainForm : Form
         BackColor = Th.Bg;
         ForeColor = Th.Text;
         Font = Th.UI(9f);
-        ClientSize = EntwurfsGroesse;
         AutoScroll = true;
         StartPosition = FormStartPosition.CenterScreen;
 
@@ -115,13 +117,24 @@ public partial class MainForm : Form
         _kopfLeiste = new KopfLeisteForm();
         _kopfLeiste.OnSitzhoehe += m => _engine.SitzSetzen(m, "Kopfleiste");
         _kopfLeiste.Meldung += z => _engine.LogZeile(z);
+        KopfLeisteForm.DeckungFuerAlle = d => _deckung = d;
 
+        // Die Fusszeile steht am unteren Rand des Rahmens. Die Karten kommen in der Hoehe des Fensters
+        // dazu, damit unter der mitwachsenden Mitspieler-Karte Kennzahlen und Fusszeile Platz haben;
+        // die volle Breite zuletzt schiebt die Freunde nach rechts, fuer Bestenliste und Raumknoepfe.
+        ClientSize = Lagerahmen;
+        BuildFooter();
+        ClientSize = new Size(Lagerahmen.Width, EntwurfsGroesse.Height);
         BuildKopf();
         BuildConnectionCard();
         BuildBestenlisteCard();
         BuildStatusCard();
         BuildVehicleCard();
-        BuildFooter();
+        ClientSize = EntwurfsGroesse;
+        // Das noch versteckte Bonus-Band zieht Mono nicht mit in die Breite.
+        _bonusBand.Width = ClientSize.Width - 2 * _bonusBand.Left;
+        // Ein langer Hinweis waechst nach oben in die Freundesliste hinein, statt abgeschnitten zu werden.
+        _problem.TextChanged += (_, _) => _freundeListe.Height -= NachObenEinpassen(_problem, 40, 220);
         // Ein Klick auf eine Freundeszeile oeffnet ihr Menue.
         _freundeListe.ControlAdded += (_, e) =>
         {
@@ -149,7 +162,8 @@ public partial class MainForm : Form
         kopf.Start();
 
         HandleCreated += TitelleisteSetzen;
-        Shown += async (_, _) => { RunFirstTimeSetup(); await AnmeldenAsync(false); };
+        // Ohne gemerktes Konto kommt gleich das Anmeldefenster; wer es wegklickt, bekommt im Launcher den Knopf.
+        Shown += async (_, _) => { RunFirstTimeSetup(); await AnmeldenAsync(true); };
         FormClosing += BeimSchliessen;
         FormClosing += SpracheAbmelden;
         FormClosed += (_, _) => { anzeige.Dispose(); kopf.Dispose(); Microsoft.Win32.SystemEvents.UserPreferenceChanged -= ThemaGewechselt; };
@@ -199,6 +213,16 @@ public partial class MainForm : Form
 
         _bonusBand = new BonusBand { Location = new Point(20, 140), Width = 720, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
         Controls.Add(_bonusBand);
+    }
+
+    /// <summary>Eine unten stehende Zeile waechst nach oben, bis ihr Text hineinpasst (zwischen
+    /// mindestens und hoechstens); zurueck kommt der Zuwachs.</summary>
+    internal static int NachObenEinpassen(Label zeile, int mindestens, int hoechstens)
+    {
+        int mehr = Math.Min(hoechstens, Math.Max(mindestens, TextRenderer.MeasureText(zeile.Text, zeile.Font,
+            new Size(zeile.Width, 0), TextFormatFlags.WordBreak).Height + 4)) - zeile.Height;
+        if (mehr != 0) zeile.SetBounds(zeile.Left, zeile.Top - mehr, zeile.Width, zeile.Height + mehr);
+        return mehr;
     }
 
     private GlyphButton Button(string text, string glyph, int x, int y, int w, bool primary = false) =>
@@ -318,7 +342,11 @@ public partial class MainForm : Form
                 }
                 else if (_kopfLeiste.Visible) _kopfLeiste.Hide();
             }
-            if (!_engine.Running) return;
+            if (!_engine.Running) { _sitzGesetzt = false; return; }
+            // Einmal je Verbindung die gemerkte Sitzhoehe, wie sie der Regler der Kopfleiste setzt.
+            if (!_sitzGesetzt) { _sitzGesetzt = true; _engine.SitzSetzen(KopfLeisteForm.GemerkteSitzhoehe() / 100f, "gemerkt"); }
+            // Haltestellen und Kartenhintergrund fuer die Leitstelle, einmal je Karte.
+            RoadmapSenden.Anstossen(_engine.AktuelleKarte, _account?.MpKey ?? "");
             DienstBeginnFuehren(k);
             IbisFuehren(k);
             VorfallFuehren(k);
@@ -330,6 +358,9 @@ public partial class MainForm : Form
             MeldungFuehren();
             UpdateWasserzeichen();
             FreundeHolenAsync();
+            // Die Fenster unter der Kopfleiste decken wie sie.
+            foreach (var f in new Form?[] { _dienstBeginn, _dienstFertig, _meldung, _vorfall, _fahrschein })
+                if (f is { IsDisposed: false } && f.Opacity != _deckung) f.Opacity = _deckung;
         }
         catch (Exception ex) { TaktFehler(ex); }
     }
@@ -355,9 +386,25 @@ public partial class MainForm : Form
 
     // ---- Funk und Overlay ----
 
+    bool _amPlatzZuletzt;
+
+    private async void LeitstelleVerbinden(System.Net.IPEndPoint peer, string karte)
+    {
+        if (!await _engine.LeitstelleStartAsync(peer, karte, FahrerName(), PlayerId(), FahrerSchluessel())) return;
+        _connect.Text = Loc.T("Trennen");
+        _connect.Primary = false;
+        _connect.Invalidate();
+    }
+
     private void FunkGeaendert(FunkClient fc)
     {
         if (IsDisposed || fc != _funkClient) return;
+        // Eben an den eigenen Leitstellenplatz gesetzt, ohne OMSI: nur Funk ueber den gewaehlten Server.
+        if (fc.AmLeitstellenplatz && !_amPlatzZuletzt && !_engine.Running && !_engine.Startet && !OmsiLaeuftUeberhaupt()
+            && _server.SelectedIndex >= 0 && _server.SelectedIndex < _servers.Count
+            && ParsePeer($"{_servers[_server.SelectedIndex].Host}:{_servers[_server.SelectedIndex].Port}") is { } peer)
+            LeitstelleVerbinden(peer, fc.MeineLeitstellenKarte);
+        _amPlatzZuletzt = fc.AmLeitstellenplatz;
         FunkWegFuehren(fc, fc.LsCallFrom.Length > 0);
         _overlay?.SetNahfunkState(Funkstrecke.OffenAn);
         UpdateOverlayVisibility();
@@ -537,7 +584,9 @@ public partial class MainForm : Form
         }
         if (_kennzahlen == null || _stufenBalken == null)
         {
-            var karte = NewCard(20, 596 + HakenOben + 16, 720, 140, "", "", AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+            // unter der Mitspieler-Karte, deren Unterkante mit dem Fenster wandert
+            var mit = _vehicles.Parent!;
+            var karte = NewCard(mit.Left, mit.Bottom + 16, mit.Width, 140, "", "", AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
             _kennzahlen = new Kennzahl[4];
             for (int i = 0; i < 4; i++)
             {
