@@ -342,7 +342,9 @@ public partial class MainForm : Form
                 }
                 else if (_kopfLeiste.Visible) _kopfLeiste.Hide();
             }
-            if (!_engine.Running) { _sitzGesetzt = false; return; }
+            if (!_engine.Running) { _sitzGesetzt = false; _schilder?.Dispose(); _schilder = null; return; }
+            // Die Namensschilder der Mitspieler, je Verbindung eine Leinwand.
+            _schilder ??= new SchilderLeinwand(() => _engine.Tafeln);
             // Einmal je Verbindung die gemerkte Sitzhoehe, wie sie der Regler der Kopfleiste setzt.
             if (!_sitzGesetzt) { _sitzGesetzt = true; _engine.SitzSetzen(KopfLeisteForm.GemerkteSitzhoehe() / 100f, "gemerkt"); }
             // Haltestellen und Kartenhintergrund fuer die Leitstelle, einmal je Karte.
