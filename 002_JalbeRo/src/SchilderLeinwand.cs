@@ -24,7 +24,7 @@ sealed class SchilderLeinwand : Form
 
     private readonly Func<Bridge.Tafel[]> _quelle;
     private readonly Func<Rectangle> _flaeche;
-    private readonly Timer _takt = new() { Interval = 50 };
+    private readonly Timer _takt = new() { Interval = 100 };
     private Bridge.Tafel[] _tafeln = Array.Empty<Bridge.Tafel>();
 
     /// <summary>Zeigt die Tafeln der Quelle (die der Engine) über der Spielfläche, bis sie entsorgt wird.</summary>
