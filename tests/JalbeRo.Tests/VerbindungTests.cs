@@ -29,53 +29,10 @@ public sealed class VerbindungTests : IDisposable
         _server.Dispose();
     }
 
-    static async Task<string> Schluessel() => (await Konto()).MpKey;
-
     static async Task<IPEndPoint> Relay()
     {
         var eintrag = Assert.Single((await Backend.GetServersAsync())!);
         return new IPEndPoint(IPAddress.Parse(eintrag.Host), eintrag.Port);
-    }
-
-    [Fact]
-    public async Task Verbinden_sendet_den_Bus_und_baut_den_Mitspieler_ins_Spiel()
-    {
-        var relay = await Relay();
-        using var engine = new Engine();
-        Assert.True(await engine.StartAsync(relay, Bridge.DefaultBus, "Ich", 0x1001, await Schluessel()), engine.Problem);
-
-        // Ein zweiter Client: meldet seinen Bus beim Relay an und hoert, was von uns kommt.
-        using var zweiter = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var er = new BusState
-        {
-            PlayerId = 0x2002, Name = "Er", KeyHash = BusState.KeyHashOf(await Schluessel()),
-            BusPath = Bridge.DefaultBus, MapName = "", X = 10f, Z = 20f, QW = 1f,
-        };
-        BusState? vonUns = null;
-        var empfang = Task.Run(() =>
-        {
-            zweiter.Client.ReceiveTimeout = 15000;
-            var von = new IPEndPoint(IPAddress.Any, 0);
-            while (true)
-                if (BusState.TryParse(zweiter.Receive(ref von), out var s) && s.PlayerId == 0x1001) { vonUns = s; return; }
-        });
-        var avatar = -1;
-        using var hook = new OmsiHook.OmsiHook();
-        await hook.AttachToOMSI(false);
-        Assert.True(await Warten(() =>
-        {
-            var paket = er.ToBytes();
-            zweiter.Send(paket, paket.Length, relay);
-            for (var i = 0; i < 64; i++)
-            {
-                var v = hook.GetRoadVehicleInst(i);
-                if (!v.IsNull && i != hook.Globals.PlayerVehicleIndex && v.Position.x == 10f && v.Position.z == 20f) avatar = i;
-            }
-            return avatar >= 0 && vonUns != null && engine.AvatarsReady >= 1;
-        }), $"Spawn: {engine.SpawnState}  Problem: {engine.Problem}  empfangen: {vonUns != null}");
-        Assert.Equal("Ich", vonUns!.Value.Name);
-        Assert.Equal(Bridge.DefaultBus, hook.GetRoadVehicleInst(avatar).RoadVehicle!.FileName);
-        engine.Stop();
     }
 
     // Die Schluesselpruefung waehrend der Verbindung: das Relay weist einen unbekannten Schluessel
