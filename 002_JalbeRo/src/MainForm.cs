@@ -707,7 +707,7 @@ namespace JalbeRo
 
         void UpdateFunkButton()
         {
-            _funk.Text = "Funk";
+            _funk.Text = Loc.T("Funk");
             _funk.Primary = _funkEnabled;
             _funk.Invalidate();
         }

@@ -92,4 +92,21 @@ public class MainFormTests
         Assert.Equal((1989.62m).ToString("N2") + " €", zahlen[1].Wert);
         Assert.Equal("61 km", zahlen[3].Wert);
     }
+
+    // Der Funk-Knopf wird bei jedem Stand neu beschriftet und bleibt dabei in der gewaehlten Sprache.
+    [Fact]
+    public void Funkknopf_steht_in_der_gewaehlten_Sprache()
+    {
+        var vorher = Loc.Lang;
+        Loc.NurJetzt("en");
+        try
+        {
+            using var f = new MainForm();
+            // wie nach jedem Funk-Wechsel im Takt
+            typeof(MainForm).GetMethod("UpdateFunkButton", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(f, null);
+            var funk = (Control)typeof(MainForm).GetField("_funk", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
+            Assert.Equal("Radio", funk.Text);
+        }
+        finally { Loc.NurJetzt(vorher); }
+    }
 }
