@@ -3,7 +3,8 @@
 // succeeds at once and takes the process named Omsi (the one the client's check found) as the
 // game's process, the player's bus (Vehicles\MAN_NL_NG\MAN_EN92_main.bus) sits at index 0, every
 // vehicle carries its loaded textures (a repaint texture under Texture\Werbung, a script texture
-// for the matrix), the map's traffic runs (Verkehr.cs), and whatever the client writes reads back.
+// for the matrix), the map's traffic runs (Verkehr.cs), the weather follows the clock (Wetter.cs),
+// and whatever the client writes reads back.
 // Only the types and members the client uses exist.
 using System;
 using System.Collections.Generic;
@@ -263,9 +264,11 @@ internal sealed class Spiel
         // Die Karte ist geladen, ihr Verkehr läuft.
         Globals.Map.Loaded = true;
         Strassenverkehr = new Verkehr(this, Globals.Map);
+        Wetterlage = new Wetter(this);
     }
 
     internal Verkehr Strassenverkehr { get; }
+    internal Wetter Wetterlage { get; }
 
     internal static Spiel Laufend
     {

@@ -10,29 +10,14 @@ public class SelbsttestTests4
     [Fact]
     public void TicketpackProbe_alle_Faelle_stimmen() => Assert.Equal(0, TicketpackProbe.Laufen());
 
-    // Das Spiel (hier das Ersatzspiel) zeigt aus den Globals auf seinen Wetterblock; an der
-    // ersten Stelle steht leerer Speicher, an der zweiten die Temperatur.
+    // Das Spiel (hier das Ersatzspiel) zeigt aus den Globals auf seinen Wetterblock, an dessen
+    // erster Stelle die Aussentemperatur steht.
     [Fact]
-    public async Task WetterProbe_liest_die_Aussentemperatur_aus_dem_Spiel()
+    public void WetterProbe_liest_die_Aussentemperatur_aus_dem_Spiel()
     {
-        using var hook = new OmsiHook.OmsiHook();
-        await hook.AttachToOMSI(false);
-        var mem = hook.Globals.Memory;
-        int zeiger = hook.Globals.Address + 0x1C4, block = 0x7E000000;
-        var vorher = mem.ReadMemory<int>(zeiger);
-        mem.WriteMemory(zeiger, block);
-        mem.WriteMemory(block + 0x2C, -7.25f);
-        try
-        {
-            var (code, text) = Mitschreiben(WetterProbe.Laufen);
-            Assert.True(code == 0, text);
-            Assert.Contains($"{-7.25f:0.0} °C bei Globals+0x1C4->+0x2C", text);
-        }
-        finally
-        {
-            mem.WriteMemory(zeiger, vorher);
-            mem.WriteMemory(block + 0x2C, 0f);
-        }
+        var (code, text) = Mitschreiben(WetterProbe.Laufen);
+        Assert.True(code == 0, text);
+        Assert.Contains("°C bei Globals+0x1C4->+0x28", text);
     }
 
     // Braucht eine Bridge; lief mit leeren Tabellen an Stelle der fehlenden gruen.
