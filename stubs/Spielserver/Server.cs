@@ -1,8 +1,9 @@
 // Steht für den Server des Spiels: das Backend, das der Client unter Backend.BaseUrl (Einstellung
 // "backend") erreicht — Konten, Serverliste, Key-Prüfung, Freunde, Räume, Bestenliste, Profil,
-// Tagesziel, Fahrgeld, Funk, Vorfälle, Update-Abfrage — und (Relay.cs) das UDP-Relay, auf das die
-// Serverliste zeigt. Es hält alles nur im Speicher, lauscht nur auf 127.0.0.1, und jedes Konto ist
-// ein freies (unbezahltes) Konto. Aufruf: mono Spielserver.exe <http-port> [udp-port]
+// Tagesziel, Fahrgeld, Funk, Vorfälle, Update-Abfrage, Haltestellen und Kartenhintergrund je Karte
+// für die Leitstelle — und (Relay.cs) das UDP-Relay, auf das die Serverliste zeigt. Es hält alles
+// nur im Speicher, lauscht nur auf 127.0.0.1, und jedes Konto ist ein freies (unbezahltes) Konto.
+// Aufruf: mono Spielserver.exe <http-port> [udp-port]
 // Befehle auf der Standardeingabe, eine Zeile je Befehl (<konto> ist der Benutzername):
 //   vorfall <konto> [1-4]  startet im Bus des Kontos einen Vorfall (Nummer aus der Liste Vorfaelle,
 //                          ohne sie der nächste der Reihe nach)
@@ -67,6 +68,9 @@ public sealed class Server : IDisposable
     private (string Von, string Text)? _durchsage;
     private readonly HashSet<string> _leitstelle = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Praesenz> _dabei = new(StringComparer.OrdinalIgnoreCase);
+    // Was ein Client je Karte geschickt hat, wie er es geschickt hat.
+    private readonly Dictionary<string, JsonElement> _halte = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, JsonElement> _hintergruende = new(StringComparer.OrdinalIgnoreCase);
     private int _vorfaelle;
     private long _naechsteId;
     private readonly HttpListener _http = new();
@@ -203,6 +207,12 @@ public sealed class Server : IDisposable
                 return (200, new { version = "", notes = "Kein Update vorhanden." });
             case "/update":
                 return Fehler(404, "Kein Update vorhanden.");
+            case "/halte/kennt":
+                return (200, new { kennt = _halte.ContainsKey(q["karte"] ?? ""), karte = q["karte"] ?? "" });
+            case "/roadmap/kennt":
+                // Woraus der Hintergrund entstand und in welcher Fassung: ein neueres Vektorbild ersetzt ihn.
+                if (!_hintergruende.TryGetValue(q["karte"] ?? "", out var h)) return (200, new { kennt = false, quelle = "", stil = 0L });
+                return (200, new { kennt = true, quelle = h.GetProperty("erzeuger").GetString(), stil = h.GetProperty("stil").GetInt64() });
         }
         if (pfad.StartsWith("/validate/"))
         {
@@ -307,6 +317,11 @@ public sealed class Server : IDisposable
                 var code = Uri.EscapeDataString(ich.Name);
                 return (200, new { aktiv = true, von = von.ToString("o"), bis = von.AddMonths(1).ToString("o"), code, link = $"{_http.Prefixes.First()}werben/{code}", lose = 0, gueltig = 0, offen = 0, ungueltig = 0, max = 0, karenzTage = 0, nachtragTage = 0, werber = "", nachtragbar = false });
             }
+            case "/halte":
+            case "/roadmap":
+                if (S("karte").Length == 0 || Convert.FromBase64String(S("datei")).Length == 0) return Fehler(400, "Karte oder Datei fehlt.");
+                (pfad == "/halte" ? _halte : _hintergruende)[S("karte")] = b;
+                return (200, new { ok = true });
             case "/profil":
                 return (200, new { username = ich.Name, gebucht = false, xp = 0L, stufe = 1L, fahrten = (long)ich.Fahrgeld.Count, letzte = new object[0] });
             case "/company/fahrgeld":

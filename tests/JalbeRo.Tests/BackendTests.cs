@@ -53,4 +53,28 @@ public sealed class BackendTests : IDisposable
         Assert.Equal("127.0.0.1", eintrag.Host);
         Assert.Equal(_udpPort, eintrag.Port);
     }
+
+    // Haltestellen und Hintergrund der ausgedachten Ringstadt (ein Vektorbild aus ihren Splines)
+    // gehen an den Server, der noch keines von beiden kennt.
+    [Fact]
+    public async Task RoadmapSenden_schickt_Haltestellen_und_Hintergrund_einer_Karte()
+    {
+        var konto = await Konto();
+        var meldungen = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var alt = RoadmapSenden.Melden;
+        RoadmapSenden.Melden = meldungen.Enqueue;
+        Environment.SetEnvironmentVariable("JALBERO_OMSI_DIR", Daten());
+        try
+        {
+            RoadmapSenden.Anstossen("Ringstadt", konto.MpKey);
+            Assert.True(await Warten(() => meldungen.Count == 2, 60000), string.Join("\n", meldungen));
+            Assert.Contains(meldungen, m => m.StartsWith("Kartenhintergrund fuer Ringstadt geschickt") && m.Contains("aus Splines"));
+            Assert.Contains(meldungen, m => m.StartsWith("Haltestellen fuer Ringstadt geschickt"));
+        }
+        finally
+        {
+            RoadmapSenden.Melden = alt;
+            Environment.SetEnvironmentVariable("JALBERO_OMSI_DIR", null);
+        }
+    }
 }
