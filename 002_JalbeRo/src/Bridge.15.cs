@@ -280,6 +280,8 @@ public sealed partial class Bridge
         int gen = ++_spawnGen;
         string pfad = av.BusPath;
         SpawnState = $"{av.Name}: {LeafOf(pfad)} wird gebaut";
+        // Solange der Bau laeuft, steht OMSIs Bild; das Fenster sagt, wessen Bus es ist.
+        BautGerade = av.Name;
         var uhr = Stopwatch.StartNew();
         Task t = Task.Run(async () =>
         {
@@ -314,6 +316,7 @@ public sealed partial class Bridge
             {
                 av.Spawning = false;
                 _spawnInFlight = false;
+                BautGerade = "";
                 SpawnTorFreigeben();
             }
         });

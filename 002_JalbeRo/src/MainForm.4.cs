@@ -511,6 +511,10 @@ public partial class MainForm : Form
             _problem.Text = Loc.T("Du sitzt noch in keinem Bus.") + " " +
                              Loc.T("Lade in OMSI eine Karte, steig in einen Bus - dann geht es hier von selbst weiter.");
         }
+        else if (_engine.Running && _engine.BautGerade.Length > 0)
+        {
+            _problem.Text = string.Format(Loc.T("{0} wird gerade platziert – Bild kurz eingefroren"), _engine.BautGerade);
+        }
         else if (_engine.Running && _engine.SpeicherWarnung.Length > 0)
         {
             _problem.Text = _engine.SpeicherWarnung;

@@ -220,6 +220,31 @@ public sealed class FensterFehlerTests : IDisposable
         }
     }
 
+    // Waehrend der Bus eines Mitspielers ins Spiel gesetzt wird, sagt das Fenster wessen; danach nicht mehr.
+    [Fact]
+    public void Bau_eines_Mitspielerbusses_steht_im_Fenster()
+    {
+        using var f = Verbunden();
+        var engine = Feld<Engine>(f, "_engine");
+        var bruecke = Feld<Bridge>(engine, "_bridge");
+        Setze(bruecke, "_tourScanning", true);   // der Bau wartet bis zu 2 s, bis das Lesen ruht
+        // Busse, die fruehere Sitzungen im Spiel abgestellt haben, stuenden sonst bereit: dann wird nichts gebaut.
+        var vorrat = (System.Collections.IList)typeof(Bridge).GetField("_freeAvatars", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+        lock (vorrat) vorrat.Clear();
+        using var er = new System.Net.Sockets.UdpClient();
+        var bus = new BusState { PlayerId = 0x2002, Name = "Er", KeyHash = BusState.KeyHashOf(Task.Run(Konto).GetAwaiter().GetResult().MpKey),
+            BusPath = Bridge.DefaultBus, MapName = "", X = 10f, Z = 20f, QW = 1f }.ToBytes();
+        bool Melden(Func<bool> bis) => Pumpen(() => { er.Send(bus, bus.Length, "127.0.0.1", _udpPort); return bis(); });
+        var hinweis = string.Format(Loc.T("{0} wird gerade platziert – Bild kurz eingefroren"), "Er");
+        Assert.True(Melden(() => engine.BautGerade == "Er"), engine.SpawnState);
+        Rufe(f, "RefreshStatus");
+        Assert.Equal(hinweis, Feld<Label>(f, "_problem").Text);
+        Assert.True(Melden(() => engine.AvatarsReady == 1 && engine.BautGerade == ""), engine.SpawnState);
+        Rufe(f, "RefreshStatus");
+        Assert.NotEqual(hinweis, Feld<Label>(f, "_problem").Text);
+        engine.Stop();
+    }
+
     // 8. Von Hand bearbeitet: eine Zahl und ein Komma am Ende werden gelesen; eine Datei, die sich
     // nicht lesen laesst, ueberschreibt das Speichern nicht.
     [Fact]
