@@ -79,6 +79,8 @@ public partial class MainForm : Form
 
     // ---- Takte ----
     Timer? _updateTimer, _autoTimer, _einzelTimer;
+    /// <summary>Der Abgleich der Atomuhr laeuft einmal je Prozess, wie viele Fenster auch entstehen.</summary>
+    static bool _atomuhrLaeuft;
 
     // ---- Zustand ----
     string _sessionPass = "", _dienstBeginnUmlauf = "", _ibisBus = "", _ibisHof = "", _omsiOrdner = "",
@@ -113,6 +115,7 @@ public partial class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
 
         _engine = new Engine();
+        if (!_atomuhrLaeuft) { _atomuhrLaeuft = true; Atomuhr.Starten(); }
         _fahrgeldSitzung = Guid.NewGuid().ToString("N").Substring(0, 12);
         _kopfLeiste = new KopfLeisteForm();
         _kopfLeiste.OnSitzhoehe += m => _engine.SitzSetzen(m, "Kopfleiste");
