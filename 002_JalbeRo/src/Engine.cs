@@ -2788,6 +2788,9 @@ namespace JalbeRo
                 try { Fahrtenmappe.Ablegen(); }
                 catch { }
             }
+            // Die Sitzung endet: die Mappe meldet den Bus mit dem letzten Stand ab (nur wenn sie mitschreibt).
+            try { Fahrtenmappe.Ende(Local); }
+            catch { }
             OpenOmsi = false;
             try { _oo?.Dispose(); }
             catch { }

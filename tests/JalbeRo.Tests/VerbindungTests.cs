@@ -47,6 +47,28 @@ public sealed class VerbindungTests : IDisposable
         engine.Stop();
     }
 
+    // Endet der Einzelspieler, meldet die Fahrtenmappe den Bus mit dem letzten Stand ab und schreibt nicht mehr mit.
+    [Fact]
+    public async Task Einzelspieler_endet_mit_der_Abmeldung_in_der_Fahrtenmappe()
+    {
+        var ordner = Path.GetDirectoryName(NeueDatei("mappe"))!;
+        Fahrtenmappe.FuerProbeUmlenken(ordner);
+        using var hook = new OmsiHook.OmsiHook();
+        await hook.AttachToOMSI(false);
+        hook.Globals.Map.Filename = @"maps\Testkarte\global.cfg";
+        try
+        {
+            using var engine = new Engine();
+            Assert.True(await engine.EinzelStartAsync(Bridge.DefaultBus, "Ich", 0x1004, "0123456789abcdef0123456789abcdef"), engine.Problem);
+            Assert.True(await Warten(() => engine.Local?.MapName == "Testkarte"), engine.Problem);
+            engine.Stop();
+            var ab = System.Text.Json.JsonDocument.Parse(Directory.GetFiles(ordner, "fahrtenbuch-*.jsonl").SelectMany(File.ReadAllLines).Last()).RootElement;
+            Assert.Equal(("ab", "Ich", "Testkarte"), (ab.GetProperty("art").GetString(), ab.GetProperty("name").GetString(), ab.GetProperty("map").GetString()));
+            Assert.False(Fahrtenmappe.Laeuft);
+        }
+        finally { Fahrtenmappe.FuerProbeUmlenken(""); hook.Globals.Map.Filename = ""; }
+    }
+
     // Das Hauptfenster holt beim Anlegen die Serverliste und fragt danach jeden Server nach Spielern und Ping.
     // Sein await kehrt wie unter Application.Run auf den Fensterthread zurueck. Monos WindowsFormsSynchronizationContext
     // stellt ueber ein prozessweites Steuerelement zu, das dem Thread gehoert, der ihn zuerst nutzte; der Testlauf wechselt
