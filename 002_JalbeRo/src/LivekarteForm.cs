@@ -63,6 +63,8 @@ public sealed class LivekarteForm : Form
         StartPosition = FormStartPosition.Manual;
         Text = Loc.T("Livekarte");
         Size = new Size(760, 380);
+        // Die Karte oeffnet, wo sie zuletzt hingezogen wurde, solange man sie dort noch greifen kann.
+        if (FensterLage.Laden("livekarte", Size) is { } lage) Location = lage;
         BackColor = Th.Card;
         _kursOben = Settings.Get("livekarte_kurs", "off") == "on";
         _grund = Settings.Get("livekarte_grund", "on") == "on";
@@ -372,6 +374,7 @@ public sealed class LivekarteForm : Form
 
     protected override void OnMouseUp(MouseEventArgs e)
     {
+        if (_schieben != null) FensterLage.Merken("livekarte", Location);
         (_greif, _schieben) = (null, null);
         base.OnMouseUp(e);
     }

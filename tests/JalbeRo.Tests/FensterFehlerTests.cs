@@ -245,6 +245,24 @@ public sealed class FensterFehlerTests : IDisposable
         engine.Stop();
     }
 
+    // Die Livekarte oeffnet, wohin man sie zuletzt an der Kopfzeile gezogen hat.
+    [Fact]
+    public void Livekarte_oeffnet_wo_sie_hingezogen_wurde()
+    {
+        static LivekarteForm Karte() => new(() => new(), () => "", null, null, null, null);
+        using (var karte = Karte())
+        {
+            karte.Location = new Point(100, 100);
+            karte.Show();
+            Rufe(karte, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 20, 10, 0));
+            Rufe(karte, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 70, 60, 0));
+            Rufe(karte, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 70, 60, 0));
+            Assert.Equal(new Point(150, 150), karte.Location);
+        }
+        using var wieder = Karte();
+        Assert.Equal(new Point(150, 150), wieder.Location);
+    }
+
     // 8. Von Hand bearbeitet: eine Zahl und ein Komma am Ende werden gelesen; eine Datei, die sich
     // nicht lesen laesst, ueberschreibt das Speichern nicht.
     [Fact]
