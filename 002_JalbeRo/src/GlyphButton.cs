@@ -44,7 +44,14 @@ public class GlyphButton : Button
         using var symbol = Th.Icon(Font.Size);
         int symbolBreit = Glyph.Length > 0 ? TextRenderer.MeasureText(g, Glyph, symbol, Size.Empty, TextFormatFlags.NoPadding).Width + 6 : 0;
         int wortBreit = TextRenderer.MeasureText(g, Text, Font, Size.Empty, TextFormatFlags.NoPadding).Width;
-        int x = Math.Max(4, (Width - symbolBreit - wortBreit) / 2);
+        // Ein Bild (etwa die Flagge am Sprachumschalter) steht vor allem, halb so hoch wie der Knopf.
+        int bildHoch = Height / 2, bildBreit = Image != null ? Image.Width * bildHoch / Image.Height : 0;
+        int x = Math.Max(4, (Width - (bildBreit > 0 ? bildBreit + 5 : 0) - symbolBreit - wortBreit) / 2);
+        if (Image != null)
+        {
+            g.DrawImage(Image, new Rectangle(x, (Height - bildHoch) / 2, bildBreit, bildHoch));
+            x += bildBreit + 5;
+        }
         if (symbolBreit > 0)
             TextRenderer.DrawText(g, Glyph, symbol, new Rectangle(x, 0, symbolBreit, Height), tinte,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);

@@ -105,8 +105,8 @@ namespace JalbeRo
         /// <summary>DE / EN – Sprachumschalter oben rechts.</summary>
         private void BuildLangSwitch()
         {
-            _langDe = new GlyphButton { Text = "DE", Location = new Point(300, 20), Size = new Size(44, 26), Font = Th.UI(8.5f) };
-            _langEn = new GlyphButton { Text = "EN", Location = new Point(348, 20), Size = new Size(44, 26), Font = Th.UI(8.5f) };
+            _langDe = new GlyphButton { Text = "DE", Image = Flags.For("de"), Location = new Point(268, 20), Size = new Size(60, 26), Font = Th.UI(8.5f) };
+            _langEn = new GlyphButton { Text = "EN", Image = Flags.For("en"), Location = new Point(332, 20), Size = new Size(60, 26), Font = Th.UI(8.5f) };
             _langDe.Click += (_, _) => { Loc.Set("de"); Loc.Localize(this); UpdateLangButtons(); };
             _langEn.Click += (_, _) => { Loc.Set("en"); Loc.Localize(this); UpdateLangButtons(); };
             Controls.Add(_langDe);

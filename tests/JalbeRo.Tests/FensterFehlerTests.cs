@@ -263,6 +263,21 @@ public sealed class FensterFehlerTests : IDisposable
         Assert.Equal(new Point(150, 150), wieder.Location);
     }
 
+    // Der Sprachumschalter der Anmeldung zeigt vor DE und EN die Flagge (Rot der deutschen, Blau der britischen).
+    [Fact]
+    public void Sprachumschalter_zeigt_die_Flaggen()
+    {
+        using var anmeldung = new LoginForm();
+        foreach (var (name, farbe) in new[] { ("_langDe", Color.FromArgb(0xDD, 0, 0)), ("_langEn", Color.FromArgb(0x01, 0x21, 0x69)) })
+        {
+            var knopf = Feld<GlyphButton>(anmeldung, name);
+            using var bild = new Bitmap(knopf.Width, knopf.Height);
+            knopf.DrawToBitmap(bild, new Rectangle(Point.Empty, knopf.Size));
+            Assert.Contains(Enumerable.Range(0, bild.Width * bild.Height).Select(i => bild.GetPixel(i % bild.Width, i / bild.Width)),
+                p => Math.Abs(p.R - farbe.R) + Math.Abs(p.G - farbe.G) + Math.Abs(p.B - farbe.B) < 24);
+        }
+    }
+
     // 8. Von Hand bearbeitet: eine Zahl und ein Komma am Ende werden gelesen; eine Datei, die sich
     // nicht lesen laesst, ueberschreibt das Speichern nicht.
     [Fact]
