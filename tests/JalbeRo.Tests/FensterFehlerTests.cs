@@ -220,6 +220,64 @@ public sealed class FensterFehlerTests : IDisposable
         }
     }
 
+    // Waehrend der Bus eines Mitspielers ins Spiel gesetzt wird, sagt das Fenster wessen; danach nicht mehr.
+    [Fact]
+    public void Bau_eines_Mitspielerbusses_steht_im_Fenster()
+    {
+        using var f = Verbunden();
+        var engine = Feld<Engine>(f, "_engine");
+        var bruecke = Feld<Bridge>(engine, "_bridge");
+        Setze(bruecke, "_tourScanning", true);   // der Bau wartet bis zu 2 s, bis das Lesen ruht
+        // Busse, die fruehere Sitzungen im Spiel abgestellt haben, stuenden sonst bereit: dann wird nichts gebaut.
+        var vorrat = (System.Collections.IList)typeof(Bridge).GetField("_freeAvatars", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+        lock (vorrat) vorrat.Clear();
+        using var er = new System.Net.Sockets.UdpClient();
+        var bus = new BusState { PlayerId = 0x2002, Name = "Er", KeyHash = BusState.KeyHashOf(Task.Run(Konto).GetAwaiter().GetResult().MpKey),
+            BusPath = Bridge.DefaultBus, MapName = "", X = 10f, Z = 20f, QW = 1f }.ToBytes();
+        bool Melden(Func<bool> bis) => Pumpen(() => { er.Send(bus, bus.Length, "127.0.0.1", _udpPort); return bis(); });
+        var hinweis = string.Format(Loc.T("{0} wird gerade platziert – Bild kurz eingefroren"), "Er");
+        Assert.True(Melden(() => engine.BautGerade == "Er"), engine.SpawnState);
+        Rufe(f, "RefreshStatus");
+        Assert.Equal(hinweis, Feld<Label>(f, "_problem").Text);
+        Assert.True(Melden(() => engine.AvatarsReady == 1 && engine.BautGerade == ""), engine.SpawnState);
+        Rufe(f, "RefreshStatus");
+        Assert.NotEqual(hinweis, Feld<Label>(f, "_problem").Text);
+        engine.Stop();
+    }
+
+    // Die Livekarte oeffnet, wohin man sie zuletzt an der Kopfzeile gezogen hat.
+    [Fact]
+    public void Livekarte_oeffnet_wo_sie_hingezogen_wurde()
+    {
+        static LivekarteForm Karte() => new(() => new(), () => "", null, null, null, null);
+        using (var karte = Karte())
+        {
+            karte.Location = new Point(100, 100);
+            karte.Show();
+            Rufe(karte, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 20, 10, 0));
+            Rufe(karte, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 70, 60, 0));
+            Rufe(karte, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 70, 60, 0));
+            Assert.Equal(new Point(150, 150), karte.Location);
+        }
+        using var wieder = Karte();
+        Assert.Equal(new Point(150, 150), wieder.Location);
+    }
+
+    // Der Sprachumschalter der Anmeldung zeigt vor DE und EN die Flagge (Rot der deutschen, Blau der britischen).
+    [Fact]
+    public void Sprachumschalter_zeigt_die_Flaggen()
+    {
+        using var anmeldung = new LoginForm();
+        foreach (var (name, farbe) in new[] { ("_langDe", Color.FromArgb(0xDD, 0, 0)), ("_langEn", Color.FromArgb(0x01, 0x21, 0x69)) })
+        {
+            var knopf = Feld<GlyphButton>(anmeldung, name);
+            using var bild = new Bitmap(knopf.Width, knopf.Height);
+            knopf.DrawToBitmap(bild, new Rectangle(Point.Empty, knopf.Size));
+            Assert.Contains(Enumerable.Range(0, bild.Width * bild.Height).Select(i => bild.GetPixel(i % bild.Width, i / bild.Width)),
+                p => Math.Abs(p.R - farbe.R) + Math.Abs(p.G - farbe.G) + Math.Abs(p.B - farbe.B) < 24);
+        }
+    }
+
     // 8. Von Hand bearbeitet: eine Zahl und ein Komma am Ende werden gelesen; eine Datei, die sich
     // nicht lesen laesst, ueberschreibt das Speichern nicht.
     [Fact]
