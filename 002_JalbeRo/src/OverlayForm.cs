@@ -27,12 +27,14 @@ public sealed class OverlayForm : Form
     /// <summary>Die laufende Meldung quittieren: verstanden (true) oder Rueckfrage (false).</summary>
     public event Action<bool>? OnQuittung;
 
-    const int Breite = 300, KopfH = 30, StatusH = 26, SchalterH = 30, Rand = 10, KnopfH = 28, ZeileH = 20;
+    const int Breite = 300, KopfH = 30, StatusH = 42, SchalterH = 30, Rand = 10, KnopfH = 28, ZeileH = 20;
     const int SpielerZeilen = 4, PostZeilen = 6, PostZeileH = 16;
     const int RufY = KopfH + StatusH + 3 * SchalterH + 4, SpielerY = RufY + 22 + KnopfH + 6,
         LsY = SpielerY + ZeileH * (SpielerZeilen + 1) + 4, QuY = LsY + 22 + KnopfH + 6, PostY = QuY + ZeileH + 2 * PostZeileH + KnopfH + 8;
     private readonly Font _kopf = Th.Semi(10f), _text = Th.UI(9f), _pille = Th.Semi(8f), _klein = Th.UI(8f);
     private string _status = "";
+    // um so viel schiebt eine Statuszeile von mehr als zwei Zeilen alles darunter nach unten
+    private int _mehr;
     private bool _einzel, _nahfunk, _amLs, _karte;
     // der Funk, wie ihn das Hauptfenster zuletzt gemeldet hat
     private string _ruf = "idle", _rolle = "", _anderer = "", _lsVon = "", _quittung = "", _auswahl = "";
@@ -48,6 +50,8 @@ public sealed class OverlayForm : Form
     internal static readonly Rectangle RRuf = Zeile(RufY, 22), RRufKnopf = Zeile(RufY + 22, KnopfH),
         RSpieler = Zeile(SpielerY + ZeileH, ZeileH * SpielerZeilen), RLs = Zeile(LsY, 22), RLsKnopf = Zeile(LsY + 22, KnopfH),
         RQuittung = Zeile(QuY + ZeileH, 2 * PostZeileH), RQuKnopf = Zeile(QuY + ZeileH + 2 * PostZeileH + 2, KnopfH);
+    // Text unter der Statuszeile folgt deren Zuwachs (TextRenderer laesst die Verschiebung sonst liegen)
+    const TextFormatFlags Versetzt = TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsTranslateTransform;
 
     static Rectangle Zeile(int y, int h) => new(Rand, y, Breite - 2 * Rand, h);
     /// <summary>Die linke oder rechte Haelfte einer Knopfzeile.</summary>
@@ -72,7 +76,15 @@ public sealed class OverlayForm : Form
         get { var p = base.CreateParams; p.ExStyle |= 0x08000000 /*NOACTIVATE*/ | 0x00000080 /*TOOLWINDOW*/; return p; }
     }
 
-    public void SetStatus(string text) { _status = text ?? ""; Invalidate(); }
+    /// <summary>Die Statuszeile hat Platz fuer zwei Zeilen; ein laengerer Satz steht ganz da und schiebt alles darunter nach unten.</summary>
+    public void SetStatus(string text)
+    {
+        _status = text ?? "";
+        _mehr = Math.Max(0, TextRenderer.MeasureText(_status, _text, new Size(Breite - 2 * Rand, 0),
+            TextFormatFlags.NoPadding | TextFormatFlags.WordBreak).Height + 8 - StatusH);
+        Size = new Size(Breite, PostY + ZeileH + PostZeilen * PostZeileH + Rand + _mehr);
+        Invalidate();
+    }
     internal string Status => _status;
     public void SetEinzelspieler(bool an) { _einzel = an; Invalidate(); }
     public void SetNahfunkState(bool an) { _nahfunk = an; Invalidate(); }
@@ -84,7 +96,7 @@ public sealed class OverlayForm : Form
     {
         // ein neuer Stand des Anrufs loest die letzte Meldung ab
         if ((f.State, f.Role, f.Other, f.LsCallFrom) != (_ruf, _rolle, _anderer, _lsVon))
-            _status = _ruf != "idle" && f.State == "idle" ? Loc.T("Funkspruch beendet") : "";
+            SetStatus(_ruf != "idle" && f.State == "idle" ? Loc.T("Funkspruch beendet") : "");
         (_ruf, _rolle, _anderer, _lsVon, _unfall) = (f.State, f.Role, f.Other, f.LsCallFrom, f.CallUnfall);
         (_stumm, _lsBesetzt, _quittung) = (f.SelfMuted, f.LeitstelleBesetzt, f.QuittungAnzeige);
         _post = f.Postfach.ToArray();
@@ -151,8 +163,9 @@ public sealed class OverlayForm : Form
         TextRenderer.DrawText(g, Loc.T("F6 = Overlay ein/aus"), _text,
             new Rectangle(0, 8, Width - Rand, KopfH - 8), Th.Muted, TextFormatFlags.NoPadding | TextFormatFlags.Right);
         using (var linie = new Pen(Th.Line)) g.DrawLine(linie, Rand, KopfH - 2, Width - Rand, KopfH - 2);
-        TextRenderer.DrawText(g, _status, _text, new Rectangle(Rand, KopfH + 4, Width - 2 * Rand, StatusH - 4),
-            Th.Text, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
+        TextRenderer.DrawText(g, _status, _text, new Rectangle(Rand, KopfH + 4, Width - 2 * Rand, StatusH - 4 + _mehr),
+            Th.Text, TextFormatFlags.NoPadding | TextFormatFlags.WordBreak);
+        g.TranslateTransform(0, _mehr);
 
         bool gesperrt = NahfunkGesperrt(_einzel, _amLs).Length > 0;
         Schalter(g, RNahfunk, Loc.T("Offener Funk"), NahfunkAnzeige(_einzel, _amLs, _nahfunk), gesperrt);
@@ -179,12 +192,12 @@ public sealed class OverlayForm : Form
         var pille = new Rectangle(RLs.Right - 70, RLs.Y + 1, 70, 18);
         Th.Fill(g, pille, 9, _lsBesetzt ? Th.Accent : Th.Input, Th.Line);
         TextRenderer.DrawText(g, Loc.T(_lsBesetzt ? "Besetzt" : "Offline"), _pille, pille, _lsBesetzt ? Color.White : Th.Muted,
-            TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            Versetzt | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         Knopf(g, Halb(RLsKnopf, false), "Sprechwunsch", !frei, false);
         Knopf(g, Halb(RLsKnopf, true), "Unfall", !frei, false);
 
         Zeichne(g, Loc.T("Quittung an Leitstelle"), _text, Zeile(QuY, ZeileH), Th.Muted);
-        TextRenderer.DrawText(g, _quittung, _klein, RQuittung, Th.Text, TextFormatFlags.NoPadding | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
+        TextRenderer.DrawText(g, _quittung, _klein, RQuittung, Th.Text, Versetzt | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
         Knopf(g, Halb(RQuKnopf, false), "Verstanden", _quittung.Length == 0, _quittung.Length > 0);
         Knopf(g, Halb(RQuKnopf, true), "Nicht verstanden", _quittung.Length == 0, false);
 
@@ -195,35 +208,36 @@ public sealed class OverlayForm : Form
     }
 
     void Zeichne(Graphics g, string text, Font schrift, Rectangle r, Color farbe) =>
-        TextRenderer.DrawText(g, text, schrift, r, farbe, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+        TextRenderer.DrawText(g, text, schrift, r, farbe, Versetzt | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
 
     /// <summary>Ein Knopf mit seinem deutschen Namen; betont steht er in der Akzentfarbe.</summary>
     void Knopf(Graphics g, Rectangle r, string name, bool gesperrt, bool betont)
     {
         Th.Fill(g, r, 6, betont ? Th.Accent : Th.Input, betont ? Th.AccentHot : Th.Line);
         TextRenderer.DrawText(g, Loc.T(name), _text, r, gesperrt ? Th.GesperrtText : betont ? Color.White : Th.Text,
-            TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            Versetzt | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
     }
 
     void Schalter(Graphics g, Rectangle r, string name, bool an, bool gesperrt)
     {
         int mitte = r.Y + r.Height / 2;
         TextRenderer.DrawText(g, name, _text, new Point(r.X, mitte - _text.Height / 2),
-            gesperrt ? Th.GesperrtText : Th.Text, TextFormatFlags.NoPadding);
+            gesperrt ? Th.GesperrtText : Th.Text, Versetzt);
         var pille = new Rectangle(r.Right - 52, mitte - 10, 52, 20);
         Th.Fill(g, pille, 10, gesperrt ? Th.Input : an ? Th.Accent : Th.Input, gesperrt ? Th.Line : an ? Th.AccentHot : Th.Line);
         TextRenderer.DrawText(g, Loc.T(an ? "AN" : "AUS"), _pille, pille,
             gesperrt ? Th.GesperrtText : an ? Color.White : Th.Muted,
-            TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            Versetzt | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
 
     protected override void OnMouseDown(MouseEventArgs e)
     {
-        Klick(e.Location);
+        // unter einer laengeren Statuszeile steht alles um ihren Zuwachs tiefer als seine feste Flaeche
+        Klick(new Point(e.X, e.Y - _mehr));
         base.OnMouseDown(e);
     }
 
-    // Ein gesperrter Schalter nennt nur seinen Grund in der Statuszeile
+    // Ein gesperrter Schalter nennt nur seinen Grund in der Statuszeile; p steht im Raster der festen Flaechen
     internal void Klick(Point p)
     {
         bool frei = _ruf == "idle", links = p.X < Breite / 2;
