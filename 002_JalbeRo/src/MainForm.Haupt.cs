@@ -449,6 +449,7 @@ public partial class MainForm : Form
         _overlay.OnNahfunk += ToggleNahfunk;
         _overlay.OnLivekarte += ToggleLivekarte;
         FunkAnschliessen(_overlay, () => _funkClient);
+        ProfilAnschliessen(_overlay, () => _account?.MpKey ?? "");
         var flaeche = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 720);
         _overlay.Location = new Point(flaeche.Right - _overlay.Width - 16, flaeche.Top + 120);
         _overlay.SetEinzelspieler(_engine.Einzel);
@@ -568,6 +569,16 @@ public partial class MainForm : Form
             : f.Linie.Length > 0 ? f.Linie : f.Ziel.Length > 0 ? f.Ziel : f.Bus;
         return new(wann, linie);
     }
+
+    /// <summary>"Profil" im Overlay: das Profil des Kontos holen, die letzten zehn Fahrten als Zeilen
+    /// der Fahrtenliste; ein freies Konto hat keins (null).</summary>
+    internal static void ProfilAnschliessen(OverlayForm o, Func<string> key) => o.OnProfil += async () =>
+    {
+        var p = await Backend.ProfilAsync(key());
+        if (o.IsDisposed) return;
+        o.SetProfil(p is { } v ? new(v.Xp, v.Stufe, v.Fahrten, v.Meter, v.Puenktlich, v.Sekunden, v.Detail.XpStufeBis) : null,
+            p?.Detail.Letzte.Select(FahrtFuersOverlay) ?? Enumerable.Empty<OverlayForm.Fahrt>());
+    };
 
     Kennzahl[]? _kennzahlen;
     StufenBalken? _stufenBalken;

@@ -6,13 +6,16 @@ using System.Windows.Forms;
 namespace JalbeRo;
 
 // Das Funk-Overlay ueber OMSI: eine Statuszeile, die Schalter "Offener Funk", "Livekarte" und
-// "Stumm", darunter Anruf, Spieler online, Leitstelle, Quittung und Postfach. Ein Klick geht als
-// Ereignis an das Hauptfenster, das den Funk schaltet und den neuen Zustand zurueckmeldet - das
+// "Stumm", darunter Anruf, Spieler online, Leitstelle, Quittung und Postfach; ganz unten "Profil",
+// das statt des Funks das eigene Profil mit den letzten Fahrten zeigt, bis "Zurueck". Ein Klick geht
+// als Ereignis an das Hauptfenster, das den Funk schaltet und den neuen Zustand zurueckmeldet - das
 // Overlay selbst schaltet nichts.
 public sealed class OverlayForm : Form
 {
     /// <summary>Eine Zeile der Fahrtenliste: wann gefahren, und welche Linie oder welcher Grund.</summary>
     public readonly record struct Fahrt(string Wann, string Linie);
+    /// <summary>Die Kennzahlen des eigenen Profils, wie Backend.ProfilAsync sie liefert (XpStufeBis: ab da die naechste Stufe).</summary>
+    public readonly record struct Profil(long Xp, long Stufe, long Fahrten, long Meter, long Puenktlich, long Sekunden, long XpStufeBis);
 
     /// <summary>Klick auf den Schalter "Offener Funk" - nur wenn er bedienbar ist.</summary>
     public event Action? OnNahfunk;
@@ -26,6 +29,8 @@ public sealed class OverlayForm : Form
     public event Action<bool>? OnLeitstelle;
     /// <summary>Die laufende Meldung quittieren: verstanden (true) oder Rueckfrage (false).</summary>
     public event Action<bool>? OnQuittung;
+    /// <summary>Klick auf "Profil": das Hauptfenster holt das Profil und gibt es mit SetProfil herein.</summary>
+    public event Action? OnProfil;
 
     const int Breite = 300, KopfH = 30, StatusH = 42, SchalterH = 30, Rand = 10, KnopfH = 28, ZeileH = 20;
     const int SpielerZeilen = 4, PostZeilen = 6, PostZeileH = 16;
@@ -35,6 +40,9 @@ public sealed class OverlayForm : Form
     private string _status = "";
     // um so viel schiebt eine Statuszeile von mehr als zwei Zeilen alles darunter nach unten
     private int _mehr;
+    private bool _profilOffen;
+    private Profil? _profil;
+    private Fahrt[] _fahrten = Array.Empty<Fahrt>();
     private bool _einzel, _nahfunk, _amLs, _karte;
     // der Funk, wie ihn das Hauptfenster zuletzt gemeldet hat
     private string _ruf = "idle", _rolle = "", _anderer = "", _lsVon = "", _quittung = "", _auswahl = "";
@@ -49,7 +57,8 @@ public sealed class OverlayForm : Form
     private static readonly Rectangle RStumm = new(Rand, KopfH + StatusH + 2 * SchalterH, Breite - 2 * Rand, SchalterH);
     internal static readonly Rectangle RRuf = Zeile(RufY, 22), RRufKnopf = Zeile(RufY + 22, KnopfH),
         RSpieler = Zeile(SpielerY + ZeileH, ZeileH * SpielerZeilen), RLs = Zeile(LsY, 22), RLsKnopf = Zeile(LsY + 22, KnopfH),
-        RQuittung = Zeile(QuY + ZeileH, 2 * PostZeileH), RQuKnopf = Zeile(QuY + ZeileH + 2 * PostZeileH + 2, KnopfH);
+        RQuittung = Zeile(QuY + ZeileH, 2 * PostZeileH), RQuKnopf = Zeile(QuY + ZeileH + 2 * PostZeileH + 2, KnopfH),
+        RProfil = Zeile(PostY + ZeileH + PostZeilen * PostZeileH + 4, KnopfH);
     // Text unter der Statuszeile folgt deren Zuwachs (TextRenderer laesst die Verschiebung sonst liegen)
     const TextFormatFlags Versetzt = TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsTranslateTransform;
 
@@ -66,7 +75,7 @@ public sealed class OverlayForm : Form
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.Manual;
         BackColor = Th.Card;
-        Size = new Size(Breite, PostY + ZeileH + PostZeilen * PostZeileH + Rand);
+        Size = new Size(Breite, RProfil.Bottom + Rand);
     }
 
     protected override bool ShowWithoutActivation => true;
@@ -82,10 +91,11 @@ public sealed class OverlayForm : Form
         _status = text ?? "";
         _mehr = Math.Max(0, TextRenderer.MeasureText(_status, _text, new Size(Breite - 2 * Rand, 0),
             TextFormatFlags.NoPadding | TextFormatFlags.WordBreak).Height + 8 - StatusH);
-        Size = new Size(Breite, PostY + ZeileH + PostZeilen * PostZeileH + Rand + _mehr);
+        Size = new Size(Breite, RProfil.Bottom + Rand + _mehr);
         Invalidate();
     }
     internal string Status => _status;
+    internal Fahrt[] Fahrten => _fahrten;
     public void SetEinzelspieler(bool an) { _einzel = an; Invalidate(); }
     public void SetNahfunkState(bool an) { _nahfunk = an; Invalidate(); }
     public void SetAmLeitstellenplatz(bool an) { _amLs = an; Invalidate(); }
@@ -114,6 +124,30 @@ public sealed class OverlayForm : Form
 
     /// <summary>Ein Ruf an mich - von einem Spieler oder von der Leitstelle.</summary>
     bool Klingelt => (_ruf == "ringing" && _rolle == "callee") || (_ruf == "idle" && _lsVon.Length > 0);
+
+    /// <summary>Das eigene Profil fuer die Profilansicht und seine letzten Fahrten (zehn stehen da);
+    /// ohne gebuchtes Profil (null) bleiben die Kennzahlen leer.</summary>
+    public void SetProfil(Profil? p, IEnumerable<Fahrt> letzte)
+    {
+        (_profil, _fahrten) = (p, letzte.Take(10).ToArray());
+        Invalidate();
+    }
+
+    /// <summary>Die Kennzahlen der Profilansicht, Name und Wert; mit Profil zuletzt die XP bis zur naechsten Stufe.</summary>
+    internal (string Name, string Wert)[] ProfilZahlen()
+    {
+        if (_profil is not { } p)
+            return new[] { "Touren", "Kilometer", "Fahrzeit", "Pünktlichkeit" }.Select(n => (Loc.T(n), "–")).ToArray();
+        var (xp, stufe, fahrten, meter, puenktlich, sekunden, bis) = p;
+        return new[]
+        {
+            (Loc.T("Touren"), fahrten.ToString("N0")),
+            (Loc.T("Kilometer"), (meter / 1000.0).ToString("N1")),
+            (Loc.T("Fahrzeit"), $"{sekunden / 3600}:{sekunden / 60 % 60:00} h"),
+            (Loc.T("Pünktlichkeit"), fahrten > 0 ? puenktlich * 100 / fahrten + " %" : "–"),
+            (string.Format(Loc.T("XP bis {0}"), Loc.T("Stufe") + " " + (stufe + 1)), bis > 0 ? Math.Max(0, bis - xp).ToString("N0") : "–"),
+        };
+    }
 
     /// <summary>Was im Funk gerade laeuft, in einer Zeile.</summary>
     internal string RufText() =>
@@ -166,6 +200,7 @@ public sealed class OverlayForm : Form
         TextRenderer.DrawText(g, _status, _text, new Rectangle(Rand, KopfH + 4, Width - 2 * Rand, StatusH - 4 + _mehr),
             Th.Text, TextFormatFlags.NoPadding | TextFormatFlags.WordBreak);
         g.TranslateTransform(0, _mehr);
+        if (_profilOffen) { ProfilZeichnen(g); return; }
 
         bool gesperrt = NahfunkGesperrt(_einzel, _amLs).Length > 0;
         Schalter(g, RNahfunk, Loc.T("Offener Funk"), NahfunkAnzeige(_einzel, _amLs, _nahfunk), gesperrt);
@@ -205,6 +240,37 @@ public sealed class OverlayForm : Form
         var post = PostfachZeilen();
         for (int i = 0; i < Math.Min(post.Count, PostZeilen); i++)
             Zeichne(g, post[i], _klein, Zeile(PostY + ZeileH + i * PostZeileH, PostZeileH), Th.Text);
+        Knopf(g, RProfil, "Profil", false, false);
+    }
+
+    /// <summary>Die Profilansicht an Stelle des Funks: Kennzahlen, XP bis zur naechsten Stufe, die letzten Fahrten.</summary>
+    void ProfilZeichnen(Graphics g)
+    {
+        int y = KopfH + StatusH;
+        Zeichne(g, Loc.T("Mein Profil"), _kopf, Zeile(y, 24), Th.Text);
+        if (_profil is { } p)
+            TextRenderer.DrawText(g, Loc.T("Stufe") + " " + p.Stufe, _text, Zeile(y, 24), Th.Accent, Versetzt | TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+        var zahlen = ProfilZahlen();
+        for (int i = 0; i < Math.Min(zahlen.Length, 4); i++)
+        {
+            int x = Rand + i % 2 * (Breite / 2 - Rand), oben = y + 30 + i / 2 * 44, w = Breite / 2 - Rand;
+            Zeichne(g, zahlen[i].Wert, _kopf, new Rectangle(x, oben, w, 22), Th.Text);
+            Zeichne(g, zahlen[i].Name, _klein, new Rectangle(x, oben + 22, w, 16), Th.Muted);
+        }
+        if (zahlen.Length > 4)
+        {
+            Zeichne(g, zahlen[4].Name, _text, Zeile(y + 122, ZeileH), Th.Muted);
+            TextRenderer.DrawText(g, zahlen[4].Wert, _text, Zeile(y + 122, ZeileH), Th.Text, Versetzt | TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+        }
+        Zeichne(g, Loc.T("Letzte 10 Fahrten"), _text, Zeile(y + 152, ZeileH), Th.Muted);
+        if (_fahrten.Length == 0) Zeichne(g, Loc.T("(noch keine gewertete Fahrt)"), _text, Zeile(y + 152 + ZeileH, ZeileH), Th.GesperrtText);
+        for (int i = 0; i < _fahrten.Length; i++)
+        {
+            var r = Zeile(y + 152 + ZeileH + i * ZeileH, ZeileH);
+            Zeichne(g, _fahrten[i].Wann, _text, new Rectangle(r.X, r.Y, 76, r.Height), Th.Muted);
+            Zeichne(g, _fahrten[i].Linie, _text, new Rectangle(r.X + 80, r.Y, r.Width - 80, r.Height), Th.Text);
+        }
+        Knopf(g, RProfil, "Zurück", false, false);
     }
 
     void Zeichne(Graphics g, string text, Font schrift, Rectangle r, Color farbe) =>
@@ -237,11 +303,19 @@ public sealed class OverlayForm : Form
         base.OnMouseDown(e);
     }
 
-    // Ein gesperrter Schalter nennt nur seinen Grund in der Statuszeile; p steht im Raster der festen Flaechen
+    // Ein gesperrter Schalter nennt nur seinen Grund in der Statuszeile; p steht im Raster der festen
+    // Flaechen, und in der Profilansicht gilt nur ihr Knopf "Zurück"
     internal void Klick(Point p)
     {
         bool frei = _ruf == "idle", links = p.X < Breite / 2;
-        if (RNahfunk.Contains(p))
+        if (RProfil.Contains(p))
+        {
+            _profilOffen = !_profilOffen;
+            if (_profilOffen) OnProfil?.Invoke();
+            Invalidate();
+        }
+        else if (_profilOffen) return;
+        else if (RNahfunk.Contains(p))
         {
             string grund = NahfunkGesperrt(_einzel, _amLs);
             if (grund.Length > 0) SetStatus(grund);

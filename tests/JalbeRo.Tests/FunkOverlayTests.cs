@@ -8,7 +8,8 @@ using static JalbeRo.Tests.Testhilfe;
 namespace JalbeRo.Tests;
 
 /// <summary>Das Funk-Overlay, wie das Hauptfenster es an den FunkClient anschliesst, mit zwei
-/// Fahrern am Stand-in-Spielserver: Anruf, Nachricht an eine Linie, Quittung und Unfallmeldung.</summary>
+/// Fahrern am Stand-in-Spielserver: Anruf, Nachricht an eine Linie, Quittung und Unfallmeldung;
+/// dazu seine Profilansicht.</summary>
 [Collection("Sprache und Konto")]
 public sealed class FunkOverlayTests : IDisposable
 {
@@ -142,5 +143,46 @@ public sealed class FunkOverlayTests : IDisposable
         await Warten(() => leitstelle.LsCallFrom == "anna" && leitstelle.LsCallUnfall);
         annaO.SetFunk(anna);
         Assert.Equal(Loc.T("Unfall gemeldet — Leitstelle informiert"), annaO.RufText());
+    }
+
+    // Ein gebuchtes Profil kennt der Stand-in nicht (seine Konten sind frei): der eigene Listener
+    // des Tests antwortet auf /profil mit zwoelf Fahrten.
+    [Fact]
+    public async Task Profil_zeigt_Kennzahlen_und_die_letzten_zehn_Fahrten()
+    {
+        var frei = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        frei.Start();
+        var port = ((System.Net.IPEndPoint)frei.LocalEndpoint).Port;
+        frei.Stop();
+        using var http = new System.Net.HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        Backend.BaseUrl = $"http://127.0.0.1:{port}";
+        _ = Task.Run(async () =>
+        {
+            var k = await http.GetContextAsync();
+            var fahrt = new { datum = DateTime.Today.ToString("yyyy-MM-dd"), karte = "HB_2027", bus = "MB_O530", linie = "12", ziel = "Bf Vegesack", meter = 6636, sekunden = 796, xp = 26, grund = "" };
+            var json = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { username = "anna", gebucht = k.Request.QueryString["key"] == "schluessel",
+                xp = 1200, stufe = 3, xpJeStufe = 500, fahrten = 40, meter = 265440, puenktlich = 30, sekunden = 31840, letzte = Enumerable.Repeat(fahrt, 12), xpStufeBis = 1500 });
+            k.Response.ContentType = "application/json";
+            k.Response.OutputStream.Write(json, 0, json.Length);
+            k.Response.Close();
+        });
+        using var o = new OverlayForm();
+        MainForm.ProfilAnschliessen(o, () => "schluessel");
+        o.SetSpieler(new[] { "bernd" }, new string[0]);
+        var spieler = new Point(40, OverlayForm.RSpieler.Y + 5);
+
+        o.Klick(Mitte(OverlayForm.RProfil));
+        await Warten(() => o.Fahrten.Length == 10);
+        Assert.Equal(new OverlayForm.Fahrt(Loc.T("Heute"), "12 · Bf Vegesack"), o.Fahrten[0]);
+        Assert.Equal(new[] { "40", 265.4.ToString("N1"), "8:50 h", "75 %", "300" }, o.ProfilZahlen().Select(z => z.Wert));
+        Assert.Equal(string.Format(Loc.T("XP bis {0}"), Loc.T("Stufe") + " 4"), o.ProfilZahlen()[4].Name);
+        o.Klick(spieler);
+        Assert.Equal("", o.Status);
+
+        o.Klick(Mitte(OverlayForm.RProfil));
+        o.Klick(spieler);
+        Assert.Equal(string.Format(Loc.T("{0} ausgewählt"), "bernd"), o.Status);
     }
 }
