@@ -6,13 +6,16 @@ using System.Windows.Forms;
 namespace JalbeRo;
 
 // Das Funk-Overlay ueber OMSI: eine Statuszeile, die Schalter "Offener Funk", "Livekarte" und
-// "Stumm", darunter Anruf, Spieler online, Leitstelle, Quittung und Postfach. Ein Klick geht als
-// Ereignis an das Hauptfenster, das den Funk schaltet und den neuen Zustand zurueckmeldet - das
+// "Stumm", darunter Anruf, Spieler online, Leitstelle, Quittung und Postfach; ganz unten "Profil",
+// das statt des Funks das eigene Profil mit den letzten Fahrten zeigt, bis "Zurueck". Ein Klick geht
+// als Ereignis an das Hauptfenster, das den Funk schaltet und den neuen Zustand zurueckmeldet - das
 // Overlay selbst schaltet nichts.
 public sealed class OverlayForm : Form
 {
     /// <summary>Eine Zeile der Fahrtenliste: wann gefahren, und welche Linie oder welcher Grund.</summary>
     public readonly record struct Fahrt(string Wann, string Linie);
+    /// <summary>Die Kennzahlen des eigenen Profils, wie Backend.ProfilAsync sie liefert (XpStufeBis: ab da die naechste Stufe).</summary>
+    public readonly record struct Profil(long Xp, long Stufe, long Fahrten, long Meter, long Puenktlich, long Sekunden, long XpStufeBis);
 
     /// <summary>Klick auf den Schalter "Offener Funk" - nur wenn er bedienbar ist.</summary>
     public event Action? OnNahfunk;
@@ -26,13 +29,20 @@ public sealed class OverlayForm : Form
     public event Action<bool>? OnLeitstelle;
     /// <summary>Die laufende Meldung quittieren: verstanden (true) oder Rueckfrage (false).</summary>
     public event Action<bool>? OnQuittung;
+    /// <summary>Klick auf "Profil": das Hauptfenster holt das Profil und gibt es mit SetProfil herein.</summary>
+    public event Action? OnProfil;
 
-    const int Breite = 300, KopfH = 30, StatusH = 26, SchalterH = 30, Rand = 10, KnopfH = 28, ZeileH = 20;
+    const int Breite = 300, KopfH = 30, StatusH = 42, SchalterH = 30, Rand = 10, KnopfH = 28, ZeileH = 20;
     const int SpielerZeilen = 4, PostZeilen = 6, PostZeileH = 16;
     const int RufY = KopfH + StatusH + 3 * SchalterH + 4, SpielerY = RufY + 22 + KnopfH + 6,
         LsY = SpielerY + ZeileH * (SpielerZeilen + 1) + 4, QuY = LsY + 22 + KnopfH + 6, PostY = QuY + ZeileH + 2 * PostZeileH + KnopfH + 8;
     private readonly Font _kopf = Th.Semi(10f), _text = Th.UI(9f), _pille = Th.Semi(8f), _klein = Th.UI(8f);
     private string _status = "";
+    // um so viel schiebt eine Statuszeile von mehr als zwei Zeilen alles darunter nach unten
+    private int _mehr;
+    private bool _profilOffen;
+    private Profil? _profil;
+    private Fahrt[] _fahrten = Array.Empty<Fahrt>();
     private bool _einzel, _nahfunk, _amLs, _karte;
     // der Funk, wie ihn das Hauptfenster zuletzt gemeldet hat
     private string _ruf = "idle", _rolle = "", _anderer = "", _lsVon = "", _quittung = "", _auswahl = "";
@@ -47,7 +57,10 @@ public sealed class OverlayForm : Form
     private static readonly Rectangle RStumm = new(Rand, KopfH + StatusH + 2 * SchalterH, Breite - 2 * Rand, SchalterH);
     internal static readonly Rectangle RRuf = Zeile(RufY, 22), RRufKnopf = Zeile(RufY + 22, KnopfH),
         RSpieler = Zeile(SpielerY + ZeileH, ZeileH * SpielerZeilen), RLs = Zeile(LsY, 22), RLsKnopf = Zeile(LsY + 22, KnopfH),
-        RQuittung = Zeile(QuY + ZeileH, 2 * PostZeileH), RQuKnopf = Zeile(QuY + ZeileH + 2 * PostZeileH + 2, KnopfH);
+        RQuittung = Zeile(QuY + ZeileH, 2 * PostZeileH), RQuKnopf = Zeile(QuY + ZeileH + 2 * PostZeileH + 2, KnopfH),
+        RProfil = Zeile(PostY + ZeileH + PostZeilen * PostZeileH + 4, KnopfH);
+    // Text unter der Statuszeile folgt deren Zuwachs (TextRenderer laesst die Verschiebung sonst liegen)
+    const TextFormatFlags Versetzt = TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsTranslateTransform;
 
     static Rectangle Zeile(int y, int h) => new(Rand, y, Breite - 2 * Rand, h);
     /// <summary>Die linke oder rechte Haelfte einer Knopfzeile.</summary>
@@ -62,7 +75,7 @@ public sealed class OverlayForm : Form
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.Manual;
         BackColor = Th.Card;
-        Size = new Size(Breite, PostY + ZeileH + PostZeilen * PostZeileH + Rand);
+        Size = new Size(Breite, RProfil.Bottom + Rand);
     }
 
     protected override bool ShowWithoutActivation => true;
@@ -72,8 +85,17 @@ public sealed class OverlayForm : Form
         get { var p = base.CreateParams; p.ExStyle |= 0x08000000 /*NOACTIVATE*/ | 0x00000080 /*TOOLWINDOW*/; return p; }
     }
 
-    public void SetStatus(string text) { _status = text ?? ""; Invalidate(); }
+    /// <summary>Die Statuszeile hat Platz fuer zwei Zeilen; ein laengerer Satz steht ganz da und schiebt alles darunter nach unten.</summary>
+    public void SetStatus(string text)
+    {
+        _status = text ?? "";
+        _mehr = Math.Max(0, TextRenderer.MeasureText(_status, _text, new Size(Breite - 2 * Rand, 0),
+            TextFormatFlags.NoPadding | TextFormatFlags.WordBreak).Height + 8 - StatusH);
+        Size = new Size(Breite, RProfil.Bottom + Rand + _mehr);
+        Invalidate();
+    }
     internal string Status => _status;
+    internal Fahrt[] Fahrten => _fahrten;
     public void SetEinzelspieler(bool an) { _einzel = an; Invalidate(); }
     public void SetNahfunkState(bool an) { _nahfunk = an; Invalidate(); }
     public void SetAmLeitstellenplatz(bool an) { _amLs = an; Invalidate(); }
@@ -84,7 +106,7 @@ public sealed class OverlayForm : Form
     {
         // ein neuer Stand des Anrufs loest die letzte Meldung ab
         if ((f.State, f.Role, f.Other, f.LsCallFrom) != (_ruf, _rolle, _anderer, _lsVon))
-            _status = _ruf != "idle" && f.State == "idle" ? Loc.T("Funkspruch beendet") : "";
+            SetStatus(_ruf != "idle" && f.State == "idle" ? Loc.T("Funkspruch beendet") : "");
         (_ruf, _rolle, _anderer, _lsVon, _unfall) = (f.State, f.Role, f.Other, f.LsCallFrom, f.CallUnfall);
         (_stumm, _lsBesetzt, _quittung) = (f.SelfMuted, f.LeitstelleBesetzt, f.QuittungAnzeige);
         _post = f.Postfach.ToArray();
@@ -102,6 +124,30 @@ public sealed class OverlayForm : Form
 
     /// <summary>Ein Ruf an mich - von einem Spieler oder von der Leitstelle.</summary>
     bool Klingelt => (_ruf == "ringing" && _rolle == "callee") || (_ruf == "idle" && _lsVon.Length > 0);
+
+    /// <summary>Das eigene Profil fuer die Profilansicht und seine letzten Fahrten (zehn stehen da);
+    /// ohne gebuchtes Profil (null) bleiben die Kennzahlen leer.</summary>
+    public void SetProfil(Profil? p, IEnumerable<Fahrt> letzte)
+    {
+        (_profil, _fahrten) = (p, letzte.Take(10).ToArray());
+        Invalidate();
+    }
+
+    /// <summary>Die Kennzahlen der Profilansicht, Name und Wert; mit Profil zuletzt die XP bis zur naechsten Stufe.</summary>
+    internal (string Name, string Wert)[] ProfilZahlen()
+    {
+        if (_profil is not { } p)
+            return new[] { "Touren", "Kilometer", "Fahrzeit", "Pünktlichkeit" }.Select(n => (Loc.T(n), "–")).ToArray();
+        var (xp, stufe, fahrten, meter, puenktlich, sekunden, bis) = p;
+        return new[]
+        {
+            (Loc.T("Touren"), fahrten.ToString("N0")),
+            (Loc.T("Kilometer"), (meter / 1000.0).ToString("N1")),
+            (Loc.T("Fahrzeit"), $"{sekunden / 3600}:{sekunden / 60 % 60:00} h"),
+            (Loc.T("Pünktlichkeit"), fahrten > 0 ? puenktlich * 100 / fahrten + " %" : "–"),
+            (string.Format(Loc.T("XP bis {0}"), Loc.T("Stufe") + " " + (stufe + 1)), bis > 0 ? Math.Max(0, bis - xp).ToString("N0") : "–"),
+        };
+    }
 
     /// <summary>Was im Funk gerade laeuft, in einer Zeile.</summary>
     internal string RufText() =>
@@ -151,8 +197,10 @@ public sealed class OverlayForm : Form
         TextRenderer.DrawText(g, Loc.T("F6 = Overlay ein/aus"), _text,
             new Rectangle(0, 8, Width - Rand, KopfH - 8), Th.Muted, TextFormatFlags.NoPadding | TextFormatFlags.Right);
         using (var linie = new Pen(Th.Line)) g.DrawLine(linie, Rand, KopfH - 2, Width - Rand, KopfH - 2);
-        TextRenderer.DrawText(g, _status, _text, new Rectangle(Rand, KopfH + 4, Width - 2 * Rand, StatusH - 4),
-            Th.Text, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
+        TextRenderer.DrawText(g, _status, _text, new Rectangle(Rand, KopfH + 4, Width - 2 * Rand, StatusH - 4 + _mehr),
+            Th.Text, TextFormatFlags.NoPadding | TextFormatFlags.WordBreak);
+        g.TranslateTransform(0, _mehr);
+        if (_profilOffen) { ProfilZeichnen(g); return; }
 
         bool gesperrt = NahfunkGesperrt(_einzel, _amLs).Length > 0;
         Schalter(g, RNahfunk, Loc.T("Offener Funk"), NahfunkAnzeige(_einzel, _amLs, _nahfunk), gesperrt);
@@ -179,12 +227,12 @@ public sealed class OverlayForm : Form
         var pille = new Rectangle(RLs.Right - 70, RLs.Y + 1, 70, 18);
         Th.Fill(g, pille, 9, _lsBesetzt ? Th.Accent : Th.Input, Th.Line);
         TextRenderer.DrawText(g, Loc.T(_lsBesetzt ? "Besetzt" : "Offline"), _pille, pille, _lsBesetzt ? Color.White : Th.Muted,
-            TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            Versetzt | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         Knopf(g, Halb(RLsKnopf, false), "Sprechwunsch", !frei, false);
         Knopf(g, Halb(RLsKnopf, true), "Unfall", !frei, false);
 
         Zeichne(g, Loc.T("Quittung an Leitstelle"), _text, Zeile(QuY, ZeileH), Th.Muted);
-        TextRenderer.DrawText(g, _quittung, _klein, RQuittung, Th.Text, TextFormatFlags.NoPadding | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
+        TextRenderer.DrawText(g, _quittung, _klein, RQuittung, Th.Text, Versetzt | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
         Knopf(g, Halb(RQuKnopf, false), "Verstanden", _quittung.Length == 0, _quittung.Length > 0);
         Knopf(g, Halb(RQuKnopf, true), "Nicht verstanden", _quittung.Length == 0, false);
 
@@ -192,42 +240,82 @@ public sealed class OverlayForm : Form
         var post = PostfachZeilen();
         for (int i = 0; i < Math.Min(post.Count, PostZeilen); i++)
             Zeichne(g, post[i], _klein, Zeile(PostY + ZeileH + i * PostZeileH, PostZeileH), Th.Text);
+        Knopf(g, RProfil, "Profil", false, false);
+    }
+
+    /// <summary>Die Profilansicht an Stelle des Funks: Kennzahlen, XP bis zur naechsten Stufe, die letzten Fahrten.</summary>
+    void ProfilZeichnen(Graphics g)
+    {
+        int y = KopfH + StatusH;
+        Zeichne(g, Loc.T("Mein Profil"), _kopf, Zeile(y, 24), Th.Text);
+        if (_profil is { } p)
+            TextRenderer.DrawText(g, Loc.T("Stufe") + " " + p.Stufe, _text, Zeile(y, 24), Th.Accent, Versetzt | TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+        var zahlen = ProfilZahlen();
+        for (int i = 0; i < Math.Min(zahlen.Length, 4); i++)
+        {
+            int x = Rand + i % 2 * (Breite / 2 - Rand), oben = y + 30 + i / 2 * 44, w = Breite / 2 - Rand;
+            Zeichne(g, zahlen[i].Wert, _kopf, new Rectangle(x, oben, w, 22), Th.Text);
+            Zeichne(g, zahlen[i].Name, _klein, new Rectangle(x, oben + 22, w, 16), Th.Muted);
+        }
+        if (zahlen.Length > 4)
+        {
+            Zeichne(g, zahlen[4].Name, _text, Zeile(y + 122, ZeileH), Th.Muted);
+            TextRenderer.DrawText(g, zahlen[4].Wert, _text, Zeile(y + 122, ZeileH), Th.Text, Versetzt | TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+        }
+        Zeichne(g, Loc.T("Letzte 10 Fahrten"), _text, Zeile(y + 152, ZeileH), Th.Muted);
+        if (_fahrten.Length == 0) Zeichne(g, Loc.T("(noch keine gewertete Fahrt)"), _text, Zeile(y + 152 + ZeileH, ZeileH), Th.GesperrtText);
+        for (int i = 0; i < _fahrten.Length; i++)
+        {
+            var r = Zeile(y + 152 + ZeileH + i * ZeileH, ZeileH);
+            Zeichne(g, _fahrten[i].Wann, _text, new Rectangle(r.X, r.Y, 76, r.Height), Th.Muted);
+            Zeichne(g, _fahrten[i].Linie, _text, new Rectangle(r.X + 80, r.Y, r.Width - 80, r.Height), Th.Text);
+        }
+        Knopf(g, RProfil, "Zurück", false, false);
     }
 
     void Zeichne(Graphics g, string text, Font schrift, Rectangle r, Color farbe) =>
-        TextRenderer.DrawText(g, text, schrift, r, farbe, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+        TextRenderer.DrawText(g, text, schrift, r, farbe, Versetzt | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
 
     /// <summary>Ein Knopf mit seinem deutschen Namen; betont steht er in der Akzentfarbe.</summary>
     void Knopf(Graphics g, Rectangle r, string name, bool gesperrt, bool betont)
     {
         Th.Fill(g, r, 6, betont ? Th.Accent : Th.Input, betont ? Th.AccentHot : Th.Line);
         TextRenderer.DrawText(g, Loc.T(name), _text, r, gesperrt ? Th.GesperrtText : betont ? Color.White : Th.Text,
-            TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            Versetzt | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
     }
 
     void Schalter(Graphics g, Rectangle r, string name, bool an, bool gesperrt)
     {
         int mitte = r.Y + r.Height / 2;
         TextRenderer.DrawText(g, name, _text, new Point(r.X, mitte - _text.Height / 2),
-            gesperrt ? Th.GesperrtText : Th.Text, TextFormatFlags.NoPadding);
+            gesperrt ? Th.GesperrtText : Th.Text, Versetzt);
         var pille = new Rectangle(r.Right - 52, mitte - 10, 52, 20);
         Th.Fill(g, pille, 10, gesperrt ? Th.Input : an ? Th.Accent : Th.Input, gesperrt ? Th.Line : an ? Th.AccentHot : Th.Line);
         TextRenderer.DrawText(g, Loc.T(an ? "AN" : "AUS"), _pille, pille,
             gesperrt ? Th.GesperrtText : an ? Color.White : Th.Muted,
-            TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            Versetzt | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
 
     protected override void OnMouseDown(MouseEventArgs e)
     {
-        Klick(e.Location);
+        // unter einer laengeren Statuszeile steht alles um ihren Zuwachs tiefer als seine feste Flaeche
+        Klick(new Point(e.X, e.Y - _mehr));
         base.OnMouseDown(e);
     }
 
-    // Ein gesperrter Schalter nennt nur seinen Grund in der Statuszeile
+    // Ein gesperrter Schalter nennt nur seinen Grund in der Statuszeile; p steht im Raster der festen
+    // Flaechen, und in der Profilansicht gilt nur ihr Knopf "Zurück"
     internal void Klick(Point p)
     {
         bool frei = _ruf == "idle", links = p.X < Breite / 2;
-        if (RNahfunk.Contains(p))
+        if (RProfil.Contains(p))
+        {
+            _profilOffen = !_profilOffen;
+            if (_profilOffen) OnProfil?.Invoke();
+            Invalidate();
+        }
+        else if (_profilOffen) return;
+        else if (RNahfunk.Contains(p))
         {
             string grund = NahfunkGesperrt(_einzel, _amLs);
             if (grund.Length > 0) SetStatus(grund);
