@@ -277,7 +277,13 @@ public partial class App : Application
         DorviVex.Launcher.Services.Farben.Anwenden();
         DorviVex.Launcher.Services.Absturzwache.LetztenAbsturzNachtragen();
         base.OnStartup(e);
-        new MainWindow().Show();
+        var hauptfenster = new MainWindow();
+        hauptfenster.Show();
+        // Was im Hintergrund des laufenden Launchers arbeitet; keine der Proben oben startet es
+        FirmenhofRueckkehr.Starten(hauptfenster);
+        Mappenpost.Starten();
+        FirmenhofDienst.Starten();
+        FirmenhofEinzel.Starten();
     }
 
 }
