@@ -284,6 +284,7 @@ public partial class App : Application
         Mappenpost.Starten();
         FirmenhofDienst.Starten();
         FirmenhofEinzel.Starten();
+        hauptfenster.PraesenzStarten();
     }
 
 }

@@ -291,6 +291,21 @@ public partial class MainWindow : Window
         EventBannerRahmen.Visibility = TxtEventBanner.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
+    /// <summary>Meldet den Launcher gleich und dann im Takt von Praesenz beim Backend und zeigt im Kopf, wie viele
+    /// gerade offen sind (ohne Antwort nichts). Nur der echte Start ruft das (App), keine Probe.</summary>
+    public void PraesenzStarten()
+    {
+        async void Melden()
+        {
+            TxtPraesenz.Text = Praesenz.Satz(await Praesenz.MeldenAsync());
+            TxtPraesenz.Visibility = TxtPraesenz.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+        var uhr = new System.Windows.Threading.DispatcherTimer { Interval = Praesenz.Takt };
+        uhr.Tick += (_, _) => Melden();
+        uhr.Start();
+        Melden();
+    }
+
     /// <summary>Die Leiste ohne Server: mit Leitstelle (Betreiber) und/oder aufgeklapptem Untermenü.</summary>
     internal void ProbeLeiste(bool betreiber, bool untermenue)
     {

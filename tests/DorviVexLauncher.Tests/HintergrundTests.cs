@@ -5,7 +5,7 @@ using DorviVex.Launcher.Services;
 namespace DorviVexLauncher.Tests;
 
 /// <summary>Was der Launcher beim Start im Hintergrund laufen lässt, soweit es ohne WPF-Fenster läuft: die Post der
-/// Fahrtenmappe und die Antwort auf eine Anfrage des Firmenhofs. Einstellungen und Mappe liegen in
+/// Fahrtenmappe, die Präsenz und die Antwort auf eine Anfrage des Firmenhofs. Einstellungen und Mappe liegen in
 /// einem eigenen Ordner, der Server antwortet von 127.0.0.1.</summary>
 public class HintergrundTests : LokalerServer
 {
@@ -36,6 +36,17 @@ public class HintergrundTests : LokalerServer
         Assert.Equal(new[] { "{\"art\":\"an\"}", "{\"art\":\"ab\"}" }, post.GetProperty("zeilen").EnumerateArray().Select(z => z.GetString()));
         Assert.True(File.Exists(datei + ".gesendet"));
         Assert.True(Mappe.Lesen().Leer);
+    }
+
+    [Fact]
+    public async Task PraesenzMeldetDasGeraetUndNenntDieOffenen()
+    {
+        _antwort = (200, """{"offen":3}""");
+
+        Assert.Equal("Im Launcher: 3 gerade online", Praesenz.Satz(await Praesenz.MeldenAsync()));
+
+        Assert.Equal("/launcher/da", _pfad);
+        Assert.Equal(JalbeRo.Settings.Get("launcher_geraet", "-"), JsonDocument.Parse(_anfrage).RootElement.GetProperty("geraet").GetString());
     }
 
     [Fact]
