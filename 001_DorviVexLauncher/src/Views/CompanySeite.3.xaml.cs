@@ -147,7 +147,7 @@ public partial class CompanySeite : UserControl
                 WagenSortierungFuellen();
                 // With no depot (hoefe == 0) every vehicle gets a null map. The grouping below
                 // then yields a single group with key "" and the title "Alle Karten".
-                var zeilen = WagenSortiert(wagen, FeldWagenSortierung.SelectedIndex).Select(w => WagenZeileZu(w, hoefe == 0 ? null : NameZu(gebiete, w.Karte), zugang)).ToList();
+                var zeilen = WagenSortiert(wagen, FeldWagenSortierung.SelectedIndex).Select(w => WagenZeileZu(w, hoefe == 0 ? null : NameZu(gebiete, w.Karte), zugang, ich)).ToList();
                 // Betriebshof statt Kartenname, wo der Hof bekannt ist
                 var hoeAlsName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 // Only depots with a non-empty name replace the map title. Other maps keep their

@@ -331,6 +331,14 @@ public partial class CompanySeite
 
     private async void WagenInspektion(object sender, RoutedEventArgs e) => await PflegenAsync(sender, "inspektion", "reparieren");
 
+    // Den eigenen Stammwagen aufheben, sonst diesen Wagen als eigenen setzen; danach neu laden wie die Pflege.
+    private async void WagenStamm(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is not WagenZeile z) return;
+        var (ok, fehler) = await CompanyClient.StammwagenAsync(z.Nummer, !z.StammAn);
+        await NachAsync(new CompanyClient.Antwort(ok, fehler), ReiterFuhrpark);
+    }
+
     // --- Blättern: Meldungen und Bilanz ---
 
     private void MeldungZurueck(object sender, RoutedEventArgs e) => MeldungenZeigen(_meldungSeite - 1);

@@ -38,13 +38,18 @@ public partial class CompanySeite
 
     private static Visibility Zeigen(bool an) => an ? Visibility.Visible : Visibility.Collapsed;
 
-    private static WagenZeile WagenZeileZu(Wagen w, string karte, bool zugang) =>
-        new(w.Nummer, w.Kennzeichen, Zeigen(w.Kennzeichen.Length > 0), BusName(w.Busordner, w.Busdatei),
+    private static WagenZeile WagenZeileZu(Wagen w, string karte, bool zugang, string ich)
+    {
+        // Der eigene Stammwagen lässt sich aufheben, jeder andere Wagen als eigener setzen.
+        bool meiner = ich.Length > 0 && string.Equals(w.Stammfahrer, ich, StringComparison.OrdinalIgnoreCase);
+        return new(w.Nummer, w.Kennzeichen, Zeigen(w.Kennzeichen.Length > 0), BusName(w.Busordner, w.Busdatei),
             Sprache.T("{0} km · {1}", (w.Meter / 1000).ToString("N0"), KarteKlar(w.Karte)), WagenPlakette(w),
             new List<Balken> { Messer(Sprache.T("Zustand"), w.Zustand), Messer(Sprache.T("Tank"), w.Tank), Messer(Sprache.T("Sauber"), w.Sauber) },
             Zeigen(zugang), Karte: karte, Stammfahrer: w.Stammfahrer, StammSichtbar: Zeigen(w.Stammfahrer.Length > 0),
+            StammKnopf: meiner ? Sprache.T("Stammwagen aufheben") : Sprache.T("Als Stammwagen setzen"), StammAn: meiner,
             TankKnopf: Sprache.T("Tanken"), InspektionKnopf: Sprache.T("Inspektion"), WaschKnopf: Sprache.T("Waschen"),
             ReparaturKnopf: Sprache.T("Reparieren"));
+    }
 
     private static DienstZeile DienstZeileZu(Auftrag a, bool darf) =>
         new(a.Id, a.Linie.Length > 0 ? a.Linie : "–", Sprache.T("Umlauf {0} · {1} – {2}", a.Umlauf, a.Von, a.Bis),
