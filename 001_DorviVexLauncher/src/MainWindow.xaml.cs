@@ -27,6 +27,8 @@ public partial class MainWindow : Window
         JalbeRo.Hosting.Angemeldet += KontoAngemeldet;
         Terminwache.Geaendert += ErinnerungPruefen;
         PatreonZeigen();
+        FlaggeSprache.Content = Flagge.Bauen(Sprache.Aktuell.Lang);
+        JalbeRo.Loc.Changed += SpracheGewechselt;
         Fensterplatz.Anwenden(this);
         // Der einzeln gestartete Client holt den laufenden Launcher nach vorn und hinterlässt die Seite
         Activated += (_, _) =>
@@ -56,6 +58,7 @@ public partial class MainWindow : Window
             Zustand.Aktuell.PropertyChanged -= ZustandGeaendert;
             JalbeRo.Hosting.Angemeldet -= KontoAngemeldet;
             Terminwache.Geaendert -= ErinnerungPruefen;
+            JalbeRo.Loc.Changed -= SpracheGewechselt;
             _company?.Close();
             MultiplayerSeite.Beenden();
         };
@@ -71,7 +74,11 @@ public partial class MainWindow : Window
         if (name == "company")
         {
             // Wer einem Betrieb angehört, bekommt den Firmenhof; mit Umschalttaste gleich das Company-Fenster
-            if (FirmaStart.Moeglich() && (Keyboard.Modifiers & ModifierKeys.Shift) == 0) Inhalt.Content = FirmaStart.Ansicht(CompanyOeffnen);
+            if (FirmaStart.Moeglich() && (Keyboard.Modifiers & ModifierKeys.Shift) == 0)
+            {
+                Inhalt.Content = FirmaStart.Ansicht(CompanyOeffnen);
+                TxtSeite.Text = Titel(name);
+            }
             else CompanyOeffnen();
             return;
         }
@@ -85,16 +92,19 @@ public partial class MainWindow : Window
         }
         Inhalt.Content = inhalt;
         var reiter = Reiter().FirstOrDefault(r => (string)r.Tag == name);
-        // Der Download-Reiter traegt neben dem Namen die Marke "Neu"
-        TxtSeite.Text = reiter?.Content switch
-        {
-            string t => t,
-            Panel p => p.Children.OfType<TextBlock>().First().Text,
-            _ => "",
-        };
+        TxtSeite.Text = Titel(name);
         if (reiter != null && reiter.IsChecked != true) reiter.IsChecked = true;
         if (reiter?.Parent == Untermenue) UntermenueZeigen(true);
     }
+
+    /// <summary>Der Seitentitel: der Text ihres Reiters in der gewählten Sprache.</summary>
+    private string Titel(string name) => Reiter().FirstOrDefault(r => (string)r.Tag == name)?.Content switch
+    {
+        string t => Sprache.T(t),
+        // Der Download-Reiter traegt neben dem Namen die Marke "Neu"
+        Panel p => Sprache.T(p.Children.OfType<TextBlock>().First().Text),
+        _ => "",
+    };
 
     private static object Bauen(string name) => name switch
     {
@@ -155,6 +165,19 @@ public partial class MainWindow : Window
     private void FarbenUmschalten(object sender, RoutedEventArgs e) => Farben.Umschalten();
 
     private void SpracheUmschalten(object sender, RoutedEventArgs e) => Sprache.Umschalten();
+
+    /// <summary>Nach dem Sprachwechsel: Flagge, Patreon-Knopf und Seitentitel neu; die behaltenen Seiten werden
+    /// neu gebaut, die gezeigte gleich (die Multiplayer-Seite mit dem Client zieht selbst nach).</summary>
+    private void SpracheGewechselt()
+    {
+        FlaggeSprache.Content = Flagge.Bauen(Sprache.Aktuell.Lang);
+        PatreonZeigen();
+        var gezeigt = _seiten.FirstOrDefault(s => s.Value == Inhalt.Content).Key;
+        foreach (var name in _seiten.Keys.Where(n => n != "multiplayer").ToList()) _seiten.Remove(name);
+        if (gezeigt != null) Wechseln(gezeigt);
+        // sonst steht die Firmenhof-Ansicht von Company da
+        else if (Inhalt.Content != null) TxtSeite.Text = Titel("company");
+    }
 
     private void ZustandGeaendert(object? sender, PropertyChangedEventArgs e) =>
         Dispatcher.Invoke(() => ReiterRedaktion.Visibility = Zustand.Aktuell.DarfRedigieren ? Visibility.Visible : Visibility.Collapsed);

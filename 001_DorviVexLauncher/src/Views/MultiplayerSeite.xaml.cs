@@ -64,13 +64,16 @@ namespace DorviVex.Launcher.Views
             KnopfRaum.Content = Sprache.T("Privater Raum");
             Loaded += (_, _) =>
             {
+                // Die Seite bleibt im Hauptfenster und kommt je Besuch wieder: hier (nicht einmal im
+                // Konstruktor) anmelden, weil Unloaded abmeldet.
+                Loc.Changed -= SpracheGewechselt;
+                Loc.Changed += SpracheGewechselt;
                 Einbetten();
                 // The values are loaded once right away on Loaded; the timer only refreshes them
                 // later.
                 EigenesLadenAsync();
                 Auffrischer(true);
             };
-            Loc.Changed += SpracheGewechselt;
             Unloaded += (_, _) =>
             {
                 // The timer is stopped, not discarded; on the next Loaded it resumes with whatever
