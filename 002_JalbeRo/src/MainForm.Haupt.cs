@@ -166,8 +166,9 @@ public partial class MainForm : Form
         Shown += async (_, _) => { RunFirstTimeSetup(); await AnmeldenAsync(true); };
         FormClosing += BeimSchliessen;
         FormClosing += SpracheAbmelden;
-        FormClosed += (_, _) => { anzeige.Dispose(); kopf.Dispose(); Microsoft.Win32.SystemEvents.UserPreferenceChanged -= ThemaGewechselt; };
+        FormClosed += (_, _) => { anzeige.Dispose(); kopf.Dispose(); Microsoft.Win32.SystemEvents.UserPreferenceChanged -= ThemaGewechselt; Hosting.KontoGeklaert -= AbmeldungPruefen; };
         Loc.Changed += SpracheUebernehmen;
+        Hosting.KontoGeklaert += AbmeldungPruefen;
         Microsoft.Win32.SystemEvents.UserPreferenceChanged += ThemaGewechselt;
 
         LoadServers();
@@ -320,6 +321,28 @@ public partial class MainForm : Form
         _bonusFaellig = DateTime.MinValue;
         _ = RaumHolenAsync();
         BestenlisteAuffrischen();
+    }
+
+    /// <summary>Im Launcher abgemeldet (Hosting.Abmelden): das Konto samt Funk geht, die Anmeldung kommt wieder.</summary>
+    private void AbmeldungPruefen()
+    {
+        try
+        {
+            BeginInvoke(new Action(() =>
+            {
+                if (_account == null || Hosting.AngemeldetAls.Length > 0) return;
+                _account = null;
+                _sessionPass = "";
+                _funkClient?.Stop();
+                _funkClient = null;
+                _vorfallClient?.Stop();
+                _vorfallClient = null;
+                _key.ReadOnly = false;
+                _key.Text = "";
+                _ = AnmeldenAsync(true);
+            }));
+        }
+        catch { }
     }
 
     // ---- Takte ----

@@ -104,6 +104,31 @@ public sealed class FensterFehlerTests : IDisposable
         Assert.False(f.IstAngemeldet);
     }
 
+    // Abmelden im Launcher (Hosting.Abmelden): die gemerkte Anmeldung ist vergessen, das Fenster laesst
+    // sein Konto los und bietet die Anmeldung wieder an.
+    [Fact]
+    public void Abmelden_bietet_die_Anmeldung_wieder_an()
+    {
+        (_server, _udpPort) = SpielserverStarten();
+        var konto = Task.Run(Konto).GetAwaiter().GetResult();
+        Settings.Save(new() { ["remember"] = "1", ["accountuser"] = konto.Username, ["passenc"] = Secret.Protect("geheim123") });
+        using var f = new MainForm();
+        f.CreateControl();
+        Rufe(f, "KontoUebernehmen", konto);
+        Assert.True(f.IstAngemeldet);
+        var anmeldung = false;
+        using var takt = new System.Windows.Forms.Timer { Interval = 100 };
+        takt.Tick += (_, _) =>
+        {
+            foreach (var w in Application.OpenForms.OfType<LoginForm>().ToList()) { anmeldung = true; w.Close(); }
+        };
+        takt.Start();
+        Hosting.Abmelden();
+        Assert.True(Pumpen(() => anmeldung), "keine Anmeldung angeboten");
+        Assert.False(f.IstAngemeldet);
+        Assert.Equal("0", Settings.Get("remember", ""));
+    }
+
     // 2. + 7. Verbunden laufen die Takte durch: die Statuszeile mit dem Kachelteil steht im Protokoll,
     // und der Anzeigetakt kommt ohne winmm (offener Funk an) bis zum Fahrgeld und zur Bestenliste.
     [Fact]

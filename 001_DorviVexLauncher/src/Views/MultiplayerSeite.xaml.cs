@@ -68,6 +68,9 @@ namespace DorviVex.Launcher.Views
                 // Konstruktor) anmelden, weil Unloaded abmeldet.
                 Loc.Changed -= SpracheGewechselt;
                 Loc.Changed += SpracheGewechselt;
+                Hosting.KontoGeklaert -= KontoGeklaert;
+                Hosting.KontoGeklaert += KontoGeklaert;
+                KontoZeigen();
                 Einbetten();
                 // The values are loaded once right away on Loaded; the timer only refreshes them
                 // later.
@@ -80,6 +83,7 @@ namespace DorviVex.Launcher.Views
                 // interval it last had.
                 Auffrischer(false);
                 Loc.Changed -= SpracheGewechselt;
+                Hosting.KontoGeklaert -= KontoGeklaert;
                 if (_client != null) _client.LoginAbgebrochen -= LoginWeggeklickt;
                 // Only the page that currently holds the client clears its host, so unloading an
                 // older page does not take the client away from the current one.
@@ -142,6 +146,19 @@ namespace DorviVex.Launcher.Views
             AnmeldeHinweis.Visibility = Visibility.Collapsed;
             _client?.AnmeldungNachholen();
         }
+
+        /// <summary>Das angemeldete Spielkonto im Kopf, daneben Abmelden; ohne Konto keins von beiden.</summary>
+        private void KontoZeigen()
+        {
+            TxtKonto.Text = Hosting.AngemeldetAls;
+            KnopfAbmelden.Content = Sprache.T("Abmelden");
+            KnopfAbmelden.Visibility = Hosting.AngemeldetAls.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private void KontoGeklaert() => Dispatcher.InvokeAsync(KontoZeigen);
+
+        /// <summary>Die gemerkte Anmeldung vergessen; der Client laesst das Konto los und bietet die Anmeldung wieder an.</summary>
+        private void AbmeldenGeklickt(object? s, RoutedEventArgs e) => Hosting.Abmelden();
 
         private static MainForm ClientAnlegen()
         {
@@ -277,6 +294,7 @@ namespace DorviVex.Launcher.Views
             {
                 TxtVersion.Text = Sprache.T("Version {0}", JalbeRo.Updater.CurrentVersion);
                 KnopfRaum.Content = Sprache.T("Privater Raum");
+                KontoZeigen();
                 // The values are shown again right away in the new language instead of waiting up
                 // to a minute for the next tick.
                 if (_letztesProfil != null) EigenesZeigen(_letztesProfil, _letzteKasse);
