@@ -172,6 +172,7 @@ public partial class MainWindow : Window
     {
         FlaggeSprache.Content = Flagge.Bauen(Sprache.Aktuell.Lang);
         PatreonZeigen();
+        PraesenzZeigen();
         var gezeigt = _seiten.FirstOrDefault(s => s.Value == Inhalt.Content).Key;
         foreach (var name in _seiten.Keys.Where(n => n != "multiplayer").ToList()) _seiten.Remove(name);
         if (gezeigt != null) Wechseln(gezeigt);
@@ -320,13 +321,22 @@ public partial class MainWindow : Window
     {
         async void Melden()
         {
-            TxtPraesenz.Text = Praesenz.Satz(await Praesenz.MeldenAsync());
-            TxtPraesenz.Visibility = TxtPraesenz.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            _praesenz = await Praesenz.MeldenAsync();
+            PraesenzZeigen();
         }
         var uhr = new System.Windows.Threading.DispatcherTimer { Interval = Praesenz.Takt };
         uhr.Tick += (_, _) => Melden();
         uhr.Start();
         Melden();
+    }
+
+    // wie viele Launcher zuletzt offen waren (-1: keine Antwort); der Satz folgt auch dem Sprachwechsel
+    private int _praesenz = -1;
+
+    private void PraesenzZeigen()
+    {
+        TxtPraesenz.Text = Praesenz.Satz(_praesenz);
+        TxtPraesenz.Visibility = TxtPraesenz.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>Die Leiste ohne Server: mit Leitstelle (Betreiber) und/oder aufgeklapptem Untermenü.</summary>
