@@ -53,6 +53,5 @@ public static partial class CompanyClient
         [property: JsonPropertyName("wagen")] long Wagen,
         [property: JsonPropertyName("text")] string Text,
         [property: JsonPropertyName("cent")] long Cent,
-        [property: JsonPropertyName("centText")] string CentText,
-        string Status);
+        [property: JsonPropertyName("centText")] string CentText);
 }

@@ -32,8 +32,5 @@ public static partial class CompanyClient
         AusVorgaben Vorgaben, List<Ausschreibung> Liste);
 
     public sealed partial record Angebot(
-        long Id, long Betrieb, string BetriebName, long Wagen, long Cent,
-        string Seit,
-        string Busordner, string Typ, long Meter, long Zustand, long Tank, long Sauber,
-        string Repaint, bool Eigener);
+        long Id, long Betrieb, string BetriebName, long Wagen);
 }

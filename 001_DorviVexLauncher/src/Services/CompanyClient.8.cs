@@ -59,7 +59,5 @@ public static partial class CompanyClient
         [property: JsonPropertyName("ausbauStufe")] int AusbauStufe = 0,
         [property: JsonPropertyName("ausbauPlaetze")] long AusbauPlaetze = 0,
         [property: JsonPropertyName("ausbauPreis")] long AusbauPreis = 0,
-        [property: JsonPropertyName("ausbauPreisText")] string AusbauPreisText = "",
-        List<HofStufe>? Stufen = null,
-        List<HofBucht>? Buchten = null);
+        [property: JsonPropertyName("ausbauPreisText")] string AusbauPreisText = "");
 }

@@ -514,8 +514,13 @@ public static class CompanyProbe
             mitglieder, einladungen, geld, kontostand, gebiete, wagen, buchungen, bewerbungen, auftraege, meldungen,
             kredit, linien, mood, dienstmood, personal, preise, umbenennung, vorsorge, fahrersorge,
             betriebsergebnis, gesamt, nachfrage, einfluss, einnahmen, "1.842,00 €", false, false, false,
-            25, 10, 60, Rechte(), Werbung(), 6, 10, 70000, Policen(), 49000, Schadensfaelle(), hof,
-            logo, beschreibungNeu, loeschungen, stufe, ProbeKi(), -1, -1, "", 0);
+            25, 10, 60)
+        {
+            Rechte = Rechte(), Werbung = Werbung(), WerbungProzent = 6, WerbungMax = 10, WerbungCent = 70000, Policen = Policen(),
+            PolicenCent = 49000, Schadensfaelle = Schadensfaelle(), Hof = hof, Logo = logo, BeschreibungNeu = beschreibungNeu,
+            BekannteKarten = loeschungen, Stufe = stufe, Ki = ProbeKi(), EinnahmenGesamtCent = -1, AusgabenGesamtCent = -1, Heute = "",
+            DisponiertProzent = 0,
+        };
     }
 
     /// <summary>
@@ -752,9 +757,9 @@ public static class CompanyProbe
 
     private static List<CompanyClient.Schadensfall> Schadensfaelle() => new()
     {
-        new("2026-09-11T09:12:00", 2260, "Wagen 2260 · Scheibe / Spiegel · Teilkasko", -15000, "− 150,00 €", "reguliert"),
-        new("2026-09-08T16:40:00", 1408, "Wagen 1408 · Fremdschaden · Haftpflicht", -10000, "− 100,00 €", "reguliert"),
-        new("2026-09-04T11:05:00", 1042, "Wagen 1042 · Ausfallpauschale · Betriebsausfall", 12000, "+ 120,00 €", "reguliert"),
+        new("2026-09-11T09:12:00", 2260, "Wagen 2260 · Scheibe / Spiegel · Teilkasko", -15000, "− 150,00 €") { Status = "reguliert" },
+        new("2026-09-08T16:40:00", 1408, "Wagen 1408 · Fremdschaden · Haftpflicht", -10000, "− 100,00 €") { Status = "reguliert" },
+        new("2026-09-04T11:05:00", 1042, "Wagen 1042 · Ausfallpauschale · Betriebsausfall", 12000, "+ 120,00 €") { Status = "reguliert" },
     };
 
     private static List<Karte> FreiKarten() => new()
