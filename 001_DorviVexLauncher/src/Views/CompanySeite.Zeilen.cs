@@ -48,7 +48,7 @@ public partial class CompanySeite
             Zeigen(zugang), Karte: karte, Stammfahrer: w.Stammfahrer, StammSichtbar: Zeigen(w.Stammfahrer.Length > 0),
             StammKnopf: meiner ? Sprache.T("Stammwagen aufheben") : Sprache.T("Als Stammwagen setzen"), StammAn: meiner,
             TankKnopf: Sprache.T("Tanken"), InspektionKnopf: Sprache.T("Inspektion"), WaschKnopf: Sprache.T("Waschen"),
-            ReparaturKnopf: Sprache.T("Reparieren"));
+            ReparaturKnopf: Sprache.T("Reparieren"), AmWerkstattPlatz: AmWerkstattPlatz(w));
     }
 
     private static DienstZeile DienstZeileZu(Auftrag a, bool darf) =>
