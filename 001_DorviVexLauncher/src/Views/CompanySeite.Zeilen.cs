@@ -80,7 +80,7 @@ public partial class CompanySeite
             Sprache.T("gekauft am {0} · {1} Fahrzeuge", Datum(g.Gekauft), g.Fahrzeuge), g.Hof ? Ok(Sprache.T("Hof")) : Aus(Sprache.T("ohne Hof")),
             Sprache.T("Hof bauen"), Zeigen(!g.Hof),
             Zeigen(g.Hof && g.Plaetze > 0), Sprache.T("{0} von {1} Plätzen", g.Fahrzeuge, g.Plaetze),
-            g.Plaetze > 0 ? Math.Min(1.0, (double)g.Fahrzeuge / g.Plaetze) : 0, B(g.Fahrzeuge >= g.Plaetze ? "CoRot" : "CoGruen"),
+            BalkenBreite(g.Fahrzeuge, g.Plaetze), B(g.Fahrzeuge >= g.Plaetze ? "CoRot" : "CoGruen"),
             g.AusbauPlaetze > 0 ? Sprache.T("+{0} Plätze für {1}", g.AusbauPlaetze, g.AusbauPreisText) : "", Sprache.T("Ausbauen"), Zeigen(g.Hof && g.AusbauPlaetze > 0));
 
     private MarktGebietZeile MarktGebietZeileZu(Karten.Karte k, int anzahl, bool voll, long abStufe)
