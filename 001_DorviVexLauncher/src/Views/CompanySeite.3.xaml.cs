@@ -106,6 +106,8 @@ public partial class CompanySeite : UserControl
                 // past the end.
                 MeldungenZeigen(_meldungen.Count == 0 ? 0 : _meldungSeite);
 
+                // Der heutige Dienst je Mitglied: frei, gefahren oder im Dienst.
+                var heuteAlle = auftraege.Where(a => a.Tag == heute).ToList();
                 ListeMitglieder.ItemsSource = mitglieder.Select(m =>
                 {
                         bool dieMeine = string.Equals(m.Name, ich, StringComparison.OrdinalIgnoreCase);
@@ -115,7 +117,7 @@ public partial class CompanySeite : UserControl
                         bool kannRolle = darfVerwalten && (!string.Equals(m.Name, b.Inhaber, StringComparison.OrdinalIgnoreCase) && (!dieMeine || m.Rolle != "inhaber"));
                         return new MitgliedZeile(m.Name, RolleName(m.Rolle), TriggerVon(m.Definition),
                                 kannRolle, kannRolle && !m.Fester,
-                                dieMeine && !binInhaber ? Visibility.Visible : Visibility.Collapsed);
+                                dieMeine && !binInhaber ? Visibility.Visible : Visibility.Collapsed) { Dienst = DienstHeute(heuteAlle, m.Name) };
                 }).ToList();
 
                 // Einladen und Beitrittscode verwalten

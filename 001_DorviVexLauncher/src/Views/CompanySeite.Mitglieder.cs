@@ -20,6 +20,7 @@ public partial class CompanySeite
 
         public Visibility EntlassenSichtbar { get; init; } = Visibility.Collapsed;
         public Visibility AustretenSichtbar { get; init; } = Visibility.Collapsed;
+        public Plakette Dienst { get; init; }
     }
 
     // Woher das Mitglied kommt, wie der Server es nennt, in der Sprache des Spielers.

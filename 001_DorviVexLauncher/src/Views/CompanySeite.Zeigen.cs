@@ -173,15 +173,27 @@ public partial class CompanySeite
         string datei = System.IO.Path.Combine(AppContext.BaseDirectory, echt ? Hofplan.BildEcht(h.Stufe) : Hofplan.Bild(h.Stufe));
         BildHof.Source = h.Da && File.Exists(datei) ? new BitmapImage(new Uri(datei)) : null;
         HofFlaeche.Visibility = Zeigen(BildHof.Source != null);
+        // Die Leinwand ist 1000 Einheiten breit (Hofplan.AufLeinwand), ihre Höhe folgt dem Seitenverhältnis des Bildes.
+        HofFlaeche.Width = BildHof.Width = 1000;
+        HofFlaeche.Height = BildHof.Height = 1000 * (echt ? Hofplan.SeitenverhaeltnisEcht(h.Stufe) : Hofplan.Seitenverhaeltnis(h.Stufe));
+        void Platz(long nr, double links, double oben, double breite, double laenge)
+        {
+            var feld = new Rectangle { Width = breite, Height = laenge, Stroke = B("Accent"), StrokeThickness = 1, ToolTip = Sprache.T("Platz {0}", nr) };
+            Canvas.SetLeft(feld, links);
+            Canvas.SetTop(feld, oben);
+            HofFlaeche.Children.Add(feld);
+        }
         if (echt && h.Da)
             foreach (var bucht in h.Buchten ?? new())
             {
                 var (links, oben, breite, laenge) = Hofplan.AufLeinwand(h.Stufe, bucht.X, bucht.Z, bucht.Breite, bucht.Laenge);
-                var feld = new Rectangle { Width = breite, Height = laenge, Stroke = B("Accent"), StrokeThickness = 1, ToolTip = Sprache.T("Platz {0}", bucht.Nr) };
-                Canvas.SetLeft(feld, links);
-                Canvas.SetTop(feld, oben);
-                HofFlaeche.Children.Add(feld);
+                Platz(bucht.Nr, links, oben, breite, laenge);
             }
+        // Der gezeichnete Plan: die Buchten in Metern, Null oben links; die Blöcke liegen mittig um 50 m,
+        // der Plan ist also 100 m breit, zehn Leinwand-Einheiten je Meter.
+        else if (h.Da)
+            foreach (var bucht in Hofplan.Buchten(h.Stufe, h.Plaetze))
+                Platz(bucht.Nr, bucht.X * 10, bucht.Y * 10, bucht.W * 10, bucht.H * 10);
         TxtHofPlanHinweis.Text = !h.Da ? "" : echt ? Sprache.T("Draufsicht mit {0} Stellplätzen", (h.Buchten ?? new()).Count)
             : Sprache.T("Plan der Stufe {0}", h.Stufe);
     }
