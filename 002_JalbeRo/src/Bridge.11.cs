@@ -455,7 +455,7 @@ namespace JalbeRo
         /// <summary>Steht der eigene Bus (unter 0,5 m/s)?</summary>
         private bool EigenerBusSteht()
         {
-            if (_lastLocal is BusState e) return Math.Abs(e.Speed) < 0.5f;
+            if (_lastLocal is BusState e) return Math.Abs(e.Speed) < StehtUnter;
             // Without a measurement the bus counts as standing, so spawns are not held back.
             return true; // ohne Messung nichts aufhalten
         }

@@ -273,8 +273,20 @@ public sealed partial class Bridge
             }
         }
 
+        // Ein Bau laesst OMSIs Bild stehen: ein KI-Auto wartet damit, bis der eigene Bus steht, hoechstens
+        // SpawnWarteMaxSek; das erste Fahrzeug und Mitspieler warten hier nicht.
+        if (av.SpawnWunschSeit == DateTime.MinValue) av.SpawnWunschSeit = DateTime.UtcNow;
+        bool steht = EigenerBusSteht();
+        double gewartet = (DateTime.UtcNow - av.SpawnWunschSeit).TotalSeconds;
+        if (AutoWartetAufHalt(av.IstKiAuto, _ersterSpawnDa, steht) && !SpawnJetzt(_ersterSpawnDa, steht, gewartet))
+        {
+            SpawnState = $"{av.Name}: wird gebaut, sobald ICH stehe (sonst in {SpawnWarteMaxSek - gewartet:0} s)";
+            return;
+        }
+
         if (!SpawnTorNehmen()) { SpawnState = av.Name + ": " + SpawnTorGrund(); return; }
         av.Spawning = true;
+        av.SpawnWunschSeit = DateTime.MinValue;
         _spawnInFlight = true;
         _spawnSeit = DateTime.UtcNow;
         int gen = ++_spawnGen;

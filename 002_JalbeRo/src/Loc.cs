@@ -209,6 +209,7 @@ public static class Loc
 ["E-Mail"] = new[] { "E-mail", "E-mail", "Correo electrónico", "E-mail" },
 ["Konto erstellen"] = new[] { "Create account", "Créer un compte", "Crear cuenta", "Criar conta" },
 ["Datenschutzerklärung"] = new[] { "Privacy policy", "Politique de confidentialité", "Política de privacidad", "Política de privacidade" },
+["Nutzungsbedingungen"] = new[] { "Terms of use", "Conditions d'utilisation", "Condiciones de uso", "Termos de uso" },
 ["Benutzername und Passwort eingeben."] = new[] { "Enter username and password.", "Saisis le nom d'utilisateur et le mot de passe.", "Escribe el nombre de usuario y la contraseña.", "Informe o nome de usuário e a senha." },
 ["Melde an …"] = new[] { "Signing in …", "Connexion …", "Iniciando sesión …", "Entrando …" },
 ["Benutzername, Passwort und E-Mail eingeben."] = new[] { "Enter username, password and e-mail.", "Saisis le nom d'utilisateur, le mot de passe et l'e-mail.", "Escribe el nombre de usuario, la contraseña y el correo.", "Informe o nome de usuário, a senha e o e-mail." },
