@@ -401,6 +401,7 @@ public static class Loc
 ["Nachricht {0}"] = new[] { "Message {0}", "Message {0}", "Mensaje {0}", "Mensagem {0}" },
 ["Sprechwunsch gesendet — warte auf Leitstelle"] = new[] { "Talk request sent — waiting for dispatch", "Demande de parole envoyée — en attente du PC", "Petición de hablar enviada — esperando a la central", "Pedido para falar enviado — aguardando a central" },
 ["Livekarte"] = new[] { "Live map", "Carte en direct", "Mapa en vivo", "Mapa ao vivo" },
+["Protokoll"] = new[] { "Log", "Journal", "Registro", "Registro" },
 ["Livekarte: erst verbinden"] = new[] { "Live map: connect first", "Carte en direct : connecte-toi d'abord", "Mapa en vivo: conecta primero", "Mapa ao vivo: conecte-se primeiro" },
 ["Auflegen"] = new[] { "Hang up", "Raccrocher", "Colgar", "Desligar" },
 ["Annehmen"] = new[] { "Accept", "Accepter", "Aceptar", "Aceitar" },
