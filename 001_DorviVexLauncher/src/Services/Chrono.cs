@@ -122,10 +122,10 @@ public static class Chrono
 	///   <paramref name="an"/> gesetzt, fallen Schritte weg, die vor dem
 	///   Tag enden.
 	/// </summary>
-	public static List<(DateTime Ab, string Ziel)> Fassungen(string karteOrdner, string ttlDatei,
+	public static List<(DateTime Ab, string Ziel, DateTime? Bis)> Fassungen(string karteOrdner, string ttlDatei,
 		DateTime? an = null)
 	{
-		var stand = new List<(DateTime Ab, string Ziel)>();
+		var stand = new List<(DateTime Ab, string Ziel, DateTime? Bis)>();
 		var name = Path.GetFileName(ttlDatei ?? "");
 
 		if (name.Length ==0 ||karteOrdner.Length ==0)
@@ -143,7 +143,7 @@ public static class Chrono
 
 			// MinValue makes the base map sort before every step.
 			if (File.Exists(grund))
-				stand.Add((DateTime.MinValue, grund));
+				stand.Add((DateTime.MinValue, grund, null));
 
 			// Schritte, die vor dem Tag schon enden, zählen nicht.
 			foreach (var schritt in Schritte(karteOrdner))
@@ -156,7 +156,7 @@ public static class Chrono
 				string datei = Path.Combine(schritt.Ordner, "TTData", name);
 
 				if (File.Exists(datei))
-					stand.Add((schritt.Ab, datei));
+					stand.Add((schritt.Ab, datei, schritt.Bis));
 			}
 		}
 		catch (Exception ex)
@@ -261,7 +261,10 @@ public static class Chrono
 	/// <param name="Hat">
 	///   Ob die Datei dieses Stands die Linie enthält.
 	/// </param>
-	internal readonly record struct Fassungsstand(DateTime Ab, bool Hat);
+	/// <param name="Bis">
+	///   Das <c>[enddate]</c> des Chrono-Schritts, falls er eins hat.
+	/// </param>
+	internal readonly record struct Fassungsstand(DateTime Ab, bool Hat, DateTime? Bis = null);
 
 	/// <summary>
 	///   Das Datum für einen Umlauf: enthält der am gewünschten Tag geltende
@@ -288,7 +291,7 @@ public static class Chrono
 		{
 			var s = fassungen[i];
 
-			if (s.Ab.Date <= wunsch.Date)
+			if (s.Ab.Date <= wunsch.Date && !(s.Bis?.Date < wunsch.Date))
 				stelle = i;
 		}
 
@@ -297,12 +300,13 @@ public static class Chrono
 			return wunsch;
 
 		// Von jüngst nach älter der letzte Stand, der die Linie enthält.
-		for (int i = stelle - 1; i >= 0; i--)
+		// A step that ended before the day may be younger than the current version, so all are walked.
+		for (int i = fassungen.Count - 1; i >= 0; i--)
 		{
-			if (fassungen[i].Hat)
+			if (i != stelle && fassungen[i].Ab.Date <= wunsch.Date && fassungen[i].Hat)
 			{
-				// The older version that has the line ends where the next version begins.
-				var ziel = fassungen[i + 1].Ab;
+				// The older version that has the line ends where the next version begins, or after its end date.
+				var ziel = i + 1 < fassungen.Count && !(fassungen[i].Bis?.AddDays(1) < fassungen[i + 1].Ab) ? fassungen[i + 1].Ab : fassungen[i].Bis!.Value.AddDays(1);
 				var rand = ziel.Date.AddDays(-1);
 
 				for (int k = 0; k < 7 && rand.DayOfWeek != wunsch.DayOfWeek; k++)
@@ -340,9 +344,9 @@ public static class Chrono
 
 		var stand = new List<Fassungsstand>();
 
-		// Passing the wanted day drops steps that ended before it.
-		foreach (var fassung in Fassungen(karteOrdner, ttlDatei, wunsch))
-			stand.Add(new Fassungsstand(fassung.Ab, Fahrplaene.HatUmlauf(fassung.Ziel, linie)));
+		// Steps that ended before the wanted day stay in, so the day can snap into them.
+		foreach (var fassung in Fassungen(karteOrdner, ttlDatei))
+			stand.Add(new Fassungsstand(fassung.Ab, Fahrplaene.HatUmlauf(fassung.Ziel, linie), fassung.Bis));
 
 		return DatumFuerUmlauf(wunsch, stand);
 	}
