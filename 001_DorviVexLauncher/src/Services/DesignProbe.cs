@@ -365,7 +365,7 @@ public static partial class DesignProbe
             File.WriteAllText(attrappe, "@>\"" + angekommen + "\" echo gestartet\r\n@exit\r\n");
             var skriptDatei = Path.Combine(wUpd, "update_anwenden.cmd");
             File.WriteAllText(skriptDatei, LauncherUpdater.Skript(gewartet, wNeu, wZiel, attrappe, wUpd, false));
-            var si = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c \"" + skriptDatei + "\"") { CreateNoWindow = true, UseShellExecute = false };
+            var si = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c \"\"" + skriptDatei + "\"\"") { CreateNoWindow = true, UseShellExecute = false };
             using (var prozess = System.Diagnostics.Process.Start(si)!) prozess.WaitForExit(60000);
             // The restart can finish after cmd returns, so the marker is polled for up to 40 × 250
             // ms = 10 s.
@@ -380,7 +380,7 @@ public static partial class DesignProbe
             File.Delete(Path.Combine(wZiel, "Assets", "Hintergrund", "bild.jpg"));
             var cmd2 = Path.Combine(wUpd, "kopieren.cmd");
             File.WriteAllText(cmd2, LauncherUpdater.KopierSkript(wNeu, wZiel, Path.Combine(wUpd, "kopiert.txt")));
-            var si2 = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c \"" + cmd2 + "\"") { CreateNoWindow = true, UseShellExecute = false };
+            var si2 = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c \"\"" + cmd2 + "\"\"") { CreateNoWindow = true, UseShellExecute = false };
             using (var prozess = System.Diagnostics.Process.Start(si2)!) prozess.WaitForExit(60000);
             bericht(File.Exists(Path.Combine(wZiel, "Assets", "Hintergrund", "bild.jpg")) && File.Exists(Path.Combine(wUpd, "kopiert.txt")), "Lauf: kopieren.cmd legt den Ordner an und schreibt kopiert.txt");
         }
