@@ -180,10 +180,11 @@ public static class EditorStart
                 using var entpackt = new MemoryStream();
                 using (var gesammelt = new GZipStream(await r.Content.ReadAsStreamAsync(ct), CompressionMode.Decompress))
                     await gesammelt.CopyToAsync(entpackt, ct);
-                // The length is checked after GZip decompression. The hash is checked only during
-                // assembly, so a block with the right size but the wrong content fails later with
-                // "Block beschädigt".
+                // Length and hash are checked after GZip decompression, so a block with the wrong
+                // size or content is never stored.
                 if (entpackt.Length != b.n) throw new IOException(Sprache.T("Block {0}: {1} statt {2}", b.h, entpackt.Length, b.n));
+                if (Hex(System.Security.Cryptography.SHA256.HashData(entpackt.ToArray())) != b.h)
+                    throw new IOException(Sprache.T("Block beschädigt (Prüfsumme)"));
                 // Datei erst fertig schreiben, dann erst sichtbar unter dem festen Namen
                 string tmp = Path.Combine(BlockOrdner, $"{b.h}.t{Random.Shared.Next():x}");
                 await File.WriteAllBytesAsync(tmp, entpackt.ToArray(), ct);
@@ -239,7 +240,7 @@ public static class EditorStart
                         // blocks left in BlockOrdner from earlier runs and files that changed
                         // since the first pass.
                         if (Hex(System.Security.Cryptography.SHA256.HashData(puffer.AsSpan(0, n))) != b.h)
-                            throw new IOException(Sprache.T("Block beschädigt (Prüfsumme)"));
+                        { try { File.Delete(vom); } catch { } throw new IOException(Sprache.T("Block beschädigt (Prüfsumme)")); }
                         fs.Write(puffer, 0, n);
                     }
                 }
