@@ -25,4 +25,12 @@ public class DienstkartenTests
         }
         finally { Environment.SetEnvironmentVariable("JALBERO_OMSI_DIR", null); }
     }
+
+    // Ein Umlauf, der kurz vor 3 Uhr beginnt, steht am rechten Ende der Leiste und bekommt dort keinen zu langen Balken.
+    [Fact]
+    public void UmlaufKurzVorDreiUhrPasstAufDieLeiste()
+    {
+        var umlauf = new Fahrplaene.Umlauf("7", "12", "02:58", "04:10", 3, 90, []);
+        Assert.InRange(umlauf.BalkenVor + umlauf.BalkenLang + umlauf.BalkenNach, 0.999, 1.001);
+    }
 }

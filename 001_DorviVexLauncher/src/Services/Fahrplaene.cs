@@ -295,7 +295,7 @@ public static class Fahrplaene
         /// bar from passing the end of the axis.
         /// </summary>
         public double BalkenLang => Math.Clamp((Minuten(Bis) - Minuten(Von) + (Minuten(Bis) < Minuten(Von) ? 1440 : 0)) / 1440.0,
-            0.005, 1 - this.BalkenVor);
+            Math.Min(0.005, 1 - this.BalkenVor), 1 - this.BalkenVor);
         public double BalkenNach => Math.Max(0, 1 - this.BalkenVor - this.BalkenLang);
 
         internal static int Minuten(string hhmm)
