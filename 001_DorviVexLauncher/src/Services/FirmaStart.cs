@@ -519,6 +519,7 @@ public static class FirmaStart
         }
 
         Directory.Move(neu, ProgrammOrdner);
+        File.Delete(ListeDatei);
         // The version is written only after the swap. An interrupted install therefore keeps the
         // old number and is retried.
         File.WriteAllText(VersionDatei, stand.version);
