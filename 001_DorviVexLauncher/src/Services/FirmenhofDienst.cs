@@ -75,7 +75,7 @@ public static class FirmenhofDienst
             }
 
             Protokoll.Schreiben($"Firmenhof-Dienst: Anfrage {anfrage.Kennung} für Dienst {anfrage.Auftrag}"
-                + (anfrage.Abfahrt.Length > 0 ? $", Fahrt ab {anfrage.Abfahrt}" : "")
+                + (!string.IsNullOrEmpty(anfrage.Abfahrt) ? $", Fahrt ab {anfrage.Abfahrt}" : "")
                 + (anfrage.Trocken ? " (nur planen)" : ""));
             bool ok;
             string text;
