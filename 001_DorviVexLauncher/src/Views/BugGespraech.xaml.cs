@@ -88,6 +88,13 @@ namespace DorviVex.Launcher.Views
             var (antworten, status, fehler) = await BugClient.AntwortenAsync(id, TxtAntwort.Text.Trim());
             // Reset before both branches so the button can be enabled again.
             _sendet = false;
+            // Another report is shown now: only report the result, leave the view as it is.
+            if (id != _id)
+            {
+                AntwortGeaendert(this, e);
+                if (antworten != null) Geaendert?.Invoke(id, status);
+                return;
+            }
             if (antworten == null)
             {
                 // The typed text stays in the box for another try.
