@@ -59,7 +59,7 @@ public partial class CompanySeite : UserControl
                 s.Meins ? Sprache.T("Abgeben")
                     : s.Genommen ? Sprache.T("an {0}", s.Fahrer) : Sprache.T("Übernehmen"),
                 (!s.Genommen || s.Meins) && (s.Meins || haelt.Length == 0),
-                WagenZurWahl(e.Karte),
+                WagenZurWahl(s.Karte.Length > 0 ? s.Karte : e.Karte),
                 s.Genommen ? Visibility.Collapsed : Visibility.Visible));
         }
 
