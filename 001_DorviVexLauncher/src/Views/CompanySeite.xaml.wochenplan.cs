@@ -193,8 +193,9 @@ public partial class CompanySeite
         // sits at the right.
         var links = Math.Clamp((a - StrahlAb) / 1440.0, 0, 1);
         // Minimum width 0.004 of a day (about 6 minutes) keeps a zero-length or reversed span
-        // visible; the upper bound 1 - links stops the piece running past the right edge.
-        var breite = Math.Clamp((b - a) / 1440.0, 0.004, 1 - links);
+        // visible; the upper bound 1 - links stops the piece running past the right edge and
+        // takes precedence over the minimum there.
+        var breite = Math.Clamp((b - a) / 1440.0, Math.Min(0.004, 1 - links), 1 - links);
         var g = new Grid();
         // Star widths of zero would collapse the column, so both outer columns get at least
         // 0.0001; with links = 0.25 and breite = 0.5 the three columns are 0.25, 0.5 and 0.25.
