@@ -567,7 +567,7 @@ public partial class OptionenSeite : UserControl
         // vehicle is always listed so it can still be switched off. Maps always pass true here, so
         // only the text filter applies to them.
         ansicht.Filter = o => o is Zeile z
-            && (ki || z.Art != Ausblenden.Art.KiFahrzeug || !z.Sichtbar)
+            && (ki || z.Art != Ausblenden.Art.KiFahrzeug || z.Sichtbar)
             && (s.Length == 0 || z.Anzeige.Contains(s, StringComparison.CurrentCultureIgnoreCase)
                               || z.Schluessel.Contains(s, StringComparison.CurrentCultureIgnoreCase));
     }
