@@ -163,7 +163,8 @@ public partial class RedaktionsSeite : UserControl
         }
         // Refreshes once after the whole batch so list and feed show what the server now holds,
         // even when some saves failed.
-        await _z.AktualisierenAsync();
+        try { await _z.AktualisierenAsync(); }
+        catch (Exception ex) { TxtHinweis.Text = "Fehler: " + ex.Message; return; }
         ListeFuellen();
         FeedFuellen();
         TxtHinweis.Text = fehler == 0
