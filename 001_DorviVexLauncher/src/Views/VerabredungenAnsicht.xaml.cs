@@ -35,6 +35,8 @@ public partial class VerabredungenAnsicht : UserControl
         {
             // Draws whatever Terminwache already holds so the box is not empty while the refresh
             // below is still running.
+            Terminwache.Geaendert -= TermineUebernehmen;
+            Terminwache.Geaendert += TermineUebernehmen;
             TermineUebernehmen();             // gemerkt, noch bevor das Netz fertig ist
             _ = Terminwache.AuffrischenAsync(); // den Stand nehmen, in dem das Fenster offen ist
         };
