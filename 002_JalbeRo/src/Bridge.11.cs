@@ -162,7 +162,7 @@ namespace JalbeRo
                         foreach (string zw in Zwillingspfade(wanted))
                         {
                             if (SparBetrieb || (KiAvatarsOn && !FahrbarBevorzugt(zw))) foreach (string ki in KiVarianten(zw))
-                                    if (File.Exists(Path.Combine(root, ki))) { chosen = ki; gefunden = true; break; }
+                                    if (File.Exists(Path.Combine(root, ki)) && (TrailerLeafOf(ki).Length == 0 || File.Exists(Path.Combine(root, Path.GetDirectoryName(ki) ?? "", TrailerLeafOf(ki))))) { chosen = ki; gefunden = true; break; }
                             if (gefunden) break;
                             // The code goes on to a neighbour in the same folder only when the
                             // twin file itself is missing or AI-only.
