@@ -295,7 +295,7 @@ public sealed partial class Bridge
                     // and seconds multiplied by their factors, and the sign comes from the state
                     // string: "-" gives a negative delay, anything else a positive one. A text
                     // that does not parse counts as 0.
-                    _cDelaySec = vorzeichen * (vmin * SpawnWarteMaxSek + vsec * 6);
+                    _cDelaySec = vorzeichen * (vmin * 60 + vsec);
                 }
                 VspDiag = $"Vsp[ai={(aiGemessen ? delayAi.ToString() : "-")} ibis='{dstate}{dmin}.{dsec}' -> {(_cDelaySec == int.MinValue ? "?" : _cDelaySec.ToString())}s]";
                 try { _cFarbSchema = me.FarbSchema; LocalFarb = _cFarbSchema; } catch { }
