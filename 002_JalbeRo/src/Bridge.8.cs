@@ -404,6 +404,7 @@ public sealed partial class Bridge
                 // order.
                 foreach (string feld in new[] { "id", "ID", "index", "Index", "nr", "Nr", "ticket" })
                 {
+                    if (t.GetType().GetProperty(feld) == null) continue;
                     int nr = (int)Math.Round(Zahl(t, feld));
                     if (nr >= 0 && nr < _tarif.Count && _tarif[nr].Item2 > 0)
                     {
