@@ -387,7 +387,7 @@ namespace JalbeRo
             // 90000 s gives 01:00.
             if (float.IsNaN(sek) || sek < 0 || sek >= 72 * 3600) return "";
             int tod = (int)Math.Round(sek) % 86400;
-            return (tod / 3600).ToString("00") + ":" + (tod % 3600 / SpawnWarteMaxSek).ToString("00");
+            return (tod / 3600).ToString("00") + ":" + (tod % 3600 / 60).ToString("00");
         }
 
         // Fahrplanname ohne Endung ".ttl".
