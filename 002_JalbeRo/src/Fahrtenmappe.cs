@@ -218,7 +218,7 @@ namespace JalbeRo
                 Schreib(new Dictionary<string, object?>
                 {
                     ["t"] = jetzt.ToString("o"),
-                    ["art"] = !_angemeldet && anDerRichtigen ? "an" : "dienst",
+                    ["art"] = !_angemeldet ? "an" : "dienst",
                     ["id"] = _sitzung,
                     ["key"] = _key,
                     ["name"] = _name,

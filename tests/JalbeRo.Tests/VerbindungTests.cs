@@ -69,6 +69,23 @@ public sealed class VerbindungTests : IDisposable
         finally { Fahrtenmappe.FuerProbeUmlenken(""); hook.Globals.Map.Filename = ""; }
     }
 
+    // Sitzt der Fahrer beim Start schon in einer Fahrt, ist der erste Eintrag trotzdem die Anmeldung.
+    [Fact]
+    public void Fahrtenmappe_beginnt_mit_der_Anmeldung_auch_mitten_in_der_Fahrt()
+    {
+        var ordner = Path.GetDirectoryName(NeueDatei("mappe-an"))!;
+        Fahrtenmappe.FuerProbeUmlenken(ordner);
+        try
+        {
+            Fahrtenmappe.Start(0x1004, "Ich");
+            Fahrtenmappe.Takt(new BusState { MapName = "Testkarte", SchedLine = 2, SchedTour = 5, SchedTourEntry = 1, SchedTrip = 3, SchedStartDay = 0 });
+            Fahrtenmappe.Ende(null);
+            var erste = System.Text.Json.JsonDocument.Parse(Directory.GetFiles(ordner, "fahrtenbuch-*.jsonl").SelectMany(File.ReadAllLines).First()).RootElement;
+            Assert.Equal(("an", 2), (erste.GetProperty("art").GetString(), erste.GetProperty("linieIdx").GetInt32()));
+        }
+        finally { Fahrtenmappe.FuerProbeUmlenken(""); }
+    }
+
     // Das Hauptfenster holt beim Anlegen die Serverliste und fragt danach jeden Server nach Spielern und Ping.
     // Sein await kehrt wie unter Application.Run auf den Fensterthread zurueck. Monos WindowsFormsSynchronizationContext
     // stellt ueber ein prozessweites Steuerelement zu, das dem Thread gehoert, der ihn zuerst nutzte; der Testlauf wechselt
