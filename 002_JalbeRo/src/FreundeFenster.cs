@@ -291,10 +291,10 @@ internal sealed class FreundeFenster : Form
         // backend.
         foreach (var f in _stand.Freunde.OrderByDescending(x => FreundZeile.IstOnline(x.Status, x.ImRaum)).ThenBy(x => x.Name, StringComparer.OrdinalIgnoreCase))
         {
-            // Friends in a room get Beitreten as their button text, but Handeln still invites
+            // Friends in a room get Einladen as their button text, since Handeln invites
             // them, same as other friends.
             zeilen.Add(new Eintrag(f.Name, f.ImRaum ? FreundZeile.Art.ImRaum : FreundZeile.Art.Freund, FreundZeile.StatusSatz(f.Status, f.ImRaum, f.Karte),
-                       f.ImRaum ? Loc.T("Beitreten") : Loc.T("Einladen"), "", f.Status));
+                       Loc.T("Einladen"), "", f.Status));
         }
         foreach (var name in _stand.AnfragenRaus)
             { zeilen.Add(new Eintrag(name, FreundZeile.Art.AnfrageRaus, Loc.T("deine Anfrage läuft"), "", "")); }

@@ -58,7 +58,7 @@ public static class FreundeProbe
                 $"Einladung, Anfrage, Freunde online vor offline nach Namen, eigene Anfrage zuletzt: {namen}");
 
             var knoepfe = string.Join(", ", Zeilen(f).Select(z => $"{z.Spieler}={(z.Knopftext.Length > 0 ? z.Knopftext : "-")}"));
-            Pruefe(knoepfe == "Fritz=Beitreten, Dora=Annehmen, Anton=Einladen, carl=Beitreten, Berta=Einladen, Emil=-",
+            Pruefe(knoepfe == "Fritz=Beitreten, Dora=Annehmen, Anton=Einladen, carl=Einladen, Berta=Einladen, Emil=-",
                 $"Knoepfe: {knoepfe}");
             var fritz = Zeilen(f).FirstOrDefault();
             Pruefe(fritz?.Zustand == "lädt dich ein: Feierabendrunde", $"die Einladung nennt den Raum: \"{fritz?.Zustand}\"");
