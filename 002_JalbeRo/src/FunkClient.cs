@@ -391,7 +391,7 @@ public sealed class FunkClient
     public readonly record struct Nachricht(long Id, string Von, string Text, DateTime Zeit, string An = "", string Quittung = "");
     private record PollResp(long id, string state, string role, string other, bool leitstelle,
                             BroadcastResp? broadcast, LsCallResp? lscall, bool voice, bool durchsage, bool unfall = false,
-                            List<NachrichtResp>? nachrichten = null, bool lsBesetzt = false, bool imDienst = false,
+                            List<NachrichtResp>? nachrichten = null, bool lsBesetzt = true, bool imDienst = false,
                             string? meineKarte = null, List<string>? lsLeute = null);
 
     /// <summary>
