@@ -171,12 +171,12 @@ public static class Loc
         }
         // The stored key takes precedence over the current Text. That lets a switch run
         // de→en→fr→de: each pass starts from the German key ("Verbinden"), not from the previous
-        // translation ("Connect"), and in German T returns the key itself. Once a control has been
-        // recorded, any Text that other code sets on it later is replaced on the next Localize
-        // pass by the translation of the first recorded key. A control whose Text is neither a key
+        // translation ("Connect"), and in German T returns the key itself. The stored key is used
+        // only while the Text is still that key or one of its translations; a Text that other code
+        // sets later is resolved afresh on the next Localize pass. A control whose Text is neither a key
         // nor a known translation, such as a player name or a number, is not recorded and is
         // checked again on every pass.
-        string orig = _origText.TryGetValue(c, out var o) ? o : Deutsch(c.Text);
+        string orig = _origText.TryGetValue(c, out var o) && (c.Text == o || System.Array.IndexOf(_w[o], c.Text) >= 0) ? o : Deutsch(c.Text);
         // Only texts that resolve to a key are recorded and replaced; other texts stay untouched
         // and unrecorded.
         if (orig.Length > 0 && _w.ContainsKey(orig)) { _origText[c] = orig; c.Text = T(orig); }

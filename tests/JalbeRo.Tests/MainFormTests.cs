@@ -109,4 +109,22 @@ public class MainFormTests
         }
         finally { Loc.NurJetzt(vorher); }
     }
+
+    // Ein Text, den das Programm nach dem ersten Uebersetzen setzt, folgt dem naechsten Sprachwechsel.
+    [Fact]
+    public void Spaeter_gesetzter_Text_folgt_dem_Sprachwechsel()
+    {
+        var vorher = Loc.Lang;
+        try
+        {
+            using var knopf = new Button { Text = "Verbinden" };
+            Loc.NurJetzt("en");
+            Loc.Localize(knopf);
+            knopf.Text = Loc.T("Trennen");
+            Loc.NurJetzt("fr");
+            Loc.Localize(knopf);
+            Assert.Equal(Loc.T("Trennen"), knopf.Text);
+        }
+        finally { Loc.NurJetzt(vorher); }
+    }
 }
