@@ -111,10 +111,10 @@ public static class OpenOmsiGelenk
     }
 
     /// <summary>
-    /// Keeps a leading backslash, unlike the converter's Buspfad, so the same bus may get a
-    /// separate cache key.
+    /// Strips a leading backslash, like the converter's Buspfad, so the path stays relative to
+    /// the game folder.
     /// </summary>
-    static string Buspfad(string datei) => (datei ?? "").Trim().Replace('/', '\\');
+    static string Buspfad(string datei) => (datei ?? "").Trim().Replace('/', '\\').TrimStart('\\');
 
     // Wert Nr. k im Block [kopf]; der nächste [..]-Kopf schließt den Block ab.
     internal static string Wert(string[] z, string kopf, int k)
