@@ -293,7 +293,7 @@ public static class OpenOmsiMatrix
                           .Equals(hof.Trim(), StringComparison.OrdinalIgnoreCase)
                       || Path.GetFileName(h).Equals(hof.Trim(), StringComparison.OrdinalIgnoreCase))
                       ?? bus.Hoefe.FirstOrDefault(h => HofName(h).Equals(hof.Trim(), StringComparison.OrdinalIgnoreCase));
-        var dateien = gewählt is not null ? new[] { gewählt } : bus.Hoefe;
+        var dateien = gewählt is not null && hof.Trim().Length > 0 ? new[] { gewählt } : bus.Hoefe;
         foreach (var datei in dateien)
         {
             // The write time is read again on every call, so edits to a yard file take effect
