@@ -140,7 +140,7 @@ public sealed class OpenOmsiStand
                 s.Wunsch = Wahr(wurzel, "wunsch");
                 if (wurzel.TryGetProperty("tueren", out var t2) && t2.ValueKind == JsonValueKind.Array)
                     s.Tueren = t2.EnumerateArray().Take(8).Select(e =>
-                        e.TryGetDouble(out var v) ? (float)Math.Clamp(v, 0, 1) : 0f).ToArray();
+                        e.ValueKind == JsonValueKind.Number && e.TryGetDouble(out var v) ? (float)Math.Clamp(v, 0, 1) : 0f).ToArray();
                 s.Blinker = Text(wurzel, "blinker");
                 s.Motor = JaNein(wurzel, "motor");
                 s.Strom = JaNein(wurzel, "strom");
@@ -160,7 +160,7 @@ public sealed class OpenOmsiStand
                 {
                     s.HofAnzahl = Ganz(hofElem, "n");
                     if (hofElem.TryGetProperty("c", out var hc) && hc.ValueKind == JsonValueKind.Array)
-                        s.HofCodes = hc.EnumerateArray().Take(32).Select(e => e.TryGetDouble(out var v) && double.IsFinite(v) ? (int)Math.Round(v) : -1).ToArray();
+                        s.HofCodes = hc.EnumerateArray().Take(32).Select(e => e.ValueKind == JsonValueKind.Number && e.TryGetDouble(out var v) && double.IsFinite(v) ? (int)Math.Round(v) : -1).ToArray();
                 }
                 s.Verkauft = Zahl(wurzel, "verkauft"); s.Einnahme = Zahl(wurzel, "einnahme");
                 s.KasseName = Text(wurzel, "kasse_name"); s.KassePreis = Zahl(wurzel, "kasse_preis");
@@ -234,11 +234,11 @@ public sealed class OpenOmsiStand
                 {
                     if (z.ValueKind != JsonValueKind.Array || z.GetArrayLength() < 1) continue;
                     // Entries without a valid stop id in 1..uint.MaxValue are skipped completely.
-                    if (!z[0].TryGetDouble(out var hid) || hid <= 0 || hid > uint.MaxValue) continue;
-                    var linie = z.GetArrayLength() > 1 && z[1].TryGetDouble(out var l) ? l : -1;
+                    if (z[0].ValueKind != JsonValueKind.Number || !z[0].TryGetDouble(out var hid) || hid <= 0 || hid > uint.MaxValue) continue;
+                    var linie = z.GetArrayLength() > 1 && z[1].ValueKind == JsonValueKind.Number && z[1].TryGetDouble(out var l) ? l : -1;
                     // The third element is false only if it is exactly 0. A missing or non-numeric
                     // element counts as true.
-                    bool bis = z.GetArrayLength() < 3 || !(z[2].TryGetDouble(out var b) && b == 0);
+                    bool bis = z.GetArrayLength() < 3 || !(z[2].ValueKind == JsonValueKind.Number && z[2].TryGetDouble(out var b) && b == 0);
                     // A missing or negative line number is stored as -1.
                     liste.Add(new OpenOmsiHalt((uint)hid, linie >= 0 ? (int)Math.Round(linie) : -1, bis));
                 }

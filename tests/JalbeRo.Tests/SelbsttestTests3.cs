@@ -37,6 +37,16 @@ public class SelbsttestTests3
         Assert.Contains("ohne Bus", text);
     }
 
+    // Ein null in den Tueren oder im Plan kostet nur diesen Wert, nicht die ganze Meldung.
+    [Fact]
+    public void OpenOmsi_Meldung_mit_null_Werten_bleibt_lesbar()
+    {
+        var s = OpenOmsiStand.Lesen("""{"kennung":"jalbero","bus":true,"tueren":[null,1],"hof_ziele":{"n":1,"c":[true]},"plan":[[null],[1001,null,null]]}""");
+        Assert.NotNull(s);
+        Assert.Equal(new[] { 0f, 1f }, s!.Tueren);
+        Assert.Equal(new OpenOmsiHalt(1001, -1, true), Assert.Single(s.Plan!));
+    }
+
     [Fact]
     public void OpenOmsiProbe_Mithoeren_ohne_Meldung_endet_mit_1()
     {
