@@ -282,7 +282,9 @@ public sealed class RemoteSlot
         // Rotation, doors and walking pose are never extrapolated. ff stops at b's values.
         float ff = f > 1f ? 1f : f;
         float Clamp(float x, float y) => Math.Clamp(x + (y - x) * ff, 0f, 1f);
-        float qx = a.QX + (b.QX - a.QX) * ff, qy = a.QY + (b.QY - a.QY) * ff, qz = a.QZ + (b.QZ - a.QZ) * ff, qw = a.QW + (b.QW - a.QW) * ff;
+        // q and -q are the same rotation; b is taken on a's hemisphere so the blend takes the short way.
+        float qs = a.QX * b.QX + a.QY * b.QY + a.QZ * b.QZ + a.QW * b.QW < 0 ? -1f : 1f;
+        float qx = a.QX + (b.QX * qs - a.QX) * ff, qy = a.QY + (b.QY * qs - a.QY) * ff, qz = a.QZ + (b.QZ * qs - a.QZ) * ff, qw = a.QW + (b.QW * qs - a.QW) * ff;
         float qn = (float)Math.Sqrt(qx * qx + qy * qy + qz * qz + qw * qw);
         // At a near-zero norm r keeps b's rotation, since r started as b.
         if (qn > 1e-4f) { r.QX = qx / qn; r.QY = qy / qn; r.QZ = qz / qn; r.QW = qw / qn; }
@@ -299,7 +301,8 @@ public sealed class RemoteSlot
                 r.TY = a.TY + (b.TY - a.TY) * f;
                 r.TZ = (float)(taz + tdz * f - b.TGy * Tile);
             }
-            float tqx = a.TQX + (b.TQX - a.TQX) * ff, tqy = a.TQY + (b.TQY - a.TQY) * ff, tqz = a.TQZ + (b.TQZ - a.TQZ) * ff, tqw = a.TQW + (b.TQW - a.TQW) * ff;
+            float ts = a.TQX * b.TQX + a.TQY * b.TQY + a.TQZ * b.TQZ + a.TQW * b.TQW < 0 ? -1f : 1f;
+            float tqx = a.TQX + (b.TQX * ts - a.TQX) * ff, tqy = a.TQY + (b.TQY * ts - a.TQY) * ff, tqz = a.TQZ + (b.TQZ * ts - a.TQZ) * ff, tqw = a.TQW + (b.TQW * ts - a.TQW) * ff;
             float tn = (float)Math.Sqrt(tqx * tqx + tqy * tqy + tqz * tqz + tqw * tqw);
             if (tn > 1e-4f) { r.TQX = tqx / tn; r.TQY = tqy / tn; r.TQZ = tqz / tn; r.TQW = tqw / tn; }
         }
