@@ -124,9 +124,9 @@ public static class RoadmapBauen
         g.Clear(Grund);
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
-        double ox = gx * KachelM, oz = gy * KachelM;
+        double ox = gx * w.KachelGroesse, oz = gy * w.KachelGroesse;
         // Metres → pixels. Y nach unten, in OMSIs Bilder.
-        double fak = Kante / KachelM;
+        double fak = Kante / w.KachelGroesse;
         var dicke = (float)(SpurBreite * fak);
         using var rand = new Pen(Rand, dicke + (float)(1.6 * fak)) { StartCap = LineCap.Round, EndCap = LineCap.Round,
             LineJoin = LineJoin.Round };
@@ -153,8 +153,8 @@ public static class RoadmapBauen
             // A piece is skipped only if its bounding box misses the tile plus a 20 m margin.
             // Pieces just outside the edge are still drawn, so their round caps and rim reach into
             // this tile and the road joins up with the neighbouring tile.
-            if (osten < ox - 20 || n > ox + KachelM + 20 ||
-                w2 < oz - 20 || s2 > oz + KachelM + 20) continue;
+            if (osten < ox - 20 || n > ox + w.KachelGroesse + 20 ||
+                w2 < oz - 20 || s2 > oz + w.KachelGroesse + 20) continue;
             var punkte = new PointF[s.X.Length];
             for (int j = 0; j < s.X.Length; j++)
                 punkte[j] = new PointF((float)((s.X[j] - ox) * fak),
