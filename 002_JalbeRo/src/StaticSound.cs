@@ -69,11 +69,12 @@ public sealed class StaticSound : IDisposable
             try { waveOutReset(_hWaveOut); } catch { }
             // Reset must come before unprepare because a header cannot be unprepared while it is
             // still queued.
-            try { waveOutUnprepareHeader(_hWaveOut, ref _hdr, (uint)Marshal.SizeOf<WAVEHDR>()); } catch { }
+            try { waveOutUnprepareHeader(_hWaveOut, ref _hdrFest[0], (uint)Marshal.SizeOf<WAVEHDR>()); } catch { }
             try { waveOutClose(_hWaveOut); } catch { }
             _hWaveOut = IntPtr.Zero;
             // The pin is released only after the device stopped reading the buffer.
             if (_pin.IsAllocated) _pin.Free();
+            if (_hdrPin.IsAllocated) _hdrPin.Free();
         }
     }
 
@@ -119,25 +120,29 @@ public sealed class StaticSound : IDisposable
             dwFlags = WHDR_BEGINLOOP | WHDR_ENDLOOP,
             dwLoops = int.MaxValue
         };
+        _hdrFest[0] = _hdr;
+        if (!_hdrPin.IsAllocated) _hdrPin = GCHandle.Alloc(_hdrFest, GCHandleType.Pinned);
         uint groesse = (uint)Marshal.SizeOf<WAVEHDR>();
 
-        if (waveOutPrepareHeader(_hWaveOut, ref _hdr, groesse) != 0)
+        if (waveOutPrepareHeader(_hWaveOut, ref _hdrFest[0], groesse) != 0)
         {
             try { waveOutClose(_hWaveOut); } catch { }
             _hWaveOut = IntPtr.Zero;
             if (_pin.IsAllocated) _pin.Free();
+            if (_hdrPin.IsAllocated) _hdrPin.Free();
             return;
         }
-        if (waveOutWrite(_hWaveOut, ref _hdr, groesse) != 0)
+        if (waveOutWrite(_hWaveOut, ref _hdrFest[0], groesse) != 0)
         {
             try
             {
-                waveOutUnprepareHeader(_hWaveOut, ref _hdr, groesse);
+                waveOutUnprepareHeader(_hWaveOut, ref _hdrFest[0], groesse);
                 waveOutClose(_hWaveOut);
             }
             catch { }
             _hWaveOut = IntPtr.Zero;
             if (_pin.IsAllocated) _pin.Free();
+            if (_hdrPin.IsAllocated) _hdrPin.Free();
             return;
         }
         _playing = true;
@@ -182,6 +187,9 @@ public sealed class StaticSound : IDisposable
     private IntPtr _hWaveOut = IntPtr.Zero;
     private WAVEHDR _hdr;
     private GCHandle _pin;
+    // The driver keeps the header address while the loop runs, so the header lives in a pinned array.
+    private readonly WAVEHDR[] _hdrFest = new WAVEHDR[1];
+    private GCHandle _hdrPin;
     private const uint WHDR_BEGINLOOP = 0x0004;
     private const uint WHDR_ENDLOOP = 0x0008;
     private bool _playing = false;
