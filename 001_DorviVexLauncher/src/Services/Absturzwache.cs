@@ -9,7 +9,7 @@ namespace DorviVex.Launcher.Services;
 
 /// <summary>
 /// Faengt unbehandelte Fehler ab und schreibt sie ins Protokoll, damit ein
-/// Absturz eine Spur hinterlaesst (C72.42.3, C72.201.12).
+/// Absturz eine Spur hinterlaesst.
 /// </summary>
 public static class Absturzwache
 {
@@ -32,7 +32,7 @@ public static class Absturzwache
                 var ausnahme = e.ExceptionObject as Exception;
                 var details = ausnahme?.ToString() ?? e.ExceptionObject?.ToString() ?? "";
                 // Mit deutlichem Balken, damit der Absturz im Protokoll nicht
-                // untergeht (C72.215.42).
+                // untergeht.
                 Protokoll.Schreiben("=================== ABSTURZ ===================");
                 // If IsTerminating is true the process ends after this handler, so only the log is
                 // written, no dialog.
@@ -102,7 +102,7 @@ public static class Absturzwache
 
         // Ab wann zuletzt geprueft - der *naechste* Start soll nur die Zeit seit dem
         // vorigen Suchen anschauen, nicht erneut dieselben Vorfaelle nachtragen
-        // (C72.215.42). Einmalig ohne Markierung: drei Tage zurueckblicken.
+        // Einmalig ohne Markierung: drei Tage zurueckblicken.
         var seit = MarkeLesen();
         // No or unreadable mark yields default, so the first run looks back three days.
         if (seit == default) { seit = DateTime.Now.AddDays(-3); }
@@ -115,7 +115,7 @@ public static class Absturzwache
         using (var protokoll = new EventLog("Application"))
         {
             var eintraege = protokoll.Entries;
-            // Neueste Eintraege zuerst; begrenzt (C72.215.42).
+            // Neueste Eintraege zuerst; begrenzt.
             for (var i = eintraege.Count - 1; i >= 0 && i >= eintraege.Count - 600 && gefunden.Count < 3; i--)
             {
                 EventLogEntry eintrag;
@@ -143,7 +143,7 @@ public static class Absturzwache
             }
         }
 
-        // Markierung vor der Ausgabe (C72.215.42).
+        // Markierung vor der Ausgabe.
         MarkeSchreiben(jetzt);
 
         // The mark is written even when nothing is found, so the next start only looks at time
@@ -199,7 +199,7 @@ public static class Absturzwache
 
     /// <summary>
     /// Was ein Windows-Absturzeintrag wesentlich sagt: die Zeilen zu Anwendung,
-    /// Modul, Ausnahme und Offset (C72.215.75).
+    /// Modul, Ausnahme und Offset.
     /// </summary>
     private static string Wesentliches(string msg)
     {

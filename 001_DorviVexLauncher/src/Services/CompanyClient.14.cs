@@ -21,7 +21,7 @@ public static partial class CompanyClient
         [property: JsonPropertyName("xpStufeAb")] long XpStufeAb = -1, [property: JsonPropertyName("xpStufeBis")] long XpStufeBis = -1,
         [property: JsonPropertyName("sekunden")] long Sekunden = 0, [property: JsonPropertyName("tage")] long Tage = 0, [property: JsonPropertyName("serie")] long Serie = 0)
     {
-        /// <summary>Wo dein Stufenbalken steht: von der untersten XP-Schwelle deiner Stufe bis zur obersten. Die Welt sagt, wo die Stufe aufhört (§25) – das hier ist nur der Balken bis dahin, nicht die Stufenzahl.</summary>
+        /// <summary>Wo dein Stufenbalken steht: von der untersten XP-Schwelle deiner Stufe bis zur obersten. Die Welt sagt, wo die Stufe aufhört – das hier ist nur der Balken bis dahin, nicht die Stufenzahl.</summary>
         private (long Ab, long Bis) Spanne => XpStufeBis > XpStufeAb && XpStufeAb >= 0
             ? (XpStufeAb, XpStufeBis)
             : XpJeStufe > 0 ? ((Xp - Xp % XpJeStufe), (Xp - Xp % XpJeStufe + XpJeStufe)) : (0, 0);

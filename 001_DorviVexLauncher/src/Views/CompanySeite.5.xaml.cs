@@ -1,4 +1,4 @@
-// Companys - die gründerrunde. zwei gesichter, eine bedienung (3.6.1 / 3.2):
+// Companys - die gründerrunde. zwei gesichter, eine bedienung:
 //   - ALS PROGRAMM (im Launcher) - Betriebe gründen/suchen/einladungen; NACH der
 //     aufnahme sind das Betrieb-Programm und das Fahrer-Programm HIER drin. Die
 //     beiden anwendungen trennt nur die werkzeugleiste. einladung = ausweis;
@@ -26,7 +26,7 @@ public partial class CompanySeite : UserControl
       await AusschreibungenLadenAsync();
    }
 
-   // (3.6.40/3.9.3) die Admin-Entscheide - "Logo freigeben/ablehnen".
+   // die Admin-Entscheide - "Logo freigeben/ablehnen".
    private async void AdminLogoFreigeben(object sender, RoutedEventArgs e)
    {
       var a = await CompanyClient.AdminEntscheidAsync(
@@ -46,7 +46,7 @@ public partial class CompanySeite : UserControl
       await NachAsync(a);
    }
 
-   // (3.9.3) das Logo des Admin-Tisches bekommt sein Bild.
+   // das Logo des Admin-Tisches bekommt sein Bild.
    internal void ProbeAdminLogo(byte[] png)
    {
       // If the list is not yet a List<AdminLogoZeile>, the image is dropped. Otherwise every row
@@ -67,11 +67,11 @@ public partial class CompanySeite : UserControl
       _fremde = fremde ?? new List<CompanyClient.Fremder>();
       // Everything is hidden first, so each case below only switches on what it needs.
       Alles(Visibility.Collapsed);
-      // (3.9.3) den Admin-Zugang gibt der BACKEND frei.
+      // den Admin-Zugang gibt der BACKEND frei.
       PhaseAdmin.Visibility = stand.DarfAdmin
          ? Visibility.Visible : Visibility.Collapsed;
 
-      // Einladungen darüber, was es sonst gibt (3.4.5/3.7.2). das hier ist nur
+      // Einladungen darüber, was es sonst gibt. das hier ist nur
       // der erste eingang - das Postfach ist wo nachrichten zuhause sind.
       var wartend = (stand.Einladungen ?? new()).ToList();
       // The invitation card is left as it was when there are no invitations. It is not hidden
@@ -126,7 +126,7 @@ public partial class CompanySeite : UserControl
       PostfachAufbauen();
    }
 
-   // (3.9.3) der Admin-Tisch - der backend-Zugang (grenzen/technik), aus cpa
+   // der Admin-Tisch - der backend-Zugang (grenzen/technik), aus cpa
    internal void ProbeAdmin(CompanyClient.AdminStand admin)
    {
       _admin = admin;
@@ -137,7 +137,7 @@ public partial class CompanySeite : UserControl
       AdminAufbauen(admin);
    }
 
-   // (3.3.32) das software-eigene Profil dauerhaft an - gefahrene Aufträge.
+   // das software-eigene Profil dauerhaft an - gefahrene Aufträge.
    internal void ProbeGefahreneZeigen()
    {
       // The handler is called directly after checking the button, so the view switches even when
@@ -146,7 +146,7 @@ public partial class CompanySeite : UserControl
       GefahreneUmschalten(KnopfGefahren, new RoutedEventArgs());
    }
 
-   // die Wagenbörse (Bausatz 3 §11.39) an.
+   // die Wagenbörse an.
    internal void ProbeMarktZeigen(int sortierung = 0)
    {
       // The market is opened first, so the sort selection below lands on a populated view.
@@ -190,7 +190,7 @@ public partial class CompanySeite : UserControl
       WerkstattZeigen(w);
    }
 
-   // (3.1.12/3.3.55) Extra-Karten - die Auswahl der lackierung, die historien
+   // Extra-Karten - die Auswahl der lackierung, die historien
    // und die Lackierung anlegen/löschen - als seite im browser (fc-Slots).
    internal void ProbeExtra(CompanyClient.ExtraStand e)
    {
@@ -204,7 +204,7 @@ public partial class CompanySeite : UserControl
       ExtraZeigen(e);
    }
 
-   // Freischaltung / Freigabe-Assistent (Bausatz 3 §11): die Ansicht im eigenen
+   // Freischaltung / Freigabe-Assistent: die Ansicht im eigenen
    // Reiter - oder auch im Browser (/cpw/frei/...?ansicht=frei).
    internal void ProbeFrei(List<Karte> karten, CompanyClient.KartenStand stand,
       CompanyClient.LinienStand linien,
@@ -228,7 +228,7 @@ public partial class CompanySeite : UserControl
 
    // der Schalter
 
-   // (3.9.3) der Admin-Kopf - Sonderbereich, der Zugang bleibt
+   // der Admin-Kopf - Sonderbereich, der Zugang bleibt
    private async void AdminUmschalten(object sender, RoutedEventArgs e)
    {
       _adminAn = PhaseAdmin.IsChecked == true;
@@ -250,7 +250,7 @@ public partial class CompanySeite : UserControl
       ReiterGewechselt(this, new RoutedEventArgs());
    }
 
-   // die Kacheln der Betriebshalle (3.4.2): die Anwendungsbereiche. gründen = einen
+   // die Kacheln der Betriebshalle: die Anwendungsbereiche. gründen = einen
    // Betrieb gründen, suchen = die Betriebe suchen, code = die Einladung,
    // Postfach = das Postfach. Wo eine Kachel hinführt: Gruppe und Reiter.
    internal void Bereich(string kachel)
@@ -269,7 +269,7 @@ public partial class CompanySeite : UserControl
          case "gründen" or "suchen" or "code":
             _ = EinstiegAsync(kachel, warSonderbereich);
             return;
-         // (3.9.3) Postfach und Admin sind Sonderbereiche.
+         // Postfach und Admin sind Sonderbereiche.
          case var k when string.Equals(k, "Postfach", StringComparison.OrdinalIgnoreCase):
             _postfachAn = true;
             Alles(Visibility.Collapsed);
@@ -343,9 +343,9 @@ public partial class CompanySeite : UserControl
       if (was == "gründen") FeldName.Focus();
    }
 
-   // Gruppe/Reiter umschalten - die Unterteilung nach dem Bausatz 3.8.
+   // Gruppe/Reiter umschalten.
    // 4 Gruppen, nur die ANGEKREUZTE Gruppe zeigt ihre Reiter;
-   // der inhalt blättert nach dem reiter (§11.3).
+   // der inhalt blättert nach dem reiter.
    void ReiterGewechselt(object sender, RoutedEventArgs e)
    {
       // This returns while the named elements are still null. The handler can fire before the
@@ -357,14 +357,14 @@ public partial class CompanySeite : UserControl
       var verwaltung = GruppeVerwaltung.IsChecked == true;
 
       // die Werkzeugleiste: je Gruppe eine. ALS PROGRAMM gibt es keine Gruppenleiste -
-      // jede Kachel kennt hier genau EINEN Bereich (3.4.4), die Reiter reichen: die Leiste
+      // jede Kachel kennt hier genau EINEN Bereich, die Reiter reichen: die Leiste
       // der Gruppe bleibt, so erreicht die Kachel auch die übrigen Reiter ihrer Gruppe.
       LeisteDienst.Visibility = dienst ? Visibility.Visible : Visibility.Collapsed;
       LeisteBetrieb.Visibility = betrieb ? Visibility.Visible : Visibility.Collapsed;
       LeisteAuswertung.Visibility = auswertung ? Visibility.Visible : Visibility.Collapsed;
       LeisteVerwaltung.Visibility = verwaltung ? Visibility.Visible : Visibility.Collapsed;
 
-      // Übersicht - der Stand + die Kacheln + die Ziele/Bewerbung (3.7)
+      // Übersicht - der Stand + die Kacheln + die Ziele/Bewerbung
       PanelUebersicht!.Visibility = dienst && ReiterUebersicht!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
       PanelZiele!.Visibility = dienst && ReiterZiele!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
       PanelKarriere!.Visibility = dienst && ReiterKarriere!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
@@ -380,14 +380,14 @@ public partial class CompanySeite : UserControl
       PanelMitglieder!.Visibility = betrieb && ReiterMitglieder!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
       PanelFuhrpark!.Visibility = betrieb && ReiterFuhrpark!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
       PanelHoefe!.Visibility = betrieb && ReiterHoefe!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
-      // die Finanzen - das Geschäftskonto (3.6.11)
+      // die Finanzen - das Geschäftskonto
       PanelFinanzen!.Visibility = auswertung && ReiterFinanzen!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
-      // die Abrechnung (3.7.8/§11.33)
+      // die Abrechnung
       PanelAbrechnung!.Visibility = auswertung && ReiterAbrechnung!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
       PanelChronik!.Visibility = auswertung && ReiterChronik!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
       PanelStamm!.Visibility = verwaltung && ReiterStamm!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
       // These three panels always follow the visibility of the Stammdaten panel.
-      PanelRechte!.Visibility = PanelStamm.Visibility;      // (3.9.1) Rechte, Logo und Ausschreibungen
+      PanelRechte!.Visibility = PanelStamm.Visibility;      // Rechte, Logo und Ausschreibungen
       PanelLogo!.Visibility = PanelStamm.Visibility;       // stehen mit den Stammdaten
       PanelAusschreibungen!.Visibility = PanelStamm.Visibility;
       PanelMarketing!.Visibility = verwaltung && ReiterMarketing!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
@@ -395,7 +395,7 @@ public partial class CompanySeite : UserControl
       PanelFreischaltung!.Visibility = verwaltung && ReiterFreischaltung!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
 
       if (betrieb && ReiterWerkstatt!.IsChecked == true) _ = WerkstattLadenAsync();
-      if (dienst && ReiterZiele!.IsChecked == true) _ = ZieleLadenAsync();   // (3.7.2)
+      if (dienst && ReiterZiele!.IsChecked == true) _ = ZieleLadenAsync();
       // Ziele and Karriere both trigger the same load, so switching between them reloads the
       // goals.
       if (dienst && ReiterKarriere!.IsChecked == true) _ = ZieleLadenAsync();   // die Karriere braucht dieselben Ziele
@@ -425,7 +425,7 @@ public partial class CompanySeite : UserControl
       }
    }
 
-   // Ziele und Karriere: die zwei unter-Reiter umschalten (3.7.2)
+   // Ziele und Karriere: die zwei unter-Reiter umschalten
    void ZieleReiterGewechselt(object sender, RoutedEventArgs e)
    {
       if (PanelZieleMeine is null) return;

@@ -6,7 +6,7 @@ namespace DorviVex.Launcher.Views;
 
 /// <summary>
 /// Spaetfahrt anbieten – Datum, Uhrzeit, Karte, Plaetze, Notiz
-/// (C72.34). Eingetragen wird ueber TerminClient.
+/// Eingetragen wird ueber TerminClient.
 /// </summary>
 public partial class VerabredungFenster : Window
 {
@@ -25,7 +25,7 @@ public partial class VerabredungFenster : Window
     {
         InitializeComponent();
 
-        // Ab 18 Uhr wird der naechste Tag vorgeschlagen (C72.34).
+        // Ab 18 Uhr wird der naechste Tag vorgeschlagen.
         var vorschlag = DateTime.Now.Hour >= 18 ? DateTime.Today.AddDays(1) : DateTime.Today;
         FeldDatum.SelectedDate = vorschlag;
         FeldUhr.Text = "19:00";
@@ -70,7 +70,7 @@ public partial class VerabredungFenster : Window
         TxtFehler.Visibility = text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    /// <summary>Uhrzeit lesen – "19:00", "19" oder "1900" (C72.34).</summary>
+    /// <summary>Uhrzeit lesen – "19:00", "19" oder "1900".</summary>
     internal static TimeSpan? UhrzeitLesen(string? roh)
     {
         // Dots and commas count as separators, so "19.30" and "19,30" read as 19:30.

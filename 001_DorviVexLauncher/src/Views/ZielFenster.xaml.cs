@@ -7,7 +7,7 @@ using static DorviVex.Launcher.Services.CompanyClient;
 namespace DorviVex.Launcher.Views;
 
 /// <summary>
-/// Das Tagesziel, und die Serie, an der es haengt (C72.28.26).
+/// Das Tagesziel, und die Serie, an der es haengt.
 /// </summary>
 public partial class ZielFenster : Window
 {
@@ -79,7 +79,7 @@ public partial class ZielFenster : Window
     private static string Euro(long cent) =>
         (cent / 100.0).ToString("N2", System.Globalization.CultureInfo.CurrentCulture) + " €";
 
-    /// <summary>Die Prämie – Geld, Erfahrung oder beides (C72.28.26). Ein Teil,
+    /// <summary>Die Prämie – Geld, Erfahrung oder beides. Ein Teil,
     /// der 0 ist, wird weggelassen.</summary>
     private static string Belohnung(long cent, long xp) => (cent, xp) switch
     {
@@ -91,7 +91,7 @@ public partial class ZielFenster : Window
 
     /// <summary>
     /// Fällig - darf sich ungefragt melden? Nur mit Konto, mit Ziel und wenn
-    /// heute noch nicht gezeigt (C72.28.26).
+    /// heute noch nicht gezeigt.
     /// </summary>
     public static bool Faellig(string konto, TagesZielStand? stand, bool schonHeute) =>
         konto.Length > 0 && stand?.Ziel is not null && !schonHeute;
