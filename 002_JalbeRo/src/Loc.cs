@@ -862,19 +862,19 @@ public static class Loc
                 // Split works on '\n' alone, so text with CRLF endings leaves a '\r' at the end of
                 // each piece. It is taken off before the lookup, since no key or pattern ends in
                 // '\r', and put back afterwards so the line endings come out as they went in.
-                bool zrtnr = z.EndsWith('\r');
-                if (zrtnr) z = z[..^1];
+                bool mitCr = z.EndsWith('\r');
+                if (mitCr) z = z[..^1];
                 var leer = z.Trim();
                 // Blank and whitespace-only lines are left exactly as they are, '\r' included, so
                 // paragraph breaks between blocks survive.
                 if (leer.Length == 0) continue;
                 // Leading whitespace is kept exactly. Trailing whitespace is lost, because leer is
                 // trimmed on both sides and only the leading part is put back. For "  1. OMSI und
-                // den Launcher schliessen.  \r": zrtnr is true, einzug is "  " and leer is "1.
+                // den Launcher schliessen.  \r": mitCr is true, einzug is "  " and leer is "1.
                 // OMSI und den Launcher schliessen.". In English the line becomes "  1. Close OMSI
                 // and the launcher.\r".
                 var einzug = z[..(z.Length - z.TrimStart().Length)];
-                zeilen[i] = einzug + MeldungZeile(leer) + (zrtnr ? "\r" : "");
+                zeilen[i] = einzug + MeldungZeile(leer) + (mitCr ? "\r" : "");
             }
             // The number of lines never changes; each translated line takes the place of its
             // German one. Lines that no entry or pattern knows stay German, so the result can be
