@@ -67,7 +67,7 @@ namespace DorviVex.Launcher.Views
         /// <summary>
         /// The match ignores case, and the right counts as held if any entry in hat matches.
         /// </summary>
-        static bool HatRecht(string recht, ref dw rechte) => rechte.hat.Any(y => string.Equals(y, recht, StringComparison.OrdinalIgnoreCase));
+        static bool HatRecht(string recht, ref MitgliedsRechte rechte) => rechte.hat.Any(y => string.Equals(y, recht, StringComparison.OrdinalIgnoreCase));
 
         internal static string AusschreibungText(CompanyClient.Ausschreibung x)
         {

@@ -1,7 +1,7 @@
 namespace DorviVex.Launcher.Views;
 
 // Die Rechte, die ein Mitglied hält — HatRecht sieht darin nach.
-internal struct dw
+internal struct MitgliedsRechte
 {
     public IEnumerable<string> hat;
 }
