@@ -401,7 +401,7 @@ public static partial class DesignProbe
         var pfadEinstigenAnpassbar = Path.Combine(AppContext.BaseDirectory, "Assets", "Hintergrund", "bremen-nacht-scharf.jpg");
         var pfadMittigenanpassbar = Path.Combine(AppContext.BaseDirectory, "Assets", "Hof", "hof_s3.jpg");
 
-        var aufmacher = amp("Bremen-Nord 2027 | Neue Fotos", 20,
+        var aufmacher = Beispielbeitrag("Bremen-Nord 2027 | Neue Fotos", 20,
             "Ihr habt lange gewartet - es ist Zeit für neuen Content! Hier entsteht die Bebauung rund um " +
             "den Friedhof im Bereich Margarethenallee, Wätjens Park, Blickrichtung Vegesack, und am Bf " +
             "Blumenthal geht es weiter.",
@@ -409,15 +409,15 @@ public static partial class DesignProbe
             link: "https://www.patreon.com/");
         var andere = new[]
         {
-            amp("BIG IBIS Plus Update", 18,
+            Beispielbeitrag("BIG IBIS Plus Update", 18,
                 "Jetzt erhältlich für alle Lv 1 Supporter, umfangreich überarbeitetes IBIS-Plus " +
                 "https://www.patreon.com/Musterstudio/posts/downloads-lv1-162827494"),
-            amp("JalbeRo | OMSI 2 / neoOMSI / openOMSI", 16,
+            Beispielbeitrag("JalbeRo | OMSI 2 / neoOMSI / openOMSI", 16,
                 "JalbeRo startet jetzt direkt in OMSI 2, neoOMSI und openOMSI - mit Fahrplan, Umlauf " +
                 "und Bus aus dem Launcher, mit Funk, Leitstelle und Live-Karte im Mehrspieler und " +
                 "eigenem Verkehrsbetrieb in Company."),
-            amp("JalbeRo: Company", 15, ""),
-            amp("MX-Citaro | Außenschwenktüren verfügbar", 14,
+            Beispielbeitrag("JalbeRo: Company", 15, ""),
+            Beispielbeitrag("MX-Citaro | Außenschwenktüren verfügbar", 14,
                 "Der MX-Citaro bekommt Außenschwenktüren - für alle Lv 2 Supporter ab heute im " +
                 "Download-Bereich, mit neuen Türgeräuschen und überarbeiteter Haltestellenbremse.",
                 pfadMittigenanpassbar)
@@ -504,7 +504,7 @@ public static partial class DesignProbe
     }
 
     /// <summary>Beispielbeitrag für die Startseite, datiert auf den gegebenen Oktobertag 2026.</summary>
-    internal static Post amp(string titel, int tag, string teaser, string bild = "",
+    internal static Post Beispielbeitrag(string titel, int tag, string teaser, string bild = "",
         bool neu = false, string link = "") => new()
     {
         Kanal = "patreon", Titel = titel, Datum = new(2026, 10, tag), Teaser = teaser,
