@@ -172,11 +172,11 @@ public sealed partial class Bridge
     }
 
     /// <summary>Zahl aus dem Einstellungs-Gedaechtnis; 0, wenn dort nichts Lesbares steht.</summary>
-    private static float wf(string s) =>
+    private static float ZahlAusGedaechtnis(string s) =>
         float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) && float.IsFinite(f) ? f : 0f;
 
     /// <summary>Zahl fuers Einstellungs-Gedaechtnis; leer fuer keine.</summary>
-    private static string wg(float? f) => f?.ToString("R", CultureInfo.InvariantCulture) ?? "";
+    private static string ZahlFuersGedaechtnis(float? f) => f?.ToString("R", CultureInfo.InvariantCulture) ?? "";
 
     /// <summary>Groesse einer Spieltextur an einer Adresse; ungueltig, wenn dort keine liegt.</summary>
     private async Task<(bool valid, int w, int h)> ProbeTex(int addr)

@@ -274,15 +274,15 @@ public sealed partial class Bridge
             if (string.IsNullOrWhiteSpace(karte)) return null;
             var teile = Settings.Get(KachelSchluessel(karte), "").Split('|');
             if (teile.Length != 2) return null;
-            var x = wf(teile[0]);
-            var z = wf(teile[1]);
+            var x = ZahlAusGedaechtnis(teile[0]);
+            var z = ZahlAusGedaechtnis(teile[1]);
             if (x <= 0 && z <= 0) return null;
             return (x, z);
         };
         _kachel.Merken = (karte, x, z) =>
         {
             if (string.IsNullOrWhiteSpace(karte) || (x == null && z == null)) return;
-            var wertAlt = wg(x) + "|" + wg(z);
+            var wertAlt = ZahlFuersGedaechtnis(x) + "|" + ZahlFuersGedaechtnis(z);
             var schl = KachelSchluessel(karte);
             if (Settings.Get(schl, "") == wertAlt) return;
             Settings.Save(new Dictionary<string, string>{ [schl] = wertAlt });
