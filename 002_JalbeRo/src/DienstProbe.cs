@@ -13,7 +13,7 @@ public static class DienstProbe
         aus.AppendLine($"{"Avatar",-24}{"Fahrer hat Fahrplan",22}  {"erwartet",10}  {"tatsaechlich",12}  Urteil");
         int schlecht = 0;
 
-        void wv(string was, bool istKi, bool fp, Bridge.Dienst soll)
+        void pruefe(string was, bool istKi, bool fp, Bridge.Dienst soll)
         {
             var ist = Bridge.DienstWeg(istKi, fp);
             bool ok = ist == soll;
@@ -22,12 +22,12 @@ public static class DienstProbe
         }
 
         // Der Regelfall: ein fahrbarer Avatar bekommt nie einen Fahrplan
-        wv("fahrbar (Regelfall)", false, true,  Bridge.Dienst.Loeschen);
-        wv("fahrbar (Regelfall)", false, false, Bridge.Dienst.Loeschen);
+        pruefe("fahrbar (Regelfall)", false, true,  Bridge.Dienst.Loeschen);
+        pruefe("fahrbar (Regelfall)", false, false, Bridge.Dienst.Loeschen);
         // Die eine Ausnahme - KI-Avatar, wenn der Fahrer einen Fahrplan hat
-        wv("KI (sparbetrieb=1)",  true,  true,  Bridge.Dienst.Setzen);
+        pruefe("KI (sparbetrieb=1)",  true,  true,  Bridge.Dienst.Setzen);
         // … ohne Fahrplan bleibt es beim Loeschen
-        wv("KI (sparbetrieb=1)",  true,  false, Bridge.Dienst.Loeschen);
+        pruefe("KI (sparbetrieb=1)",  true,  false, Bridge.Dienst.Loeschen);
 
         aus.AppendLine();
         aus.AppendLine(schlecht == 0

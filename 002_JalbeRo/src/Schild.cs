@@ -146,20 +146,20 @@ static class Schild
 		var sichtMalProj = Mal(mitte, projexperiment);
 
 		// Straight ahead at 10 m: NDC (0,0) must give the middle of the 1000x1000 image.
-		agi(AufDenSchirm(0, 0, 10, sichtMalProj, 1000, 1000) is { X: var mx, Y: var my }
+		pruefe(AufDenSchirm(0, 0, 10, sichtMalProj, 1000, 1000) is { X: var mx, Y: var my }
 			&& Math.Abs(mx - 500) < 0.5f && Math.Abs(my - 500) < 0.5f,
 			$"geradeaus liegt in der Mitte ({Text(AufDenSchirm(0, 0, 10, sichtMalProj, 1000, 1000))})");
-		agi(AufDenSchirm(10, 0, 10, sichtMalProj, 1000, 1000) is { X: var rrx }
+		pruefe(AufDenSchirm(10, 0, 10, sichtMalProj, 1000, 1000) is { X: var rrx }
 			&& Math.Abs(rrx - 1000) < 0.5f,
 			$"zehn Meter rechts bei zehn Metern Abstand: rechter Rand ({Text(AufDenSchirm(10, 0, 10, sichtMalProj, 1000, 1000))})");
-		agi(AufDenSchirm(0, 10, 10, sichtMalProj, 1000, 1000) is { Y: var roy }
+		pruefe(AufDenSchirm(0, 10, 10, sichtMalProj, 1000, 1000) is { Y: var roy }
 			&& Math.Abs(roy - 0) < 0.5f,
 			$"und zehn Meter darueber: oberer Rand ({Text(AufDenSchirm(0, 10, 10, sichtMalProj, 1000, 1000))})");
 
-		agi(AufDenSchirm(0, 0, -10, sichtMalProj, 1000, 1000) is null,
+		pruefe(AufDenSchirm(0, 0, -10, sichtMalProj, 1000, 1000) is null,
 			"hinter der Kamera: nichts");
 		// x/z = 10 gives NDC 10, far beyond the 1.2 margin.
-		agi(AufDenSchirm(100, 0, 10, sichtMalProj, 1000, 1000) is null,
+		pruefe(AufDenSchirm(100, 0, 10, sichtMalProj, 1000, 1000) is null,
 			"weit neben dem Bild: nichts");
 
 		// Die Tiefe ist der Abstand, nicht die zusammengesetzte Zahl.
@@ -167,7 +167,7 @@ static class Schild
 			var nah = AufDenSchirm(0, 0, 5, sichtMalProj, 1000, 1000);
 			var fern = AufDenSchirm(0, 0, 50, sichtMalProj, 1000, 1000);
 			// W is clip w, which with this projection equals the z distance.
-			agi(
+			pruefe(
 				nah != null
 				&& fern != null
 				&& nah.Value.W < fern.Value.W
@@ -181,14 +181,14 @@ static class Schild
 			projexperiment);
 		// View translation -10 in x moves the eye to x = 10, so the point at x = 10 lies straight
 		// ahead.
-		agi(AufDenSchirm(10, 0, 10, kamHoch, 1000, 1000) is { X: var nx }
+		pruefe(AufDenSchirm(10, 0, 10, kamHoch, 1000, 1000) is { X: var nx }
 			&& Math.Abs(nx - 500) < 0.5f,
 			$"verschobene Kamera: der Punkt wandert in die Mitte ({Text(AufDenSchirm(10, 0, 10, kamHoch, 1000, 1000))})");
 
 		Console.WriteLine();
 		{
 			var aug = AugeAus(new[] { 1f, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, -40f, -12f, 7f, 1f });
-			agi(Math.Abs(aug.X - 40) < 0.01f
+			pruefe(Math.Abs(aug.X - 40) < 0.01f
 				&& Math.Abs(aug.Y - 12) < 0.01f
 				&& Math.Abs(aug.Z + 7) < 0.01f,
 				$"ohne Drehung: das Auge kommt zurueck ({aug.X:F0}/{aug.Y:F0}/{aug.Z:F0})");
@@ -203,33 +203,33 @@ static class Schild
 			ds[13] = -(ga * drehzeug[1] + gb * drehzeug[5] + gz * drehzeug[9]);
 			ds[14] = -(ga * drehzeug[2] + gb * drehzeug[6] + gz * drehzeug[10]);
 			var aus = AugeAus(ds);
-			agi(Math.Abs(aus.X - ga) < 0.01f && Math.Abs(aus.Y - gb) < 0.01f
+			pruefe(Math.Abs(aus.X - ga) < 0.01f && Math.Abs(aus.Y - gb) < 0.01f
 				&& Math.Abs(aus.Z - gz) < 0.01f,
 				$"und mit Drehung genauso ({aus.X:F0}/{aus.Y:F0}/{aus.Z:F0})");
 		}
 		{
 			var aug = AugeAus(new[] { 2f, 0, 0, 0, 0, 2f, 0, 0, 0, 0, 2f, 0, -40f, -12f, 7f, 1f });
-			agi(Math.Abs(aug.X - 40) > 1f,
+			pruefe(Math.Abs(aug.X - 40) > 1f,
 				$"eine verzerrte Matrix faellt auf ({aug.X:F0} statt 40)");
 		}
 
 		Console.WriteLine();
 		{
 			var mittel = Zeichenraum(10, 20, 150, 2, 150, 10, 20, 300, 300);
-			agi(Math.Abs(mittel.X - 150) < 0.01f && Math.Abs(mittel.Z - 150) < 0.01f,
+			pruefe(Math.Abs(mittel.X - 150) < 0.01f && Math.Abs(mittel.Z - 150) < 0.01f,
 				"auf der Mittelkachel gilt der Ort in der Kachel");
 			var ost = Zeichenraum(12, 20, 150, 2, 150, 10, 20, 300, 300);
-			agi(Math.Abs(ost.X - 750) < 0.01f && Math.Abs(ost.Z - 150) < 0.01f,
+			pruefe(Math.Abs(ost.X - 750) < 0.01f && Math.Abs(ost.Z - 150) < 0.01f,
 				$"zwei Kacheln oestlich: 600 m weiter in X, nichts in Z ({ost.X:F0}/{ost.Z:F0})");
 			var zurueck = Zeichenraum(10, 17, 150, 2, 150, 10, 20, 300, 300);
-			agi(Math.Abs(zurueck.X - 150) < 0.01f && Math.Abs(zurueck.Z + 750) < 0.01f,
+			pruefe(Math.Abs(zurueck.X - 150) < 0.01f && Math.Abs(zurueck.Z + 750) < 0.01f,
 				$"drei Kacheln zurueck: nichts in X, 900 m weniger in Z ({zurueck.X:F0}/{zurueck.Z:F0})");
 			var breit = Zeichenraum(11, 20, 0, 0, 0, 10, 20, 500, 400);
-			agi(Math.Abs(breit.X - 500) < 0.01f,
+			pruefe(Math.Abs(breit.X - 500) < 0.01f,
 				$"die Kachelbreite kommt von aussen ({breit.X:F0})");
-			agi(Math.Abs(Zeichenraum(10, 21, 0, 0, 0, 10, 20, 500, 400).Z - 400) < 0.01f,
+			pruefe(Math.Abs(Zeichenraum(10, 21, 0, 0, 0, 10, 20, 500, 400).Z - 400) < 0.01f,
 				"und X und Z haben ihre eigene");
-			agi(Math.Abs(Zeichenraum(10, 20, 0, 7.5f, 0, 10, 20, 300, 300).Y - 7.5f) < 0.01f,
+			pruefe(Math.Abs(Zeichenraum(10, 20, 0, 7.5f, 0, 10, 20, 300, 300).Y - 7.5f) < 0.01f,
 				"die Hoehe wird nicht umgerechnet - Kacheln liegen nebeneinander, nicht uebereinander");
 		}
 
@@ -242,40 +242,40 @@ static class Schild
 			var mitten = Kasten(0.5f, 0.5f, flaeche, groesse);
 			// 100 + 500 - 60 = 540; 50 + 400 - 26 = 424: centred horizontally, lower edge on the
 			// point.
-			agi(mitten is { X: 540, Y: 424 },
+			pruefe(mitten is { X: 540, Y: 424 },
 				$"mittig darueber: der Punkt ist die Unterkante ({mitten?.X}/{mitten?.Y})");
 		}
 		{
 			var oben = Kasten(0.5f, 0.02f, flaeche, groesse);
 			// u is about 66, 66-26 = 40 is above the area's top 50, so the label moves below the
 			// point.
-			agi(oben is { Y: var oy }
+			pruefe(oben is { Y: var oy }
 				&& oy >= flaeche.Y
 				&& oy >= flaeche.Y + (int)(0.02f * flaeche.Height) - 1,
 				$"oben kein Platz: das Schild rutscht unter den Punkt ({oben?.Y})");
 		}
 		{
 			var links = Kasten(0.01f, 0.5f, flaeche, groesse);
-			agi(links is { X: var lx } && lx == flaeche.X,
+			pruefe(links is { X: var lx } && lx == flaeche.X,
 				$"links angeschnitten: an den Rand geschoben ({links?.X})");
 			var rechts = Kasten(0.99f, 0.5f, flaeche, groesse);
-			agi(rechts is { X: var rx } && rx + groesse.Width == flaeche.Right,
+			pruefe(rechts is { X: var rx } && rx + groesse.Width == flaeche.Right,
 				$"rechts angeschnitten: an den Rand geschoben ({rechts?.X})");
 		}
 		{
 			var nirgends = Kasten(1.4f, 0.5f, flaeche, groesse);
-			agi(nirgends == null, "ausserhalb des Bildes: kein Schild");
+			pruefe(nirgends == null, "ausserhalb des Bildes: kein Schild");
 			nirgends = Kasten(-0.2f, 0.5f, flaeche, groesse);
-			agi(nirgends == null, "und links daneben ebenso");
+			pruefe(nirgends == null, "und links daneben ebenso");
 			var unten = Kasten(0.5f, 0.999f, flaeche, groesse);
-			agi(unten is { Y: var uy }
+			pruefe(unten is { Y: var uy }
 				&& uy + groesse.Height <= flaeche.Bottom,
 				"am unteren Rand endet es genau im Bild");
 		}
 		{
 			var verschoben = Kasten(0.5f, 0.5f, new Rectangle(300, 200, 1000, 800), groesse);
 			// Same fractions with origin (300,200) shift the result by exactly (200,150).
-			agi(verschoben is { X: 740, Y: 574 },
+			pruefe(verschoben is { X: 740, Y: 574 },
 				"der Ursprung der Spielflaeche zaehlt mit");
 		}
 
@@ -284,9 +284,9 @@ static class Schild
 		{
 			var nah = SchilderLeinwand.Schriftgrad(5f);
 			var fern = SchilderLeinwand.Schriftgrad(250f);
-			agi(nah > fern, $"nah ist groesser als fern ({nah} gegen {fern})");
+			pruefe(nah > fern, $"nah ist groesser als fern ({nah} gegen {fern})");
 			// Only the edges are checked; monotonicity is covered above by two values only.
-			agi(SchilderLeinwand.Schriftgrad(0f) <= 13 && SchilderLeinwand.Schriftgrad(9999f) >= 8,
+			pruefe(SchilderLeinwand.Schriftgrad(0f) <= 13 && SchilderLeinwand.Schriftgrad(9999f) >= 8,
 				"und bleibt zwischen acht und dreizehn Punkten");
 		}
 
@@ -297,7 +297,7 @@ static class Schild
 
 		// Local function so that the counter stays in this method and each check is printed right
 		// away.
-		void agi(bool ok, string was)
+		void pruefe(bool ok, string was)
 		{
 			if (!ok) schlecht++;
 			Console.WriteLine((ok ? "  ok      " : "  FEHLER  ") + was);
