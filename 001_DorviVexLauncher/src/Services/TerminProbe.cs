@@ -240,14 +240,14 @@ internal static class TerminProbe
     {
         try
         {
-            var pisa = "HB_2027_Bremen-Nord";
-            try { pisa = Karten.Liste().FirstOrDefault()?.Ordner ?? pisa; } catch { }
-            var fenster = MitfahrenFenster.FuerProbe(pisa, DateTime.Today.AddHours(19), "Feierabendrunde");
+            var karte = "HB_2027_Bremen-Nord";
+            try { karte = Karten.Liste().FirstOrDefault()?.Ordner ?? karte; } catch { }
+            var fenster = MitfahrenFenster.FuerProbe(karte, DateTime.Today.AddHours(19), "Feierabendrunde");
             // der Einstiegspunkt: auf einer Karte mit Einstiegspunkten steht er zur Wahl und ist gewählt
             var feld = (ComboBox?)fenster.FindName("FeldEinstieg");
             var hatPunkte = false;
             // An exception while reading the entry points counts the same as a map without any.
-            try { hatPunkte = Einstiege.Liste(pisa).Count > 0; } catch { /* ohne Einstiegspunkte bleibt das Feld aus */ }
+            try { hatPunkte = Einstiege.Liste(karte).Count > 0; } catch { /* ohne Einstiegspunkte bleibt das Feld aus */ }
             if (feld is null)
             {
                 Console.WriteLine($"  FEHLER  das Feld fuer den Einstiegspunkt fehlt");
