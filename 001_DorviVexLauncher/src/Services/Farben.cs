@@ -30,12 +30,12 @@ public static class Farben
     public static void Setzen(bool hell)
     {
         Hell = hell;
-        var modae = Application.Current?.Resources;
+        var ressourcen = Application.Current?.Resources;
         // Without an application or a first merged dictionary, only the property changes; nothing
         // is saved and no event fires.
-        if (modae == null || modae.MergedDictionaries.Count == 0) return;
+        if (ressourcen == null || ressourcen.MergedDictionaries.Count == 0) return;
 
-        modae.MergedDictionaries[0] = new ResourceDictionary
+        ressourcen.MergedDictionaries[0] = new ResourceDictionary
         {
             Source = new Uri(hell ? "FarbenHell.xaml" : "FarbenDunkel.xaml", UriKind.Relative)
         };
