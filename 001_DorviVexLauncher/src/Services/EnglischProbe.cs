@@ -230,12 +230,12 @@ public static class EnglischProbe
     {
         try
         {
-            var darg = bauen();
+            var ansicht = bauen();
             // Windows are laid out as they are. Every other view is wrapped in a Border with the
             // app's "Bg" brush. If that resource is missing or is not a Brush, the background
             // stays null.
-            System.Windows.FrameworkElement mount = darg is System.Windows.Window ? darg
-                : new System.Windows.Controls.Border { Background = System.Windows.Application.Current.Resources["Bg"] as System.Windows.Media.Brush, Child = darg };
+            System.Windows.FrameworkElement mount = ansicht is System.Windows.Window ? ansicht
+                : new System.Windows.Controls.Border { Background = System.Windows.Application.Current.Resources["Bg"] as System.Windows.Media.Brush, Child = ansicht };
             // Fixed size of 1420 x 1600 so that layout-dependent content is built the same way for
             // every view.
             mount.Measure(new System.Windows.Size(1420, 1600));
