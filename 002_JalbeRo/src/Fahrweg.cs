@@ -540,8 +540,8 @@ public sealed class Fahrweg
                 // Hat sich der Spieltag geändert und gelten andere Chrono-Stände, wird neu gelesen.
                 if (weg != null && (weg._chronoTagGelesen != ChronoTag()))
                 {
-                    var omsie = PluginInstaller.FindOmsiDir();
-                    var od = string.IsNullOrEmpty(omsie) ? "" : KartenOrdner(omsie, kartenName);
+                    var omsi = PluginInstaller.FindOmsiDir();
+                    var od = string.IsNullOrEmpty(omsi) ? "" : KartenOrdner(omsi, kartenName);
                     weg._chronoTagGelesen = ChronoTag();
                     if (od.Length > 0 && ChronoSignatur(ChronoGueltig(od, weg._chronoTagGelesen)) != weg.ChronoStand)
                         _cache.Remove(kartenName);   // veralteter Cache: neu lesen (unten)
