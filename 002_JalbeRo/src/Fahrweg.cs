@@ -828,11 +828,11 @@ public sealed class Fahrweg
                 nummern.Clear();
                 if (i + 11 >= z.Length) continue;
                 weg.DateiMerken(omsi, z[i + 2]);
-                var psev = SliPfade(omsi, z[i + 2], splGesehen);
+                var fahrPfade = SliPfade(omsi, z[i + 2], splGesehen);
                 // Uses a separate cache from the driving paths, because the cache key is only the
                 // file path, not the kind.
-                var rsev = SliPfade(omsi, z[i + 2], schienenGesehen, art: 2);
-                if (psev.Count == 0 && rsev.Count == 0) { i += 11; continue; }
+                var schienenPfade = SliPfade(omsi, z[i + 2], schienenGesehen, art: 2);
+                if (fahrPfade.Count == 0 && schienenPfade.Count == 0) { i += 11; continue; }
                 if (Zahl(z[i + 6]) is not { } sx || Zahl(z[i + 8]) is not { } sz
                     || Zahl(z[i + 9]) is not { } swin || Zahl(z[i + 10]) is not { } slaenge
                     || Zahl(z[i + 11]) is not { } sradius || slaenge <= 0 || slaenge > 2000) { i += 11; continue; }
@@ -844,7 +844,7 @@ public sealed class Fahrweg
                 // for .ttr or link lookups.
                 uint.TryParse(z[i + 3], out var splId);
                 // Fahrpfade: seitlich versetzt, im Bogen mit entsprechend geändertem Radius und Länge.
-                foreach (var (sPos, pidx) in psev)
+                foreach (var (sPos, pidx) in fahrPfade)
                 {
                     // A path offset sideways runs on a radius changed by its offset, and its
                     // length scales with it. Example: radius 100, length 50, offset 2 gives radius
@@ -854,12 +854,12 @@ public sealed class Fahrweg
                     var laenge = sradius == 0 ? slaenge : slaenge * (radius / sradius);
                     if (laenge <= 0) continue;
                     var sidx = weg.StueckAnlegen(kk_col * kachelGroesse + sx + sPos * cos, kk_row * kachelGroesse + sz + sPos * sin,
-                        swin, laenge, radius, psev.Count);
+                        swin, laenge, radius, fahrPfade.Count);
                     if (sidx >= 0 && splId != 0) weg._objektPfad[(splId, pidx)] = sidx;
                     if (sidx >= 0) nummern[pidx] = sidx;
                 }
                 // Schienenpfade: nur für die Kartenansicht.
-                foreach (var (sPos, _) in rsev)
+                foreach (var (sPos, _) in schienenPfade)
                 {
                     var radius = sradius == 0 ? 0 : sradius - sPos;
                     var laenge = sradius == 0 ? slaenge : slaenge * (radius / sradius);
