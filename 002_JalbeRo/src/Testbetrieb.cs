@@ -72,7 +72,7 @@ namespace JalbeRo
         {
             // A null state or kind becomes "" so it compares cleanly with the cached fields and
             // falls to the empty sentence in the switch.
-            string zne = zustand ?? "";
+            string zustand1 = zustand ?? "";
             string art1 = art ?? "";
 
             string kraft2 = (kraft ?? "").Trim();
@@ -96,7 +96,7 @@ namespace JalbeRo
             // An unknown state yields "", which leaves the hint area blank.
             var hinweis = eilt
                 ? Loc.T("Sofort anhalten – sonst ist der Einsatz gescheitert.")
-                : zne switch
+                : zustand1 switch
                 {
                     "vorfall"   => schonFertig
                                    ? Loc.T("Melde es der Leitstelle. Weiterfahren ist in Ordnung.")
@@ -117,9 +117,9 @@ namespace JalbeRo
 
             // Repaint only if the shown output changed. kraft, regel and wartetAufTerminus take
             // part only through the computed hinweis.
-            if (zne == _zustand && art1 == _art && hinweis == _hinweis && rest == _restText
+            if (zustand1 == _zustand && art1 == _art && hinweis == _hinweis && rest == _restText
                 && leitstelleBesetzt == _leitstelleBesetzt && xp == _xp && eilt == _anhalten) return;
-            _zustand = zne; _art = art1; _hinweis = hinweis; _restText = rest;
+            _zustand = zustand1; _art = art1; _hinweis = hinweis; _restText = rest;
             _leitstelleBesetzt = leitstelleBesetzt; _xp = xp; _anhalten = eilt;
             Invalidate();
         }
