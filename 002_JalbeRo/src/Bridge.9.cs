@@ -588,8 +588,8 @@ namespace JalbeRo
                 try { v.AI_Scheduled_Info_Valid = false; a.AppliedSched = ""; SchedProbe = "Sched[" + a.Name + ": fahrbarer Avatar - Dienst geloescht]"; }
                 catch (Exception ex) { SchedProbe = "Sched[Loeschen fehlgeschlagen: " + ex.GetBaseException().GetType().Name + "]"; }
             }
-            string sizeig = $"{hofName}|{linie}|{s.MatTermIdx}|{s.MatLinieComplex}|{s.MatLinieSuffix}|{s.MatIbisRoute}|{s.MatPlusRoute}|{s.MatrixTerm1}";
-            bool anders2 = a.AppliedMatLine != sizeig;
+            string signatur = $"{hofName}|{linie}|{s.MatTermIdx}|{s.MatLinieComplex}|{s.MatLinieSuffix}|{s.MatIbisRoute}|{s.MatPlusRoute}|{s.MatrixTerm1}";
+            bool anders2 = a.AppliedMatLine != signatur;
             bool frisch2 = DateTime.UtcNow >= a.NextMatKeepalive;
             // Matrix values are resent at most once a second unless the signature changes; the
             // destination lookup runs only on a change.
@@ -669,7 +669,7 @@ namespace JalbeRo
             // The diagnostic and the applied signature are updated only on a change; keepalive
             // passes end here.
             if (!anders2) return;
-            a.AppliedMatLine = sizeig;
+            a.AppliedMatLine = signatur;
             int hofAngesetzt = a.ZielHof;
             string scheduled;
             try { scheduled = " AI_Line=" + v.AI_Scheduled_Line; }
