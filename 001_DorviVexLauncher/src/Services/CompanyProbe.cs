@@ -370,8 +370,8 @@ public static class CompanyProbe
         string rolle = status;
         string kartei = "HB_2027_Bremen-Nord_PATREON";
         string beschreibung = "Linienbetrieb im Bremer Norden, Schwerpunkt Abendverkehr.";
-        string bewerbung = "";
-        string angesehen = "2026-08-22T09:10:00";
+        string grund = "";
+        string entschieden = "2026-08-22T09:10:00";
         List<CompanyClient.Mitglied> mitglieder = new()
         {
         new("Chef", "inhaber", "2026-08-21", 128, 2140000, 3120, "", 0),
@@ -384,7 +384,7 @@ public static class CompanyProbe
         {
         new(4, "L. Hansen", "Chef", "2026-09-08T14:47:00", "fahrer", "BSN"),
         };
-        long geld = 5;
+        long fahrzeuge = 5;
         long kontostand = 418500;
         List<CompanyClient.Gebiet> gebiete = new()
         {
@@ -490,30 +490,30 @@ public static class CompanyProbe
         new("90", 12, 10, 83),
         new("N8", 4, 2, 50),
         };
-        long mood = 92;
-        long dienstmood = 63;
-        bool personal = true;
+        long punktProzent = 92;
+        long punktFahrten = 63;
+        bool werbend = true;
         // The first price is the shared area price constant. The Kartenstand samples use the same
         // constant, so both places show the same area price.
         CompanyClient.Preise preise = new(GebietPreis, 2000000, 400000, 12000, 4000, 60000, 0, 0, 0, 0, 50, 1, 50, 0, 0, 0);
         CompanyClient.Umbenennung? umbenennung = null;
-        long vorsorge = 88;
-        long fahrersorge = 92;
-        long betriebsergebnis = 84;
-        long gesamt = 63;
-        long nachfrage = 90;
-        long einfluss = 10;
-        long einnahmen = 184200;
+        long zufrieden = 88;
+        long zufriedenPunkt = 92;
+        long zufriedenVerhalten = 84;
+        long zufriedenFahrten = 63;
+        long bonusGrenze = 90;
+        long bonusProzent = 10;
+        long bonusWocheCent = 184200;
         CompanyClient.Hof? hof = null;
         CompanyClient.LogoStand logo = new("frei", "2026-09-24T10:15:00", "2026-09-24T18:02:00");
         CompanyClient.BeschreibungNeu? beschreibungNeu = null;
         List<string>? loeschungen = null;
         Leiter? stufe = null;
 
-        return new(id, name, kennung, inhaber, seit, rolle, kartei, beschreibung, bewerbung, angesehen,
-            mitglieder, einladungen, geld, kontostand, gebiete, wagen, buchungen, bewerbungen, auftraege, meldungen,
-            kredit, linien, mood, dienstmood, personal, preise, umbenennung, vorsorge, fahrersorge,
-            betriebsergebnis, gesamt, nachfrage, einfluss, einnahmen, "1.842,00 €", false, false, false,
+        return new(id, name, kennung, inhaber, seit, rolle, kartei, beschreibung, grund, entschieden,
+            mitglieder, einladungen, fahrzeuge, kontostand, gebiete, wagen, buchungen, bewerbungen, auftraege, meldungen,
+            kredit, linien, punktProzent, punktFahrten, werbend, preise, umbenennung, zufrieden, zufriedenPunkt,
+            zufriedenVerhalten, zufriedenFahrten, bonusGrenze, bonusProzent, bonusWocheCent, "1.842,00 €", false, false, false,
             25, 10, 60)
         {
             Rechte = Rechte(), Werbung = Werbung(), WerbungProzent = 6, WerbungMax = 10, WerbungCent = 70000, Policen = Policen(),
