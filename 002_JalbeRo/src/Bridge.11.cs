@@ -639,7 +639,7 @@ namespace JalbeRo
                 // If the eye position from the view matrix is more than 1 m from the reported
                 // camera position, the matrix is taken to belong to another camera.
                 bool augePlausibel = augAbstand < 1.0;
-                augpos = new D3DVector { x = (float)gx0, y = (float)gy0, z = (float)gz0 };
+                augpos = new D3DVector { x = gx0, y = gy0, z = gz0 };
 
                 // Pruefungen der Matrizen: Auge, Spiegelung (Vorzeichen der Drehung) und Seitenverhaeltnis.
                 string grund = "";

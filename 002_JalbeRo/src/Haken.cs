@@ -50,7 +50,7 @@ public sealed class Haken : CheckBox
             var dort = g.MeasureString(Text, Font);
             // Example: with a text 100.3 wide this gives 16 + 9 + 101 + 4 = 130; the extra 4
             // leaves room for rounding.
-            return (int)(Kasten + Luft) + (int)Math.Ceiling(dort.Width) + 4;
+            return Kasten + Luft + (int)Math.Ceiling(dort.Width) + 4;
         }
     }
 

@@ -517,7 +517,7 @@ public sealed class KopfLeisteForm : Form
     internal void ProbeZahnradStoeren(int art)
     {
         if (art == 1) _zahnrad.Hide();
-        else if (art == 2) ((Component)_zahnrad).Dispose();
+        else if (art == 2) _zahnrad.Dispose();
         else _zahnrad.Bounds = new Rectangle(5, 500, 28, 28);
     }
 

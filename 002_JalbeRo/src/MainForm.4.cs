@@ -434,13 +434,13 @@ public partial class MainForm : Form
 
         StandHolenAsync();
         VerbindenFreigeben();
-        ((Control)_remoteNameState).Text = _engine.Running
+        _remoteNameState.Text = _engine.Running
             ? _engine.PlayerCount.ToString() : "–";
-        ((Control)_localState).Text = Fmt(_engine.Local);
-        ((Control)_remoteState).Text = _engine.FirstRemote.HasValue
+        _localState.Text = Fmt(_engine.Local);
+        _remoteState.Text = _engine.FirstRemote.HasValue
             ? Fmt(_engine.FirstRemote) + $"   ({_engine.AvatarsReady} Bus)"
             : _engine.Running ? $"{_engine.AvatarsReady} Bus, keine Pos" : "–";
-        ((Control)_targetState).Text = _engine.SpawnState + "   ⟳ " + _engine.AvatarReadback;
+        _targetState.Text = _engine.SpawnState + "   ⟳ " + _engine.AvatarReadback;
 
         // Zeilen/s
         var beispiel = DateTime.UtcNow;
@@ -456,7 +456,7 @@ public partial class MainForm : Form
             _lastRateAt = beispiel;
         }
 
-        ((Control)_counters).Text =
+        _counters.Text =
             $"↑ {_sendHz}/s   ↓ {_recvHz}/s   Lesen {_engine.ReadMs:F0} ms (best {_engine.MinReadMs:F0})" +
             (_engine.SendErrors > 0 ? $"   Fehler {_engine.SendErrors}" : "");
 

@@ -277,14 +277,14 @@ public static class NeoOmsiDienst
                     if (string.Equals(z[n], "[newtour]", StringComparison.OrdinalIgnoreCase))
                     {
                         tour = new Tour(Wert(z, n, 1), new());
-                        tours.Add((Tour)tour);
+                        tours.Add(tour);
                         continue;
                     }
                     // An [addtrip] before any [newtour] is ignored.
                     if (!string.Equals(z[n], "[addtrip]", StringComparison.OrdinalIgnoreCase) || tour is null) { continue; }
                     // [addtrip]: Wert 1 = Fahrtname, Wert 3 = Beginn in Minuten
                     double mins = double.TryParse(Wert(z, n, 3), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : double.NaN;
-                    ((Tour)tour).Fahrten.Add(new Eintrag(Wert(z, n, 1), mins));
+                    tour.Fahrten.Add(new Eintrag(Wert(z, n, 1), mins));
                 }
             }
             catch { }

@@ -760,8 +760,8 @@ namespace DorviVex.Launcher.Services
                 var fenster = new DorviVex.Launcher.Views.ZielFenster(ZielStand(geschafft));
                 // A WPF element can have only one parent. The grid is taken out of the window and
                 // the window content is cleared, so the grid can be placed in the border.
-                var rahmen = (Grid)((ContentControl)fenster).Content;
-                ((ContentControl)fenster).Content = null;
+                var rahmen = (Grid)fenster.Content;
+                fenster.Content = null;
 
                 var hintergrund = new Border { Background = (Brush)Application.Current.Resources["Bg"], Child = rahmen, Width = 440 };
                 hintergrund.Measure(new Size(440, 640));
