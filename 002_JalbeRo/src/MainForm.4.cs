@@ -443,17 +443,17 @@ public partial class MainForm : Form
         _targetState.Text = _engine.SpawnState + "   ⟳ " + _engine.AvatarReadback;
 
         // Zeilen/s
-        var beispiel = DateTime.UtcNow;
+        var jetzt = DateTime.UtcNow;
         // Rates are recalculated at most every half second. For example, 30 more packets sent in
         // 0.6 s gives 50/s; in between, the last value stays shown.
-        var dt = (beispiel - _lastRateAt).TotalSeconds;
+        var dt = (jetzt - _lastRateAt).TotalSeconds;
         if (dt >= 0.5)
         {
             _sendHz = (int)Math.Round((_engine.Sent - _lastSent) / dt);
             _recvHz = (int)Math.Round((_engine.Received - _lastReceived) / dt);
             _lastSent = _engine.Sent;
             _lastReceived = _engine.Received;
-            _lastRateAt = beispiel;
+            _lastRateAt = jetzt;
         }
 
         _counters.Text =
