@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using DorviVex.Launcher.Services;
 using static DorviVex.Launcher.Services.Busse;
-using PB = DorviVex.Launcher.Services.CompanyClient;
+using CompanyClient = DorviVex.Launcher.Services.CompanyClient;
 
 namespace DorviVex.Launcher.Views;
 
@@ -18,15 +18,15 @@ public partial class CompanySeite : UserControl
         if (tag == null || tag.Length != 2)
             return;
         string tag2 = tag[0], fahrer = tag[1];
-        List<PB.Auftrag> alle = _stand?.Betrieb?.Auftraege ?? new List<PB.Auftrag>();
+        List<CompanyClient.Auftrag> alle = _stand?.Betrieb?.Auftraege ?? new List<CompanyClient.Auftrag>();
         // Substring(0, 10) takes the day from the start of Tag; a Tag shorter than ten
         // characters throws here, so every order is expected to carry at least a full date.
-        List<PB.Auftrag> offen = alle.Where(a => a.Tag.Substring(0, 10) == tag2).ToList();
+        List<CompanyClient.Auftrag> offen = alle.Where(a => a.Tag.Substring(0, 10) == tag2).ToList();
         if (offen.Count == 0)
             return;
         // Erst die Mitglieder, dann die KI-Mitarbeiter, jeweils nach Namen sortiert.
         List<string> mitarbeiter = _dispoLeute.Select(m => m.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
-            .Concat((_dispoB?.Ki ?? new List<PB.KiMitarbeiter>()).Select(k => k.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase))
+            .Concat((_dispoB?.Ki ?? new List<CompanyClient.KiMitarbeiter>()).Select(k => k.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase))
             .ToList();
         if (mitarbeiter.Count == 0)
         {
@@ -50,9 +50,9 @@ public partial class CompanySeite : UserControl
         string fehler = "";
         // Trips are assigned one after another; a failed one does not stop the rest, and only the
         // last error text is kept for the message.
-        foreach (PB.Auftrag a in offen)
+        foreach (CompanyClient.Auftrag a in offen)
         {
-            PB.Antwort ant = await PB.AuftragZuweisenAsync(a.Id, wer, a.Fahrzeug);
+            CompanyClient.Antwort ant = await CompanyClient.AuftragZuweisenAsync(a.Id, wer, a.Fahrzeug);
             if (ant.Ok)
                 gelungen++;
             else
@@ -96,7 +96,7 @@ public partial class CompanySeite : UserControl
         if (!MeldungsFenster.Frage(Window.GetWindow(this), "JalbeRo: Company",
                 Sprache.T("{0} als Wagen {1} auf {2} kaufen?", bus.Anzeige, nummer, KarteKlar(buchstabe))))
             return;
-        var antwort = await PB.FahrzeugAsync(buchstabe, nummer, bus.Ordner, "", bus.Datei,
+        var antwort = await CompanyClient.FahrzeugAsync(buchstabe, nummer, bus.Ordner, "", bus.Datei,
             bus.Anhaenger.Length > 0);
         // The field is cleared only after a successful purchase, so a failed attempt can be
         // retried with the same number.
@@ -121,7 +121,7 @@ public partial class CompanySeite : UserControl
                 "\n\n" + Sprache.T("Preis {0} (−{1} %), {2} km, Zustand {3} %.", Geld(z.Cent), z.Angebot.RabattProzent,
                     (z.Angebot.Meter / 1000).ToString("N0"), z.Angebot.Zustand) + "\n" + z.Schaeden))
             return;
-        var antwort = await PB.FahrzeugAsync(buchstabe, nummer, z.Bus.Ordner, "", z.Bus.Datei,
+        var antwort = await CompanyClient.FahrzeugAsync(buchstabe, nummer, z.Bus.Ordner, "", z.Bus.Datei,
             z.Bus.Anhaenger.Length > 0, gebraucht: true, angebot: z.Tag);
         if (antwort.Ok)
             FeldWagenNr.Clear();
