@@ -14,7 +14,7 @@ public class SpracheTexteTests
         RegexOptions.Singleline);
 
     private static string Quelle([CallerFilePath] string hier = "") =>
-        Path.Combine(Path.GetDirectoryName(hier)!, "..", "..", "001_DorviVexLauncher", "src");
+        Path.Combine(Path.GetDirectoryName(hier)!, "..", "..", "DorviVexLauncher", "src");
 
     private static string Wert(string lit) => lit[0] == '@'
         ? lit.Substring(2, lit.Length - 3).Replace("\"\"", "\"")
