@@ -23,8 +23,6 @@ public static class RoadmapBauen
     /// Breite und Höhe eines Bildes in Pixeln.
     /// [EN] 256 px per tile.
     private const int Kante = 256;
-    /// Eine Kachel ist in OMSIs Bauerei 300 m breit.
-    private const double KachelM = 300.0;
     /// [EN] An asphalted lane is about 3.2 m wide.
     private const double SpurBreite = 3.2;
 

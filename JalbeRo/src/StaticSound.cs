@@ -113,14 +113,13 @@ public sealed class StaticSound : IDisposable
         _lastVol = -1;
         // Pinned because waveOut reads the array by address for as long as the loop runs.
         _pin = GCHandle.Alloc(_aus, GCHandleType.Pinned);
-        _hdr = new WAVEHDR
+        _hdrFest[0] = new WAVEHDR
         {
             lpData = _pin.AddrOfPinnedObject(),
             dwBufferLength = (uint)_aus.Length,
             dwFlags = WHDR_BEGINLOOP | WHDR_ENDLOOP,
             dwLoops = int.MaxValue
         };
-        _hdrFest[0] = _hdr;
         if (!_hdrPin.IsAllocated) _hdrPin = GCHandle.Alloc(_hdrFest, GCHandleType.Pinned);
         uint groesse = (uint)Marshal.SizeOf<WAVEHDR>();
 
@@ -185,7 +184,6 @@ public sealed class StaticSound : IDisposable
 
     private readonly object _lock = new();
     private IntPtr _hWaveOut = IntPtr.Zero;
-    private WAVEHDR _hdr;
     private GCHandle _pin;
     // The driver keeps the header address while the loop runs, so the header lives in a pinned array.
     private readonly WAVEHDR[] _hdrFest = new WAVEHDR[1];
