@@ -1177,8 +1177,28 @@ public sealed partial class Bridge
         return ergebnis;
     }
 
+    /// <summary>
+    /// Blendet die eigenen KI-Autos aus, die einem der Spielerorte naeher als radiusM sind;
+    /// FremdverkehrAn zeigt sie wieder.
+    /// </summary>
     public void FremdverkehrAus(IReadOnlyList<(double, double)> spielerorte, double radiusM = 250)
     {
-        FremdverkehrAn();
+        var adr = GetAddrMem(_hook.Globals);
+        if (adr == null || RiegelSteht())
+        {
+            return;
+        }
+        foreach (var auto in UnschedLesen())
+        {
+            foreach (var (mx, mz) in spielerorte)
+            {
+                var dx = auto.Gx * 300.0 + auto.X - mx;
+                var dz = auto.Gy * 300.0 + auto.Z - mz;
+                if (dx * dx + dz * dz <= radiusM * radiusM && _gedaempft.Add(auto.Adresse))
+                {
+                    WriteByte(adr.Value.dst, auto.Adresse + VehSichtbar, 0);
+                }
+            }
+        }
     }
 }

@@ -17,8 +17,8 @@ public static class PluginInstaller
         string omsi = FindOmsiDir();
         if (omsi.Length == 0) return "OMSI nicht gefunden";
         string dst = Path.Combine(omsi, "plugins");
-        // Files only count as present when the name and byte length match, so an update with the
-        // same size is not copied again.
+        // Files only count as present when the name and the bytes match, so an update of the same
+        // size is copied too.
         if (AllPresent(src, dst)) return "aktuell";
         try
         {
@@ -42,7 +42,8 @@ public static class PluginInstaller
         {
             foreach (string f in Directory.GetFiles(src))
                 if (new FileInfo(Path.Combine(dst, Path.GetFileName(f))) is not { Exists: true } dest
-                    || dest.Length != new FileInfo(f).Length)
+                    || dest.Length != new FileInfo(f).Length
+                    || !File.ReadAllBytes(dest.FullName).SequenceEqual(File.ReadAllBytes(f)))
                     return false;
             return true;
         }

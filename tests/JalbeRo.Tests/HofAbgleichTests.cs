@@ -2,7 +2,8 @@ using JalbeRo;
 
 namespace JalbeRo.Tests;
 
-/// <summary>Der Hofdatei-Abgleich beim Einrichten, an einem ausgedachten OMSI-Ordner.</summary>
+/// <summary>Der Hofdatei-Abgleich und die Plugin-Kopie beim Einrichten, an einem ausgedachten OMSI-Ordner.</summary>
+[Collection("Prozessweit")]
 public class HofAbgleichTests
 {
     static string OmsiKopie()
@@ -41,5 +42,29 @@ public class HofAbgleichTests
         Directory.Delete(Path.Combine(omsi, "Hofdateien"), true);
         Assert.Equal("", Abgleichen(omsi));
         Assert.False(Directory.Exists(Path.Combine(omsi, "Hofdateien")));
+    }
+
+    // Ein neueres Plugin gleicher Groesse ersetzt das alte; danach ist es aktuell.
+    [Fact]
+    public void Ein_neues_Plugin_gleicher_Groesse_wird_kopiert()
+    {
+        var omsi = OmsiKopie();
+        var plugins = Path.Combine(AppContext.BaseDirectory, "plugins");
+        Directory.CreateDirectory(plugins);
+        Directory.CreateDirectory(Path.Combine(omsi, "plugins"));
+        File.WriteAllText(Path.Combine(plugins, "JalbeRo.opl"), "neu");
+        File.WriteAllText(Path.Combine(omsi, "plugins", "JalbeRo.opl"), "alt");
+        Environment.SetEnvironmentVariable("JALBERO_OMSI_DIR", omsi);
+        try
+        {
+            Assert.Equal("installiert", PluginInstaller.EnsureInstalled());
+            Assert.Equal("aktuell", PluginInstaller.EnsureInstalled());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("JALBERO_OMSI_DIR", null);
+            Directory.Delete(plugins, true);
+        }
+        Assert.Equal("neu", File.ReadAllText(Path.Combine(omsi, "plugins", "JalbeRo.opl")));
     }
 }

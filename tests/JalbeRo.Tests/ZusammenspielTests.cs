@@ -237,6 +237,9 @@ public sealed class ZusammenspielTests : IDisposable
             return gruppe.Anforderungen[0] == 1f && gruppe.Zeit >= 42f && gruppe.Zeit < 44f;
         }), $"empfangen {engine.AmpelnEmpfangen} Problem {engine.VerkehrProblem}");
         Assert.True(engine.AmpelnEmpfangen > 0);
+        // Der Gast blendet seine KI-Autos nahe dem Mitspieler (10|20) aus, die auf der Kachel daneben nicht.
+        Assert.True(await Warten(() => { er.Melden(); return bruecke.KiAutosLesen(new[] { (300d, 150d) }, 1000).All(a => a.Gx == 1); }));
+        Assert.Equal(2, bruecke.KiAutosLesen(new[] { (300d, 150d) }, 1000).Count);
         bruecke.Schliessen();
         engine.Stop();
     }

@@ -11,7 +11,7 @@ namespace DorviVex.Launcher.Views;
 
 public partial class CompanySeite : UserControl
 {
-    // Alle Fahrten eines Tages einem Mitarbeiter zuweisen; das Tag des Schalters ist "Datum|Fahrer".
+    // Die offenen Fahrten eines Dienstplans (Tag und Fahrer) einem Mitarbeiter zuweisen; das Tag des Schalters ist "Datum|Fahrer".
     private async void Zuweisen(object sender, RoutedEventArgs e)
     {
         var tag = ((sender as FrameworkElement)?.Tag as string)?.Split('|');
@@ -20,8 +20,10 @@ public partial class CompanySeite : UserControl
         string tag2 = tag[0], fahrer = tag[1];
         List<CompanyClient.Auftrag> alle = _stand?.Betrieb?.Auftraege ?? new List<CompanyClient.Auftrag>();
         // Substring(0, 10) takes the day from the start of Tag; a Tag shorter than ten
-        // characters throws here, so every order is expected to carry at least a full date.
-        List<CompanyClient.Auftrag> offen = alle.Where(a => a.Tag.Substring(0, 10) == tag2).ToList();
+        // characters throws here, so every order is expected to carry at least a full date. Only
+        // the row's own trips are taken: its driver (matched ignoring case) and not yet driven.
+        List<CompanyClient.Auftrag> offen = alle.Where(a => a.Tag.Substring(0, 10) == tag2
+            && string.Equals(a.Fahrer, fahrer, StringComparison.OrdinalIgnoreCase) && a.Status != "gefahren").ToList();
         if (offen.Count == 0)
             return;
         // Erst die Mitglieder, dann die KI-Mitarbeiter, jeweils nach Namen sortiert.

@@ -66,6 +66,7 @@ namespace DorviVex.Launcher.Views
             {
                 // Die Seite bleibt im Hauptfenster und kommt je Besuch wieder: hier (nicht einmal im
                 // Konstruktor) anmelden, weil Unloaded abmeldet.
+                _gezeigt = this;
                 Loc.Changed -= SpracheGewechselt;
                 Loc.Changed += SpracheGewechselt;
                 Hosting.KontoGeklaert -= KontoGeklaert;
@@ -82,6 +83,7 @@ namespace DorviVex.Launcher.Views
                 // The timer is stopped, not discarded; on the next Loaded it resumes with whatever
                 // interval it last had.
                 Auffrischer(false);
+                if (_gezeigt == this) _gezeigt = null;
                 Loc.Changed -= SpracheGewechselt;
                 Hosting.KontoGeklaert -= KontoGeklaert;
                 if (_client != null) _client.LoginAbgebrochen -= LoginWeggeklickt;
@@ -213,8 +215,9 @@ namespace DorviVex.Launcher.Views
                 // without it still being held by the closed window's host.
                 host.Child = null;
                 _eigenesFenster = null;
-                // If the page is not loaded now, the next Loaded event embeds the client instead.
-                if (IsLoaded) Einbetten();
+                // The page shown now takes the client back, even when it is not the one that
+                // opened the window; with no page shown, the next Loaded event embeds it.
+                _gezeigt?.Einbetten();
             };
             _eigenesFenster.Show();
             _client.Show();
@@ -239,6 +242,9 @@ namespace DorviVex.Launcher.Views
         /// <summary>Der Client gehoert gerade dieser Seite. Wer darueber weiterblaettert
         /// und eine andere Seite mit eigenem Client anlegt, legt ihr den Gastgeber leer.</summary>
         private static DorviVex.Launcher.Views.MultiplayerSeite? _haelter;
+
+        /// <summary>Die Seite, die gerade geladen ist.</summary>
+        private static MultiplayerSeite? _gezeigt;
 
         // === Kennzahlen in den Kopf ============================================
 
